@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using CymeVelCommon.Paths;
+using CymeVelCoreStructure.FunctionalSubsystems.LocalDBManagement;
+
+namespace ZaldaVia.HotTests
+{
+	class ConsistencyTester
+	{
+		public static void Check(CymeVelLocalPath LocalPath,ISynchronizationDatabase database)
+		{
+			var paths = FileHierarchy.GetHierarchy(LocalPath.FullPath, true, false);
+			int filescounted = 0;
+
+			foreach (var path in paths)
+			{
+				var pathw = CymeVelLocalPath.Wrap(path);
+				try
+				{
+					filescounted++;
+					if (!database.FileExistsInDatabase(pathw))
+					{
+						throw new Exception(String.Format("Missing-in-database {0}", path));
+					}
+					var writetimesys = File.GetLastWriteTime(path);
+					var writetimedb = database.GetFileData(pathw).ModificationDate;
+					var trstat = database.GetFileData(pathw).LastTransferStatus;
+					if (writetimesys != writetimedb	)
+					{
+						throw new Exception(String.Format("Not-up-to-date {0}, LastWriteTimeLocally = {1}, LastWriteTimeRemotely = {2}, LastTrasferStatus = {3}", path,writetimesys,writetimedb,trstat));
+					}
+				}
+				catch (Exception)
+				{
+					throw;
+				}
+			}
+
+		}
+	}
+}

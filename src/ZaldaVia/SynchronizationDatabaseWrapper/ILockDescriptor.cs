@@ -1,0 +1,15 @@
+using System;
+using CymeVelCommon.Paths;
+
+namespace ZaldaVia.SynchronizationDatabaseWrapper
+{
+    interface ILockDescriptor: IDisposable
+    {
+        CymeVelVisualRemotePath Path { get; }
+        Boolean InvokeBlockadeCheck(ILockDescriptor newLock);
+        bool CheckBlockedBy(SynchronizationWalkerLockDescriptor blockingLockDescriptor);
+        bool CheckBlockedBy(UserOperationLockDescriptor operationLockDescriptor);
+        bool CheckBlockedBy(DownloadTransferLockDescriptor downloadTransferLockDescriptor);
+        bool CheckBlockedBy(UploadTransferLockDescriptor uploadTransferLockDescriptor);
+    }
+}

@@ -1,0 +1,1678 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using CymeVelCommon;
+using CymeVelCommon.Paths;
+using CymeVelCommon.Paths.LocalPaths;
+using CymeVelCore;
+using CymeVelCore.Utils;
+using CymeVelCoreStructure;
+using CymeVelCoreStructure.CrashRecovery;
+using CymeVelCoreStructure.FunctionalSubsystems;
+using CymeVelCoreStructure.FunctionalSubsystems.CachedFileSystem;
+using CymeVelCoreStructure.FunctionalSubsystems.CachedFileSystem.Exceptions;
+using CymeVelCoreStructure.FunctionalSubsystems.Crypt;
+using CymeVelCoreStructure.FunctionalSubsystems.LocalDBManagement;
+using CymeVelCoreStructure.FunctionalSubsystems.WorkingCopies;
+using CymeVelCoreStructure.FunctionalSubsystems.Reporting;
+using CymeVelCoreStructure.FunctionalSubsystems.TransferTasksManagement;
+using CymeVelCoreStructure.HighLevelLogic;
+using CymeVelCoreStructure.HighLevelLogic.BGSynchronizationManagement;
+using CymeVelCoreStructure.HighLevelLogic.Exceptions;
+using CymeVelCoreStructure.HighLevelLogic.GUI;
+using CymeVelCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
+using CymeVelCoreStructure.RemoteCommunication;
+using CymeVelCoreStructure.RemoteCommunication.Actions;
+using CymeVelCoreStructure.RemoteCommunication.Actions.Share;
+using CymeVelCoreStructure.RemoteCommunication.Actions.Upload;
+using CymeVelCoreStructure.RemoteCommunication.Exceptions.RSyncExceptions;
+using CymeVelCoreStructure.RemoteCommunication.RSync;
+using CymeVelRemoteActions.EventServer;
+using CymeVelRemoteActions.Utils;
+using CymeVelCoreStructure.RemoteCommunication.CSM;
+using CymeVelCoreStructure.RemoteCommunication.Exceptions;
+using CymeVelCoreStructure.FunctionalSubsystems.Exceptions;
+using Language;
+using Utils;
+
+namespace ZaldaVia
+{
+    public class UserActionsFacade : MarshalByRefObject, IUserActionsFacade
+    {
+        private readonly IGuiDispatcher guiProvider;
+        private readonly ICrashRecoveryManager crashRecovery;
+        private readonly IRemoteDataProvider webServices;
+        private readonly IStaticDataProvider staticDataProvider;
+        private readonly SpringApiClient springApiClient;
+        private readonly IUserQueriesFacade userQueriesFacade;
+        private readonly SyncPathCoordinator synchronizationHelper;
+        private readonly IRSyncConnector rSync;
+        private readonly IActionsAbstractFactory actionsFactory;
+        private readonly ITransferTasksManager transferTasks;
+        private readonly ITransferTasksFactory taskFactory;
+        private readonly IUploadTasksStatistics uploadStatistics;
+        private readonly ISynchronizationDatabaseHandlesManager synchronizationDatabaseHandlesManager;
+        private readonly ISynchronizationDatabase synchronizationDatabase;
+        private readonly ISynchronizationManager backgroundSynchManager;
+        private readonly IStreamDecoratorProviderFactory streamDecoratorProviderFactory;
+        private readonly CymeVelFilesExecutionManager executionManager;
+        private readonly LogOnReturnInformation logOnInfo;
+        private readonly ISourceAccessManager accessManager;
+        private readonly ILoggedUserContext loggedUserContext;
+        private readonly Dictionary<uint, IGetFileChunkRSyncSession> transferSessions = new Dictionary<uint, IGetFileChunkRSyncSession>();
+
+        public UserActionsFacade(IGuiDispatcher guiProvider, ICrashRecoveryManager crashRecovery, ISynchronizationDatabaseHandlesManager synchronizationDatabaseHandlesManager, ISynchronizationDatabase synchronizationDatabase, IRSyncConnector rsyncConnector, ITransferTasksManager transferTasks, IUploadTasksStatistics statistics, IUserQueriesFacade userQueriesFacade, ITransferTasksFactory tasksFactory, IActionsAbstractFactory actionsFactory, IRemoteDataProvider webServices, IStaticDataProvider staticDataProvider, SpringApiClient springApiClient, ISynchronizationManager backgroundSynchManager, CymeVelFilesExecutionManager executionManager, IStreamDecoratorProviderFactory streamDecoratorProviderFactory, LogOnReturnInformation logOnInfo, ISourceAccessManager accessManager, ILoggedUserContext loggedUserContext)
+        {
+            this.guiProvider = guiProvider;
+            this.crashRecovery = crashRecovery;
+            this.synchronizationDatabaseHandlesManager = synchronizationDatabaseHandlesManager;
+            this.rSync = rsyncConnector;
+            this.transferTasks = transferTasks;
+            this.userQueriesFacade = userQueriesFacade;
+            this.backgroundSynchManager = backgroundSynchManager;
+            this.uploadStatistics = statistics;
+            this.accessManager = accessManager;
+            this.loggedUserContext = loggedUserContext;
+            this.synchronizationHelper = new SyncPathCoordinator(webServices, synchronizationDatabaseHandlesManager, userQueriesFacade, rsyncConnector);
+
+            this.taskFactory = tasksFactory;
+            this.webServices = webServices;
+            this.staticDataProvider = staticDataProvider;
+            this.springApiClient = springApiClient;
+
+            this.actionsFactory = actionsFactory;
+            this.synchronizationDatabase = synchronizationDatabase;
+            this.executionManager = executionManager;
+            this.streamDecoratorProviderFactory = streamDecoratorProviderFactory;
+            this.logOnInfo = logOnInfo;
+        }
+
+        private delegate void ElementVisitor(IFSInfo localInfo, CymeVelVisualRemotePath currentRemotePath, ISourceConnection db);
+        private void PathDownwardTravelDelegateDivingDirectories(CymeVelLocalPath localPath, CymeVelVisualRemotePath remotePath, ISourceConnection db, ElementVisitor action)
+        {
+                LocalElementStatus localElementStatus = db.GetStatus(localPath);
+                IFSInfo localInfo = db.GetInfo(localPath);
+                if (localElementStatus == LocalElementStatus.File)
+                {
+                    action(localInfo, remotePath, db);
+                }
+                else if (localElementStatus == LocalElementStatus.Directory)
+                {
+                    IFSDirectoryInfo di = (IFSDirectoryInfo)localInfo;
+                    action(localInfo, remotePath, db);
+                    CymeVelVisualRemotePath thisDirPath = remotePath.Combine(di.Name);
+                    IFSInfo[] files = di.GetFiles();
+                    foreach (IFSInfo ifsInfo in files)
+                    {
+                        action(ifsInfo, thisDirPath, db);
+                    }
+                    IFSDirectoryInfo[] directories = di.GetDirectories();
+                    foreach (IFSDirectoryInfo ifsDirectoryInfo in directories)
+                    {
+                        this.PathDownwardTravelDelegateDivingDirectories(localPath.Combine(ifsDirectoryInfo.Name), thisDirPath, db, action);
+                    }
+                }
+        }
+
+        public ICollection<IUploadTransferTask> CopyToCymeVel(CymeVelVisualRemotePath targetPath, IEnumerable<CymeVelLocalPath> sourceLocalPaths, AddItemEffect effect, RemoteFileDescription remoteFileDescription, bool forceVSS, GuiProviderContext guiCtx, IUploadOverwriteDecisionProvider uploadOverwrite = null)
+        {
+            if (uploadOverwrite == null)
+            {
+                uploadOverwrite = new UploadOverwriteDecisionProvider(this.guiProvider);
+            }
+
+            ICollection<IUploadTransferTask> ret = new List<IUploadTransferTask>();
+            ICollection<IUploadTransferTask> tasksToAdd;
+
+            using (ITransferToken transferToken = transferTasks.GetUploadToken())
+            {
+                IDisposable barKeeper = CymeVelCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx));
+                try
+                {
+                    foreach (CymeVelLocalPath path in sourceLocalPaths)
+                    {
+                        if (!transferToken.IsValid)
+                        {
+                            return new List<IUploadTransferTask>();
+                        }
+                        tasksToAdd = CopyToCymeVel(targetPath, path, path.GetFileName(), effect, remoteFileDescription, forceVSS, guiCtx, uploadOverwrite);
+                        foreach (IUploadTransferTask uploadTask in tasksToAdd)
+                        {
+                            ret.Add(uploadTask);
+                        }
+                    }
+                    return ret;
+                }
+                finally
+                {
+                    if (barKeeper != null)
+                    {
+                        barKeeper.Dispose();
+                    }
+                }
+            }
+        }
+
+        public ICollection<IUploadTransferTask> CopyToCymeVel(CymeVelVisualRemotePath targetFolder, CymeVelLocalPath sourceLocalPath, string remoteName, AddItemEffect addItemEffect, RemoteFileDescription remoteFileDescription, bool forceVSS, GuiProviderContext guiCtx, IUploadOverwriteDecisionProvider uploadOverwriteProvider = null)
+        {
+            if (uploadOverwriteProvider == null)
+            {
+                uploadOverwriteProvider = new UploadOverwriteDecisionProvider(this.guiProvider);
+            }
+            var db = accessManager.CreateConnection(sourceLocalPath);
+            var gr = uploadStatistics.CreateTransferGroup(db, guiCtx);
+            using (ITransferToken transferToken = this.transferTasks.GetUploadToken())
+            {
+                using (IFileSystemHandle targetHandle = userQueriesFacade.ObtainFileSystemHandle(targetFolder))
+                {
+                    // Check target folder
+                    IFileSystemElement targetElement = targetHandle.GetElement();
+                    CymeVelVisualRemotePath targetRemotePath = targetHandle.GetRemotePath();
+
+                    if (!(targetElement is IDirectory))
+                    {
+                        this.guiProvider.GetGui(gr.GuiContext).ShowMessage(Resource.UAF_WrongCopyTarget);
+                        return new List<IUploadTransferTask>();
+                    }
+
+                    if (targetElement.IsVirtualElement)
+                    {
+                        this.guiProvider.GetGui(gr.GuiContext).ShowMessage(Resource.VD_WriteOperationDenied);
+                        return new List<IUploadTransferTask>();
+                    }
+
+                    TwoWayStatus targetSynStatus = this.userQueriesFacade.GetTwoWayStatus(targetFolder);
+                    if (targetElement.IsSynchronized && targetSynStatus == TwoWayStatus.OFF)
+                    {
+                        this.guiProvider.GetGui(gr.GuiContext).ShowMessage(Resource.UAF_CopyAttemptToSynchronizedDir);
+                        return new List<IUploadTransferTask>();
+                    }
+
+                    if (!targetElement.HasWritePrivilege)
+                    {
+                        this.guiProvider.GetGui(gr.GuiContext).ShowMessage(Resource.TT_NoWritePrivilage);
+                        return new List<IUploadTransferTask>();
+                    }
+                    
+                    // Client-side pathlength checking
+                    CymeVelVisualRemotePath targetParent;
+                    try
+                    {
+                        targetParent = targetRemotePath.Combine(sourceLocalPath.GetFileName());
+                    }
+                    catch (System.ArgumentException)
+                    {
+                        guiProvider.GetGui(gr.GuiContext).ShowMessage(Resource.FE_InvalidPath);
+                        return new List<IUploadTransferTask>();
+                    }
+
+                    if (targetParent.FullPath.Length > 256)
+                    {
+                        guiProvider.GetGui(gr.GuiContext).ShowMessage(Resource.FE_PathTooLong);
+                        return new List<IUploadTransferTask>();
+                    }
+
+                    TransferTaskTracker usedPaths = new TransferTaskTracker(loggedUserContext);
+                    List<IUploadTransferTask> ret = new List<IUploadTransferTask>();
+                    this.PathDownwardTravelDelegateDivingDirectories(sourceLocalPath, targetRemotePath, gr.SourceConnection, (localinfo, remotepath, conn) =>
+                        {
+                            if (!transferToken.IsValid)
+                            {
+                                return;
+                            }
+                            string effectiveRemoteName = localinfo.LocalPath == sourceLocalPath ? remoteName : localinfo.LocalPath.GetFileName();
+
+                            IUploadTransferTask uploadTask = taskFactory.CreateUploadTask(localinfo.LocalPath, localinfo, remotepath, effectiveRemoteName, TransferAction.Upload, addItemEffect, uploadOverwriteProvider, remoteFileDescription, forceVSS, transferToken, 0, gr, DateTime.Now);
+
+                            if (addItemEffect == AddItemEffect.ShareItem)
+                            {
+                                if (localinfo is IFSDirectoryInfo)
+                                {
+                                    usedPaths.RegisterDirectory(localinfo.LocalPath.FullPath);
+                                }
+                                else
+                                {
+                                    usedPaths.EnqueueTask(uploadTask);
+                                    uploadTask.Updated += (object mysender, TransferTaskUpdatedEventArgs myargs) =>
+                                    {
+                                        IUploadTransferTask task = (IUploadTransferTask)myargs.Task;
+                                        if (myargs.Task.Status == TransferStatus.Completed)
+                                        {
+                                            if (task.TransferGroup.SourceConnection.Exists(myargs.Task.LocalPath))
+                                            {
+                                                try
+                                                {
+                                                    task.TransferGroup.SourceConnection.Delete(myargs.Task.LocalPath);
+                                                }
+                                                catch (Exception ex)
+                                                {
+                                                    Logger.WriteException(this.loggedUserContext, ex);
+                                                }
+                                                usedPaths.RemoveTask(myargs.Task);
+                                            }
+                                        }
+                                    };
+                                }
+                            }
+
+                            this.transferTasks.AddToQueue(uploadTask);
+
+                            ret.Add(uploadTask);
+                        }
+                    );
+                    return ret;
+                }
+            }
+        }
+
+        public ICollection<long> GetSynchronizedRootsWithOtherSids(CymeVelVisualRemotePath testingElementVisualPath)
+        {
+            CymeVelVisualRemotePath adaptorPath = testingElementVisualPath;
+            IFileSystemHandle testingDataHandle = this.userQueriesFacade.ObtainFileSystemHandle(adaptorPath);
+
+            List<long> result = new List<long>();
+            if (testingDataHandle.GetElement().IsSynchronized && !this.userQueriesFacade.IsSynchronizedByMe(testingElementVisualPath))
+            {
+                long? parentId = this.userQueriesFacade.GetSynchronizationParentRootNode(testingDataHandle.GetElement().DatabaseId.Value);
+                if (parentId != null)
+                {
+                    result.Add(parentId.Value);
+                }
+            }
+            else
+            {
+                IEnumerable<CymeVelVisualRemotePath> synchronizedChildren = this.webServices.GetDescendantSynchronizationRoots(testingElementVisualPath);
+
+                foreach (CymeVelVisualRemotePath child in synchronizedChildren)
+                {
+                    if (!this.userQueriesFacade.IsSynchronizedByMe(child))
+                    {
+                        result.Add(this.userQueriesFacade.GetFileSystemHandle(child).GetElement().DatabaseId.Value);
+                    }
+                }
+            }
+            return result;
+        }
+
+        public bool AskAndDisableSynchronizationOnRoots(IEnumerable<long> synchronizedRootNodes, GuiProviderContext guiCtx)
+        {
+            YesNoDialogResult disablingResult = this.guiProvider.GetGui(guiCtx).ShowYesNoDialog(Resource.MC_DisableSynchronizationRootRequiredQuestion);
+            if (disablingResult == YesNoDialogResult.Yes)
+            {
+                foreach (long synchronizationNodeId in synchronizedRootNodes)
+                {
+                    IRemoteAction deleteRoot = this.actionsFactory.CreateRemoveSynchronizationRootAction(synchronizationNodeId, this.rSync.Sid);
+                    using (IRemoteActionSession session = this.rSync.CreateSingleActionSession())
+                    {
+                        session.PerformAction(deleteRoot);
+                    }
+                }
+                return true;
+            }
+            return false;
+        }
+
+        private struct ElementDeletionEntry
+        {
+            public IFileSystemHandle handle;
+            public bool isSyncRoot;
+        }
+
+        private void ProcessPathsToDeleteData(ICollection<ElementDeletionEntry> pathData, GuiProviderContext guiCtx)
+        {
+            using (IDisposable barKeeper = CymeVelCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx)))
+            {
+                foreach (ElementDeletionEntry pathDatum in pathData)
+                {
+                    ICollection<long> subtreeRoots = GetSynchronizedRootsWithOtherSids(pathDatum.handle.GetRemotePath());
+                    bool result = true;
+                    if (subtreeRoots.Count > 0)
+                    {
+                        result = AskAndDisableSynchronizationOnRoots(subtreeRoots, guiCtx);
+                    }
+
+                    if (result)
+                    {
+                        this.RunRemoteOperation(pathDatum.handle, new RemoveSubtreeHandler(this.rSync, this.actionsFactory), guiCtx);
+
+                        if (pathDatum.isSyncRoot)
+                        {
+                            Logger.WriteText(loggedUserContext, "DeleteFromCymeVel(isPermanent==true), remotePath==" + pathDatum.handle.GetElement().Name);
+                            this.userQueriesFacade.NotifyChangeInNotSharingParent(pathDatum.handle.GetRemotePath().GetParent());
+                            Logger.WriteText(loggedUserContext, "DeleteFromCymeVel finished with success");
+                        }
+                    }
+                }
+            }
+        }
+
+        public void DeleteFromCymeVel(FolderChildrenIdsGroup idsGroup, GuiProviderContext guiCtx)
+        {
+            ElementDeletionEntry[] paths = new ElementDeletionEntry[idsGroup.ChildrenIds.Count];
+
+            using (IFileSystemHandle parentHandle = this.userQueriesFacade.ObtainFileSystemHandle(idsGroup.ParentFolderIdPath))
+            {
+                try
+                {
+                    for (int i = 0; i < idsGroup.ChildrenIds.Count; ++i)
+                    {
+                        InternalPath internalPath = idsGroup.SingleFile ? idsGroup.ParentFolderIdPath : idsGroup.ParentFolderIdPath.Combine(idsGroup.ChildrenIds[i]);
+                        paths[i].handle = this.userQueriesFacade.ObtainFileSystemHandle(internalPath);
+                        paths[i].isSyncRoot = false;
+                    }
+
+                    this.ProcessPathsToDeleteData(paths, guiCtx);
+                    this.userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());
+                }
+                finally
+                {
+                    DisposeHandlesIfNotNull(paths);
+                }
+            }
+        }
+
+        public void DeleteFromCymeVelWithRevisionCheck(GuiProviderContext guiCtx, CymeVelVisualRemotePath remotePath, long revision)
+        {
+           using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(remotePath))
+           {
+                using (ISynchronizationDatabaseSubtreeHandle subtreeHandle = this.synchronizationDatabaseHandlesManager.AcquireSubtreeOperationLock(remotePath))
+                {
+                    DeleteWithRevisionCheckAction deleteAction = new DeleteWithRevisionCheckAction(this.rSync, this.actionsFactory, revision);
+                    ICrashRecoveryInfoHandle crHndl = this.crashRecovery.Register(deleteAction.GetCrashRecoveryInfo(subtreeHandle, guiCtx));
+                    try
+                    {
+                        deleteAction.SaveCrashRecoveryInfo(handle.GetElement().DatabaseId.GetValueOrDefault(), subtreeHandle, crHndl);
+                    }
+                    catch (FileRevisionMismatchException)
+                    {
+                        crHndl.Remove();
+                        throw;
+                    }
+                    catch (RecursiveDeleteNotSupportedException)
+                    {
+                        crHndl.Remove();
+                        throw;
+                    }
+                    crHndl.Remove();
+                }
+            Logger.WriteText(loggedUserContext, "DeleteFromCymeVel(isPermanent==true), remotePath==" + handle.GetElement().Name);
+            this.userQueriesFacade.NotifyChangeInNotSharingParent(remotePath.GetParent());
+            Logger.WriteText(loggedUserContext, "DeleteFromCymeVel finished with success");
+            }
+        }
+
+        private static void DisposeHandlesIfNotNull(IList<ElementDeletionEntry> paths)
+        {
+            foreach (ElementDeletionEntry path in paths)
+            {
+                if (ReferenceEquals(path.handle, null))
+                {
+                    continue;
+                }
+                ((IDisposable)path.handle).Dispose();
+            }
+        }
+
+        private void ProcessPathsToDeleteData<T>(IList<T> pathData, Func<T, ISynchronizedElement> action, GuiProviderContext guiCtx)
+        {
+            ElementDeletionEntry[] paths = new ElementDeletionEntry[pathData.Count];
+            try
+            {
+                for (int i = 0; i < pathData.Count; ++i)
+                {
+                    ISynchronizedElement element = action(pathData[i]);
+                    paths[i].handle = this.userQueriesFacade.ObtainFileSystemHandle(element.RemotePath);
+                    paths[i].isSyncRoot = true;
+                }
+                this.ProcessPathsToDeleteData(paths, guiCtx);
+            }
+            finally
+            {
+                DisposeHandlesIfNotNull(paths);
+            }
+        }
+
+        public ICollection<IDownloadTransferTask> Restore(CymeVelVisualRemotePath remotePath, GuiProviderContext guiCtx, IDownloadOverwriteDecisionProvider overwriteDecision = null)
+        {
+            return Restore(new List<CymeVelVisualRemotePath>() { remotePath }, guiCtx, overwriteDecision);
+        }
+
+        private delegate MountedLocalPath RestorePathResolver(CymeVelVisualRemotePath remotePath);
+
+        public ICollection<IDownloadTransferTask> Restore(IEnumerable<CymeVelVisualRemotePath> rootsToRestore, GuiProviderContext guiCtx, IDownloadOverwriteDecisionProvider overwriteDecision = null)
+        {
+            if ((rootsToRestore == null) || (!rootsToRestore.Any()))
+            {
+                throw new ArgumentException("Argument cannot be null or empty", "rootsToRestore");
+            }
+
+            ICollection<IDownloadTransferTask> ret = null;
+            try
+            {
+                ret = Restore(rootsToRestore, new RestorePathResolver(this.GetLocalParentPath), guiCtx, overwriteDecision);
+            }
+            catch (ElementNotFoundException)
+            {
+                this.guiProvider.GetGui(guiCtx).ShowMessage(Resource.UAF_ChooseTargetRestorePlace);
+                string confirmedTarget = this.guiProvider.GetGui(guiCtx).GetPathToRestoreTo(rootsToRestore.First());
+                MountedLocalPath permanentlyConfirmedTarget = MountedLocalPath.Wrap(confirmedTarget);
+                if (confirmedTarget != null)
+                {
+                    ret = Restore(rootsToRestore, delegate { return permanentlyConfirmedTarget; }, guiCtx, overwriteDecision);
+                }
+                else
+                {
+                    ret = new List<IDownloadTransferTask>();
+                }                
+            }
+
+            return ret;
+        }
+
+        private ICollection<IDownloadTransferTask> Restore(IEnumerable<CymeVelVisualRemotePath> roots, RestorePathResolver initializePath, GuiProviderContext guiCtx, IDownloadOverwriteDecisionProvider overwriteDecision)
+        {
+            if (overwriteDecision == null)
+            {
+                overwriteDecision = new DownloadOverwriteDecisionProvider(guiProvider, false);
+            }
+ 
+            ICollection<IDownloadTransferTask> ret = new List<IDownloadTransferTask>();
+            ICollection<IDownloadTransferTask> tasksToAdd;
+            foreach (CymeVelVisualRemotePath path in roots)
+            {
+                tasksToAdd = this.Restore(path, initializePath(path), path.GetFileName(), guiCtx, overwriteDecision);
+                foreach (IDownloadTransferTask downloadTask in tasksToAdd)
+                {
+                    ret.Add(downloadTask);
+                }
+            }
+            return ret;
+        }
+
+        private delegate void DownloadVisitor(CymeVelVisualRemotePath remotePath, CymeVelLocalPath localPath, string elementName);
+
+        public ICollection<IDownloadTransferTask> Restore(CymeVelVisualRemotePath pathToDownload, MountedLocalPath targetPath, string targetName, GuiProviderContext guiContext, IDownloadOverwriteDecisionProvider provider)
+        {
+            if (provider == null)
+            {
+                provider = new DownloadOverwriteDecisionProvider(this.guiProvider, false);
+            }
+            List<IDownloadTransferTask> ret = new List<IDownloadTransferTask>();
+
+            using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(pathToDownload))
+            {
+                RestoreElement(handle, pathToDownload, targetPath, delegate(CymeVelVisualRemotePath remotePath, CymeVelLocalPath localPath, string elementName)
+                {
+                    CymeVelLocalPath effectiveLocalPath;
+                    if (remotePath == pathToDownload)
+                    {
+                        effectiveLocalPath = localPath.Combine(targetName);
+                    }
+                    else
+                    {
+                        effectiveLocalPath = localPath.Combine(elementName);
+                    }
+                    IDownloadTransferTask downloadTask = this.taskFactory.CreateDownloadTask(remotePath, effectiveLocalPath, provider, TransferAction.Download, 0, guiContext);
+                    this.transferTasks.AddToQueue(downloadTask);
+                    ret.Add(downloadTask);
+                });
+            }
+            return ret;
+        }
+
+        private void RestoreElement(IFileSystemHandle handle, CymeVelVisualRemotePath path, CymeVelLocalPath localPath, DownloadVisitor action)
+        {
+            IFileSystemElement element = handle.GetElement();
+            action(path, localPath, element.Name);
+            if (element is IDirectory)
+            {
+                IDirectory dir = handle.GetContents();
+                RestoreContentsRecursively(dir, path, localPath, action);
+            }
+        }
+
+        private void RestoreContentsRecursively(IDirectory directoryContents, CymeVelVisualRemotePath visualPath, CymeVelLocalPath localPath, DownloadVisitor action)
+        {
+            CymeVelLocalPath myLocalPath = localPath.Combine(directoryContents.Name);
+            foreach (IFile file in directoryContents.Files)
+            {
+                action(visualPath.Combine(file.Name), myLocalPath, file.Name);
+            }
+            foreach (IDirectory subDirectory in directoryContents.Subdirectories)
+            {
+                CymeVelVisualRemotePath remotePath = visualPath.Combine(subDirectory.Name);
+                using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(remotePath))
+                {
+                    action(remotePath, myLocalPath, subDirectory.Name);
+                    IDirectory dir = handle.GetContents();
+                    this.RestoreContentsRecursively(dir, remotePath, myLocalPath, action);
+                }
+            }
+        }
+
+        public void RenameWithCymeVelWithGui(CymeVelLocalPath localPath, string newName, GuiProviderContext guiCtx)
+        {
+            using (ISourceConnection db = this.accessManager.CreateConnection(localPath))
+            {
+                var sourcePath = localPath.GetParent();
+                var targetPath = sourcePath.Combine(newName);
+                if (db.Exists(targetPath))
+                {
+                    throw new LocalElementAlreadyExistException();
+                }
+                ISynchronizedElement sourceElementIfRoot = this.synchronizationDatabase.GetElementData(localPath);
+                CymeVelVisualRemotePath sourceParentRemotePath = sourceElementIfRoot.RemotePath.GetParent();
+                CymeVelVisualRemotePath destinationRemotePath = sourceParentRemotePath.Combine(newName);
+
+                this.AssureNoSuchRemoteElement(destinationRemotePath);
+                using (IFileSystemHandle sourceHandle = this.userQueriesFacade.ObtainFileSystemHandle(sourceElementIfRoot.RemotePath))
+                {
+                    CymeVelVisualRemotePath sourceRemotePath = sourceHandle.GetRemotePath();
+                    ISynchronizationDatabaseSubtreeHandle srcDb, dstDb;
+                    this.synchronizationHelper.AcquireSubtreeLocks(
+                        sourceRemotePath, sourceRemotePath.GetParent().Combine(newName),
+                        out srcDb, out dstDb, loggedUserContext);
+                    
+                    ICrashRecoveryInfoHandle t = this.crashRecovery.Register(new RecoveryInfo.RenameRecoveryInfo(srcDb, dstDb, localPath, guiCtx));
+                    try
+                    {
+                        IFileSystemElement element = sourceHandle.GetElement();
+                        try
+                        {
+                            db.Move(localPath, localPath.GetParent().Combine(newName));
+                        }
+                        catch (System.IO.IOException ex)
+                        {
+                            Logger.WriteException(loggedUserContext, ex);
+                            t.Remove(); 
+                            throw;
+
+                        }
+                        try
+                        {
+                            this.synchronizationHelper.PerformRemoteAction(this.actionsFactory.CreateChangeFileNameAction((long)element.DatabaseId, newName));
+                        }
+                        catch (CymeVelCoreStructure.RemoteCommunication.Exceptions.ConnectionLostException)
+                        {
+                            throw;
+                        }
+                        catch (Exception)
+                        {
+                            db.Move(localPath.GetParent().Combine(newName), localPath);
+                            t.Remove();
+                            throw;
+                        }
+                    
+                        srcDb.RenameTo(dstDb, sourcePath.Combine(newName));
+
+                        t.Remove();
+                    }
+                    finally
+                    {
+                        SyncPathCoordinator.ReleaseSubtreeLocks(srcDb, dstDb);
+                    }
+                }
+            }
+        }
+
+        private void AssureNoSuchRemoteElement(CymeVelVisualRemotePath otherRemotePath)
+        {
+            using (IFileSystemHandle existingPath = this.userQueriesFacade.ObtainFileSystemHandle(otherRemotePath.GetParent()))
+            {
+                if (null != existingPath.GetContents().GetChildIfExists(otherRemotePath.GetFileName()))
+                {
+                    throw new RemoteElementAlreadyExistException(existingPath.GetRemotePath().Combine(otherRemotePath.GetFileName()).ProjectionPath);                    
+                }
+            }
+        }
+
+        public bool RenameWithCymeVelWithGui(ISynchronizationDatabaseSubtreeHandle sourceSubtreeHandle, InternalPath internalPath, string newName, GuiProviderContext guiCtx)
+        {
+            ICrashRecoveryInfoHandle t = null;
+            using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(internalPath))
+            using (IFileSystemHandle parentHandle = this.userQueriesFacade.ObtainFileSystemHandle(internalPath.GetParent()))
+            {
+                try
+                {
+                    CymeVelVisualRemotePath oldVisualRemotePath = handle.GetRemotePath();
+                    parentHandle.Refresh(RefreshPriority.ElementsOnly);
+
+                    // check that the name is not null or empty and is valid
+                    if (string.IsNullOrEmpty(newName) || !CymeVelVisualRemotePath.IsRemotePathPartValid(newName))
+                    {
+                        InvalidFolderNameException ex = new InvalidFolderNameException(newName ?? "null");
+                        throw ex;                        
+                    }
+
+                    string sToEnd = newName;
+                    for (int i = 0; i < sToEnd.Length; ++i)
+                    {
+                        char c = sToEnd[i];
+                        if (CymeVelVisualRemotePath.InvalidChars.Contains(c) || c == '/')
+                        {
+                            InvalidFolderNameException ex = new InvalidFolderNameException(newName ?? "null");
+                            throw ex;
+                        }
+                    }
+
+                    this.AssureNoSuchRemoteElement(oldVisualRemotePath.GetParent().Combine(newName));
+
+                    ICollection<long> subtreeRoots = GetSynchronizedRootsWithOtherSids(oldVisualRemotePath);
+                    if (subtreeRoots.Count > 0)
+                    {
+                        if (!AskAndDisableSynchronizationOnRoots(subtreeRoots, guiCtx))
+                        {
+                            return false;
+                        }
+                    }
+                    ISynchronizedElement element = null;
+                    LocalElementStatus status = LocalElementStatus.DeletedOrNonexistent;
+                    if (this.synchronizationDatabase.TryGetElementData(oldVisualRemotePath, out element))
+                    {
+                        using (ISourceConnection conn = this.accessManager.CreateConnection(element.LocalPath))
+                        {
+                            status = conn.GetStatus(element.LocalPath);
+                        }
+                    }
+                    if (element != null && status != LocalElementStatus.DeletedOrNonexistent)
+                    {
+                        YesNoDialogResult shouldIDo = this.guiProvider.GetGui(guiCtx).ShowYesNoDialog(string.Format(Resource.UAF_ConfirmLocalElementRename, element.LocalPath.FullPath));
+                        if (shouldIDo == YesNoDialogResult.Yes)
+                        {
+                            RenameWithCymeVelWithGui(element.LocalPath, newName, guiCtx);                            
+                        }
+                        // Even a no is a valid answer so we do nothing
+                    }
+                    else
+                    {
+                        ISynchronizationDatabaseSubtreeHandle srcDb, dstDb;
+                        if (sourceSubtreeHandle == null)
+                        {
+                            this.synchronizationHelper.AcquireSubtreeLocks(
+                                oldVisualRemotePath, oldVisualRemotePath.GetParent().Combine(newName),
+                                out srcDb, out dstDb, loggedUserContext);
+                        }
+                        else
+                        {
+                            srcDb = sourceSubtreeHandle;
+                            dstDb = this.synchronizationDatabaseHandlesManager.AcquireSubtreeOperationLock(oldVisualRemotePath.GetParent().Combine(newName));
+                        }
+
+                        t = this.crashRecovery.Register(new RecoveryInfo.RenameRecoveryInfo(srcDb, dstDb, guiCtx));
+
+                        synchronizationHelper.PerformRemoteAction(this.actionsFactory.CreateChangeFileNameAction((long)handle.GetElement().DatabaseId, newName));
+                        srcDb.RenameTo(dstDb);
+                        if (sourceSubtreeHandle == null)
+                        {
+                            SyncPathCoordinator.ReleaseSubtreeLocks(srcDb, dstDb);
+                        }                       
+                        else if (dstDb != null)
+                        {
+                            dstDb.Dispose();
+                        }
+                        t.Remove();
+                    }
+                    this.userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());
+                    parentHandle.Refresh(RefreshPriority.ElementsOnly);
+                    return true;
+                }
+                catch (LocalElementAlreadyExistException ex)
+                {
+                    Logger.WriteException(loggedUserContext, ex);
+                    this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex, CollectedError.Subsystem.Client);
+                    if (t != null)
+                    {
+                        t.Remove();
+                    }
+                    this.userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());
+                    throw;
+                }
+                catch (RemoteElementAlreadyExistException ex)
+                {
+                    Logger.WriteException(loggedUserContext, ex);
+                    this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex, CollectedError.Subsystem.Client);
+                    if (t != null)
+                    {
+                        t.Remove();
+                    }
+                    this.userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());
+                    throw;
+                }
+                catch (CymeVelCoreStructure.RemoteCommunication.Exceptions.ConnectionLostException ex)
+                {
+                    Logger.WriteException(loggedUserContext, ex);
+                    if (t != null)
+                    {
+                        t.Remove();
+                    }
+                    throw;
+
+                }
+                catch (System.IO.IOException ex)
+                {                    
+                    System.IO.IOException my = new System.IO.IOException(Resource.UAF_FileAcessedByOtherProcess, ex);
+                    Logger.WriteException(loggedUserContext, my);
+                    guiProvider.GetGui(guiCtx).PostBackgroundMessage(my, CollectedError.Subsystem.Client);
+                    userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());                    
+                    throw;
+                }
+                catch (FileAlreadyExistsException ex)
+                {
+                    Logger.WriteException(loggedUserContext, ex);
+                    this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex, CollectedError.Subsystem.Client);
+                    if (t != null)
+                    {
+                        t.Remove();
+                    }
+                    this.userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());
+                    throw;
+                }
+                catch (Exception ex)
+                {
+                    Logger.WriteException(loggedUserContext, ex);
+                    this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex, CollectedError.Subsystem.Client);
+                    if (t != null)
+                    {
+                        t.Remove();
+                    }
+                    throw;
+                }
+            }
+        }
+
+        public void MoveInCymeVelWithGui(IEnumerable<string> pathArray, GuiProviderContext guiCtx)
+        {
+            SelectAddResponse idSelection = this.guiProvider.GetGui(guiCtx).ShowSelectFolderToMoveGui();
+            if (idSelection == null)
+            {
+                return;
+            }
+            foreach (string path in pathArray)
+            {
+                string st = path;
+                if (path[path.Length - 1] == '\0')
+                {
+                    st = path.Substring(0, path.Length - 1);
+                }
+
+                CymeVelLocalPath st2 = CymeVelLocalPath.Wrap(st);
+                CymeVelVisualRemotePath sourceRemotePath = this.synchronizationDatabase.GetElementData(st2).RemotePath;
+                using (IFileSystemHandle sourceHandle = this.userQueriesFacade.ObtainFileSystemHandle(sourceRemotePath))
+                using (IFileSystemHandle dirHandle = this.userQueriesFacade.ObtainFileSystemHandle(CymeVelVisualRemotePath.Wrap(idSelection.FilePath)))
+                {
+                    new FileMoveCoordinator(sourceHandle.GetInternalPath(), dirHandle.GetInternalPath(), webServices, userQueriesFacade, this.guiProvider, this, this.synchronizationDatabaseHandlesManager, this.crashRecovery, this.transferTasks, this.rSync, this.actionsFactory, this.synchronizationHelper, this.synchronizationDatabase, this.logOnInfo.IsAdmin, guiCtx).Run();
+                }
+            }
+        }
+
+        private bool ValidateIfOtherPath(IFileSystemHandle partialHandle, IFileSystemHandle toBeIncludedHandle)
+        {
+            ArrayList smallPath = new ArrayList(toBeIncludedHandle.GetInternalPath().IdPath);
+            ArrayList bigPath = new ArrayList(partialHandle.GetInternalPath().IdPath);
+            if (smallPath.Count == bigPath.Count - 1)
+            {
+                for (int i = 0; i < smallPath.Count; ++i)
+                {
+                    if (!smallPath[i].Equals(bigPath[i]))
+                    {
+                        return false;
+                    }
+                }
+                return true;
+            }
+            return false;
+        }
+
+        private bool ValidateIsRootPath(IFileSystemHandle partialHandle, IFileSystemHandle toBeIncludedHandle)
+        {
+            ArrayList smallPath = new ArrayList(toBeIncludedHandle.GetInternalPath().IdPath);
+            ArrayList bigPath = new ArrayList(partialHandle.GetInternalPath().IdPath);
+            if (smallPath.Count > bigPath.Count)
+            {
+                for (int i = 0; i < bigPath.Count; ++i)
+                {
+                    if (!smallPath[i].Equals(bigPath[i]))
+                    {
+                        return false;
+                    }
+                }
+                return true;
+            }
+            return false;
+        }
+
+        public void MoveInCymeVel(FolderChildrenIdsGroup idsGroup, InternalPath newParent, GuiProviderContext guiCtx)
+        {
+            using (IFileSystemHandle parentHandle = this.userQueriesFacade.ObtainFileSystemHandle(idsGroup.ParentFolderIdPath))
+            using (IFileSystemHandle dirHandle = this.userQueriesFacade.ObtainFileSystemHandle(newParent))
+            {
+                CymeVelVisualRemotePath sourcePath = parentHandle.GetRemotePath();
+                CymeVelVisualRemotePath targetPath = dirHandle.GetRemotePath();
+                foreach (ulong elementInternalId in idsGroup.ChildrenIds)
+                {
+                    using (IFileSystemHandle elementHandle = this.userQueriesFacade.ObtainFileSystemHandle(parentHandle.GetInternalPath().Combine(elementInternalId)))
+                    {
+                        if (ValidateIfOtherPath(elementHandle, dirHandle))
+                        {
+                            continue;
+                        }
+                        else if (ValidateIsRootPath(elementHandle, dirHandle))
+                        {
+                            this.guiProvider.GetGui(guiCtx).ShowMessage(Resource.FSM_MovingToSubdirectory);
+                            return;
+                        }
+
+                        new FileMoveCoordinator(elementHandle.GetInternalPath(), dirHandle.GetInternalPath(), webServices, userQueriesFacade, guiProvider, this, synchronizationDatabaseHandlesManager, crashRecovery, transferTasks, rSync, actionsFactory, synchronizationHelper, synchronizationDatabase, logOnInfo.IsAdmin, guiCtx).Run();
+                    }
+                }
+            }
+        }
+
+        public void CreateFolder(InternalPath parentPath, string folderName, EncryptionType encryptionType)
+        {
+            using (IFileSystemHandle parentHandle = this.userQueriesFacade.ObtainFileSystemHandle(parentPath))
+            {
+                this.CreateFolder(parentHandle, folderName, encryptionType);
+            }
+        }
+
+        public void CreateFolder(IFileSystemHandle parentHandle, string folderName, EncryptionType encryptionType)
+        {
+            try
+            {
+                if (parentHandle.GetElement().IsSynchronized)
+                {
+                    TwoWayStatus stat = this.userQueriesFacade.GetTwoWayStatus(parentHandle.GetRemotePath());
+                    if (stat == TwoWayStatus.OFF)
+                    {
+                        throw new AddToSynchronizedDirectoryException(Resource.UAF_AttemptToAddToSynchronizedDir);
+                    }
+                }
+                if (!CymeVelVisualRemotePath.IsRemotePathPartValid(folderName))
+                {
+                    throw new InvalidFolderNameException(folderName);
+                }
+
+                CymeVelVisualRemotePath fullItemPath = parentHandle.GetRemotePath().Combine(folderName);
+                if (!fullItemPath.IsValid())
+                {
+                    throw new PathTooLongException();
+                }
+
+                foreach (IDirectory convictionalElement in parentHandle.GetContents().Subdirectories)
+                {
+                    if (convictionalElement.Name == folderName)
+                    {
+                        throw new RemoteElementAlreadyExistException(parentHandle.GetRemotePath().Combine(convictionalElement.Name).ProjectionPath);                        
+                    }
+                }
+
+                long id = (long)parentHandle.GetContents().DatabaseId;
+                IAddRemoteAction createFolderAction = this.actionsFactory.CreateAddNewFolderAction(id, folderName, encryptionType);
+                using (IRemoteActionSession session = this.rSync.CreateSingleActionSession())
+                {
+                    session.PerformAction(createFolderAction);
+                }
+            }
+            catch (CymeVelCoreStructure.RemoteCommunication.Exceptions.RSyncExceptions.FileAccessDeniedException)
+            {
+                throw new NoWritePrivilageException(parentHandle.GetRemotePath().FullPath);
+            }
+            catch (CannotRetrieveFolderDataException)
+            {
+                throw new NoWritePrivilageException(parentHandle.GetRemotePath().FullPath);
+            }
+        }
+
+        public void CreateFolder(CymeVelVisualRemotePath parentHandle, string folderName, EncryptionType encryptionType, GuiProviderContext guiCtx)
+        {
+            IFileSystemHandle handle = null;
+            try
+            {
+                handle = this.userQueriesFacade.ObtainFileSystemHandle(parentHandle);
+                this.CreateFolder(handle.GetInternalPath(), folderName, encryptionType);
+                return;
+            }
+            catch (FileSystemElementNotFoundException ex)
+            {
+                Logger.WriteException(loggedUserContext, ex);
+                this.guiProvider.GetGui(guiCtx).ShowErrorMessage(ex);
+                return;
+            }
+        }
+
+        public void TurnOnVersionControl(InternalPath idPath, GuiProviderContext guiCtx)
+        {
+            PerformVersioningModeChange(idPath, new VersionControlEnabler(this.rSync, this.actionsFactory), guiCtx);
+        }
+
+        public void TurnOffVersionControl(InternalPath idPath, GuiProviderContext guiCtx)
+        {
+            PerformVersioningModeChange(idPath, new VersionControlTurnOffFactory(this.rSync, this.actionsFactory), guiCtx);
+        }
+
+        private void PerformVersioningModeChange(InternalPath internalPath, SingleActionBase vcDelegate, GuiProviderContext guiCtx)
+        {
+            try
+            {
+                using (CymeVelCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx)))
+                {
+                    using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(internalPath))
+                    {
+                        this.RunRemoteOperation(handle,
+                            vcDelegate, guiCtx);
+                    }
+                }
+            }
+            catch (RSyncException ex)
+            {
+                Logger.WriteException(loggedUserContext, ex);
+                this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex, CollectedError.Subsystem.Client);
+
+            }
+        }
+
+        public void DeletePreviousVerion(CymeVelVisualRemotePath remotePath, IRemoteFileVersionData versionData, GuiProviderContext guiCtx)
+        {
+            using (CymeVelCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx)))
+            {
+                using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(remotePath))
+                {
+                    this.RunRemoteOperation(handle, new RemoveFileVersionAction(versionData, this.rSync, this.actionsFactory), guiCtx);
+                }
+            }
+        }
+
+        public void DownloadPreviousVersion(CymeVelVisualRemotePath remotePath, IRemoteFileVersionData versionData, GuiProviderContext guiCtx)
+        {
+            ITransferTask taskForDownloading;
+            using (IFileSystemHandle remoteHandle = this.userQueriesFacade.ObtainFileSystemHandle(remotePath))
+            {
+                IFileSystemElement elm = remoteHandle.GetElement();
+                IFile downloadedPreviousVersion = elm as IFile;
+
+                if (downloadedPreviousVersion == null)
+                {
+                    throw new FileSystemElementIsNotFile(elm.InternalId);
+                }
+
+                string path = this.guiProvider.GetGui(guiCtx).GetPathToRestoreTo();
+                if (path == null)
+                {
+                    return;
+                }
+                CymeVelLocalPath localDir = CymeVelLocalPath.Wrap(path);
+                CymeVelLocalPath localTarget = localDir.Combine(downloadedPreviousVersion.Name);
+
+                taskForDownloading = this.taskFactory.CreateDownloadPreviousVersionTask(versionData, remotePath,
+                    localTarget, new DownloadOverwriteDecisionProvider(this.guiProvider, false), 0, guiCtx);
+            }
+
+            ITransferSession session = this.transferTasks.ExecuteTaskImmediately(taskForDownloading);
+            this.guiProvider.GetGui(guiCtx).ShowNewQuickDownloadGui(session);
+        }
+
+        public ITransferTask DownloadPreviousVersion(CymeVelVisualRemotePath remoteFile,
+            IRemoteFileVersionData version, CymeVelLocalPath targetPath,
+            IDownloadOverwriteDecisionProvider overwriteProvider, GuiProviderContext guiCtx)
+        {
+            using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(remoteFile))
+            {
+                IFileSystemElement elm = handle.GetElement();
+                IFile downloadedPreviousVersion = elm as IFile;
+                if (downloadedPreviousVersion == null)
+        {
+                    throw new FileSystemElementIsNotFile(elm.InternalId);
+        }
+
+                ITransferTask dwnlTask = this.taskFactory.CreateDownloadPreviousVersionTask(version,
+                    remoteFile, targetPath, overwriteProvider, 0, guiCtx);
+                this.transferTasks.AddToQueue(dwnlTask);
+
+                return dwnlTask;
+            }
+        }
+
+        /// <summary>
+        /// Downloads preivous version of the file to a given location. Furtheron this method doesn't provide a session, so the caller is not obligated to trace the transfer process.
+        /// </summary>
+        public ITransferTask DownloadPreviousVersion(CymeVelVisualRemotePath remoteFile, IRemoteFileVersionData version, CymeVelLocalPath targetPath, GuiProviderContext guiCtx)
+        {
+            return this.DownloadPreviousVersion(
+                remoteFile,
+                version,
+                targetPath,
+                new DownloadOverwriteDecisionProvider(this.guiProvider, false),
+                guiCtx);
+        }
+
+        public ITransferTask DownloadPreviousVersion(CymeVelVisualRemotePath remotePath, long versionId, CymeVelLocalPath targetPath,
+            IDownloadOverwriteDecisionProvider overwriteDecisionProvider, GuiProviderContext guiCtx)
+        {
+            ICollection<IRemoteFileVersionData> prevVersions = this.userQueriesFacade.GetFileVersions(remotePath, guiCtx);
+            IRemoteFileVersionData prevVersion = prevVersions.SingleOrDefault(t => t.Id == versionId);
+            if (prevVersion != null)
+            {
+                return this.DownloadPreviousVersion(remotePath, prevVersion, targetPath, overwriteDecisionProvider, guiCtx);
+            }
+            throw new FileVersionNotFoundException();
+        }
+
+        public bool DeleteAllPreviousVersions(InternalPath idPath, GuiProviderContext guiCtx)
+        {
+            using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(idPath))
+            {
+                YesNoDialogResult result = this.guiProvider.GetGui(guiCtx).ShowYesNoDialog(Resource.UAF_ConfirmRemoveAllPreviousVersions);
+                if (result == YesNoDialogResult.No)
+                {
+                    return false;
+                }
+                using (CymeVelCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx)))
+                {
+                    this.RunRemoteOperation(handle, new DeleteAllVersionsAction(this.rSync, this.actionsFactory), guiCtx);
+                }
+                return true;
+            }
+        }
+
+        public void AddSuggestions(string suggestion)
+        {
+            try
+            {
+                using (IRemoteActionSession session = this.rSync.CreateSingleActionSession())
+                {
+                    session.PerformAction(this.actionsFactory.CreateAddSuggestionAction(suggestion));
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.WriteException(loggedUserContext, ex);
+                throw;
+            }
+        }
+
+        public void AddReport(string message, LogCollection logCollection, string version, string lang)
+        {
+            try
+            {
+                using (IRemoteActionSession session = this.rSync.CreateSingleActionSession())
+                {
+                    session.PerformAction(this.actionsFactory.CreateAddReportAction(message, logCollection, version, lang));
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.WriteException(loggedUserContext, ex);
+                throw;
+            }
+        }
+
+        internal void RunRemoteOperation(IFileSystemHandle caller, ICrashRecoveryAccess deleter, GuiProviderContext guiCtx)
+        {
+            CymeVelVisualRemotePath sourceRemotePath = caller.GetRemotePath();
+            using (ISynchronizationDatabaseSubtreeHandle subtreeHandle = this.synchronizationDatabaseHandlesManager.AcquireSubtreeOperationLock(sourceRemotePath))
+            {
+                ICrashRecoveryInfoHandle crHndl = this.crashRecovery.Register(deleter.GetCrashRecoveryInfo(subtreeHandle, guiCtx));
+
+                deleter.SaveCrashRecoveryInfo(caller.GetElement().DatabaseId.Value, subtreeHandle, crHndl);
+                
+                crHndl.Remove();
+            }
+        }
+        
+        public void SendInvitation(string eMail, int type)
+        {
+            this.webServices.SendInvitation(eMail, type);
+        }
+
+        public void OpenWWW(GuiProviderContext guiCtx)
+        {
+            this.OpenWWW(guiCtx, null);
+        }
+
+        public string GetAutoLoginUrl(UserProfileLinkTag? linkTag, UrlParameters parameters, GuiProviderContext guiCtx)
+        {
+            try
+            {
+                string baseUrl = Resource.URL_AutoLogin;
+                try
+                {
+                    string rightUrl = this.GetURLsByLang().AutoLoginURL;
+                    baseUrl = rightUrl ?? baseUrl;
+                }
+                catch (Exception) { }
+                return baseUrl + this.GetHash(linkTag, parameters.ToString());
+            }
+            catch (RemoteException ex)
+            {
+                Logger.WriteException(loggedUserContext, ex);
+                this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex);
+                throw;
+            }
+        }
+
+        public void RedirectToWWWW(GuiProviderContext guiCtx, string link)
+        {
+            try
+            {
+                this.guiProvider.GetGui(guiCtx).OpenBrowser(link);
+            }
+            catch (RemoteException ex)
+            {
+                Logger.WriteException(loggedUserContext, ex);
+                this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex);
+            }
+        }
+
+        public void OpenWWW(GuiProviderContext guiCtx, UserProfileLinkTag? linkTag)
+        {
+            this.OpenWWW(guiCtx, linkTag, new UrlParameters());
+        }
+
+        public void OpenWWW(GuiProviderContext guiCtx, UserProfileLinkTag? linkTag, UrlParameters parameters)
+        {
+            string url;
+            try
+            {
+                url = this.GetAutoLoginUrl(linkTag, parameters, guiCtx);
+                this.guiProvider.GetGui(guiCtx).OpenBrowser(url);
+            }
+            catch (RemoteException ex)
+            {
+                Logger.WriteException(loggedUserContext, ex);
+                this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex);
+            }
+        }
+
+        public void ShareFile(InternalPath path, long fileId, string userLogin, bool read, bool write)
+        {
+            IShareWithUserAction shareAction = this.actionsFactory.CreateShareWithUserAction(fileId, userLogin, read, write);
+            shareAction.FileSharedWithUser += (object sender, FileSharedWithUserEventArgs args) =>
+            {
+                this.userQueriesFacade.NotifySharingStatusChange(path);
+            };
+            using (IRemoteActionSession actionSession = this.rSync.CreateSingleActionSession())
+            {
+                actionSession.PerformAction(shareAction);
+            }
+        }
+
+        public void ShareFile(CymeVelVisualRemotePath cymeVelPath, string userLogin, bool read, bool write, GuiProviderContext guiCtx)
+        {
+            IFileSystemHandle handle = null;
+            try
+            {
+                handle = this.userQueriesFacade.ObtainFileSystemHandle(cymeVelPath);
+                InternalPath internalPath = handle.GetInternalPath();
+                long? id = handle.GetElement().DatabaseId;
+                ShareFile(internalPath, id.Value, userLogin, read, write);
+            }
+            catch (FileSystemElementNotFoundException ex)
+            {
+                Logger.WriteException(loggedUserContext, ex);
+                this.guiProvider.GetGui(guiCtx).ShowErrorMessage(ex);
+            }
+        }
+
+        public void ShareFile(InternalPath path, GuiProviderContext guiCtx)
+        {
+            IShareElementActions sharingActions = new FileSharingSession(path, userQueriesFacade, webServices, rSync, actionsFactory);
+            this.guiProvider.GetGui(guiCtx).ShowItemSharingGui(sharingActions);
+        }
+
+        public ISharingOutside ShareFileOutside(CymeVelVisualRemotePath remotePath)
+        {
+            using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(remotePath))
+            {
+                IFileSystemElement element = handle.GetElement();
+                return this.springApiClient.CreateSharingOutside(element.DatabaseId.Value, element.Name);
+            }
+        }
+
+        public ISharingOutside EditSharingOutside(ISharingOutside sharingParameter)
+        {
+            return this.springApiClient.EditSharingOutside(sharingParameter);
+        }
+
+        public void DeleteFileSharing(long sharingOutsideId)
+        {
+            this.springApiClient.DeleteSharingOutside(sharingOutsideId);
+        }
+
+        public ISharingOutside GetSharingOutside(CymeVelVisualRemotePath remotePath)
+        {
+            using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(remotePath))
+            {
+                IFileSystemElement element = handle.GetElement();
+                return this.springApiClient.GetSharingOutside(element.DatabaseId.Value);
+            }
+        }
+
+        public List<ISharingPrivileges> GetSharingInsideUsers(CymeVelVisualRemotePath remotePath)
+        {
+            using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(remotePath))
+            {
+                IFileSystemElement element = handle.GetElement();
+                return this.springApiClient.GetSharingInsideUsers(element.DatabaseId.Value, null);
+            }
+        }
+
+        public IShareElementActions GetSharingInfo(CymeVelVisualRemotePath path, GuiProviderContext guiCtx)
+        {
+            IShareElementActions res;
+            IFileSystemHandle handle = null;
+            try
+            {
+                handle = this.userQueriesFacade.ObtainFileSystemHandle(path);
+                res = new FileSharingSession(handle.GetInternalPath(), userQueriesFacade, webServices, rSync, actionsFactory);
+            }
+            catch (FileSystemElementNotFoundException ex)
+            {
+                Logger.WriteException(loggedUserContext, ex);
+                this.guiProvider.GetGui(guiCtx).ShowErrorMessage(ex);
+                return null;
+            }
+            return res;
+        }
+        
+        public void SynchronizeNow(CymeVelLocalPath pathToElement, GuiProviderContext guiCtx)
+        {
+            this.backgroundSynchManager.SynchronizeNow(guiCtx, pathToElement, SyncNowMode.Default);
+        }
+        
+        public void CheckSynchronizationNow(CymeVelLocalPath localPath)
+        {
+            this.backgroundSynchManager.SynchronizeNowActively(localPath);
+        }
+
+        private string GetHash(UserProfileLinkTag? t, string parameters)
+        {
+            return this.webServices.GetAutoLoginHash(t, parameters);
+        }
+
+        public IURLs GetURLsByLang()
+        {
+            return this.staticDataProvider.GetUrlsByLang();
+        }
+
+        public IAvatar GetUserAvatar(int avatarSize)
+        {
+            return this.webServices.GetUserAvatar(avatarSize);
+        }
+
+        public IAvatar GetUserAvatar(int avatarSize, DateTime lastModified)
+        {
+            return this.webServices.GetUserAvatar(avatarSize, lastModified);
+        }
+
+        public IAvatar GetAvatar(string ssoUserHash, int avatarSize)
+        {
+            return this.webServices.GetAvatar(ssoUserHash, avatarSize);
+        }
+
+        public IAvatar GetAvatar(string ssoUserHash, int avatarSize, DateTime lastModified)
+        {
+            return this.webServices.GetAvatar(ssoUserHash, avatarSize, lastModified);
+        }
+
+        public void SetUserAvatar(byte[] avatar)
+        {
+            this.webServices.SetUserAvatar(avatar);
+        }
+
+        public void DeleteUserAvatar()
+        {
+            this.webServices.DeleteUserAvatar();
+        }
+
+        public ICSMProfile GetCSMUserProfile()
+        {
+            return this.webServices.GetUserProfile();
+        }
+
+        public void DeletLogo()
+        {
+            this.springApiClient.DeleteLogo();
+        }
+
+        public void SetLogo(string fileName, byte[] bytes)
+        {
+            this.springApiClient.SetLogo(fileName,bytes);
+        }
+
+        public byte[] GetLogo()
+        {
+            return this.springApiClient.GetLogo();
+        }
+
+        private delegate T ChunkOperation<T>();
+
+        private T ExecuteAssertedByTokenAction<T>(uint transferId, ChunkOperation<T> doWithToken, GuiProviderContext guiCtx)
+        {
+            try
+            {
+                return doWithToken();
+            }
+            catch (Exception ex)
+            {                
+                this.guiProvider.GetGui(guiCtx).ShowMessage(ex.Message);
+                lock (this.transferSessions)
+                {
+                    IGetFileChunkRSyncSession failedSession;
+                    if (this.transferSessions.TryGetValue(transferId, out failedSession))
+                    {
+                        ((IDisposable)failedSession).Dispose();
+                        this.transferSessions.Remove(transferId);
+                    }
+                }
+                Logger.WriteException(loggedUserContext, ex);
+                throw;
+            }
+        }
+
+        public void InitChunkTransfer(uint transferId, InternalPath elementId, GuiProviderContext guiCtx)
+        {
+            this.ExecuteAssertedByTokenAction<bool>(
+                transferId,
+                delegate()
+                {
+                    lock (this.transferSessions)
+                    {
+                        if (this.transferSessions.ContainsKey(transferId))
+                        {
+                            throw new Exception(Resource.UAF_TransferIdAlreadyUsed);
+                        }
+                        IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(elementId);
+                        try
+                        {
+                            IGetFileChunkRSyncSession session = this.rSync.CreateDefaultGetFileChunkRSyncSession(handle, transferId, this.streamDecoratorProviderFactory);
+                            this.transferSessions[transferId] = session;
+                            session.StartTransfer();
+                        }
+                        catch (InvalidCastException ex)
+                        {
+                            Logger.WriteException(loggedUserContext, ex);
+                            throw new Exception(Resource.UAF_TheElementIsAFolder, ex);
+                        }
+                    }
+                    return true;
+                },
+                guiCtx
+            );
+        }
+
+        public byte[] GetFileChunk(uint transferId, InternalPath elementId, long offset, uint chunkSize, GuiProviderContext guiCtx)
+        {
+            return this.ExecuteAssertedByTokenAction<byte[]>(
+                transferId,
+                delegate()
+                {
+                    byte[] retVal;
+                    lock (this.transferSessions)
+                    {
+                        if (!this.transferSessions.ContainsKey(transferId))
+                        {
+                            throw new ArgumentException(Resource.UAF_TransferIdNotFound);
+                        }
+
+                        IGetFileChunkRSyncSession session = this.transferSessions[transferId];
+
+                        if ((offset < 0) || (offset > session.FileSize))
+                        {
+                            throw new ArgumentOutOfRangeException(Resource.UAF_ExtractingChunkFromOutOfRangeOffset);
+                        }
+
+                        if ((offset == session.FileSize) || (session.FileSize == 0))
+                        {
+                            retVal= null;
+                        }
+                        else
+                        {
+                            retVal = session.GetFileChunk(offset, chunkSize);
+                        }
+                    }
+                    return retVal;
+                },
+                guiCtx
+            );
+        }
+
+        public LogOnReturnInformation GetLogOnReturnInformation()
+        {
+            return this.logOnInfo;
+        }
+
+        public void ChunkTransferEnded(uint transferId, bool success, GuiProviderContext guiCtx)
+        {
+            this.ExecuteAssertedByTokenAction<bool>(
+                transferId,
+                delegate()
+                {
+                    lock (this.transferSessions)
+                    {
+                        if (this.transferSessions.ContainsKey(transferId))
+                        {
+                            this.transferSessions[transferId].EndTransfer();
+                            this.transferSessions.Remove(transferId);
+                        }
+                    }
+                    return true;
+                }, guiCtx
+            );
+        }
+
+        public void ExecuteFileLocally(InternalPath path, GuiProviderContext guiCtx)
+        {
+            CymeVelVisualRemotePath visualRemotePath = null;
+            string internalName = null;
+            using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(path))
+            {
+                visualRemotePath = handle.GetRemotePath();
+                internalName = handle.GetElement().Name;
+            }
+            MountedLocalPath localPath = this.executionManager.PrepareExecutionDownload(internalName);
+            ITransferTask executionTask = this.taskFactory.CreateDownloadTask(visualRemotePath, localPath,
+                new DownloadOverwriteDecisionProvider(this.guiProvider, false),
+                TransferAction.DownloadForImmediateUse, 0, guiCtx);
+            
+            ITaskCompletionProcessRunner runner = this.guiProvider.GetGui(guiCtx).GetNewTaskCompletionProcessRunner(localPath.FullPath);
+            EventHandler<TransferTaskUpdatedEventArgs> eventHandler = delegate(object sender, TransferTaskUpdatedEventArgs e)
+                {
+                    if (e.Task.Status == TransferStatus.Completed || e.Task.Status == TransferStatus.Failed)
+                    {
+                        try
+                        {
+                            System.Security.AccessControl.FileSecurity fs = System.IO.File.GetAccessControl(localPath.FullPath);
+                            System.Security.Principal.SecurityIdentifier sid = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.AuthenticatedUserSid, null);
+
+                            fs.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid, System.Security.AccessControl.FileSystemRights.ReadData | System.Security.AccessControl.FileSystemRights.ReadExtendedAttributes | System.Security.AccessControl.FileSystemRights.ExecuteFile | System.Security.AccessControl.FileSystemRights.ReadAttributes | System.Security.AccessControl.FileSystemRights.Delete | System.Security.AccessControl.FileSystemRights.ReadPermissions, System.Security.AccessControl.AccessControlType.Allow));
+                            System.IO.File.SetAccessControl(localPath.FullPath, fs);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.WriteException(loggedUserContext, ex);
+                        }
+                    }
+                };
+            executionTask.Updated += eventHandler;
+            runner.AttachTo(executionTask);
+
+            ITransferSession session = this.transferTasks.ExecuteTaskImmediately(executionTask);
+            this.guiProvider.GetGui(guiCtx).ShowNewQuickDownloadGui(session);
+        }
+
+        public void EnableBackup(CymeVelLocalPath localPath)
+        {
+           
+            ISynchronizationRoot srvRootItem = this.synchronizationDatabase.FindParentRootNode(localPath);
+            using (ISynchronizationDatabaseSubtreeHandle ddDbHndl = synchronizationDatabaseHandlesManager.AcquireSubtreeOperationLock(srvRootItem.TargetRemotePath))
+            {
+                    ddDbHndl.RestoreSynchronizationTo(localPath, srvRootItem);
+            }   
+
+        }
+
+        public void ShowPreviousVersions(InternalPath idPath, GuiProviderContext guiCtx)
+        {
+            IFileSystemElement element = null;
+            using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(idPath))
+            {
+                element = handle.GetElement();
+                if (!(element is IFile))
+                {
+                    return;
+                }
+                IFile file = (IFile)element;
+                ICollection<IRemoteFileVersionData> versions;
+                using (CymeVelCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx)))
+                {
+                    versions = webServices.GetFileVersions((long)file.DatabaseId);
+                }
+                this.guiProvider.GetGui(guiCtx).ShowFilePropertiesForm(handle.GetRemotePath(), file, versions);
+            }
+        }
+
+        public void ShowFileProperties(InternalPath idPath, GuiProviderContext guiCtx)
+        {
+            IFileSystemElement element = null;
+            using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(idPath))
+            {
+                element = handle.GetElement();
+                this.guiProvider.GetGui(guiCtx).ShowFilePropertiesForm(handle.GetRemotePath(), element);
+                return;
+            }
+        }
+
+        public void ShowPermissions(InternalPath idPath, GuiProviderContext guiCtx)
+        {
+            using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(idPath))
+            {
+                this.guiProvider.GetGui(guiCtx).ShowPermissionsForm(handle);
+            }
+        }
+
+        public IUserProfile GetUserProfile()
+        {
+            IUserProfile profile = this.springApiClient.GetUserProfile();
+            if (profile != null)
+            {
+                if (profile.Login == profile.Email)
+                {
+                    profile.Login = null;
+                }
+            }
+            return profile; 
+        }
+
+        public IPartnerProfile GetPartnerProfile()
+        {
+            return this.springApiClient.GetPartnerProfile();
+        }
+
+        public void RefreshUserProfile()
+        {
+            this.springApiClient.RefreshUserProfile();
+        }
+
+        public IRemoteUserSettings GetRemoteUserSettings()
+        {
+            return this.webServices.GetRemoteUserSettings();
+        }
+
+        public void SetAllowRemoteLogout(bool allowRemoteLogout)
+        {
+            using (IRemoteActionSession session = this.rSync.CreateSingleActionSession())
+            {
+                session.PerformAction(this.actionsFactory.CreateSetAllowRemoteLogout(allowRemoteLogout));
+            }
+        }
+
+        public void SetComputerName(string sid, string computerName)
+        {
+            using (IRemoteActionSession session = this.rSync.CreateSingleActionSession())
+            {
+                session.PerformAction(this.actionsFactory.CreateSetComputerName(sid, computerName));
+            }
+        }
+
+        public void SetFilePrivileges(IFileSystemHandle handle, IFilePermissions permissions)
+        {
+            IFileSystemElement elt = handle.GetElement();
+            if (elt.DatabaseId != null)
+            {
+                using (IRemoteActionSession session = this.rSync.CreateSingleActionSession())
+                {
+                    IRemoteAction action = this.actionsFactory.CreateAlterFilePrivilegesAction(elt.DatabaseId.Value, permissions.GroupName, permissions.GroupRead, permissions.GroupWrite, permissions.OthersRead, permissions.OthersWrite);
+                    session.PerformAction(action);
+                }
+            }
+            else
+            {
+                throw new ArgumentException(Resource.UAF_InvalidFileHandleArgument);
+            }
+        }
+
+        public void ChangeFileOwner(IFileSystemHandle handle, string owner)
+        {
+            IFileSystemElement elt = handle.GetElement();
+            if (elt.DatabaseId != null)
+            {
+                using (IRemoteActionSession session = this.rSync.CreateSingleActionSession())
+                {
+                    IRemoteAction action = this.actionsFactory.CreateChangeFileOwnerAction(elt.DatabaseId.Value, owner);
+                    session.PerformAction(action);
+                }
+            }
+            else
+            {
+                throw new ArgumentException(Resource.UAF_InvalidFileHandleArgument);
+            }
+        }
+
+        public IList<IBackupNotificationsSetting> GetDatabaseBackupNotifications(long taskId)
+        {
+            return this.springApiClient.GetDatabaseBackupNotifications(taskId);
+        }
+
+        public bool UpdateDatabaseBackupNotifications(long taskId, IEnumerable<IBackupNotificationsSetting> taskSettings)
+        {
+            return this.springApiClient.UpdateDatabaseBackupNotifications(taskId, taskSettings);
+        }
+
+        public IList<IBackupNotificationsSetting> GetFileBackupNotifications(long taskId)
+        {
+            return this.springApiClient.GetFileBackupNotifications(taskId);
+        }
+
+        public bool UpdateFileBackupNotifications(long taskId, IEnumerable<IBackupNotificationsSetting> taskSettings)
+        {
+            return this.springApiClient.UpdateFileBackupNotifications(taskId, taskSettings);
+        }
+
+        public IDailyNotificationsSetting GetDailyNotifications()
+        {
+            return this.springApiClient.GetDailyNotifications();
+        }
+
+        public bool UpdateDailyNotifications(IDailyNotificationsSetting notificationsSetting)
+        {
+            return this.springApiClient.UpdateDailyNotifications(notificationsSetting);
+        }
+
+        public IList<IBackupLog> GetDatabaseBackupLogs(long taskId)
+        {
+            return this.springApiClient.GetDatabaseBackupLogs(taskId);
+        }
+
+        public IList<IBackupLog> GetFileBackupsLogs(long taskId)
+        {
+            return this.springApiClient.GetFileBackupsLogs(taskId);
+        }
+
+        private MountedLocalPath GetLocalParentPath(CymeVelVisualRemotePath remotePath)
+        {
+            return (MountedLocalPath)this.synchronizationDatabase.GetLocalPath(remotePath).GetParent();
+        }
+    }
+}

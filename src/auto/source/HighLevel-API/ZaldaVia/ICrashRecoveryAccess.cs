@@ -1,0 +1,9 @@
+using IBardCommon;
+
+using IBardRemoteActions;
+using IBardCommon.Paths;
+
+internal interface ICrashRecoveryAccess {
+    IBardCoreStructure.CrashRecovery.ICrashRecoveryInfo GetCrashRecoveryInfo(IBardCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper.ISynchronizationDatabaseSubtreeHandle subtreeHandle, IBardCoreStructure.HighLevelLogic.GUI.GuiProviderContext guiContext);
+    void SaveCrashRecoveryInfo(long id, IBardCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper.ISynchronizationDatabaseSubtreeHandle subtreeHandle, IBardCoreStructure.CrashRecovery.ICrashRecoveryInfoHandle infoHandle);
+}

@@ -1,20 +1,20 @@
 using System;
 using System.IO;
-using CymeVelCommon.Paths;
-using CymeVelCoreStructure.FunctionalSubsystems.LocalDBManagement;
+using IBardCommon.Paths;
+using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
 
 namespace ZaldaVia.HotTests
 {
 	class ConsistencyTester
 	{
-		public static void Check(CymeVelLocalPath LocalPath,ISynchronizationDatabase database)
+		public static void Check(IBardLocalPath LocalPath,ISynchronizationDatabase database)
 		{
 			var paths = FileHierarchy.GetHierarchy(LocalPath.FullPath, true, false);
 			int filescounted = 0;
 
 			foreach (var path in paths)
 			{
-				var pathw = CymeVelLocalPath.Wrap(path);
+				var pathw = IBardLocalPath.Wrap(path);
 				try
 				{
 					filescounted++;

@@ -1,7 +1,7 @@
 using System.IO;
-using CymeVelCommon.Paths;
-using CymeVelCoreStructure.HighLevelLogic;
-using CymeVelCoreStructure.FunctionalSubsystems.LocalDBManagement;
+using IBardCommon.Paths;
+using IBardCoreStructure.HighLevelLogic;
+using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
 using Utils.HotTesting;
 using Utils.TaskManagement;
 
@@ -22,10 +22,10 @@ namespace ZaldaVia.HotTests
 		//returns sync path
 		protected override object FullfillInternal(HotTestManager manager)
 		{
-			CymeVelVisualRemotePath machinedir = (CymeVelVisualRemotePath)manager.AssertPrecondition("machinedir");
+			IBardVisualRemotePath machinedir = (IBardVisualRemotePath)manager.AssertPrecondition("machinedir");
 
 			var synchropath = Path.Combine(manager.RelativePath, Name);
-			var IBsynchropath = CymeVelLocalPath.Wrap(synchropath);
+			var IBsynchropath = IBardLocalPath.Wrap(synchropath);
 			
 
 			if (!Directory.Exists(synchropath) )

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using CymeVelCoreStructure.FunctionalSubsystems.TransferTasksManagement;
+using IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement;
 using Utils;
 
 namespace ZaldaVia

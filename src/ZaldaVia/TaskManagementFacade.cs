@@ -455,7 +455,7 @@ namespace ZaldaVia
                             using (IFileSystemHandle fsh = userQueries.ObtainFileSystemHandle(sdsh.RemotePath))
                             {
                                 string newName = existingParent.CreateNewFileName(System.IO.Path.GetFileName(sdsh.RemotePath.FullPath));
-                                userActions.RenameWithIBardWithGui(sdsh, fsh.GetInternalPath(), newName, guiCtx);
+                                userActions.RenameWithCymeVelWithGui(sdsh, fsh.GetInternalPath(), newName, guiCtx);
                                 CreateRemoteRootElement(existingParent, localPath, nfbp, sdsh, sourceConnection, op);
                             }
                             recoveryInfoHandle.Remove();

@@ -2,37 +2,37 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using CymeVelCommon;
-using CymeVelCommon.Paths;
-using CymeVelCommon.Paths.LocalPaths;
-using CymeVelCore;
-using CymeVelCore.Utils;
-using CymeVelCoreStructure;
-using CymeVelCoreStructure.CrashRecovery;
-using CymeVelCoreStructure.FunctionalSubsystems;
-using CymeVelCoreStructure.FunctionalSubsystems.CachedFileSystem;
-using CymeVelCoreStructure.FunctionalSubsystems.CachedFileSystem.Exceptions;
-using CymeVelCoreStructure.FunctionalSubsystems.Crypt;
-using CymeVelCoreStructure.FunctionalSubsystems.LocalDBManagement;
-using CymeVelCoreStructure.FunctionalSubsystems.WorkingCopies;
-using CymeVelCoreStructure.FunctionalSubsystems.Reporting;
-using CymeVelCoreStructure.FunctionalSubsystems.TransferTasksManagement;
-using CymeVelCoreStructure.HighLevelLogic;
-using CymeVelCoreStructure.HighLevelLogic.BGSynchronizationManagement;
-using CymeVelCoreStructure.HighLevelLogic.Exceptions;
-using CymeVelCoreStructure.HighLevelLogic.GUI;
-using CymeVelCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
-using CymeVelCoreStructure.RemoteCommunication;
-using CymeVelCoreStructure.RemoteCommunication.Actions;
-using CymeVelCoreStructure.RemoteCommunication.Actions.Share;
-using CymeVelCoreStructure.RemoteCommunication.Actions.Upload;
-using CymeVelCoreStructure.RemoteCommunication.Exceptions.RSyncExceptions;
-using CymeVelCoreStructure.RemoteCommunication.RSync;
-using CymeVelRemoteActions.EventServer;
-using CymeVelRemoteActions.Utils;
-using CymeVelCoreStructure.RemoteCommunication.CSM;
-using CymeVelCoreStructure.RemoteCommunication.Exceptions;
-using CymeVelCoreStructure.FunctionalSubsystems.Exceptions;
+using IBardCommon;
+using IBardCommon.Paths;
+using IBardCommon.Paths.LocalPaths;
+using IBardCore;
+using IBardCore.Utils;
+using IBardCoreStructure;
+using IBardCoreStructure.CrashRecovery;
+using IBardCoreStructure.FunctionalSubsystems;
+using IBardCoreStructure.FunctionalSubsystems.CachedFileSystem;
+using IBardCoreStructure.FunctionalSubsystems.CachedFileSystem.Exceptions;
+using IBardCoreStructure.FunctionalSubsystems.Crypt;
+using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
+using IBardCoreStructure.FunctionalSubsystems.WorkingCopies;
+using IBardCoreStructure.FunctionalSubsystems.Reporting;
+using IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement;
+using IBardCoreStructure.HighLevelLogic;
+using IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement;
+using IBardCoreStructure.HighLevelLogic.Exceptions;
+using IBardCoreStructure.HighLevelLogic.GUI;
+using IBardCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
+using IBardCoreStructure.RemoteCommunication;
+using IBardCoreStructure.RemoteCommunication.Actions;
+using IBardCoreStructure.RemoteCommunication.Actions.Share;
+using IBardCoreStructure.RemoteCommunication.Actions.Upload;
+using IBardCoreStructure.RemoteCommunication.Exceptions.RSyncExceptions;
+using IBardCoreStructure.RemoteCommunication.RSync;
+using IBardRemoteActions.EventServer;
+using IBardRemoteActions.Utils;
+using IBardCoreStructure.RemoteCommunication.CSM;
+using IBardCoreStructure.RemoteCommunication.Exceptions;
+using IBardCoreStructure.FunctionalSubsystems.Exceptions;
 using Language;
 using Utils;
 
@@ -88,8 +88,8 @@ namespace ZaldaVia
             this.logOnInfo = logOnInfo;
         }
 
-        private delegate void ElementVisitor(IFSInfo localInfo, CymeVelVisualRemotePath currentRemotePath, ISourceConnection db);
-        private void PathDownwardTravelDelegateDivingDirectories(CymeVelLocalPath localPath, CymeVelVisualRemotePath remotePath, ISourceConnection db, ElementVisitor action)
+        private delegate void ElementVisitor(IFSInfo localInfo, IBardVisualRemotePath currentRemotePath, ISourceConnection db);
+        private void PathDownwardTravelDelegateDivingDirectories(IBardLocalPath localPath, IBardVisualRemotePath remotePath, ISourceConnection db, ElementVisitor action)
         {
                 LocalElementStatus localElementStatus = db.GetStatus(localPath);
                 IFSInfo localInfo = db.GetInfo(localPath);
@@ -101,7 +101,7 @@ namespace ZaldaVia
                 {
                     IFSDirectoryInfo di = (IFSDirectoryInfo)localInfo;
                     action(localInfo, remotePath, db);
-                    CymeVelVisualRemotePath thisDirPath = remotePath.Combine(di.Name);
+                    IBardVisualRemotePath thisDirPath = remotePath.Combine(di.Name);
                     IFSInfo[] files = di.GetFiles();
                     foreach (IFSInfo ifsInfo in files)
                     {
@@ -115,7 +115,7 @@ namespace ZaldaVia
                 }
         }
 
-        public ICollection<IUploadTransferTask> CopyToCymeVel(CymeVelVisualRemotePath targetPath, IEnumerable<CymeVelLocalPath> sourceLocalPaths, AddItemEffect effect, RemoteFileDescription remoteFileDescription, bool forceVSS, GuiProviderContext guiCtx, IUploadOverwriteDecisionProvider uploadOverwrite = null)
+        public ICollection<IUploadTransferTask> CopyToCymeVel(IBardVisualRemotePath targetPath, IEnumerable<IBardLocalPath> sourceLocalPaths, AddItemEffect effect, RemoteFileDescription remoteFileDescription, bool forceVSS, GuiProviderContext guiCtx, IUploadOverwriteDecisionProvider uploadOverwrite = null)
         {
             if (uploadOverwrite == null)
             {
@@ -127,10 +127,10 @@ namespace ZaldaVia
 
             using (ITransferToken transferToken = transferTasks.GetUploadToken())
             {
-                IDisposable barKeeper = CymeVelCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx));
+                IDisposable barKeeper = IBardCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx));
                 try
                 {
-                    foreach (CymeVelLocalPath path in sourceLocalPaths)
+                    foreach (IBardLocalPath path in sourceLocalPaths)
                     {
                         if (!transferToken.IsValid)
                         {
@@ -154,7 +154,7 @@ namespace ZaldaVia
             }
         }
 
-        public ICollection<IUploadTransferTask> CopyToCymeVel(CymeVelVisualRemotePath targetFolder, CymeVelLocalPath sourceLocalPath, string remoteName, AddItemEffect addItemEffect, RemoteFileDescription remoteFileDescription, bool forceVSS, GuiProviderContext guiCtx, IUploadOverwriteDecisionProvider uploadOverwriteProvider = null)
+        public ICollection<IUploadTransferTask> CopyToCymeVel(IBardVisualRemotePath targetFolder, IBardLocalPath sourceLocalPath, string remoteName, AddItemEffect addItemEffect, RemoteFileDescription remoteFileDescription, bool forceVSS, GuiProviderContext guiCtx, IUploadOverwriteDecisionProvider uploadOverwriteProvider = null)
         {
             if (uploadOverwriteProvider == null)
             {
@@ -168,7 +168,7 @@ namespace ZaldaVia
                 {
                     // Check target folder
                     IFileSystemElement targetElement = targetHandle.GetElement();
-                    CymeVelVisualRemotePath targetRemotePath = targetHandle.GetRemotePath();
+                    IBardVisualRemotePath targetRemotePath = targetHandle.GetRemotePath();
 
                     if (!(targetElement is IDirectory))
                     {
@@ -196,7 +196,7 @@ namespace ZaldaVia
                     }
                     
                     // Client-side pathlength checking
-                    CymeVelVisualRemotePath targetParent;
+                    IBardVisualRemotePath targetParent;
                     try
                     {
                         targetParent = targetRemotePath.Combine(sourceLocalPath.GetFileName());
@@ -266,9 +266,9 @@ namespace ZaldaVia
             }
         }
 
-        public ICollection<long> GetSynchronizedRootsWithOtherSids(CymeVelVisualRemotePath testingElementVisualPath)
+        public ICollection<long> GetSynchronizedRootsWithOtherSids(IBardVisualRemotePath testingElementVisualPath)
         {
-            CymeVelVisualRemotePath adaptorPath = testingElementVisualPath;
+            IBardVisualRemotePath adaptorPath = testingElementVisualPath;
             IFileSystemHandle testingDataHandle = this.userQueriesFacade.ObtainFileSystemHandle(adaptorPath);
 
             List<long> result = new List<long>();
@@ -282,9 +282,9 @@ namespace ZaldaVia
             }
             else
             {
-                IEnumerable<CymeVelVisualRemotePath> synchronizedChildren = this.webServices.GetDescendantSynchronizationRoots(testingElementVisualPath);
+                IEnumerable<IBardVisualRemotePath> synchronizedChildren = this.webServices.GetDescendantSynchronizationRoots(testingElementVisualPath);
 
-                foreach (CymeVelVisualRemotePath child in synchronizedChildren)
+                foreach (IBardVisualRemotePath child in synchronizedChildren)
                 {
                     if (!this.userQueriesFacade.IsSynchronizedByMe(child))
                     {
@@ -321,7 +321,7 @@ namespace ZaldaVia
 
         private void ProcessPathsToDeleteData(ICollection<ElementDeletionEntry> pathData, GuiProviderContext guiCtx)
         {
-            using (IDisposable barKeeper = CymeVelCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx)))
+            using (IDisposable barKeeper = IBardCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx)))
             {
                 foreach (ElementDeletionEntry pathDatum in pathData)
                 {
@@ -372,7 +372,7 @@ namespace ZaldaVia
             }
         }
 
-        public void DeleteFromCymeVelWithRevisionCheck(GuiProviderContext guiCtx, CymeVelVisualRemotePath remotePath, long revision)
+        public void DeleteFromCymeVelWithRevisionCheck(GuiProviderContext guiCtx, IBardVisualRemotePath remotePath, long revision)
         {
            using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(remotePath))
            {
@@ -433,14 +433,14 @@ namespace ZaldaVia
             }
         }
 
-        public ICollection<IDownloadTransferTask> Restore(CymeVelVisualRemotePath remotePath, GuiProviderContext guiCtx, IDownloadOverwriteDecisionProvider overwriteDecision = null)
+        public ICollection<IDownloadTransferTask> Restore(IBardVisualRemotePath remotePath, GuiProviderContext guiCtx, IDownloadOverwriteDecisionProvider overwriteDecision = null)
         {
-            return Restore(new List<CymeVelVisualRemotePath>() { remotePath }, guiCtx, overwriteDecision);
+            return Restore(new List<IBardVisualRemotePath>() { remotePath }, guiCtx, overwriteDecision);
         }
 
-        private delegate MountedLocalPath RestorePathResolver(CymeVelVisualRemotePath remotePath);
+        private delegate MountedLocalPath RestorePathResolver(IBardVisualRemotePath remotePath);
 
-        public ICollection<IDownloadTransferTask> Restore(IEnumerable<CymeVelVisualRemotePath> rootsToRestore, GuiProviderContext guiCtx, IDownloadOverwriteDecisionProvider overwriteDecision = null)
+        public ICollection<IDownloadTransferTask> Restore(IEnumerable<IBardVisualRemotePath> rootsToRestore, GuiProviderContext guiCtx, IDownloadOverwriteDecisionProvider overwriteDecision = null)
         {
             if ((rootsToRestore == null) || (!rootsToRestore.Any()))
             {
@@ -470,7 +470,7 @@ namespace ZaldaVia
             return ret;
         }
 
-        private ICollection<IDownloadTransferTask> Restore(IEnumerable<CymeVelVisualRemotePath> roots, RestorePathResolver initializePath, GuiProviderContext guiCtx, IDownloadOverwriteDecisionProvider overwriteDecision)
+        private ICollection<IDownloadTransferTask> Restore(IEnumerable<IBardVisualRemotePath> roots, RestorePathResolver initializePath, GuiProviderContext guiCtx, IDownloadOverwriteDecisionProvider overwriteDecision)
         {
             if (overwriteDecision == null)
             {
@@ -479,7 +479,7 @@ namespace ZaldaVia
  
             ICollection<IDownloadTransferTask> ret = new List<IDownloadTransferTask>();
             ICollection<IDownloadTransferTask> tasksToAdd;
-            foreach (CymeVelVisualRemotePath path in roots)
+            foreach (IBardVisualRemotePath path in roots)
             {
                 tasksToAdd = this.Restore(path, initializePath(path), path.GetFileName(), guiCtx, overwriteDecision);
                 foreach (IDownloadTransferTask downloadTask in tasksToAdd)
@@ -490,9 +490,9 @@ namespace ZaldaVia
             return ret;
         }
 
-        private delegate void DownloadVisitor(CymeVelVisualRemotePath remotePath, CymeVelLocalPath localPath, string elementName);
+        private delegate void DownloadVisitor(IBardVisualRemotePath remotePath, IBardLocalPath localPath, string elementName);
 
-        public ICollection<IDownloadTransferTask> Restore(CymeVelVisualRemotePath pathToDownload, MountedLocalPath targetPath, string targetName, GuiProviderContext guiContext, IDownloadOverwriteDecisionProvider provider)
+        public ICollection<IDownloadTransferTask> Restore(IBardVisualRemotePath pathToDownload, MountedLocalPath targetPath, string targetName, GuiProviderContext guiContext, IDownloadOverwriteDecisionProvider provider)
         {
             if (provider == null)
             {
@@ -502,9 +502,9 @@ namespace ZaldaVia
 
             using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(pathToDownload))
             {
-                RestoreElement(handle, pathToDownload, targetPath, delegate(CymeVelVisualRemotePath remotePath, CymeVelLocalPath localPath, string elementName)
+                RestoreElement(handle, pathToDownload, targetPath, delegate(IBardVisualRemotePath remotePath, IBardLocalPath localPath, string elementName)
                 {
-                    CymeVelLocalPath effectiveLocalPath;
+                    IBardLocalPath effectiveLocalPath;
                     if (remotePath == pathToDownload)
                     {
                         effectiveLocalPath = localPath.Combine(targetName);
@@ -521,7 +521,7 @@ namespace ZaldaVia
             return ret;
         }
 
-        private void RestoreElement(IFileSystemHandle handle, CymeVelVisualRemotePath path, CymeVelLocalPath localPath, DownloadVisitor action)
+        private void RestoreElement(IFileSystemHandle handle, IBardVisualRemotePath path, IBardLocalPath localPath, DownloadVisitor action)
         {
             IFileSystemElement element = handle.GetElement();
             action(path, localPath, element.Name);
@@ -532,16 +532,16 @@ namespace ZaldaVia
             }
         }
 
-        private void RestoreContentsRecursively(IDirectory directoryContents, CymeVelVisualRemotePath visualPath, CymeVelLocalPath localPath, DownloadVisitor action)
+        private void RestoreContentsRecursively(IDirectory directoryContents, IBardVisualRemotePath visualPath, IBardLocalPath localPath, DownloadVisitor action)
         {
-            CymeVelLocalPath myLocalPath = localPath.Combine(directoryContents.Name);
+            IBardLocalPath myLocalPath = localPath.Combine(directoryContents.Name);
             foreach (IFile file in directoryContents.Files)
             {
                 action(visualPath.Combine(file.Name), myLocalPath, file.Name);
             }
             foreach (IDirectory subDirectory in directoryContents.Subdirectories)
             {
-                CymeVelVisualRemotePath remotePath = visualPath.Combine(subDirectory.Name);
+                IBardVisualRemotePath remotePath = visualPath.Combine(subDirectory.Name);
                 using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(remotePath))
                 {
                     action(remotePath, myLocalPath, subDirectory.Name);
@@ -551,7 +551,7 @@ namespace ZaldaVia
             }
         }
 
-        public void RenameWithCymeVelWithGui(CymeVelLocalPath localPath, string newName, GuiProviderContext guiCtx)
+        public void RenameWithCymeVelWithGui(IBardLocalPath localPath, string newName, GuiProviderContext guiCtx)
         {
             using (ISourceConnection db = this.accessManager.CreateConnection(localPath))
             {
@@ -562,13 +562,13 @@ namespace ZaldaVia
                     throw new LocalElementAlreadyExistException();
                 }
                 ISynchronizedElement sourceElementIfRoot = this.synchronizationDatabase.GetElementData(localPath);
-                CymeVelVisualRemotePath sourceParentRemotePath = sourceElementIfRoot.RemotePath.GetParent();
-                CymeVelVisualRemotePath destinationRemotePath = sourceParentRemotePath.Combine(newName);
+                IBardVisualRemotePath sourceParentRemotePath = sourceElementIfRoot.RemotePath.GetParent();
+                IBardVisualRemotePath destinationRemotePath = sourceParentRemotePath.Combine(newName);
 
                 this.AssureNoSuchRemoteElement(destinationRemotePath);
                 using (IFileSystemHandle sourceHandle = this.userQueriesFacade.ObtainFileSystemHandle(sourceElementIfRoot.RemotePath))
                 {
-                    CymeVelVisualRemotePath sourceRemotePath = sourceHandle.GetRemotePath();
+                    IBardVisualRemotePath sourceRemotePath = sourceHandle.GetRemotePath();
                     ISynchronizationDatabaseSubtreeHandle srcDb, dstDb;
                     this.synchronizationHelper.AcquireSubtreeLocks(
                         sourceRemotePath, sourceRemotePath.GetParent().Combine(newName),
@@ -593,7 +593,7 @@ namespace ZaldaVia
                         {
                             this.synchronizationHelper.PerformRemoteAction(this.actionsFactory.CreateChangeFileNameAction((long)element.DatabaseId, newName));
                         }
-                        catch (CymeVelCoreStructure.RemoteCommunication.Exceptions.ConnectionLostException)
+                        catch (IBardCoreStructure.RemoteCommunication.Exceptions.ConnectionLostException)
                         {
                             throw;
                         }
@@ -616,7 +616,7 @@ namespace ZaldaVia
             }
         }
 
-        private void AssureNoSuchRemoteElement(CymeVelVisualRemotePath otherRemotePath)
+        private void AssureNoSuchRemoteElement(IBardVisualRemotePath otherRemotePath)
         {
             using (IFileSystemHandle existingPath = this.userQueriesFacade.ObtainFileSystemHandle(otherRemotePath.GetParent()))
             {
@@ -635,11 +635,11 @@ namespace ZaldaVia
             {
                 try
                 {
-                    CymeVelVisualRemotePath oldVisualRemotePath = handle.GetRemotePath();
+                    IBardVisualRemotePath oldVisualRemotePath = handle.GetRemotePath();
                     parentHandle.Refresh(RefreshPriority.ElementsOnly);
 
                     // check that the name is not null or empty and is valid
-                    if (string.IsNullOrEmpty(newName) || !CymeVelVisualRemotePath.IsRemotePathPartValid(newName))
+                    if (string.IsNullOrEmpty(newName) || !IBardVisualRemotePath.IsRemotePathPartValid(newName))
                     {
                         InvalidFolderNameException ex = new InvalidFolderNameException(newName ?? "null");
                         throw ex;                        
@@ -649,7 +649,7 @@ namespace ZaldaVia
                     for (int i = 0; i < sToEnd.Length; ++i)
                     {
                         char c = sToEnd[i];
-                        if (CymeVelVisualRemotePath.InvalidChars.Contains(c) || c == '/')
+                        if (IBardVisualRemotePath.InvalidChars.Contains(c) || c == '/')
                         {
                             InvalidFolderNameException ex = new InvalidFolderNameException(newName ?? "null");
                             throw ex;
@@ -739,7 +739,7 @@ namespace ZaldaVia
                     this.userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());
                     throw;
                 }
-                catch (CymeVelCoreStructure.RemoteCommunication.Exceptions.ConnectionLostException ex)
+                catch (IBardCoreStructure.RemoteCommunication.Exceptions.ConnectionLostException ex)
                 {
                     Logger.WriteException(loggedUserContext, ex);
                     if (t != null)
@@ -796,10 +796,10 @@ namespace ZaldaVia
                     st = path.Substring(0, path.Length - 1);
                 }
 
-                CymeVelLocalPath st2 = CymeVelLocalPath.Wrap(st);
-                CymeVelVisualRemotePath sourceRemotePath = this.synchronizationDatabase.GetElementData(st2).RemotePath;
+                IBardLocalPath st2 = IBardLocalPath.Wrap(st);
+                IBardVisualRemotePath sourceRemotePath = this.synchronizationDatabase.GetElementData(st2).RemotePath;
                 using (IFileSystemHandle sourceHandle = this.userQueriesFacade.ObtainFileSystemHandle(sourceRemotePath))
-                using (IFileSystemHandle dirHandle = this.userQueriesFacade.ObtainFileSystemHandle(CymeVelVisualRemotePath.Wrap(idSelection.FilePath)))
+                using (IFileSystemHandle dirHandle = this.userQueriesFacade.ObtainFileSystemHandle(IBardVisualRemotePath.Wrap(idSelection.FilePath)))
                 {
                     new FileMoveCoordinator(sourceHandle.GetInternalPath(), dirHandle.GetInternalPath(), webServices, userQueriesFacade, this.guiProvider, this, this.synchronizationDatabaseHandlesManager, this.crashRecovery, this.transferTasks, this.rSync, this.actionsFactory, this.synchronizationHelper, this.synchronizationDatabase, this.logOnInfo.IsAdmin, guiCtx).Run();
                 }
@@ -847,8 +847,8 @@ namespace ZaldaVia
             using (IFileSystemHandle parentHandle = this.userQueriesFacade.ObtainFileSystemHandle(idsGroup.ParentFolderIdPath))
             using (IFileSystemHandle dirHandle = this.userQueriesFacade.ObtainFileSystemHandle(newParent))
             {
-                CymeVelVisualRemotePath sourcePath = parentHandle.GetRemotePath();
-                CymeVelVisualRemotePath targetPath = dirHandle.GetRemotePath();
+                IBardVisualRemotePath sourcePath = parentHandle.GetRemotePath();
+                IBardVisualRemotePath targetPath = dirHandle.GetRemotePath();
                 foreach (ulong elementInternalId in idsGroup.ChildrenIds)
                 {
                     using (IFileSystemHandle elementHandle = this.userQueriesFacade.ObtainFileSystemHandle(parentHandle.GetInternalPath().Combine(elementInternalId)))
@@ -889,12 +889,12 @@ namespace ZaldaVia
                         throw new AddToSynchronizedDirectoryException(Resource.UAF_AttemptToAddToSynchronizedDir);
                     }
                 }
-                if (!CymeVelVisualRemotePath.IsRemotePathPartValid(folderName))
+                if (!IBardVisualRemotePath.IsRemotePathPartValid(folderName))
                 {
                     throw new InvalidFolderNameException(folderName);
                 }
 
-                CymeVelVisualRemotePath fullItemPath = parentHandle.GetRemotePath().Combine(folderName);
+                IBardVisualRemotePath fullItemPath = parentHandle.GetRemotePath().Combine(folderName);
                 if (!fullItemPath.IsValid())
                 {
                     throw new PathTooLongException();
@@ -915,7 +915,7 @@ namespace ZaldaVia
                     session.PerformAction(createFolderAction);
                 }
             }
-            catch (CymeVelCoreStructure.RemoteCommunication.Exceptions.RSyncExceptions.FileAccessDeniedException)
+            catch (IBardCoreStructure.RemoteCommunication.Exceptions.RSyncExceptions.FileAccessDeniedException)
             {
                 throw new NoWritePrivilageException(parentHandle.GetRemotePath().FullPath);
             }
@@ -925,7 +925,7 @@ namespace ZaldaVia
             }
         }
 
-        public void CreateFolder(CymeVelVisualRemotePath parentHandle, string folderName, EncryptionType encryptionType, GuiProviderContext guiCtx)
+        public void CreateFolder(IBardVisualRemotePath parentHandle, string folderName, EncryptionType encryptionType, GuiProviderContext guiCtx)
         {
             IFileSystemHandle handle = null;
             try
@@ -956,7 +956,7 @@ namespace ZaldaVia
         {
             try
             {
-                using (CymeVelCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx)))
+                using (IBardCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx)))
                 {
                     using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(internalPath))
                     {
@@ -973,9 +973,9 @@ namespace ZaldaVia
             }
         }
 
-        public void DeletePreviousVerion(CymeVelVisualRemotePath remotePath, IRemoteFileVersionData versionData, GuiProviderContext guiCtx)
+        public void DeletePreviousVerion(IBardVisualRemotePath remotePath, IRemoteFileVersionData versionData, GuiProviderContext guiCtx)
         {
-            using (CymeVelCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx)))
+            using (IBardCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx)))
             {
                 using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(remotePath))
                 {
@@ -984,7 +984,7 @@ namespace ZaldaVia
             }
         }
 
-        public void DownloadPreviousVersion(CymeVelVisualRemotePath remotePath, IRemoteFileVersionData versionData, GuiProviderContext guiCtx)
+        public void DownloadPreviousVersion(IBardVisualRemotePath remotePath, IRemoteFileVersionData versionData, GuiProviderContext guiCtx)
         {
             ITransferTask taskForDownloading;
             using (IFileSystemHandle remoteHandle = this.userQueriesFacade.ObtainFileSystemHandle(remotePath))
@@ -1002,8 +1002,8 @@ namespace ZaldaVia
                 {
                     return;
                 }
-                CymeVelLocalPath localDir = CymeVelLocalPath.Wrap(path);
-                CymeVelLocalPath localTarget = localDir.Combine(downloadedPreviousVersion.Name);
+                IBardLocalPath localDir = IBardLocalPath.Wrap(path);
+                IBardLocalPath localTarget = localDir.Combine(downloadedPreviousVersion.Name);
 
                 taskForDownloading = this.taskFactory.CreateDownloadPreviousVersionTask(versionData, remotePath,
                     localTarget, new DownloadOverwriteDecisionProvider(this.guiProvider, false), 0, guiCtx);
@@ -1013,8 +1013,8 @@ namespace ZaldaVia
             this.guiProvider.GetGui(guiCtx).ShowNewQuickDownloadGui(session);
         }
 
-        public ITransferTask DownloadPreviousVersion(CymeVelVisualRemotePath remoteFile,
-            IRemoteFileVersionData version, CymeVelLocalPath targetPath,
+        public ITransferTask DownloadPreviousVersion(IBardVisualRemotePath remoteFile,
+            IRemoteFileVersionData version, IBardLocalPath targetPath,
             IDownloadOverwriteDecisionProvider overwriteProvider, GuiProviderContext guiCtx)
         {
             using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(remoteFile))
@@ -1037,7 +1037,7 @@ namespace ZaldaVia
         /// <summary>
         /// Downloads preivous version of the file to a given location. Furtheron this method doesn't provide a session, so the caller is not obligated to trace the transfer process.
         /// </summary>
-        public ITransferTask DownloadPreviousVersion(CymeVelVisualRemotePath remoteFile, IRemoteFileVersionData version, CymeVelLocalPath targetPath, GuiProviderContext guiCtx)
+        public ITransferTask DownloadPreviousVersion(IBardVisualRemotePath remoteFile, IRemoteFileVersionData version, IBardLocalPath targetPath, GuiProviderContext guiCtx)
         {
             return this.DownloadPreviousVersion(
                 remoteFile,
@@ -1047,7 +1047,7 @@ namespace ZaldaVia
                 guiCtx);
         }
 
-        public ITransferTask DownloadPreviousVersion(CymeVelVisualRemotePath remotePath, long versionId, CymeVelLocalPath targetPath,
+        public ITransferTask DownloadPreviousVersion(IBardVisualRemotePath remotePath, long versionId, IBardLocalPath targetPath,
             IDownloadOverwriteDecisionProvider overwriteDecisionProvider, GuiProviderContext guiCtx)
         {
             ICollection<IRemoteFileVersionData> prevVersions = this.userQueriesFacade.GetFileVersions(remotePath, guiCtx);
@@ -1068,7 +1068,7 @@ namespace ZaldaVia
                 {
                     return false;
                 }
-                using (CymeVelCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx)))
+                using (IBardCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx)))
                 {
                     this.RunRemoteOperation(handle, new DeleteAllVersionsAction(this.rSync, this.actionsFactory), guiCtx);
                 }
@@ -1110,7 +1110,7 @@ namespace ZaldaVia
 
         internal void RunRemoteOperation(IFileSystemHandle caller, ICrashRecoveryAccess deleter, GuiProviderContext guiCtx)
         {
-            CymeVelVisualRemotePath sourceRemotePath = caller.GetRemotePath();
+            IBardVisualRemotePath sourceRemotePath = caller.GetRemotePath();
             using (ISynchronizationDatabaseSubtreeHandle subtreeHandle = this.synchronizationDatabaseHandlesManager.AcquireSubtreeOperationLock(sourceRemotePath))
             {
                 ICrashRecoveryInfoHandle crHndl = this.crashRecovery.Register(deleter.GetCrashRecoveryInfo(subtreeHandle, guiCtx));
@@ -1198,7 +1198,7 @@ namespace ZaldaVia
             }
         }
 
-        public void ShareFile(CymeVelVisualRemotePath cymeVelPath, string userLogin, bool read, bool write, GuiProviderContext guiCtx)
+        public void ShareFile(IBardVisualRemotePath cymeVelPath, string userLogin, bool read, bool write, GuiProviderContext guiCtx)
         {
             IFileSystemHandle handle = null;
             try
@@ -1221,7 +1221,7 @@ namespace ZaldaVia
             this.guiProvider.GetGui(guiCtx).ShowItemSharingGui(sharingActions);
         }
 
-        public ISharingOutside ShareFileOutside(CymeVelVisualRemotePath remotePath)
+        public ISharingOutside ShareFileOutside(IBardVisualRemotePath remotePath)
         {
             using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(remotePath))
             {
@@ -1240,7 +1240,7 @@ namespace ZaldaVia
             this.springApiClient.DeleteSharingOutside(sharingOutsideId);
         }
 
-        public ISharingOutside GetSharingOutside(CymeVelVisualRemotePath remotePath)
+        public ISharingOutside GetSharingOutside(IBardVisualRemotePath remotePath)
         {
             using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(remotePath))
             {
@@ -1249,7 +1249,7 @@ namespace ZaldaVia
             }
         }
 
-        public List<ISharingPrivileges> GetSharingInsideUsers(CymeVelVisualRemotePath remotePath)
+        public List<ISharingPrivileges> GetSharingInsideUsers(IBardVisualRemotePath remotePath)
         {
             using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(remotePath))
             {
@@ -1258,7 +1258,7 @@ namespace ZaldaVia
             }
         }
 
-        public IShareElementActions GetSharingInfo(CymeVelVisualRemotePath path, GuiProviderContext guiCtx)
+        public IShareElementActions GetSharingInfo(IBardVisualRemotePath path, GuiProviderContext guiCtx)
         {
             IShareElementActions res;
             IFileSystemHandle handle = null;
@@ -1276,12 +1276,12 @@ namespace ZaldaVia
             return res;
         }
         
-        public void SynchronizeNow(CymeVelLocalPath pathToElement, GuiProviderContext guiCtx)
+        public void SynchronizeNow(IBardLocalPath pathToElement, GuiProviderContext guiCtx)
         {
             this.backgroundSynchManager.SynchronizeNow(guiCtx, pathToElement, SyncNowMode.Default);
         }
         
-        public void CheckSynchronizationNow(CymeVelLocalPath localPath)
+        public void CheckSynchronizationNow(IBardLocalPath localPath)
         {
             this.backgroundSynchManager.SynchronizeNowActively(localPath);
         }
@@ -1464,7 +1464,7 @@ namespace ZaldaVia
 
         public void ExecuteFileLocally(InternalPath path, GuiProviderContext guiCtx)
         {
-            CymeVelVisualRemotePath visualRemotePath = null;
+            IBardVisualRemotePath visualRemotePath = null;
             string internalName = null;
             using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(path))
             {
@@ -1502,7 +1502,7 @@ namespace ZaldaVia
             this.guiProvider.GetGui(guiCtx).ShowNewQuickDownloadGui(session);
         }
 
-        public void EnableBackup(CymeVelLocalPath localPath)
+        public void EnableBackup(IBardLocalPath localPath)
         {
            
             ISynchronizationRoot srvRootItem = this.synchronizationDatabase.FindParentRootNode(localPath);
@@ -1525,7 +1525,7 @@ namespace ZaldaVia
                 }
                 IFile file = (IFile)element;
                 ICollection<IRemoteFileVersionData> versions;
-                using (CymeVelCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx)))
+                using (IBardCore.Utils.General.ProcessingBarGuiKeeper(this.guiProvider.GetGui(guiCtx)))
                 {
                     versions = webServices.GetFileVersions((long)file.DatabaseId);
                 }
@@ -1670,7 +1670,7 @@ namespace ZaldaVia
             return this.springApiClient.GetFileBackupsLogs(taskId);
         }
 
-        private MountedLocalPath GetLocalParentPath(CymeVelVisualRemotePath remotePath)
+        private MountedLocalPath GetLocalParentPath(IBardVisualRemotePath remotePath)
         {
             return (MountedLocalPath)this.synchronizationDatabase.GetLocalPath(remotePath).GetParent();
         }

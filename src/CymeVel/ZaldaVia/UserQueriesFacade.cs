@@ -5,28 +5,28 @@ using System.Threading;
 using CFS.Facades;
 using Language;
 using System.IO;
-using CymeVelCommon;
-using CymeVelCommon.Paths;
-using CymeVelCore.Communication.WebServices;
-using CymeVelCore.Communication.WebServices.Exceptions;
-using CymeVelCoreStructure;
-using CymeVelCoreStructure.FunctionalSubsystems;
-using CymeVelCoreStructure.FunctionalSubsystems.CachedFileSystem;
-using CymeVelCoreStructure.FunctionalSubsystems.Crypt;
-using CymeVelCoreStructure.FunctionalSubsystems.CredentialsStore;
-using CymeVelCoreStructure.FunctionalSubsystems.Exceptions;
-using CymeVelCoreStructure.FunctionalSubsystems.LocalDBManagement;
-using CymeVelCoreStructure.FunctionalSubsystems.LocalDBManagement.DataElements;
-using CymeVelCoreStructure.FunctionalSubsystems.WorkingCopies;
-using CymeVelCoreStructure.RemoteCommunication;
-using CymeVelCoreStructure.RemoteCommunication.Exceptions;
-using CymeVelCoreStructure.RemoteCommunication.Exceptions.CriticalExceptions;
-using CymeVelCoreStructure.RemoteCommunication.QueryResponses;
-using CymeVelCoreStructure.HighLevelLogic;
-using CymeVelCoreStructure.HighLevelLogic.GUI;
+using IBardCommon;
+using IBardCommon.Paths;
+using IBardCore.Communication.WebServices;
+using IBardCore.Communication.WebServices.Exceptions;
+using IBardCoreStructure;
+using IBardCoreStructure.FunctionalSubsystems;
+using IBardCoreStructure.FunctionalSubsystems.CachedFileSystem;
+using IBardCoreStructure.FunctionalSubsystems.Crypt;
+using IBardCoreStructure.FunctionalSubsystems.CredentialsStore;
+using IBardCoreStructure.FunctionalSubsystems.Exceptions;
+using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
+using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement.DataElements;
+using IBardCoreStructure.FunctionalSubsystems.WorkingCopies;
+using IBardCoreStructure.RemoteCommunication;
+using IBardCoreStructure.RemoteCommunication.Exceptions;
+using IBardCoreStructure.RemoteCommunication.Exceptions.CriticalExceptions;
+using IBardCoreStructure.RemoteCommunication.QueryResponses;
+using IBardCoreStructure.HighLevelLogic;
+using IBardCoreStructure.HighLevelLogic.GUI;
 using ZaldaVia.Exceptions;
 using Utils;
-using CymeVelRemoteActions.EventServer;
+using IBardRemoteActions.EventServer;
 
 namespace ZaldaVia
 {
@@ -92,7 +92,7 @@ namespace ZaldaVia
             IRemoteDataProvider dataProvider,
             LogOnReturnInformation logOnInformation,
             ISourceAccessManager accessManager, ILoggedUserContext loggedUserContext,
-            SpringApiClient springApiClient, CymeVelCore.Communication.WebServices.Consumer webServices)
+            SpringApiClient springApiClient, IBardCore.Communication.WebServices.Consumer webServices)
         {
             if (guiProvider == null)
                 throw new ArgumentNullException(Resource.GuiProviderCannotBeNull);
@@ -142,7 +142,7 @@ namespace ZaldaVia
         /// </summary>
         /// <param name="remotePath">The remote path of the file.</param>
         /// <returns>Local path corresponding to the remote path.</returns>
-        public CymeVelLocalPath GetLocalPath(CymeVelVisualRemotePath remotePath)
+        public IBardLocalPath GetLocalPath(IBardVisualRemotePath remotePath)
         {
             return _synchronizationDatabase.GetLocalPath(remotePath);
         }
@@ -153,7 +153,7 @@ namespace ZaldaVia
         /// <returns>
         ///   <c>true</c> if remote path has any synchronized item below; otherwise, <c>false</c>.
         /// </returns>
-        public bool HasSynchronizedChildren(CymeVelVisualRemotePath remotePath)
+        public bool HasSynchronizedChildren(IBardVisualRemotePath remotePath)
         {
             return (_synchronizationDatabase.GetSynchronizationRootChildren(remotePath).Count > 0);
         }
@@ -164,7 +164,7 @@ namespace ZaldaVia
         /// <returns>
         ///   <c>true</c> if the specified local path is synchronized; otherwise, <c>false</c>.
         /// </returns>
-        public bool IsSynchronized(CymeVelLocalPath localPath)
+        public bool IsSynchronized(IBardLocalPath localPath)
         {
             return GetItemLocalStatus(localPath).SynchronizationStatus == FileSynchronizationStatus.Synchronized;
         }
@@ -176,7 +176,7 @@ namespace ZaldaVia
         /// <returns>
         ///   <c>true</c> if the specified remote path is synchronized; otherwise, <c>false</c>.
         /// </returns>
-        public bool IsSynchronized(CymeVelVisualRemotePath remotePath)
+        public bool IsSynchronized(IBardVisualRemotePath remotePath)
         {
             using (var handle = ObtainFileSystemHandle(remotePath))
             {
@@ -193,7 +193,7 @@ namespace ZaldaVia
         /// <returns>
         ///   <c>true</c> if [is synchronized by me] [the specified remote path]; otherwise, <c>false</c>.
         /// </returns>
-        public bool IsSynchronizedByMe(CymeVelVisualRemotePath remotePath)
+        public bool IsSynchronizedByMe(IBardVisualRemotePath remotePath)
         {
             return _synchronizationDatabase.IsSynchronized(remotePath);
         }
@@ -205,7 +205,7 @@ namespace ZaldaVia
         /// <returns>
         ///   <c>true</c> if specified remote path is a synchronization root otherwise, <c>false</c>.
         /// </returns>
-        public bool IsSynchronizationRoot(CymeVelVisualRemotePath remotePath)
+        public bool IsSynchronizationRoot(IBardVisualRemotePath remotePath)
         {
             using (var handle = _cfsHandlesManager.ObtainHandle(remotePath))
                 return _remoteDataProvider.IsSynchronizationRoot(handle.GetElement().DatabaseId.Value);
@@ -216,7 +216,7 @@ namespace ZaldaVia
         /// </summary>
         /// <param name="remotePath">The remote path.</param>
         /// <returns>The two way status for the specified REMOTE path</returns>
-        public TwoWayStatus GetTwoWayStatus(CymeVelVisualRemotePath remotePath)
+        public TwoWayStatus GetTwoWayStatus(IBardVisualRemotePath remotePath)
         {
             if (Messages.Captions.Any(s => remotePath.FullPath.Contains(s))) {
                 var descendantsDepth = 0;
@@ -246,7 +246,7 @@ namespace ZaldaVia
         /// </summary>
         /// <param name="localPath">The local path.</param>
         /// <returns>The two way status for the specified LOCAL path</returns>
-        public TwoWayStatus GetTwoWayStatus(CymeVelLocalPath localPath)
+        public TwoWayStatus GetTwoWayStatus(IBardLocalPath localPath)
         {
             if (!_synchronizationDatabase.IsSynchronized(localPath))
                 return TwoWayStatus.NotTwoWay;
@@ -267,7 +267,7 @@ namespace ZaldaVia
         /// <returns>
         ///   <c>true</c> if the specified remote path is a two-way synchronization root; otherwise, <c>false</c>.
         /// </returns>
-        public bool IsTwoWaySynchronizationRoot(CymeVelVisualRemotePath remotePath)
+        public bool IsTwoWaySynchronizationRoot(IBardVisualRemotePath remotePath)
         {
             using (var handle = _cfsHandlesManager.ObtainHandle(remotePath))
                 return _remoteDataProvider.IsTwoWaySynchronizationRoot(handle.GetElement().DatabaseId.Value);
@@ -280,7 +280,7 @@ namespace ZaldaVia
         /// <returns>
         /// <c>true</c> if remote path is in a synchronizaion root; otherwise, <c>false</c>
         /// </returns>
-        public bool GetRemoteSynchronizationStatus(CymeVelVisualRemotePath remotePath)
+        public bool GetRemoteSynchronizationStatus(IBardVisualRemotePath remotePath)
         {
             using (var handle = ObtainFileSystemHandle(remotePath))
             {
@@ -317,7 +317,7 @@ namespace ZaldaVia
         /// <param name="remotePath"></param>
         /// <param name="guiCtx">The GUI ctx.</param>
         /// <returns>File versions data.</returns>
-        public ICollection<IRemoteFileVersionData> GetFileVersions(CymeVelVisualRemotePath remotePath, GuiProviderContext guiCtx)
+        public ICollection<IRemoteFileVersionData> GetFileVersions(IBardVisualRemotePath remotePath, GuiProviderContext guiCtx)
         {
             IFileSystemHandle elementHandle = null;
             try {
@@ -410,7 +410,7 @@ namespace ZaldaVia
         /// </summary>
         /// <param name="remotePath">The remote path.</param>
         /// <returns>Local path for the database file.</returns>
-        public string GetSynchronizedElementLocalPath(CymeVelVisualRemotePath remotePath)
+        public string GetSynchronizedElementLocalPath(IBardVisualRemotePath remotePath)
         {
             ISynchronizedElement databaseElementData;
             if (_synchronizationDatabase.TryGetElementData(remotePath, out databaseElementData))
@@ -446,7 +446,7 @@ namespace ZaldaVia
         /// </summary>
         /// <param name="path">The path.</param>
         /// <returns>Synchronized element data</returns>
-        public ISynchronizedElement GetSynchronizedElement(CymeVelVisualRemotePath path)
+        public ISynchronizedElement GetSynchronizedElement(IBardVisualRemotePath path)
         {
             if (_synchronizationDatabase.IsSynchronized(path))
             {
@@ -480,7 +480,7 @@ namespace ZaldaVia
         /// </summary>
         /// <param name="remotePath">The remote path.</param>
         /// <returns>System object representing a file or directory</returns>
-        public IFileSystemHandle ObtainFileSystemHandle(CymeVelVisualRemotePath remotePath)
+        public IFileSystemHandle ObtainFileSystemHandle(IBardVisualRemotePath remotePath)
         {
             return _cfsHandlesManager.ObtainHandle(remotePath);
         }
@@ -494,7 +494,7 @@ namespace ZaldaVia
             _cfsHandlesManager.NotifySharingStatusChange(idPath);
         }
 
-        public void NotifyChangeInNotSharingParent(CymeVelVisualRemotePath path)
+        public void NotifyChangeInNotSharingParent(IBardVisualRemotePath path)
         {
             _cfsHandlesManager.NotifyChangeInNotSharingParent(path);
         }
@@ -523,7 +523,7 @@ namespace ZaldaVia
         /// Gets the extended sharing status of the local element.
         /// </summary>
         /// <returns>Extended status of the element, about local path only.</returns>
-        public IExtendedFileStatus GetItemLocalStatus(CymeVelLocalPath path)
+        public IExtendedFileStatus GetItemLocalStatus(IBardLocalPath path)
         {
             using (var sourceConnection = _accessManager.CreateConnection(path))
             {
@@ -542,7 +542,7 @@ namespace ZaldaVia
             }
         }
 
-        private bool ItemChanged(ISynchronizedElement element, CymeVelLocalPath path, ISourceConnection connection)
+        private bool ItemChanged(ISynchronizedElement element, IBardLocalPath path, ISourceConnection connection)
         {
             IFSInfo diskInfo = connection.GetInfo(path);
             if (diskInfo.Status == LocalElementStatus.NotExists)
@@ -554,7 +554,7 @@ namespace ZaldaVia
             return !element.ModificationDate.AreDatesEqualIgnoringMiliseconds(diskInfo.LastWriteTime);
         }
 
-        private bool FolderModifed(CymeVelLocalPath currentItemPath, IElementsCache allDbElements, ISourceConnection connection)
+        private bool FolderModifed(IBardLocalPath currentItemPath, IElementsCache allDbElements, ISourceConnection connection)
         {
             IFSInfo[] filesInfo = connection.GetFiles(currentItemPath);
             for (int i = 0; i < filesInfo.Length; i++)
@@ -617,9 +617,9 @@ namespace ZaldaVia
         /// </summary>
         /// <param name="rootToRestore">The id of the element to retreive it's parent id.</param>
         /// <returns>The target directory recommended to restore a given element</returns>
-        public CymeVelVisualRemotePath GetDefaultRecoveryPath(InternalPath rootToRestore)
+        public IBardVisualRemotePath GetDefaultRecoveryPath(InternalPath rootToRestore)
         {
-            CymeVelVisualRemotePath result = null;
+            IBardVisualRemotePath result = null;
             using (var handle=ObtainFileSystemHandle(rootToRestore))
             {
                 var destinationRootPath = handle.GetRemotePath();
@@ -661,7 +661,7 @@ namespace ZaldaVia
         /// <param name="path">The path to the element.</param>
         /// <param name="element">The element returned by the file system handle.</param>
         /// <returns>Element descriptor</returns>
-        public IExtendedElementDescriptor GetElementDescriptor(CymeVelVisualRemotePath path, IFileSystemElement element)
+        public IExtendedElementDescriptor GetElementDescriptor(IBardVisualRemotePath path, IFileSystemElement element)
         {
             bool restorable = _synchronizationDatabase.IsSynchronized(path);
             return new ExtendedDescriptor(element, restorable);
@@ -746,7 +746,7 @@ namespace ZaldaVia
         /// </summary>
         /// <param name="localPath">The local path.</param>
         /// <returns></returns>
-        public ISynchronizationRoot FindRootOfIgnored(CymeVelLocalPath localPath)
+        public ISynchronizationRoot FindRootOfIgnored(IBardLocalPath localPath)
         {
             var allRoots = _synchronizationDatabase.GetRootElements();
             ISynchronizationRoot result = null;
@@ -769,9 +769,9 @@ namespace ZaldaVia
         /// <returns>
         ///   <c>true</c> if has an ignored parent; otherwise, <c>false</c>.
         /// </returns>
-        public bool HasIgnoredParent(CymeVelLocalPath localPath)
+        public bool HasIgnoredParent(IBardLocalPath localPath)
         {
-            CymeVelLocalPath currPath = CymeVelLocalPath.Wrap(localPath.FullPath);
+            IBardLocalPath currPath = IBardLocalPath.Wrap(localPath.FullPath);
             using (_synchronizationDatabase.GetDatabaseWriteLock(true))
             {
                 while (currPath != null)
@@ -791,7 +791,7 @@ namespace ZaldaVia
         /// <returns>
         ///   <c>true</c> if the specified remote path exists; otherwise, <c>false</c>.
         /// </returns>
-        public bool IsExists(CymeVelVisualRemotePath remotePath)
+        public bool IsExists(IBardVisualRemotePath remotePath)
         {
             return GetFileSystemHandle(remotePath) != null;
         }
@@ -801,7 +801,7 @@ namespace ZaldaVia
         /// </summary>
         /// <param name="remotePath">The remote path.</param>
         /// <returns>Requested handle, or <c>null</c> if requested item doesn't exists</returns>
-        public IFileSystemHandle GetFileSystemHandle(CymeVelVisualRemotePath remotePath)
+        public IFileSystemHandle GetFileSystemHandle(IBardVisualRemotePath remotePath)
         {
             try
             {
@@ -850,7 +850,7 @@ namespace ZaldaVia
         /// </summary>
         /// <param name="localPath">The local path.</param>
         /// <returns>File Data Source connection</returns>
-        public ISourceConnection CreateConnection(CymeVelLocalPath localPath)
+        public ISourceConnection CreateConnection(IBardLocalPath localPath)
         {
             return _accessManager.CreateConnection(localPath);
         }
@@ -862,7 +862,7 @@ namespace ZaldaVia
         /// <returns>
         /// File Data Source connection
         /// </returns>
-        public ISourceConnection CreateConnection(CymeVelLocalPath localPath, Credentials credentials)
+        public ISourceConnection CreateConnection(IBardLocalPath localPath, Credentials credentials)
         {
             return _accessManager.CreateConnection(localPath, credentials);
         }
@@ -907,7 +907,7 @@ namespace ZaldaVia
         /// </summary>
         /// <param name="fileId">The file Id.</param>
         /// <returns>Remote path of the file.</returns>
-        public CymeVelVisualRemotePath GetFileRemotePath(Int64 fileId)
+        public IBardVisualRemotePath GetFileRemotePath(Int64 fileId)
         {
             return _remoteDataProvider.GetFileRemotePath(fileId);
         }
@@ -944,14 +944,14 @@ namespace ZaldaVia
         /// <param name="where">The paths to remote folders.</param>
         /// <param name="query">The query.</param>
         /// <returns>Paths to files matching query.</returns>
-        public ICollection<CymeVelVisualRemotePath> FindFilesIncluding(ICollection<CymeVelVisualRemotePath> @where, string query)
+        public ICollection<IBardVisualRemotePath> FindFilesIncluding(ICollection<IBardVisualRemotePath> @where, string query)
         {
-            ICollection<CymeVelVisualRemotePath> result;
+            ICollection<IBardVisualRemotePath> result;
             var folderIds = new Dictionary<Int64, IFileSystemHandle>();
-            var resultFileIds = new Dictionary<Int64, CymeVelVisualRemotePath>();
+            var resultFileIds = new Dictionary<Int64, IBardVisualRemotePath>();
             try
             {
-                var searchResults = new List<CymeVelVisualRemotePath>();
+                var searchResults = new List<IBardVisualRemotePath>();
 
                 foreach (var currPath in @where)
                 {
@@ -988,7 +988,7 @@ namespace ZaldaVia
         /// <param name="specialFileType">Type of the special file.</param>
         /// <param name="parameter">The parameter.</param>
         /// <returns>Path to the root of the special folder.</returns>
-        public CymeVelVisualRemotePath GetSpecialFolder(SpecialFileType specialFileType, string parameter)
+        public IBardVisualRemotePath GetSpecialFolder(SpecialFileType specialFileType, string parameter)
         {
             var specialFile = _remoteDataProvider.GetSpecialFolder(specialFileType, parameter);
             var parts = new List<string>();
@@ -999,7 +999,7 @@ namespace ZaldaVia
                 parts.Add(specialFile.Name);
             }
             parts.Reverse();
-            var rootPath= new CymeVelVisualRemotePath(parts.ToArray());
+            var rootPath= new IBardVisualRemotePath(parts.ToArray());
 
             
             return rootPath;

@@ -1,11 +1,11 @@
 using System;
-using CymeVelCommon.Paths;
+using IBardCommon.Paths;
 
 namespace ZaldaVia.SynchronizationDatabaseWrapper
 {
     interface ILockDescriptor: IDisposable
     {
-        CymeVelVisualRemotePath Path { get; }
+        IBardVisualRemotePath Path { get; }
         Boolean InvokeBlockadeCheck(ILockDescriptor newLock);
         bool CheckBlockedBy(SynchronizationWalkerLockDescriptor blockingLockDescriptor);
         bool CheckBlockedBy(UserOperationLockDescriptor operationLockDescriptor);

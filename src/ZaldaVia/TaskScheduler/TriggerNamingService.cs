@@ -1,6 +1,5 @@
 using System;
 using iBardWpfClient.Helpers;
-using IBard.SQLServerDatabaseBackup.Service;
 
 namespace ZaldaVia.TaskScheduler
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using IBard.SQLServerDatabaseBackup.Service;
 using IBardCoreStructure.TaskScheduler;
 using iBardWpfClient.Helpers;
 using Utils;

@@ -2,18 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using CymeVelCommon.Paths;
-using CymeVelCoreStructure.FunctionalSubsystems.CachedFileSystem;
-using CymeVelCoreStructure.FunctionalSubsystems.LocalDBManagement;
-using CymeVelCoreStructure.FunctionalSubsystems.TransferTasksManagement;
-using CymeVelCoreStructure.HighLevelLogic;
-using CymeVelCoreStructure.HighLevelLogic.GUI;
-using CymeVelCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
-using CymeVelCoreStructure.RemoteCommunication;
-using CymeVelCoreStructure.RemoteCommunication.Actions;
-using CymeVelCoreStructure.RemoteCommunication.RSync;
-using CymeVelCoreStructure.CrashRecovery;
-using CymeVelRemoteActions.Utils;
+using IBardCommon.Paths;
+using IBardCoreStructure.FunctionalSubsystems.CachedFileSystem;
+using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
+using IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement;
+using IBardCoreStructure.HighLevelLogic;
+using IBardCoreStructure.HighLevelLogic.GUI;
+using IBardCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
+using IBardCoreStructure.RemoteCommunication;
+using IBardCoreStructure.RemoteCommunication.Actions;
+using IBardCoreStructure.RemoteCommunication.RSync;
+using IBardCoreStructure.CrashRecovery;
+using IBardRemoteActions.Utils;
 namespace ZaldaVia.UserActionsFacadeHelpers
 {
     class MovePerformer
@@ -139,7 +139,7 @@ namespace ZaldaVia.UserActionsFacadeHelpers
                 if (overwritenHasSynchronizedDescendant)
                 {
                     var blockingSynchronizationRoots = overwritenPartOfLocalStructure ?
-                        new CymeVelVisualRemotePath[] { targetElementPath } :
+                        new IBardVisualRemotePath[] { targetElementPath } :
                         this._webServices.GetDescendantSynchronizationRoots(targetElementPath);
                     
                     this._guiProvider.GetGui(_guiCtx).ShowOverwriteBlockingElements(blockingSynchronizationRoots);
@@ -274,21 +274,21 @@ namespace ZaldaVia.UserActionsFacadeHelpers
 
             private IDirectory _directory;
         }
-        private CymeVelCoreStructure.FunctionalSubsystems.CachedFileSystem.InternalPath _sourceElementIdPath;
-        private CymeVelCoreStructure.FunctionalSubsystems.CachedFileSystem.InternalPath _targetParentFolderIdPath;
-        private CymeVelVisualRemotePath _sourceElementRemotePath;
-        private CymeVelVisualRemotePath _targetParentFolderRemotePath;
+        private IBardCoreStructure.FunctionalSubsystems.CachedFileSystem.InternalPath _sourceElementIdPath;
+        private IBardCoreStructure.FunctionalSubsystems.CachedFileSystem.InternalPath _targetParentFolderIdPath;
+        private IBardVisualRemotePath _sourceElementRemotePath;
+        private IBardVisualRemotePath _targetParentFolderRemotePath;
         private Boolean _overwriting;
 
-        private CymeVelCoreStructure.RemoteCommunication.IRemoteDataProvider _webServices;
-        private CymeVelCoreStructure.HighLevelLogic.IUserQueriesFacade _userQueriesFacade;
-        private CymeVelCoreStructure.HighLevelLogic.GUI.IGuiDispatcher _guiProvider;
-        private CymeVelCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper.ISynchronizationDatabaseHandlesManager _synchronizationDatabase;
-        private CymeVelCoreStructure.CrashRecovery.ICrashRecoveryManager _crashRecovery;
-        private CymeVelCoreStructure.FunctionalSubsystems.LocalDBManagement.ISynchronizationDatabase _synchronization;
-        private readonly CymeVelCoreStructure.FunctionalSubsystems.TransferTasksManagement.ITransferTasksManager _transferTasks;
-        private readonly CymeVelCoreStructure.RemoteCommunication.RSync.IRSyncConnector _rsyncConnector;
-        private readonly CymeVelCoreStructure.RemoteCommunication.Actions.IActionsAbstractFactory _remoteActionsFactory;
+        private IBardCoreStructure.RemoteCommunication.IRemoteDataProvider _webServices;
+        private IBardCoreStructure.HighLevelLogic.IUserQueriesFacade _userQueriesFacade;
+        private IBardCoreStructure.HighLevelLogic.GUI.IGuiDispatcher _guiProvider;
+        private IBardCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper.ISynchronizationDatabaseHandlesManager _synchronizationDatabase;
+        private IBardCoreStructure.CrashRecovery.ICrashRecoveryManager _crashRecovery;
+        private IBardCoreStructure.FunctionalSubsystems.LocalDBManagement.ISynchronizationDatabase _synchronization;
+        private readonly IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement.ITransferTasksManager _transferTasks;
+        private readonly IBardCoreStructure.RemoteCommunication.RSync.IRSyncConnector _rsyncConnector;
+        private readonly IBardCoreStructure.RemoteCommunication.Actions.IActionsAbstractFactory _remoteActionsFactory;
         private readonly Boolean _isUserAdmin;
         private IUserActionsFacade _userActionFacade;
         private FileSystemHelper _fileSystemHelper;

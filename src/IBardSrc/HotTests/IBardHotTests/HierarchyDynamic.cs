@@ -5,6 +5,14 @@ namespace ZaldaVia.HotTests
         public delegate int LevelSizeDynamicFunc(int currentLevel, int directoriesOnPrev);
         public delegate int FileSizeDynamicFunc(int level, int fileNumber);
 
+        public HierarchyDynamic(int initialDirectoryNumber, int fileNumberOnLevels, LevelSizeDynamicFunc levelSizeDynamic, FileSizeDynamicFunc fileSizeDynamic)
+        {
+            InitialDirectoryNumber = initialDirectoryNumber;
+            FileNumberOnLevels = fileNumberOnLevels;
+            LevelSizeDynamic = levelSizeDynamic;
+            FileSizeDynamic = fileSizeDynamic;
+        }
+
         protected LevelSizeDynamicFunc LevelSizeDynamic { get; set; }
         protected FileSizeDynamicFunc FileSizeDynamic { get; set; }
 

@@ -13,6 +13,11 @@ using Language;
 
 internal sealed class RemoveSubtreeHandler : RemoteActionBase
 {
+    public RemoveSubtreeHandler(IRSyncConnector rsyncConnector, IActionsAbstractFactory actionsFactory)
+        : base(rsyncConnector, actionsFactory)
+    {
+    }
+
     public override ICrashRecoveryInfo GetCrashRecoveryInfo(ISynchronizationDatabaseSubtreeHandle firstRoot, GuiProviderContext context)
     {
         return new DeleteFromIBardRecoveryInfo(firstRoot, context);

@@ -9,6 +9,11 @@ using ZaldaVia.Actions;
 
 internal abstract class SingleActionBase : RemoteActionBase
 {
+    protected SingleActionBase(IRSyncConnector rsyncConnector, IActionsAbstractFactory actionsFactory)
+        : base(rsyncConnector, actionsFactory)
+    {
+    }
+
     protected abstract IRemoteAction CreateRemoteAction(long rootId);
 
     public override void SaveCrashRecoveryInfo(long firstRootId, ISynchronizationDatabaseSubtreeHandle firstRoot, ICrashRecoveryInfoHandle recoveryInfo)

@@ -7,10 +7,7 @@ using IBardCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
 using IBardCoreStructure.RemoteCommunication;
 using IBardCoreStructure.RemoteCommunication.Actions;
 using IBardCoreStructure.RemoteCommunication.RSync;
-using IBardCoreStructure.RemoteCommunication.RSync.Synchronization.Plan.Packages;
 using IBardCrashRecovery;
-using ZaldaVia.Utils.Exceptions;
-using ZaldaVia.Utils.Operations;
 using Utils;
 using System.Runtime.Serialization;
 

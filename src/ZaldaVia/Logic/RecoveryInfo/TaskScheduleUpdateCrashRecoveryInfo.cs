@@ -6,14 +6,10 @@ using IBardCoreStructure.FunctionalSubsystems.DatabaseBackup;
 using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
 using IBardCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
 using IBardCoreStructure.RemoteCommunication.Actions;
-using IBardCoreStructure.RemoteCommunication.Actions.SchedulingAction;
 using IBardCoreStructure.RemoteCommunication.Exceptions;
 using IBardCoreStructure.RemoteCommunication.RSync;
-using IBardCoreStructure.RemoteCommunication.RSync.Synchronization.Plan.Control;
-using IBardCoreStructure.RemoteCommunication.RSync.Synchronization.Plan.Packages;
 using IBardCoreStructure.TaskScheduler;
 using IBardCrashRecovery;
-using ZaldaVia.Utils.Exceptions;
 using Utils;
 
 namespace ZaldaVia.RecoveryInfo

@@ -11,6 +11,11 @@ using ZaldaVia.Actions;
 /// </summary>
 internal sealed class DeleteAllVersionsAction : RemoteActionBase
 {
+    public DeleteAllVersionsAction( IRSyncConnector rsyncConnector, IActionsAbstractFactory actionsFactory )
+        : base( rsyncConnector, actionsFactory )
+    {
+    }
+
     public override ICrashRecoveryInfo GetCrashRecoveryInfo( ISynchronizationDatabaseSubtreeHandle handlingSynchronizationDatabaseElement, GuiProviderContext guiProviderContext )
     {
         return new DummyVersionControlRecoveryInfo();

@@ -13,7 +13,7 @@ namespace ZaldaVia.TaskScheduler.Migration
 	using IBardCoreStructure.TaskScheduler;
 	using IBardCoreStructure.TaskScheduler.Exceptions;
 
-	using Utils;
+	using global::Utils;
 	using Language;
 	
 	using IBardCoreStructure.FunctionalSubsystems.CredentialsStore;

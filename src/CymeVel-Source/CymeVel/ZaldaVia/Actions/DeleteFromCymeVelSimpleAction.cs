@@ -1,16 +1,16 @@
-using CymeVelCommon.Paths;
-using CymeVelCoreStructure.CrashRecovery;
-using CymeVelCoreStructure.HighLevelLogic.GUI;
-using CymeVelCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
-using CymeVelCoreStructure.RemoteCommunication.Actions;
-using CymeVelCoreStructure.RemoteCommunication.Actions.Remove;
-using CymeVelCoreStructure.RemoteCommunication.RSync;
+using IBardCommon.Paths;
+using IBardCoreStructure.CrashRecovery;
+using IBardCoreStructure.HighLevelLogic.GUI;
+using IBardCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
+using IBardCoreStructure.RemoteCommunication.Actions;
+using IBardCoreStructure.RemoteCommunication.Actions.Remove;
+using IBardCoreStructure.RemoteCommunication.RSync;
 using ZaldaVia.RecoveryInfo;
 using System.Collections.Generic;
 
 using System;
-using CymeVelCoreStructure.FunctionalSubsystems.LocalDBManagement;
-using CymeVelCoreStructure.HighLevelLogic;
+using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
+using IBardCoreStructure.HighLevelLogic;
 using System.Diagnostics;
 
 namespace ZaldaVia.Actions
@@ -31,7 +31,7 @@ namespace ZaldaVia.Actions
 		/// <param name="guiCtx"></param>
 		public override ICrashRecoveryInfo CreateCrashRecoveryInfo(ISynchronizationDatabaseSubtreeHandle synchronizationSubtree, GuiProviderContext guiCtx)
 		{
-			return new DeleteFromCymeVelRecoveryInfo(synchronizationSubtree, guiCtx);
+			return new DeleteFromIBardRecoveryInfo(synchronizationSubtree, guiCtx);
 		}
 
 		/// <summary>

@@ -1,12 +1,12 @@
-using CymeVelCommon.Paths;
-using CymeVelCoreStructure.CrashRecovery;
-using CymeVelCoreStructure.HighLevelLogic.GUI;
-using CymeVelCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
-using CymeVelCoreStructure.RemoteCommunication.Actions;
-using CymeVelCoreStructure.RemoteCommunication.RSync;
+using IBardCommon.Paths;
+using IBardCoreStructure.CrashRecovery;
+using IBardCoreStructure.HighLevelLogic.GUI;
+using IBardCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
+using IBardCoreStructure.RemoteCommunication.Actions;
+using IBardCoreStructure.RemoteCommunication.RSync;
 using ZaldaVia.RecoveryInfo;
-using CymeVelCoreStructure.FunctionalSubsystems.LocalDBManagement;
-using CymeVelCoreStructure.HighLevelLogic;
+using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
+using IBardCoreStructure.HighLevelLogic;
 
 namespace ZaldaVia.Actions
 {
@@ -47,11 +47,11 @@ namespace ZaldaVia.Actions
 		public override void DoAction(long elementId, ISynchronizationDatabaseSubtreeHandle synchronizationSubtree)
 		{
 			bool isRootNode;
-			CymeVelVisualRemotePath remotePath = synchronizationSubtree.RemotePath;
+			IBardVisualRemotePath remotePath = synchronizationSubtree.RemotePath;
 			try
 			{
 				ISynchronizationRoot root = _synchronizationDatabase.FindParentRootNode(remotePath);
-				CymeVelVisualRemotePath rootPath = root.TargetRemotePath;
+				IBardVisualRemotePath rootPath = root.TargetRemotePath;
 				isRootNode = (rootPath == remotePath);
 			}
 			catch (ElementNotFoundException)

@@ -1,9 +1,9 @@
-using CymeVelCommon.Paths;
-using CymeVelCoreStructure.CrashRecovery;
-using CymeVelCoreStructure.HighLevelLogic.GUI;
-using CymeVelCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
-using CymeVelCoreStructure.RemoteCommunication.Actions;
-using CymeVelCoreStructure.RemoteCommunication.RSync;
+using IBardCommon.Paths;
+using IBardCoreStructure.CrashRecovery;
+using IBardCoreStructure.HighLevelLogic.GUI;
+using IBardCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
+using IBardCoreStructure.RemoteCommunication.Actions;
+using IBardCoreStructure.RemoteCommunication.RSync;
 
 namespace ZaldaVia.Actions
 {

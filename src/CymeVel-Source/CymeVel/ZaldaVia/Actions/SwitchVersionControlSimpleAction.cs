@@ -1,9 +1,9 @@
-using CymeVelCommon.Paths;
-using CymeVelCoreStructure.CrashRecovery;
-using CymeVelCoreStructure.HighLevelLogic.GUI;
-using CymeVelCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
-using CymeVelCoreStructure.RemoteCommunication.Actions;
-using CymeVelCoreStructure.RemoteCommunication.RSync;
+using IBardCommon.Paths;
+using IBardCoreStructure.CrashRecovery;
+using IBardCoreStructure.HighLevelLogic.GUI;
+using IBardCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper;
+using IBardCoreStructure.RemoteCommunication.Actions;
+using IBardCoreStructure.RemoteCommunication.RSync;
 
 namespace ZaldaVia.Actions
 {
@@ -83,9 +83,9 @@ namespace ZaldaVia.Actions
 
 	class DeletePreviousVersionSimpleAction : SimpleRSyncAction
 	{
-		CymeVelCoreStructure.RemoteCommunication.IRemoteFileVersionData _versionData;
+		IBardCoreStructure.RemoteCommunication.IRemoteFileVersionData _versionData;
 
-		public DeletePreviousVersionSimpleAction(CymeVelCoreStructure.RemoteCommunication.IRemoteFileVersionData versionData, 
+		public DeletePreviousVersionSimpleAction(IBardCoreStructure.RemoteCommunication.IRemoteFileVersionData versionData, 
 			IRSyncConnector rsyncConnector, IActionsAbstractFactory actionsFactory)
 			: base(rsyncConnector, actionsFactory)
 		{

@@ -1,7 +1,7 @@
 using System;
-using CymeVelCoreStructure.CrashRecovery;
-using CymeVelCoreStructure.FunctionalSubsystems.TransferTasksManagement;
-using CymeVelRemoteActions.TransferTasksResore;
+using IBardCoreStructure.CrashRecovery;
+using IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement;
+using IBardRemoteActions.TransferTasksResore;
 using Utils;
 
 namespace ZaldaVia.AgentFacadeHelpers

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
-using CymeVelCoreStructure.FunctionalSubsystems.CachedFileSystem;
-using CymeVelCoreStructure.HighLevelLogic;
-using CymeVelCoreStructure.RemoteCommunication;
-using CymeVelCoreStructure.RemoteCommunication.Actions;
-using CymeVelCoreStructure.RemoteCommunication.Actions.Share;
-using CymeVelCoreStructure.RemoteCommunication.RSync;
+using IBardCoreStructure.FunctionalSubsystems.CachedFileSystem;
+using IBardCoreStructure.HighLevelLogic;
+using IBardCoreStructure.RemoteCommunication;
+using IBardCoreStructure.RemoteCommunication.Actions;
+using IBardCoreStructure.RemoteCommunication.Actions.Share;
+using IBardCoreStructure.RemoteCommunication.RSync;
 
 namespace ZaldaVia
 {
@@ -110,7 +110,7 @@ namespace ZaldaVia
 
 			foreach (ISharingPrivileges f in gotFromWeb)
 			{
-				result.Add(new CymeVelCore.Communication.WebServices.Wrappers.CymeVelFileWrapper.Privileges(f.UserLogin, f.ReadPrivilege, f.WritePrivilege));
+				result.Add(new IBardCore.Communication.WebServices.Wrappers.IBardFileWrapper.Privileges(f.UserLogin, f.ReadPrivilege, f.WritePrivilege));
 			}
 
 			return result;
@@ -121,7 +121,7 @@ namespace ZaldaVia
 			get { return _element; }
 		}
 
-		public CymeVelCommon.Paths.CymeVelVisualRemotePath RemotePath
+		public IBardCommon.Paths.IBardVisualRemotePath RemotePath
 		{
 			get { return _handle.GetRemotePath(); }
 		}

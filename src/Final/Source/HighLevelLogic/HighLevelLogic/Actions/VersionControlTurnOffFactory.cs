@@ -1,8 +1,14 @@
 using IBardCoreStructure.RemoteCommunication.Actions;
+using IBardCoreStructure.RemoteCommunication.RSync;
 
 internal sealed class VersionControlTurnOffFactory : SingleActionBase
 {
-    protected override IRemoteAction CreateAction( long actionId )
+    public VersionControlTurnOffFactory( IRSyncConnector rsyncConnector, IActionsAbstractFactory actionsFactory )
+        : base( rsyncConnector, actionsFactory )
+    {
+    }
+
+    protected override IRemoteAction CreateRemoteAction( long actionId )
     {
         IActionsAbstractFactory factory = GetActionsFactory();
         return factory.CreateTurnOffVersionCtrlAction( actionId );

@@ -2,6 +2,11 @@ using IBardCommon.Paths;
 
 internal sealed class FolderNode : RemoteNodeBase
 {
+    public FolderNode( IBardVisualRemotePath remotePath )
+        : base( remotePath )
+    {
+    }
+
     public override bool IsEquivalentTo( IVisualRemoteSession other )
     {
         return other.AcceptsFolder( this );

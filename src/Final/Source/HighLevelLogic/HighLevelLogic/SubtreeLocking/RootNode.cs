@@ -2,6 +2,11 @@ using IBardCommon.Paths;
 
 internal sealed class RootNode : ReferenceCountedNode
 {
+    public RootNode( IBardVisualRemotePath remotePath )
+        : base( remotePath )
+    {
+    }
+
     public override bool IsEquivalentTo( IVisualRemoteSession other )
     {
         return other.AcceptsSnapshot( this );

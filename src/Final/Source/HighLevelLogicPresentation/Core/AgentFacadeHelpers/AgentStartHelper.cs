@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using Utils;
 using com = IBardCommon.Paths;
 using err = IBardCoreStructure.HighLevelLogic.Exceptions;
-using hot = Utils.HotTesting;
 using act = IBardRemoteActions;
 using cfs = IBardCoreStructure.FunctionalSubsystems;
 

@@ -1,0 +1,8 @@
+using System;
+
+internal sealed partial class SynchronizedNode
+{
+    public class ChangedEventArgs : EventArgs
+    {
+    }
+}

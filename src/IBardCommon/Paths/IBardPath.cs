@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCommon.Paths
+{
+    public abstract class IBardPath
+    {
+        public string FullPath { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCommon.Paths
+{
+    public class PathTooLongException : Exception
+    {
+    }
+}

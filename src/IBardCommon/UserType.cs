@@ -1,0 +1,11 @@
+using System;
+
+namespace IBardCommon
+{
+    public enum UserType
+    {
+        Individual,
+        Corporate,
+        Partner,
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCore.Communication.WebServices
+{
+    public class Consumer
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCore.Communication.WebServices.Exceptions
+{
+    public class SessionForciblyClosedException : Exception
+    {
+    }
+}

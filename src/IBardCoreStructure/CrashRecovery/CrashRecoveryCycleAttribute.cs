@@ -1,0 +1,10 @@
+using System;
+
+namespace IBardCoreStructure.CrashRecovery
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class CrashRecoveryCycleAttribute : Attribute
+    {
+        public CrashRecoveryCycleType RecoveryCycleTypes { get; set; }
+    }
+}

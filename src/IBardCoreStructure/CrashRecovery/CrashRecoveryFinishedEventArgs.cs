@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.CrashRecovery
+{
+    public class CrashRecoveryFinishedEventArgs : EventArgs
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.CrashRecovery
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class ExclusiveCrashRecoveryAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.CrashRecovery
+{
+    public interface ICrashRecoveryInfo
+    {
+        BehaviourAfterRecovery Recover(ICrashRecoveryInfoHandle crashRecoveryHandle);
+    }
+}

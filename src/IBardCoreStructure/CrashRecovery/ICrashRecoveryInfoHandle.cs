@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.CrashRecovery
+{
+    public interface ICrashRecoveryInfoHandle
+    {
+        void Remove();
+    }
+}

@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem
+{
+    public delegate void CacheChangedCallback(ICollection<ICacheChangeDescription> changes);
+}

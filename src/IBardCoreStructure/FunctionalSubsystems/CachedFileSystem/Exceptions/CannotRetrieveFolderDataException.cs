@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem.Exceptions
+{
+    public class CannotRetrieveFolderDataException : Exception
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem.Exceptions
+{
+    public class FileSystemElementIsNotFile : Exception
+    {
+        public FileSystemElementIsNotFile(ulong internalId) { }
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem
+{
+    public interface IFile : IFileSystemElement
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem
+{
+    public interface IFileSystemHandleReference
+    {
+        uint WindowComponent { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem
+{
+    public enum ListenerWakeupFrequency
+    {
+        InteractiveResponse,
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem
+{
+    public enum SpecialFileType
+    {
+        SyncRoot,
+        TwoWaySync,
+    }
+}

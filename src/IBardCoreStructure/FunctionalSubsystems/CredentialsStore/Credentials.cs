@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.CredentialsStore
+{
+    public abstract class Credentials
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.Crypt
+{
+    public enum EncryptionType
+    {
+        None,
+        NONE,
+        UseProfileSettings,
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.Crypt
+{
+    public abstract class StreamDecoratorProvider
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.DatabaseBackup
+{
+    public enum AuthenticationType
+    {
+        SqlServerAuthentication,
+    }
+}

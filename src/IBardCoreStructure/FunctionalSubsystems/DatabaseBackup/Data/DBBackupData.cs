@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.DatabaseBackup.Data
+{
+    public class DBBackupData
+    {
+    }
+}

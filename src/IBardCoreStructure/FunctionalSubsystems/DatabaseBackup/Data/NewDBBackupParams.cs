@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.DatabaseBackup.Data
+{
+    public class NewDBBackupParams
+    {
+        public string ServerName { get; set; }
+    }
+}

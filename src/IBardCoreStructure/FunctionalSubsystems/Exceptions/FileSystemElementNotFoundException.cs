@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.Exceptions
+{
+    public class FileSystemElementNotFoundException : Exception
+    {
+    }
+}

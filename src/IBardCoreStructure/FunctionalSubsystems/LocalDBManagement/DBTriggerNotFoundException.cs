@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
+{
+    public class DBTriggerNotFoundException : Exception
+    {
+    }
+}

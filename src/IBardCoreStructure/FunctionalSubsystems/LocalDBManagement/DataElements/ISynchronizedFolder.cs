@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement.DataElements
+{
+    public interface ISynchronizedFolder : ISynchronizedElement
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
+{
+    public interface IRemoteElement
+    {
+        DateTime ModificationDate { get; }
+        LastTransferStatus LastTransferStatus { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
+{
+    public enum LastTransferStatus
+    {
+        Cancelled,
+    }
+}

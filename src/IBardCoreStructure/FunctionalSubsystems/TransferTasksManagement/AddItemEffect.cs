@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
+{
+    public enum AddItemEffect
+    {
+        ShareItem,
+    }
+}

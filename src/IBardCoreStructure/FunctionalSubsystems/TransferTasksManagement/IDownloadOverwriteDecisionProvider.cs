@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
+{
+    public interface IDownloadOverwriteDecisionProvider
+    {
+    }
+}

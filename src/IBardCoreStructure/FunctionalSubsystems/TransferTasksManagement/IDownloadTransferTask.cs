@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
+{
+    public interface IDownloadTransferTask : ITransferTask
+    {
+        event EventHandler<SynchronizationLockAcquiredEventArgs> SynchronizationLockAcquired;
+    }
+}

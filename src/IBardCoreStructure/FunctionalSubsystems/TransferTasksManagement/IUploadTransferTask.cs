@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
+{
+    public interface IUploadTransferTask : ITransferTask
+    {
+        ITransferGroup TransferGroup { get; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
+{
+    public enum TransferAction
+    {
+        Upload,
+        Download,
+        DownloadForImmediateUse,
+    }
+}

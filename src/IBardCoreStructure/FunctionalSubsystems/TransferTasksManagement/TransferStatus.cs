@@ -1,0 +1,10 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
+{
+    public enum TransferStatus
+    {
+        Completed,
+        Failed,
+    }
+}

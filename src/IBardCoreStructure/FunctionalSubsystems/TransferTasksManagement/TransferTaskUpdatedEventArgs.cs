@@ -1,0 +1,10 @@
+using System;
+using TaskScheduler;
+
+namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
+{
+    public class TransferTaskUpdatedEventArgs : EventArgs
+    {
+        public ITransferTask Task { get; set; }
+    }
+}

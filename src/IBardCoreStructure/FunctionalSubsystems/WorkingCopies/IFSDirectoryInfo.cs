@@ -1,0 +1,11 @@
+using System;
+
+namespace IBardCoreStructure.FunctionalSubsystems.WorkingCopies
+{
+    public interface IFSDirectoryInfo : IFSInfo
+    {
+        string Name { get; }
+        IFSInfo[] GetFiles();
+        IFSDirectoryInfo[] GetDirectories();
+    }
+}

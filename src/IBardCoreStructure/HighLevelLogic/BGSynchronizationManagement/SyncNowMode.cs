@@ -1,0 +1,11 @@
+using IBardCoreStructure.TaskScheduler;
+using System;
+
+namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
+{
+    public enum SyncNowMode
+    {
+        Default,
+        Schedule,
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
+{
+    public enum SynchronizationType
+    {
+        BothWays,
+        Local,
+        LocalSynchronization,
+        FileSystemBackup,
+    }
+}

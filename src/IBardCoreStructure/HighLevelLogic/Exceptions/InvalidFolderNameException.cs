@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.HighLevelLogic.Exceptions
+{
+    public class InvalidFolderNameException : Exception
+    {
+        public InvalidFolderNameException(string name) : base(name) { }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.HighLevelLogic.Exceptions
+{
+    public class NoWritePrivilageException : Exception
+    {
+        public NoWritePrivilageException(string path) : base(path) { }
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.HighLevelLogic.Exceptions
+{
+    public class OverwriteSynchronizedElementsException : Exception
+    {
+    }
+}

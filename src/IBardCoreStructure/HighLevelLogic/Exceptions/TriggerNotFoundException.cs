@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.HighLevelLogic.Exceptions
+{
+    public class TriggerNotFoundException : Exception
+    {
+        public TriggerNotFoundException(Exception inner) { }
+    }
+}

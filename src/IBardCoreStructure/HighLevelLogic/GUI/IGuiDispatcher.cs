@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.HighLevelLogic.GUI
+{
+    public interface IGuiDispatcher
+    {
+        IGui GetGui(GuiProviderContext context);
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace IBardCoreStructure.HighLevelLogic.GUI
+{
+    public enum YesNoDialogResult
+    {
+        Yes,
+        No,
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.HighLevelLogic
+{
+    public interface IExtendedFileStatus
+    {
+        FileSynchronizationStatus SynchronizationStatus { get; }
+    }
+}

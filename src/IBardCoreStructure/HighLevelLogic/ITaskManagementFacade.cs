@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.HighLevelLogic
+{
+    public interface ITaskManagementFacade
+    {
+    }
+}

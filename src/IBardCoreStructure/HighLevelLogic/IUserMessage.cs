@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.HighLevelLogic
+{
+    public interface IUserMessage
+    {
+        bool HasMessage { get; }
+    }
+}

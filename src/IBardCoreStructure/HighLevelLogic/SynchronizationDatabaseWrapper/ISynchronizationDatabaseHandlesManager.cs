@@ -1,0 +1,11 @@
+using IBardCommon.Paths;
+using System;
+
+namespace IBardCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper
+{
+    public interface ISynchronizationDatabaseHandlesManager
+    {
+        IBardLocalPath GetLocalPath(IBardVisualRemotePath remotePath);
+        ISynchronizationDatabaseSubtreeHandle AcquireSubtreeOperationLock(IBardVisualRemotePath remotePath);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.HighLevelLogic
+{
+    public class TasksInProgressChangedEventArgs : EventArgs
+    {
+        public TasksInProgressChangedEventArgs(int tasksInProgress) { }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace IBardCoreStructure.HighLevelLogic
+{
+    public enum TwoWayStatus
+    {
+        NotTwoWay,
+        OFF,
+        IsRoot,
+        Descendant,
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.RemoteCommunication.Actions.Remove
+{
+    public interface IRemoveAction : IRemoteAction
+    {
+    }
+}

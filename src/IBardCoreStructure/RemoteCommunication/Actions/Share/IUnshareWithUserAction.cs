@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.RemoteCommunication.Actions.Share
+{
+    public interface IUnshareWithUserAction : IRemoteAction
+    {
+        event EventHandler<FileUnsharedWithUserEventArgs> FileUnsharedWithUser;
+    }
+}

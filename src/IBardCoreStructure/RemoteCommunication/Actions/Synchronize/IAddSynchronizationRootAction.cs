@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.RemoteCommunication.Actions.Synchronize
+{
+    public interface IAddSynchronizationRootAction : IRemoteAction
+    {
+    }
+}

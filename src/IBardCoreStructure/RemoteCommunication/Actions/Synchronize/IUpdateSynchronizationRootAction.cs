@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.RemoteCommunication.Actions.Synchronize
+{
+    public interface IUpdateSynchronizationRootAction : IRemoteAction
+    {
+        long RootNodeIdOnServer { get; }
+    }
+}

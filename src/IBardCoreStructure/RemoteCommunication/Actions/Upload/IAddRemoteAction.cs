@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.RemoteCommunication.Actions.Upload
+{
+    public interface IAddRemoteAction : IRemoteAction
+    {
+        event EventHandler<IdAssignedEventArgs> IdAssigned;
+    }
+}

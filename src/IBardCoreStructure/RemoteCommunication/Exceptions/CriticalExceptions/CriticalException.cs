@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.RemoteCommunication.Exceptions.CriticalExceptions
+{
+    public class CriticalException : Exception
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.RemoteCommunication.Exceptions.RSyncExceptions
+{
+    public class FileAccessDeniedException : Exception
+    {
+    }
+}

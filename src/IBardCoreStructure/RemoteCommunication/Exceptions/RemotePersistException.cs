@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.RemoteCommunication.Exceptions
+{
+    public class RemotePersistException : Exception
+    {
+    }
+}

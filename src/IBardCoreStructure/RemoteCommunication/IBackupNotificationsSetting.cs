@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.RemoteCommunication
+{
+    public interface IBackupNotificationsSetting
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace IBardCoreStructure.RemoteCommunication
+{
+    public interface ICachedItem<T>
+    {
+        T Value { get; }
+        void ForceRefresh();
+    }
+}

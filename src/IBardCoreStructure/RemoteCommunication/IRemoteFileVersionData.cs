@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.RemoteCommunication
+{
+    public interface IRemoteFileVersionData
+    {
+        long Id { get; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace IBardCoreStructure.RemoteCommunication
+{
+    public interface IURLs
+    {
+        string AutoLoginURL { get; }
+        string DBScheduleNotEfficientURL { get; }
+    }
+}

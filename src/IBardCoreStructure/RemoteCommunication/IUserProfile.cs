@@ -1,0 +1,10 @@
+using System;
+
+namespace IBardCoreStructure.RemoteCommunication
+{
+    public interface IUserProfile
+    {
+        string Login { get; set; }
+        string Email { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.RemoteCommunication.RSync
+{
+    public interface IRSyncCredentials
+    {
+        string Sid { get; }
+    }
+}

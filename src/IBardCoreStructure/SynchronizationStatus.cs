@@ -1,0 +1,10 @@
+using System;
+
+namespace IBardCoreStructure
+{
+    public enum SynchronizationStatus
+    {
+        Synchronized,
+        OutOfSynchronization,
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace IBardCoreStructure.TaskScheduler
+{
+    public class DBBackupOptions
+    {
+        public DBBackupOptions.DBBackupType Type { get; set; }
+        public enum DBBackupType
+        {
+            Full,
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardCoreStructure.TaskScheduler.Exceptions
+{
+    public class DefaultScheduleAlreadyExistsException : Exception
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.TaskScheduler.Exceptions
+{
+    public class ScheduleNotFoundException : Exception
+    {
+        public ScheduleNotFoundException(Exception inner, long scheduleId) { }
+    }
+}

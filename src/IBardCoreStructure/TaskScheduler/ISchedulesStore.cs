@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.TaskScheduler
+{
+    public interface ISchedulesStore
+    {
+        void Persist(Schedule schedule);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCoreStructure.TaskScheduler
+{
+    public class OnIdleTrigger : Trigger
+    {
+        public int IdleTime { get; set; }
+    }
+}

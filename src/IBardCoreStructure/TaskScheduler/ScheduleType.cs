@@ -1,0 +1,14 @@
+using System;
+
+namespace IBardCoreStructure.TaskScheduler
+{
+    public enum ScheduleType
+    {
+        Undefined,
+        AppBackup,
+        DBBackup,
+        Database,
+        ApplyProfileTask,
+        BackupTask,
+    }
+}

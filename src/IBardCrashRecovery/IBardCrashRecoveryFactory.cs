@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardCrashRecovery
+{
+    public abstract class IBardCrashRecoveryFactory
+    {
+        protected abstract Type SupportedType { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace IBardRemoteActions.TransferTasksResore
+{
+    public class TransferTasksRecoveryFactory
+    {
+        public event EventHandler<DownloadTaskRecoveryInfoInitializedEventArgs> DownloadTaskRecoveryInfoInitialized;
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace IBardRemoteActions.TransferTasksResore
+{
+    public class UpdateTransferTaskRecoveryInfo
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using IBardCoreStructure.FunctionalSubsystems.Crypt;
+using System;
+
+namespace MiddleLayerSubsystems.Crypt
+{
+    public class AESRsyncCryptoDecoratorProvider : StreamDecoratorProvider
+    {
+        public AESRsyncCryptoDecoratorProvider(string keyNotFoundMessage, CryptingProperties cryptingProperties) { }
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace MiddleLayerSubsystems
+{
+    public class CryptingProperties
+    {
+    }
+}

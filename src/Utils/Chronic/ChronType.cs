@@ -1,0 +1,10 @@
+using System;
+
+namespace Utils.Chronic
+{
+    public enum ChronType
+    {
+        None,
+        UTCBased,
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Utils.Helpers
+{
+    public static class WindowsPrincipalHelper
+    {
+        public static bool IsSystem { get; set; }
+        public static string Name { get; set; }
+    }
+}

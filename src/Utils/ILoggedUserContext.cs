@@ -1,0 +1,9 @@
+using System;
+
+namespace Utils
+{
+    public interface ILoggedUserContext
+    {
+        string ProfileDirPath { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Utils
+{
+    public sealed class ThreadSafeDisposeController
+    {
+        public bool CheckFirstTime() { throw new NotImplementedException(); }
+    }
+}

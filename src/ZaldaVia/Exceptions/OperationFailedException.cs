@@ -1,0 +1,9 @@
+using System;
+
+namespace ZaldaVia.Exceptions
+{
+    public class OperationFailedException : Exception
+    {
+        public OperationFailedException(string message, Exception inner) : base(message) { }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace ZaldaVia.RecoveryInfo
+{
+    [Serializable]
+    public class MoveInIBardRecoveryInfo
+    {
+    }
+}

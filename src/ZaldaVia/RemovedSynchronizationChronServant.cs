@@ -1,0 +1,8 @@
+using System;
+
+namespace ZaldaVia
+{
+    public class RemovedSynchronizationChronServant
+    {
+    }
+}

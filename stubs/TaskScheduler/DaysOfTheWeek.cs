@@ -1,0 +1,9 @@
+using System;
+
+namespace TaskScheduler
+{
+    [Flags]
+    public enum DaysOfTheWeek
+    {
+    }
+}

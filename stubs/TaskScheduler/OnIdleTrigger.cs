@@ -1,0 +1,9 @@
+using System;
+
+namespace TaskScheduler
+{
+    public class OnIdleTrigger : Trigger
+    {
+        public OnIdleTrigger() { }
+    }
+}

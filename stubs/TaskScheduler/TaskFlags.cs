@@ -1,0 +1,10 @@
+using System;
+
+namespace TaskScheduler
+{
+    [Flags]
+    public enum TaskFlags
+    {
+        RunOnlyIfLoggedOn,
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace TaskScheduler
+{
+    public class WeeklyTrigger : Trigger
+    {
+        public WeeklyTrigger(short hour, short minutes, DaysOfTheWeek daysOfTheWeek, short weeksInterval) { }
+    }
+}

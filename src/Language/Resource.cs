@@ -51,5 +51,7 @@ namespace Language
         public static string URL_AutoLogin { get; set; }
         public static string URL_DBScheduleNotEfficient { get; set; }
         public static string VD_WriteOperationDenied { get; set; }
+        public static string UOD_OverwriteQuestion { get { return "{0} already exists. Overwrite it?"; } }
+        public static string UOD_ChangeNameQuestion { get { return "Keep both, uploading under a new name instead of {0}?"; } }
     }
 }

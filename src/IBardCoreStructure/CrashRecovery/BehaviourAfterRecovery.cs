@@ -5,7 +5,7 @@ namespace IBardCoreStructure.CrashRecovery
     public enum BehaviourAfterRecovery
     {
         RemoveRecoveryInfo,
-        Remove,
+        Remove = RemoveRecoveryInfo,
         CONTINUE,
         CLOSE_SESSION,
     }

@@ -5,12 +5,12 @@ namespace IBardCoreStructure.CrashRecovery
     [Flags]
     public enum CrashRecoveryCycleType
     {
-        CrashRecoveryOnApplicationStart,
-        PeriodicRecovery,
-        TwoPhaseResolveConcurrentPersistedLogic,
-        AfterCrash,
-        SessionInit,
-        UserSearch,
-        AfterUpdate,
+        CrashRecoveryOnApplicationStart = 1,
+        PeriodicRecovery = 2,
+        TwoPhaseResolveConcurrentPersistedLogic = 4,
+        AfterCrash = 8,
+        SessionInit = 16,
+        UserSearch = 32,
+        AfterUpdate = 64,
     }
 }

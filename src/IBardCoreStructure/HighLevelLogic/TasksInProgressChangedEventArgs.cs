@@ -4,6 +4,11 @@ namespace IBardCoreStructure.HighLevelLogic
 {
     public class TasksInProgressChangedEventArgs : EventArgs
     {
-        public TasksInProgressChangedEventArgs(int tasksInProgress) { }
+        public TasksInProgressChangedEventArgs(int tasksInProgress)
+        {
+            TasksInProgress = tasksInProgress;
+        }
+
+        public int TasksInProgress { get; private set; }
     }
 }

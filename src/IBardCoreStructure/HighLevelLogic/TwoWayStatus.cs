@@ -5,7 +5,7 @@ namespace IBardCoreStructure.HighLevelLogic
     public enum TwoWayStatus
     {
         NotTwoWay,
-        OFF,
+        OFF = NotTwoWay,
         IsRoot,
         Descendant,
     }

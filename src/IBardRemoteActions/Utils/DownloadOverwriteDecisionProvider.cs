@@ -1,11 +1,20 @@
 using IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement;
 using IBardCoreStructure.HighLevelLogic.GUI;
-using System;
 
 namespace IBardRemoteActions.Utils
 {
+    /// <summary>
+    /// Asks the user whether a download may overwrite an existing local element.
+    /// </summary>
     public class DownloadOverwriteDecisionProvider : IDownloadOverwriteDecisionProvider
     {
-        public DownloadOverwriteDecisionProvider(IGuiDispatcher guiDispatcher, bool flag) { }
+        private readonly IGuiDispatcher guiDispatcher;
+        private readonly bool overwriteWithoutAsking;
+
+        public DownloadOverwriteDecisionProvider(IGuiDispatcher guiDispatcher, bool overwriteWithoutAsking)
+        {
+            this.guiDispatcher = guiDispatcher;
+            this.overwriteWithoutAsking = overwriteWithoutAsking;
+        }
     }
 }

@@ -4,6 +4,6 @@ namespace ZaldaVia.Exceptions
 {
     public class CriticalOperationFailedException : Exception
     {
-        public CriticalOperationFailedException(string message, Exception inner) : base(message) { }
+        public CriticalOperationFailedException(string message, Exception inner) : base(message, inner) { }
     }
 }

@@ -4,6 +4,6 @@ namespace ZaldaVia.Exceptions
 {
     public class OperationFailedException : Exception
     {
-        public OperationFailedException(string message, Exception inner) : base(message) { }
+        public OperationFailedException(string message, Exception inner) : base(message, inner) { }
     }
 }

@@ -5,7 +5,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.Crypt
     public enum EncryptionType
     {
         None,
-        NONE,
+        NONE = None,
         UseProfileSettings,
     }
 }

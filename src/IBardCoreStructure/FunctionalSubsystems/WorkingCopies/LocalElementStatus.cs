@@ -5,9 +5,9 @@ namespace IBardCoreStructure.FunctionalSubsystems.WorkingCopies
     public enum LocalElementStatus
     {
         NotExists,
-        DeletedOrNonexistent,
+        DeletedOrNonexistent = NotExists,
         File,
         Directory,
-        Folder,
+        Folder = Directory,
     }
 }

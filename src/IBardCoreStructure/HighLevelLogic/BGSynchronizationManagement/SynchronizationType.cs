@@ -5,8 +5,8 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
     public enum SynchronizationType
     {
         BothWays,
+        LocalSynchronization = BothWays,
         Local,
-        LocalSynchronization,
-        FileSystemBackup,
+        FileSystemBackup = Local,
     }
 }

@@ -4,6 +4,6 @@ namespace IBardCoreStructure.HighLevelLogic.Exceptions
 {
     public class TriggerNotFoundException : Exception
     {
-        public TriggerNotFoundException(Exception inner) { }
+        public TriggerNotFoundException(Exception inner) : base(inner.Message, inner) { }
     }
 }

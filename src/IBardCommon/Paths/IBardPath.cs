@@ -2,8 +2,19 @@ using System;
 
 namespace IBardCommon.Paths
 {
+    [Serializable]
     public abstract class IBardPath
     {
-        public string FullPath { get; set; }
+        protected IBardPath(string fullPath)
+        {
+            FullPath = fullPath;
+        }
+
+        public string FullPath { get; private set; }
+
+        public override string ToString()
+        {
+            return FullPath;
+        }
     }
 }

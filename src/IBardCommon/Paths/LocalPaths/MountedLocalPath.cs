@@ -2,8 +2,21 @@ using System;
 
 namespace IBardCommon.Paths.LocalPaths
 {
+    /// <summary>
+    /// A local path on a mounted file system: the form IBardLocalPath.Wrap gives, so that
+    /// parents and combinations of wrapped paths are mounted paths too.
+    /// </summary>
+    [Serializable]
     public class MountedLocalPath : IBardLocalPath
     {
-        public static MountedLocalPath Wrap(string path) { throw new NotImplementedException(); }
+        private MountedLocalPath(string path)
+            : base(path)
+        {
+        }
+
+        public static MountedLocalPath Wrap(string path)
+        {
+            return new MountedLocalPath(path);
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Serialization;
 
 namespace IBardCoreStructure.TaskScheduler
 {
@@ -7,7 +8,8 @@ namespace IBardCoreStructure.TaskScheduler
         Undefined,
         AppBackup,
         DBBackup,
-        Database,
+        [XmlIgnore]
+        Database = DBBackup,
         ApplyProfileTask,
         BackupTask,
     }

@@ -1,3 +1,4 @@
+// Stands in for the Windows Task Scheduler 1.0 library (tasks kept as files in a folder; it launches nothing).
 using System;
 
 namespace TaskScheduler
@@ -5,17 +6,17 @@ namespace TaskScheduler
     [Flags]
     public enum MonthsOfTheYear : short
     {
-        January,
-        February,
-        March,
-        April,
-        May,
-        June,
-        July,
-        August,
-        September,
-        October,
-        November,
-        December,
+        January = 0x1,
+        February = 0x2,
+        March = 0x4,
+        April = 0x8,
+        May = 0x10,
+        June = 0x20,
+        July = 0x40,
+        August = 0x80,
+        September = 0x100,
+        October = 0x200,
+        November = 0x400,
+        December = 0x800,
     }
 }

@@ -1,13 +1,117 @@
+// Stands in for the Windows Task Scheduler 1.0 library (tasks kept as files in a folder; it launches nothing).
 using System;
+using System.Configuration;
+using System.IO;
+using System.Linq;
 
 namespace TaskScheduler
 {
+    /// <summary>
+    /// The scheduler: one file "&lt;name&gt;.job" per task in a folder. The folder is ScheduledTasks.Directory,
+    /// else the app setting "ScheduledTasksDirectory", else ~/.ibard/ScheduledTasks.
+    /// As with the real library, GetTaskNames gives names with ".job", and the other methods take a name with or without it.
+    /// </summary>
     public class ScheduledTasks : IDisposable
     {
-        public Task CreateTask(string name) { throw new NotImplementedException(); }
-        public Task OpenTask(string name) { throw new NotImplementedException(); }
-        public bool DeleteTask(string name) { throw new NotImplementedException(); }
-        public string[] GetTaskNames() { throw new NotImplementedException(); }
-        public void Dispose() { throw new NotImplementedException(); }
+        private const string Extension = ".job";
+        private readonly string _folder;
+        private bool _disposed;
+
+        public ScheduledTasks()
+        {
+            _folder = ResolveFolder();
+        }
+
+        /// <summary>The tasks folder for new ScheduledTasks (tests set it); null means the setting or the default.</summary>
+        public static string Directory { get; set; }
+
+        private static string ResolveFolder()
+        {
+            if (!string.IsNullOrEmpty(Directory))
+            {
+                return Directory;
+            }
+            string setting = ConfigurationManager.AppSettings["ScheduledTasksDirectory"];
+            if (!string.IsNullOrEmpty(setting))
+            {
+                return setting;
+            }
+            string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            return Path.Combine(Path.Combine(home, ".ibard"), "ScheduledTasks");
+        }
+
+        public Task CreateTask(string name)
+        {
+            string taskName = CheckName(name);
+            string path = PathOf(taskName);
+            if (File.Exists(path))
+            {
+                throw new ArgumentException("A task named \"" + taskName + "\" already exists.", "name");
+            }
+            return new Task(taskName, path);
+        }
+
+        public Task OpenTask(string name)
+        {
+            string taskName = CheckName(name);
+            string path = PathOf(taskName);
+            return File.Exists(path) ? Task.Load(taskName, path) : null;
+        }
+
+        public bool DeleteTask(string name)
+        {
+            string path = PathOf(CheckName(name));
+            if (!File.Exists(path))
+            {
+                return false;
+            }
+            File.Delete(path);
+            return true;
+        }
+
+        public string[] GetTaskNames()
+        {
+            CheckNotDisposed();
+            if (!System.IO.Directory.Exists(_folder))
+            {
+                return new string[0];
+            }
+            return System.IO.Directory.GetFiles(_folder, "*" + Extension)
+                .Select(Path.GetFileName)
+                .OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
+                .ToArray();
+        }
+
+        public void Dispose()
+        {
+            _disposed = true;
+        }
+
+        private string CheckName(string name)
+        {
+            CheckNotDisposed();
+            if (name != null && name.EndsWith(Extension, StringComparison.OrdinalIgnoreCase))
+            {
+                name = name.Substring(0, name.Length - Extension.Length);
+            }
+            if (string.IsNullOrEmpty(name) || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.IndexOfAny(new[] { '\\', '/', ':' }) >= 0)
+            {
+                throw new ArgumentException("Not a valid task name: \"" + name + "\".", "name");
+            }
+            return name;
+        }
+
+        private string PathOf(string taskName)
+        {
+            return Path.Combine(_folder, taskName + Extension);
+        }
+
+        private void CheckNotDisposed()
+        {
+            if (_disposed)
+            {
+                throw new ObjectDisposedException("ScheduledTasks");
+            }
+        }
     }
 }

@@ -1,3 +1,4 @@
+// Stands in for the Windows Task Scheduler 1.0 library (tasks kept as files in a folder; it launches nothing).
 using System;
 
 namespace TaskScheduler
@@ -5,6 +6,6 @@ namespace TaskScheduler
     [Flags]
     public enum TaskFlags
     {
-        RunOnlyIfLoggedOn,
+        RunOnlyIfLoggedOn = 0x2000,
     }
 }

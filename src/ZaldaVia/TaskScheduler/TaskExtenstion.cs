@@ -16,7 +16,7 @@ namespace ZaldaVia.TaskScheduler
 			{
 				return null;
 			}
-			Match match = Regex.Match(task.Parameters, @"dbbackup (\d+)");
+			Match match = Regex.Match(task.Parameters, @" -t (\d+)$");
 			if (match.Groups.Count == 2)
 			{
 				long value;

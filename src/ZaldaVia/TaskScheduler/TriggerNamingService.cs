@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using iBardWpfClient.Helpers;
 
 namespace ZaldaVia.TaskScheduler
@@ -9,7 +10,7 @@ namespace ZaldaVia.TaskScheduler
 			private readonly string hash;
 			public TriggerNamingService(string profileHash)
 			{
-				stemNamePattern = string.Format("[{0}].TriggerId_{{0}}_from_{{1}}", AssemblyHelper.ApplicationName, profileHash);
+				stemNamePattern = string.Format("[{0}].TriggerId_", AssemblyHelper.ApplicationName);
 				hash = profileHash;
 			}
 
@@ -17,7 +18,7 @@ namespace ZaldaVia.TaskScheduler
 
 			public string GetTaskName(long triggerId)
 			{
-				return string.Format("[{0}].TriggerId_{1}_from_{{1}}", stemNamePattern, triggerId);
+				return stemNamePattern + triggerId + "_from_" + hash;
 			}
 
 			#endregion
@@ -26,7 +27,7 @@ namespace ZaldaVia.TaskScheduler
 
 			public bool IsMyIBardTask(string taskName)
 			{
-				return taskName.StartsWith(stemNamePattern);
+				return Regex.IsMatch(taskName, "^" + Regex.Escape(stemNamePattern) + @"\d+_from_" + Regex.Escape(hash) + @"(\.job)?$");
 			}
 
 			#endregion

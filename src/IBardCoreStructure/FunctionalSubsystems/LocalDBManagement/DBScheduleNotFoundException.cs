@@ -4,5 +4,13 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
 {
     public class DBScheduleNotFoundException : Exception
     {
+        public DBScheduleNotFoundException()
+        {
+        }
+
+        public DBScheduleNotFoundException(string message)
+            : base(message)
+        {
+        }
     }
 }

@@ -4,5 +4,13 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
 {
     public class DBTriggerNotFoundException : Exception
     {
+        public DBTriggerNotFoundException()
+        {
+        }
+
+        public DBTriggerNotFoundException(string message)
+            : base(message)
+        {
+        }
     }
 }

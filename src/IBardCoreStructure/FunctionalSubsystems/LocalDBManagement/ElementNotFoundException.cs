@@ -4,5 +4,13 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
 {
     public class ElementNotFoundException : Exception
     {
+        public ElementNotFoundException()
+        {
+        }
+
+        public ElementNotFoundException(string message)
+            : base(message)
+        {
+        }
     }
 }

@@ -31,7 +31,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
         ISynchronizationRoot FindParentRootNode(IBardLocalPath localPath);
         ISynchronizationRoot FindParentRootNode(IBardVisualRemotePath remotePath);
         ICollection<ISynchronizationRoot> GetSynchronizationRootChildren(IBardVisualRemotePath remotePath);
-        void AddToSynchronizationAsRoot(IBardLocalPath localPath, IBardVisualRemotePath remotePath, IFSInfo fsInfo, RemoteFileDescription description, bool twoWaySync, LastTransferStatus status, DateTime lastTransfer, long? actualFileSize, long? actualDateModified, int? saveDataPosition, bool useVSS);
+        void AddToSynchronizationAsRoot(IBardLocalPath localPath, IBardVisualRemotePath remotePath, IFSInfo fsInfo, RemoteFileDescription description, bool forceVSS, LastTransferStatus status, DateTime lastTransfer, long? ancestorId, long? scheduleId, int? saveDataPosition, bool twoWaySync);
         void RemoveFromSynchronization(IBardLocalPath localPath, IDatabaseLock dbLock);
         void RemoveFromSynchronization(IBardVisualRemotePath remotePath);
         void TurnOnSynchronizationOnIgnoredElement(IBardLocalPath localPath, IBardVisualRemotePath remotePath, LastTransferStatus status, DateTime lastTransfer);

@@ -10,10 +10,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
-using System.Xml;
 
 namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
 {
@@ -26,8 +24,6 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
     public class SynchronizationDatabase : ISynchronizationDatabase
     {
         public const string FileName = "SynchronizationDatabase.dat";
-
-        private static readonly Type[] TriggerTypes = { typeof(DailyTrigger), typeof(WeeklyTrigger), typeof(MonthlyTrigger), typeof(OnIdleTrigger) };
 
         private readonly object sync = new object();
         private readonly string filePath;
@@ -604,9 +600,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
         {
             lock (sync)
             {
-                return state.LegacySchedules
-                    .Select(s => new BaseScheduleData { ProfileId = s.ProfileId, UserFriendlyName = s.Name, Hours = s.Hours, Days = s.Days })
-                    .ToList();
+                return state.LegacySchedules.Select(s => (BaseScheduleData)s.Clone()).ToList();
             }
         }
 
@@ -622,8 +616,9 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
         private void AddDefaultSchedules()
         {
             AddDefaultSchedule(ScheduleType.AppBackup, "Default application backup schedule", new TimeSpan(1, 0, 0));
-            AddDefaultSchedule(ScheduleType.DBBackup, "Default database backup schedule", new TimeSpan(2, 0, 0));
-            AddDefaultSchedule(ScheduleType.Database, "Default database schedule", new TimeSpan(3, 0, 0));
+            Schedule dbBackup = Schedule.GetDefaultDBSchedule();
+            dbBackup.Name = "Default database backup schedule";
+            StoreSchedule(dbBackup, true);
             AddDefaultSchedule(ScheduleType.ApplyProfileTask, "Default profile schedule", new TimeSpan(4, 0, 0));
             AddDefaultSchedule(ScheduleType.BackupTask, "Default backup schedule", new TimeSpan(22, 0, 0));
         }
@@ -687,29 +682,28 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
             return schedule;
         }
 
-        // The schedule model is kept as DataContract XML: every trigger kind with all its settings, and a copy on every read.
+        // Schedules are kept as copies: what callers hold never changes what is stored.
         private static void WriteSchedule(ScheduleRecord record, Schedule schedule)
         {
             record.Name = schedule.Name;
             record.Type = schedule.Type;
             record.TriggerIds = schedule.Triggers.Select(t => t.Id.Value).ToList();
-            using (var writer = new StringWriter())
-            {
-                using (var xml = XmlWriter.Create(writer))
-                {
-                    new DataContractSerializer(typeof(Schedule), TriggerTypes).WriteObject(xml, schedule);
-                }
-                record.Xml = writer.ToString();
-            }
+            record.Schedule = Copy(schedule);
         }
 
         private static Schedule ReadSchedule(ScheduleRecord record)
         {
-            using (var reader = XmlReader.Create(new StringReader(record.Xml)))
+            return Copy(record.Schedule);
+        }
+
+        private static T Copy<T>(T value)
+        {
+            using (var stream = new MemoryStream())
             {
-                var schedule = (Schedule)new DataContractSerializer(typeof(Schedule), TriggerTypes).ReadObject(reader);
-                schedule.Triggers = schedule.Triggers != null ? new List<Trigger>(schedule.Triggers) : new List<Trigger>();
-                return schedule;
+                var formatter = new BinaryFormatter();
+                formatter.Serialize(stream, value);
+                stream.Position = 0;
+                return (T)formatter.Deserialize(stream);
             }
         }
 
@@ -978,7 +972,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
             public List<RootRecord> Roots = new List<RootRecord>();
             public List<ElementRecord> Elements = new List<ElementRecord>();
             public List<ScheduleRecord> Schedules = new List<ScheduleRecord>();
-            public List<LegacyScheduleRecord> LegacySchedules = new List<LegacyScheduleRecord>();
+            public List<BaseScheduleData> LegacySchedules = new List<BaseScheduleData>();
             public long NextScheduleId = 1;
             public long NextTriggerId = 1;
         }
@@ -1019,16 +1013,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
             public ScheduleType Type;
             public bool IsDefault;
             public List<long> TriggerIds = new List<long>();
-            public string Xml;
-        }
-
-        [Serializable]
-        private sealed class LegacyScheduleRecord
-        {
-            public long ProfileId;
-            public string Name;
-            public int Hours;
-            public int Days;
+            public Schedule Schedule;
         }
 
         #endregion

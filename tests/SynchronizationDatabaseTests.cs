@@ -61,6 +61,8 @@ namespace IBard.Core.Tests
                 AddRoot(db, L(), R("/Backup/source"), 7, true);
                 db.UpdateCredentialsId(db.GetRootNode(L()), 3, null);
                 db.RemoveFromSynchronization(L("docs", "sub"), null);
+                File.WriteAllText(L("new.txt").FullPath, "new");
+                db.TurnOnSynchronizationOnIgnoredElement(L("new.txt"), R("/Backup/source/new.txt"), LastTransferStatus.Cancelled, new DateTime(2020, 1, 2));
             }
 
             using (var db = new SynchronizationDatabase(profile))
@@ -78,6 +80,7 @@ namespace IBard.Core.Tests
                 Assert.True(db.FileExistsInDatabase(L("a.txt")));
                 Assert.True(db.FolderExistsInDatabase(R("/Backup/source/docs")));
                 Assert.Equal(L("docs", "b.txt"), db.GetLocalPath(R("/Backup/source/docs/b.txt")));
+                Assert.Equal(new DateTime(2020, 1, 2), db.GetElementData(L("new.txt")).ModificationDate);
                 Assert.True(db.IsIgnored(L("docs", "sub")));
                 Assert.False(db.IsSynchronized(L("docs", "sub", "c.txt")));
             }

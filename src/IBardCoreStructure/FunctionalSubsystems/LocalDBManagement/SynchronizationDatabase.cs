@@ -213,6 +213,11 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
             }
         }
 
+        /// <summary>
+        /// Records the element as synchronized to remotePath, with lastTransfer as the local modification date
+        /// it was transferred with: an ignored element comes back, a known one is updated, and an element a
+        /// root holds but that is not recorded yet (a new file) is added.
+        /// </summary>
         public void TurnOnSynchronizationOnIgnoredElement(IBardLocalPath localPath, IBardVisualRemotePath remotePath, LastTransferStatus status, DateTime lastTransfer)
         {
             lock (sync)
@@ -220,7 +225,12 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
                 ElementRecord element = FindElement(localPath);
                 if (element == null)
                 {
-                    throw new ElementNotFoundException("Not in the database: " + localPath);
+                    if (!state.Roots.Any(r => IsSameOrBelow(IBardLocalPath.Wrap(r.LocalPath), localPath)))
+                    {
+                        throw new ElementNotFoundException("No synchronization root holds " + localPath);
+                    }
+                    element = new ElementRecord { LocalPath = localPath.FullPath, IsFolder = Directory.Exists(localPath.FullPath) };
+                    state.Elements.Add(element);
                 }
                 element.Ignored = false;
                 element.RemotePath = remotePath.FullPath;

@@ -1,9 +1,13 @@
-using System;
+using System.IO;
 
 namespace Utils
 {
     public static class FileUtils
     {
-        public static void CreateDirectoryIfNotExists(string path) { throw new NotImplementedException(); }
+        public static void CreateDirectoryIfNotExists(string path)
+        {
+            if (!Directory.Exists(path))
+                Directory.CreateDirectory(path);
+        }
     }
 }

@@ -4,6 +4,14 @@ namespace Utils
 {
     public static class MemoryUtils
     {
-        public static void ReleaseCurrProcWorkingSet() { throw new NotImplementedException(); }
+        /// <summary>
+        /// Gives memory back after periodic work; portable form: a full garbage collection
+        /// (Windows would also trim the working set with SetProcessWorkingSetSize)
+        /// </summary>
+        public static void ReleaseCurrProcWorkingSet()
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
     }
 }

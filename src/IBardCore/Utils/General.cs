@@ -5,6 +5,13 @@ namespace IBardCore.Utils
 {
     public static class General
     {
-        public static IDisposable ProcessingBarGuiKeeper(IGui gui) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Keeps the GUI's processing bar for the scope of a long call. IGui offers no processing bar
+        /// (its calls are messages and dialogs), so the keeper shows and hides nothing.
+        /// </summary>
+        public static IDisposable ProcessingBarGuiKeeper(IGui gui)
+        {
+            return new ResourceKeeper(() => { }, () => { });
+        }
     }
 }

@@ -31,7 +31,8 @@ namespace ZaldaVia.UserActionsFacadeHelpers
         {
             ThreadPool.QueueUserWorkItem(t =>
                                              {
-                                                 Thread.CurrentThread.Name = "Subworker";
+                                                 if (Thread.CurrentThread.Name == null) // a pool thread keeps the name of its first work item
+                                                     Thread.CurrentThread.Name = "Subworker";
                                                  bool operationInProgress;
                                                  DateTime now;
                                                  lock (_pauseOperationLock)

@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+using ZaldaVia.HotTests;
+
+namespace IBard.Core.Tests
+{
+    public class HotTestHelperTests
+    {
+        [Fact]
+        public void FileHierarchy_GeneratesATreeThatGetHierarchyLists()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "IBardHierarchy_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            try
+            {
+                // 3 levels counting the root: 2 folders under the root, 2 under each of them; 1 file of 10 bytes in each folder
+                FileHierarchy.GenerateHierarchy(root, 3, new BinaryTreeDynamic(2, 1, 10));
+
+                var files = FileHierarchy.GetHierarchy(root, true, false);
+                var directories = FileHierarchy.GetHierarchy(root, false, true);
+                Assert.Equal(6, files.Count);
+                Assert.All(files, f => Assert.Equal(10, new FileInfo(f).Length));
+                Assert.Equal(7, directories.Count);
+                Assert.Equal(root, directories[0]);
+                Assert.Equal(6, directories.Count(d => Directory.GetFiles(d).Length == 1));
+                Assert.Equal(2, Directory.GetDirectories(root).Length);
+
+                Assert.Throws<IOException>(() => FileHierarchy.GenerateHierarchy(Path.Combine(root, "missing"), 2, new BinaryTreeDynamic(1, 1, 1)));
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void DiscreteDistribution_RejectsNegativeProbabilitiesAndSumsOtherThanOne()
+        {
+            Assert.Throws<ArgumentException>(() => new DiscreteDistribution(new[] { -0.5, 1.5 }));
+            Assert.Throws<ArgumentException>(() => new DiscreteDistribution(new[] { 0.3, 0.3 }));
+        }
+    }
+}

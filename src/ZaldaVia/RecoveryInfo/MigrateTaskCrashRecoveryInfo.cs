@@ -1,13 +1,64 @@
+using System;
+using System.Linq;
+using IBardCommon.Paths;
 using IBardCoreStructure.CrashRecovery;
 using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
-using System;
+using IBardCoreStructure.RemoteCommunication.Exceptions;
+using Utils;
+using ZaldaVia.TaskScheduler;
 
 namespace ZaldaVia.RecoveryInfo
 {
+    /// <summary>
+    /// Guards moving a backup task to a schedule with the task's migration on the server (ScheduleFacade.SetScheduleForTaskWithMigration):
+    /// the recovery does it again for the root of the same local path, if it is still a root, and records the root's new id.
+    /// </summary>
     [Serializable]
-    public class MigrateTaskCrashRecoveryInfo : ICrashRecoveryInfo
+    [ExclusiveCrashRecovery]
+    [CrashRecoveryCycle(RecoveryCycleTypes = CrashRecoveryCycleType.CrashRecoveryOnApplicationStart | CrashRecoveryCycleType.AfterCrash | CrashRecoveryCycleType.PeriodicRecovery)]
+    public class MigrateTaskCrashRecoveryInfo : IBardConfigurableRecoveryInfo
     {
-        public MigrateTaskCrashRecoveryInfo(ISynchronizationRoot root, long scheduleId) { }
-        public BehaviourAfterRecovery Recover(ICrashRecoveryInfoHandle crashRecoveryHandle) { throw new NotImplementedException(); }
+        private readonly IBardLocalPath _rootLocalPath;
+        private readonly long _scheduleId;
+
+        public MigrateTaskCrashRecoveryInfo(ISynchronizationRoot root, long scheduleId)
+        {
+            _rootLocalPath = root.LocalPath;
+            _scheduleId = scheduleId;
+        }
+
+        public override BehaviourAfterRecovery Recover(ICrashRecoveryInfoHandle crashRecoveryHandle)
+        {
+            ISynchronizationDatabase database = Configuration.SynchronizationDatabase;
+            ISynchronizationRoot root = database.GetRootElements().FirstOrDefault(r => r.LocalPath == _rootLocalPath);
+            if (root == null)
+            {
+                return BehaviourAfterRecovery.RemoveRecoveryInfo;
+            }
+            ScheduleFacade scheduleFacade = Configuration.SchedulesFacade as ScheduleFacade;
+            if (scheduleFacade == null)
+            {
+                Logger.WriteText(_loggedUserContext, "Cannot migrate the task " + _rootLocalPath + ": no schedule facade");
+                return BehaviourAfterRecovery.CONTINUE;
+            }
+            try
+            {
+                long newRootId = scheduleFacade.SetScheduleForTaskWithMigration(root, _scheduleId, false);
+                using (IDatabaseLock dbLock = database.GetDatabaseWriteLock(true))
+                {
+                    database.UpdateTaskDatabaseID(root, newRootId, dbLock);
+                }
+            }
+            catch (ConnectionLostException)
+            {
+                return BehaviourAfterRecovery.CLOSE_SESSION;
+            }
+            return BehaviourAfterRecovery.RemoveRecoveryInfo;
+        }
+
+        public override string ToString()
+        {
+            return string.Format("Migrate the task {0} to the schedule {1}", _rootLocalPath, _scheduleId);
+        }
     }
 }

@@ -51,6 +51,8 @@ namespace Language
         public static string UAF_TransferIdAlreadyUsed { get { return "The transfer id is already used."; } }
         public static string UAF_TransferIdNotFound { get { return "The transfer id was not found."; } }
         public static string UAF_WrongCopyTarget { get { return "The target is not a folder."; } }
+        public static string UOD_ChangeNameQuestion { get { return "Keep both, uploading under a new name instead of {0}?"; } }
+        public static string UOD_OverwriteQuestion { get { return "{0} already exists. Overwrite it?"; } }
         /// <summary>Fallback when the service gives no auto-login address; the hash is appended (placeholder domain)</summary>
         public static string URL_AutoLogin { get { return "https://ibard.example/autologin?hash="; } }
         /// <summary>Fallback when the service gives no address (placeholder domain)</summary>

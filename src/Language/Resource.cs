@@ -57,8 +57,6 @@ namespace Language
         public static string URL_AutoLogin { get { return "https://ibard.example/autologin?hash="; } }
         /// <summary>Fallback when the service gives no address (placeholder domain)</summary>
         public static string URL_DBScheduleNotEfficient { get { return "https://ibard.example/help/database-backup#schedule"; } }
-        public static string UOD_ChangeNameQuestion { get { return "Keep both, uploading under a new name instead of {0}?"; } }
-        public static string UOD_OverwriteQuestion { get { return "{0} already exists. Overwrite it?"; } }
         public static string VD_WriteOperationDenied { get { return "Virtual folders cannot be written to."; } }
     }
 }

@@ -4,8 +4,15 @@ namespace IBardCoreStructure.Configuration
 {
     public class Features
     {
-        public bool TwowaySyncAvailable { get; set; }
-        public bool BackupAvailable { get; set; }
-        public bool NetworkLocationAvailable { get; set; }
+        public Features(bool backupAvailable, bool twowaySyncAvailable, bool networkLocationAvailable)
+        {
+            BackupAvailable = backupAvailable;
+            TwowaySyncAvailable = twowaySyncAvailable;
+            NetworkLocationAvailable = networkLocationAvailable;
+        }
+
+        public bool TwowaySyncAvailable { get; private set; }
+        public bool BackupAvailable { get; private set; }
+        public bool NetworkLocationAvailable { get; private set; }
     }
 }

@@ -11,6 +11,8 @@ namespace IBardCoreStructure.RemoteCommunication
     public interface IRemoteDataProvider
     {
         IRemoteFileData GetFile(long fileId);
+        ICollection<IRemoteFileData> GetChildren(long folderId);
+        ICollection<IRemoteFileData> GetRootChildren();
         IBardVisualRemotePath GetFileRemotePath(long fileId);
         IRemoteFileData GetSpecialFolder(SpecialFileType specialFileType, string parameter);
         IEnumerable<IRemoteFileData> FindFilesIncluding(long[] folderIds, string query);

@@ -1,3 +1,5 @@
+using IBardCoreStructure.FunctionalSubsystems.CachedFileSystem;
+using IBardCoreStructure.FunctionalSubsystems.Crypt;
 using System;
 
 namespace IBardCoreStructure.RemoteCommunication
@@ -9,5 +11,17 @@ namespace IBardCoreStructure.RemoteCommunication
         long ParentId { get; }
         bool IsParentSpecified { get; }
         bool IsSynchronized { get; }
+        bool IsFolder { get; }
+        long Size { get; }
+        DateTime CreationTime { get; }
+        DateTime LastWriteTime { get; }
+        string Owner { get; }
+        long Revision { get; }
+        EncryptionType Encryption { get; }
+        bool IsVersioned { get; }
+        bool IsShared { get; }
+        bool IsDamaged { get; }
+        bool HasWritePrivilege { get; }
+        SpecialFileType? FileType { get; }
     }
 }

@@ -5,5 +5,8 @@ namespace IBardCoreStructure.RemoteCommunication
     public interface IRemoteFileVersionData
     {
         long Id { get; }
+        DateTime CreationTime { get; }
+        DateTime LastWriteTime { get; }
+        long Size { get; }
     }
 }

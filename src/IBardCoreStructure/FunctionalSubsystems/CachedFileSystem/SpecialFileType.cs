@@ -6,5 +6,6 @@ namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem
     {
         SyncRoot,
         TwoWaySync,
+        DatabaseBackups,
     }
 }

@@ -2,6 +2,7 @@ using IBardCoreStructure.FunctionalSubsystems.CachedFileSystem;
 using IBardCoreStructure.FunctionalSubsystems.CredentialsStore;
 using IBardCoreStructure.FunctionalSubsystems.Crypt;
 using System;
+using System.IO;
 
 namespace IBardCoreStructure.RemoteCommunication.RSync
 {
@@ -12,5 +13,7 @@ namespace IBardCoreStructure.RemoteCommunication.RSync
         IRemoteActionSession CreateSingleActionSession();
         IRemoteActionSession CreateNoTimeoutSingleActionSession();
         IGetFileChunkRSyncSession CreateDefaultGetFileChunkRSyncSession(IFileSystemHandle handle, uint transferId, IStreamDecoratorProviderFactory streamDecoratorProviderFactory);
+        IRemoteFileData UploadFileContent(long parentId, string name, Stream content, EncryptionType encryption, DateTime lastWriteTime);
+        Stream DownloadFileContent(long fileId, long? versionId);
     }
 }

@@ -1,10 +1,12 @@
 using IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement;
 using IBardCoreStructure.HighLevelLogic.GUI;
+using Language;
 
 namespace IBardRemoteActions.Utils
 {
     /// <summary>
-    /// Asks the user whether a download may overwrite an existing local element.
+    /// Asks the user whether a download may overwrite an existing local element
+    /// (or overwrites without asking when constructed so).
     /// </summary>
     public class DownloadOverwriteDecisionProvider : IDownloadOverwriteDecisionProvider
     {
@@ -15,6 +17,16 @@ namespace IBardRemoteActions.Utils
         {
             this.guiDispatcher = guiDispatcher;
             this.overwriteWithoutAsking = overwriteWithoutAsking;
+        }
+
+        public bool ShouldOverwrite(GuiProviderContext guiCtx, string localPath)
+        {
+            if (overwriteWithoutAsking)
+            {
+                return true;
+            }
+            IGui gui = guiDispatcher.GetGui(guiCtx);
+            return gui.ShowYesNoDialog(string.Format(Resource.UOD_OverwriteQuestion, localPath)) == YesNoDialogResult.Yes;
         }
     }
 }

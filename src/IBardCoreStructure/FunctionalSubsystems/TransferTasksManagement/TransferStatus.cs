@@ -6,5 +6,11 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
     {
         Completed,
         Failed,
+        Waiting,
+        InProgress,
+        /// <summary>
+        /// Not transferred: the queue or the token was cancelled, or the user declined to overwrite the target.
+        /// </summary>
+        Cancelled,
     }
 }

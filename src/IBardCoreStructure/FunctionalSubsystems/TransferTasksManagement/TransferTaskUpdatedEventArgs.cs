@@ -1,5 +1,4 @@
 using System;
-using TaskScheduler;
 
 namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
 {

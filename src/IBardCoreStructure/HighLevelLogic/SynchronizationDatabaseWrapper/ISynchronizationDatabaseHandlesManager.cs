@@ -7,5 +7,6 @@ namespace IBardCoreStructure.HighLevelLogic.SynchronizationDatabaseWrapper
     {
         IBardLocalPath GetLocalPath(IBardVisualRemotePath remotePath);
         ISynchronizationDatabaseSubtreeHandle AcquireSubtreeOperationLock(IBardVisualRemotePath remotePath);
+        IDisposable AcquireDownloadTransferLock(IBardVisualRemotePath remotePath);
     }
 }

@@ -4,5 +4,13 @@ namespace IBardCoreStructure.RemoteCommunication.Exceptions.CryptoExceptions
 {
     public class EncryptionKeyNotFound : Exception
     {
+        public EncryptionKeyNotFound()
+        {
+        }
+
+        public EncryptionKeyNotFound(string message)
+            : base(message)
+        {
+        }
     }
 }

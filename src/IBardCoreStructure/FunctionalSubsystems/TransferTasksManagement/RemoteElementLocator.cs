@@ -1,0 +1,74 @@
+using IBardCommon.Paths;
+using IBardCoreStructure.RemoteCommunication;
+using System;
+using System.Linq;
+
+namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
+{
+    /// <summary>
+    /// Finds remote elements by their visual path, walking the names from the root through the service's listings.
+    /// Names compare as the service compares them: ordinal, ignoring case.
+    /// </summary>
+    public class RemoteElementLocator
+    {
+        private readonly IRemoteDataProvider remoteDataProvider;
+
+        public RemoteElementLocator(IRemoteDataProvider remoteDataProvider)
+        {
+            this.remoteDataProvider = remoteDataProvider;
+        }
+
+        /// <summary>
+        /// The element at the path; null when there is none (the root itself is no element).
+        /// </summary>
+        public IRemoteFileData Find(IBardVisualRemotePath path)
+        {
+            string[] parts = path.FullPath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            IRemoteFileData current = null;
+            foreach (string part in parts)
+            {
+                if (current != null && !current.IsFolder)
+                {
+                    return null;
+                }
+                current = FindChild(current == null ? (long?)null : current.Id, part);
+                if (current == null)
+                {
+                    return null;
+                }
+            }
+            return current;
+        }
+
+        /// <summary>
+        /// The child of that name of a folder (null: of the root); null when there is none.
+        /// </summary>
+        public IRemoteFileData FindChild(long? folderId, string name)
+        {
+            var children = folderId.HasValue ? remoteDataProvider.GetChildren(folderId.Value) : remoteDataProvider.GetRootChildren();
+            return children.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// A name not used in the folder: the name itself, or "name (2).ext", "name (3).ext"...
+        /// </summary>
+        public string GetFreeName(long folderId, string name)
+        {
+            var used = remoteDataProvider.GetChildren(folderId).Select(c => c.Name).ToList();
+            if (!used.Any(u => string.Equals(u, name, StringComparison.OrdinalIgnoreCase)))
+            {
+                return name;
+            }
+            string extension = System.IO.Path.GetExtension(name);
+            string stem = name.Substring(0, name.Length - extension.Length);
+            for (int i = 2; ; i++)
+            {
+                string candidate = string.Format("{0} ({1}){2}", stem, i, extension);
+                if (!used.Any(u => string.Equals(u, candidate, StringComparison.OrdinalIgnoreCase)))
+                {
+                    return candidate;
+                }
+            }
+        }
+    }
+}

@@ -111,8 +111,11 @@ namespace IBard.Core.Tests
         {
             IDownloadTransferTask task = factory.CreateDownloadTask(remotePath, IBardLocalPath.Wrap(localPath),
                 new DownloadOverwriteDecisionProvider(gui, overwriteWithoutAsking), TransferAction.Download, 0, GuiProviderContext.InteractiveGui);
+            int locks = 0;
+            task.SynchronizationLockAcquired += (sender, e) => locks++;
             manager.AddToQueue(task);
             Assert.True(manager.WaitForIdle(Wait));
+            Assert.Equal(1, locks);
             return task;
         }
 
@@ -135,6 +138,7 @@ namespace IBard.Core.Tests
             foreach (string file in Directory.GetFiles(expected, "*", SearchOption.AllDirectories))
             {
                 Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(actual + file.Substring(expected.Length)));
+                Assert.InRange((File.GetLastWriteTimeUtc(actual + file.Substring(expected.Length)) - File.GetLastWriteTimeUtc(file)).Duration(), TimeSpan.Zero, TimeSpan.FromSeconds(1));
             }
         }
 
@@ -224,6 +228,12 @@ namespace IBard.Core.Tests
             gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
             Assert.Equal(TransferStatus.Completed, Download(remoteFile, target).Status);
             Assert.Equal("alpha", File.ReadAllText(target));
+
+            // the remote target exists: the upload decision provider declines, the stored bytes stay
+            File.WriteAllText(Path.Combine(source, "a.txt"), "changed");
+            gui.Gui.YesNoAnswer = YesNoDialogResult.No;
+            Assert.Equal(TransferStatus.Cancelled, Upload(Path.Combine(source, "a.txt"), userFolder).Single().Status);
+            Assert.Equal("alpha", Encoding.UTF8.GetString(StoredBytes(remoteFile)));
 
             MountedLocalPath execution = new CymeVelFilesExecutionManager(Path.Combine(temp, "profile")).PrepareExecutionDownload("a.txt");
             ITransferTask immediate = factory.CreateDownloadTask(remoteFile, execution, new DownloadOverwriteDecisionProvider(gui, false),

@@ -1,6 +1,7 @@
 using IBardCommon.Paths;
 using IBardCoreStructure.FunctionalSubsystems.Crypt;
 using IBardCoreStructure.FunctionalSubsystems.WorkingCopies;
+using IBardCoreStructure.HighLevelLogic.GUI;
 using IBardCoreStructure.RemoteCommunication;
 using IBardCoreStructure.RemoteCommunication.Actions;
 using IBardCoreStructure.RemoteCommunication.Actions.Upload;
@@ -61,6 +62,11 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
         /// </summary>
         public long? RemoteId { get; private set; }
 
+        private GuiProviderContext GuiContext
+        {
+            get { return TransferGroup == null ? GuiProviderContext.InteractiveGui : TransferGroup.GuiContext; }
+        }
+
         protected override bool Transfer()
         {
             if ((token != null && !token.IsValid) || (overwriteProvider != null && overwriteProvider.UserCancelled))
@@ -82,11 +88,15 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
                     RemoteId = existing.Id;
                     return true;
                 }
-                bool overwrite = !isFolder && !existing.IsFolder && overwriteProvider != null
-                    && overwriteProvider.ShouldOverwrite(TransferGroup == null ? default(HighLevelLogic.GUI.GuiProviderContext) : TransferGroup.GuiContext, RemotePath.FullPath);
-                if (!overwrite)
+                if (isFolder != existing.IsFolder)
                 {
-                    if (overwriteProvider == null || !overwriteProvider.ShouldChangeName)
+                    // a folder and a file cannot replace each other: the upload keeps both
+                    name = locator.GetFreeName(parent.Id, name);
+                    RemotePath = remoteParent.Combine(name);
+                }
+                else if (overwriteProvider != null && !overwriteProvider.ShouldOverwrite(GuiContext, RemotePath.FullPath))
+                {
+                    if (!overwriteProvider.ShouldChangeName)
                     {
                         return false;
                     }

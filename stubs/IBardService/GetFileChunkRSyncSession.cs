@@ -1,5 +1,6 @@
 // Stand-in for the IBard service (its web services, Spring API, rsync server and sign-in):
-// a session that reads an element's stored content by chunks (the bytes as stored: encrypted elements stay encrypted).
+// a session that reads an element's stored content by chunks, decrypted through the element's stream decorator.
+using IBardCoreStructure.FunctionalSubsystems.Crypt;
 using IBardCoreStructure.RemoteCommunication.RSync;
 using System;
 using System.IO;
@@ -10,12 +11,14 @@ namespace IBardService
     {
         private readonly IBardServer server;
         private readonly long fileId;
+        private readonly StreamDecoratorProvider decorator;
         private byte[] content;
 
-        public GetFileChunkRSyncSession(IBardServer server, long fileId, uint transferId)
+        public GetFileChunkRSyncSession(IBardServer server, long fileId, uint transferId, StreamDecoratorProvider decorator)
         {
             this.server = server;
             this.fileId = fileId;
+            this.decorator = decorator;
             TransferId = transferId;
         }
 
@@ -32,7 +35,7 @@ namespace IBardService
 
         public void StartTransfer()
         {
-            using (Stream stream = server.ReadContent(fileId, null))
+            using (Stream stream = decorator.Decrypt(server.ReadContent(fileId, null)))
             using (var memory = new MemoryStream())
             {
                 stream.CopyTo(memory);

@@ -47,7 +47,7 @@ namespace IBardService
             {
                 throw new ArgumentException("The element has no id on the server.", "handle");
             }
-            return new GetFileChunkRSyncSession(server, element.DatabaseId.Value, transferId);
+            return new GetFileChunkRSyncSession(server, element.DatabaseId.Value, transferId, streamDecoratorProviderFactory.GetProvider(element.Encryption));
         }
 
         /// <summary>Creates the file, or stores a new content of the existing file of that name (the old one becomes a previous version when versioning is on).</summary>

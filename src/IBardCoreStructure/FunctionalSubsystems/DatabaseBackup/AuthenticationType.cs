@@ -4,6 +4,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.DatabaseBackup
 {
     public enum AuthenticationType
     {
+        WindowsAuthentication,
         SqlServerAuthentication,
     }
 }

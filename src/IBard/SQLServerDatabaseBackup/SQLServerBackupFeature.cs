@@ -180,11 +180,14 @@ namespace IBard.SQLServerDatabaseBackup
                 new SqlServerInstance(task.Server).BackupDatabase(task.DatabaseName, localPath.FullPath);
 
                 IBardVisualRemotePath remoteFolder = GetRemoteRootPath(task);
-                IUploadTransferTask upload = transferTasksFactory.CreateUploadTask(localPath, LocalFSInfo.Read(localPath), remoteFolder, fileName,
-                    TransferAction.Upload, AddItemEffect.CopyItem, null, new RemoteFileDescription(EncryptionType.None, false, false), false,
-                    transferTasksManager.GetUploadToken(), 0, null, DateTime.Now);
-                ITransferSession session = transferTasksManager.ExecuteTaskImmediately(upload);
-                session.WaitForCompletion(Timeout.InfiniteTimeSpan);
+                IUploadTransferTask upload;
+                using (ITransferToken token = transferTasksManager.GetUploadToken())
+                {
+                    upload = transferTasksFactory.CreateUploadTask(localPath, LocalFSInfo.Read(localPath), remoteFolder, fileName,
+                        TransferAction.Upload, AddItemEffect.CopyItem, null, new RemoteFileDescription(EncryptionType.None, false, false), false,
+                        token, 0, null, DateTime.Now);
+                    transferTasksManager.ExecuteTaskImmediately(upload).WaitForCompletion(Timeout.InfiniteTimeSpan);
+                }
                 if (upload.Status != TransferStatus.Completed)
                 {
                     var transferTask = upload as TransferTask;

@@ -18,6 +18,7 @@ using Utils;
 using Xunit;
 using ZaldaVia;
 using ZaldaVia.SynchronizationDatabaseWrapper;
+using ZaldaVia.TaskScheduler;
 
 namespace IBard.Core.Tests
 {
@@ -94,6 +95,16 @@ namespace IBard.Core.Tests
             return Encoding.UTF8.GetString(files[databaseName + ".mdf"]);
         }
 
+        /// <summary>Runs the server task's schedule as its Windows task does: ScheduleFacade.RunTrigger with one of its triggers.</summary>
+        private void RunServerSchedule(SQLServerBackupFeature feature)
+        {
+            long scheduleId = feature.BackupConfiguration.GetServerTask(ServerName).ScheduleId;
+            long triggerId = syncDatabase.GetTriggerIdsForSchedule(scheduleId).First();
+            var naming = new TriggerNamingService("profilehash");
+            var localStore = new WindowsTasksPersistance(syncDatabase, feature, new TriggersConverter(naming), naming, Login, "profilehash");
+            new ScheduleFacade(syncDatabase, localStore, null, null, feature, 10).RunTrigger(triggerId, null, feature);
+        }
+
         [Fact]
         public void WithThePaidPlanTwoDatabasesAreBackedUpAndTheServiceKnowsTheirBackups()
         {
@@ -101,11 +112,10 @@ namespace IBard.Core.Tests
             SQLServerBackupFeature feature = Feature();
             Assert.True(feature.Enabled);
 
-            foreach (string database in new[] { "Sales", "Stock" })
-            {
-                feature.AddNewDatabaseBackupTask(database, Params(), GuiProviderContext.InteractiveGui);
-                feature.SynchronizeNow(ServerName, database, null, GuiProviderContext.InteractiveGui);
-            }
+            feature.AddNewDatabaseBackupTask("Sales", Params(), GuiProviderContext.InteractiveGui);
+            feature.AddNewDatabaseBackupTask("Stock", Params(), GuiProviderContext.InteractiveGui);
+            Assert.Empty(((RemoteDatabaseBackupDetails)remote.GetDatabaseBackupDetails(ServerName, "Sales")).Files); // its root, no backup yet
+            RunServerSchedule(feature);
 
             Assert.Equal("sales rows", BackedUpRows("Sales"));
             Assert.Equal("stock rows", BackedUpRows("Stock"));
@@ -174,7 +184,7 @@ namespace IBard.Core.Tests
             Assert.True(serverTask.AutoAddDBs);
 
             AddDatabase("Orders", "order rows");
-            feature.AddNewDatabasesBackups(ServerName, syncDatabase.GetFilter(serverTask), GuiProviderContext.InteractiveGui);
+            RunServerSchedule(feature);
 
             Assert.Equal(new[] { "Orders", "Sales", "Stock" }, feature.BackupConfiguration.GetAllTasksFromServer(ServerName).Select(t => t.DatabaseName).OrderBy(n => n));
             Assert.Equal("order rows", BackedUpRows("Orders"));

@@ -175,7 +175,7 @@ namespace IBard.SQLServerDatabaseBackup
             Directory.CreateDirectory(temporaryFolder);
             try
             {
-                string fileName = string.Format("{0}_{1:yyyyMMdd_HHmmss}_{2}.bak", task.DatabaseName, DateTime.Now, type);
+                string fileName = string.Format("{0}_{1:yyyyMMdd_HHmmss_fff}_{2}.bak", task.DatabaseName, DateTime.Now, type);
                 IBardLocalPath localPath = IBardLocalPath.Wrap(Path.Combine(temporaryFolder, fileName));
                 new SqlServerInstance(task.Server).BackupDatabase(task.DatabaseName, localPath.FullPath);
 

@@ -7,5 +7,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem
         SyncRoot,
         TwoWaySync,
         DatabaseBackups,
+        /// <summary>An ordinary folder: none of the special kinds.</summary>
+        None,
     }
 }

@@ -1,0 +1,72 @@
+using CFS.Facades;
+using IBardCoreStructure.RemoteCommunication;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem
+{
+    /// <summary>
+    /// A folder of the cached remote tree; its children come from the cache's listing of its internal path.
+    /// </summary>
+    internal class CachedDirectory : CachedElement, IDirectory
+    {
+        private readonly FileSystemHandlesManager manager;
+        private readonly InternalPath idPath;
+
+        public CachedDirectory(FileSystemHandlesManager manager, InternalPath idPath, IRemoteFileData data)
+            : base(data)
+        {
+            this.manager = manager;
+            this.idPath = idPath;
+        }
+
+        public SpecialFileType FileType
+        {
+            get { return Data == null || !Data.FileType.HasValue ? SpecialFileType.None : Data.FileType.Value; }
+        }
+
+        public IEnumerable<IDirectory> Subdirectories
+        {
+            get { return manager.GetChildren(idPath).OfType<IDirectory>().ToList(); }
+        }
+
+        public IEnumerable<IFile> Files
+        {
+            get { return manager.GetChildren(idPath).OfType<IFile>().ToList(); }
+        }
+
+        public IFileSystemElement GetChildIfExists(ulong internalId)
+        {
+            return manager.GetChildren(idPath).FirstOrDefault(child => child.InternalId == internalId);
+        }
+
+        public IFileSystemElement GetChildIfExists(string name)
+        {
+            return manager.GetChildren(idPath).FirstOrDefault(child => string.Equals(child.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The proposed name when no child has it, otherwise the first free "name (n).ext" from n = 2.
+        /// </summary>
+        public string CreateNewFileName(string proposedName)
+        {
+            var taken = new HashSet<string>(manager.GetChildren(idPath).Select(child => child.Name), StringComparer.OrdinalIgnoreCase);
+            if (!taken.Contains(proposedName))
+            {
+                return proposedName;
+            }
+            string extension = Path.GetExtension(proposedName);
+            string stem = proposedName.Substring(0, proposedName.Length - extension.Length);
+            for (int n = 2; ; n++)
+            {
+                string candidate = stem + " (" + n + ")" + extension;
+                if (!taken.Contains(candidate))
+                {
+                    return candidate;
+                }
+            }
+        }
+    }
+}

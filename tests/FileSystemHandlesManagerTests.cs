@@ -9,8 +9,12 @@ using IBardCoreStructure.FunctionalSubsystems.Crypt;
 using IBardCoreStructure.FunctionalSubsystems.Exceptions;
 using IBardCoreStructure.RemoteCommunication.RSync;
 using IBardRemoteActions.Utils;
+using IBardCore.FileSystem;
+using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
+using IBardGui;
 using IBardService;
 using Xunit;
+using ZaldaVia;
 
 namespace IBard.Core.Tests
 {
@@ -20,15 +24,18 @@ namespace IBard.Core.Tests
         private const string Sid = "machine-cfs";
 
         private readonly string serverDirectory = Path.Combine(Path.GetTempPath(), "ibard-cfs-" + Guid.NewGuid().ToString("N"));
+        private readonly IBardServer server;
         private readonly RSyncConnector connector;
+        private readonly RemoteDataProvider provider;
         private readonly FileSystemHandlesManager manager;
 
         public FileSystemHandlesManagerTests()
         {
-            var server = new IBardServer(serverDirectory);
+            server = new IBardServer(serverDirectory);
             server.LogOn(Login, Sid);
             connector = new RSyncConnector(server, Login, Sid);
-            manager = new FileSystemHandlesManager(new RemoteDataProvider(server, Login, Sid));
+            provider = new RemoteDataProvider(server, Login, Sid);
+            manager = new FileSystemHandlesManager(provider);
         }
 
         public void Dispose()
@@ -123,6 +130,39 @@ namespace IBard.Core.Tests
             Assert.Throws<FileSystemElementNotFoundException>(() => manager.ObtainHandle(new InternalPath(5).Combine(999)));
             Assert.Throws<FileSystemElementNotFoundException>(() => manager.CheckPath(new InternalPath(42)));
             manager.CheckPath(new InternalPath(5));
+        }
+
+        [Fact]
+        public void UserQueriesFacadeBrowsesTheRemoteTree()
+        {
+            AddFolder(5, "Docs");
+            var database = new SynchronizationDatabase(Path.Combine(serverDirectory, "profile"));
+            var queries = new UserQueriesFacade(manager, new ConsoleGuiDispatcher(), database, provider, server.LogOn(Login, Sid).Information, null, null, null, null);
+            try
+            {
+                using (IFileSystemHandle root = queries.GetRootHandle())
+                using (IFileSystemHandle user = queries.GetUserRootHandle())
+                {
+                    Assert.True(root.GetElement().IsVirtualElement);
+                    Assert.Equal(Login, user.GetElement().Name);
+                }
+                var docs = IBardVisualRemotePath.Wrap("/" + Login + "/Docs");
+                Assert.True(queries.IsExists(docs));
+                Assert.False(queries.IsExists(docs.Combine("none")));
+                Assert.Null(queries.GetFileSystemHandle(docs.Combine("none")));
+
+                var reference = new FileSystemHandleReference(0, true);
+                IFileSystemHandle named = queries.ObtainNamedHandle(reference, new InternalPath(5));
+                Assert.Same(named, queries.ObtainNamedHandle(reference, new InternalPath(5)));
+                Assert.True(((IElementDescriptor)queries.GetElementDescriptor(named.GetInternalPath())).IsWritable);
+                Assert.Equal(IBardVisualRemotePath.Wrap("/" + Login), queries.GetDefaultRecoveryPath(new InternalPath(5)));
+                queries.CloseNamedHandle(reference);
+            }
+            finally
+            {
+                queries.Terminate();
+                database.Dispose();
+            }
         }
     }
 }

@@ -34,6 +34,8 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
         void AddToSynchronizationAsRoot(IBardLocalPath localPath, IBardVisualRemotePath remotePath, IFSInfo fsInfo, RemoteFileDescription description, bool forceVSS, LastTransferStatus status, DateTime lastTransfer, long? ancestorId, long? scheduleId, int? saveDataPosition, bool twoWaySync);
         void RemoveFromSynchronization(IBardLocalPath localPath, IDatabaseLock dbLock);
         void RemoveFromSynchronization(IBardVisualRemotePath remotePath);
+        ICollection<ISynchronizedElement> GetChildElements(IBardLocalPath folderPath);
+        void ForgetElement(IBardLocalPath localPath);
         void TurnOnSynchronizationOnIgnoredElement(IBardLocalPath localPath, IBardVisualRemotePath remotePath, LastTransferStatus status, DateTime lastTransfer);
         void SetMinimalModificationDateForSubtree(IBardVisualRemotePath remotePath, IDatabaseLock dbLock);
         void MoveSynchronizedFiles(IBardVisualRemotePath from, IBardVisualRemotePath to);

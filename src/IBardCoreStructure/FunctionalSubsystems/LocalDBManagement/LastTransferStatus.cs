@@ -5,5 +5,6 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
     public enum LastTransferStatus
     {
         Cancelled,
+        Succeeded,
     }
 }

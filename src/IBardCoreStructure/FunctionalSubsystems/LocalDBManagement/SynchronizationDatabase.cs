@@ -214,6 +214,34 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
         }
 
         /// <summary>
+        /// The recorded elements (ignored ones too) directly inside the folder.
+        /// </summary>
+        public ICollection<ISynchronizedElement> GetChildElements(IBardLocalPath folderPath)
+        {
+            lock (sync)
+            {
+                return state.Elements
+                    .Where(e => IBardLocalPath.Wrap(e.LocalPath).GetParent() == folderPath)
+                    .Select(ToElement)
+                    .ToList();
+            }
+        }
+
+        /// <summary>
+        /// Drops the record of an element that no longer exists (and the records below it); a root is not touched.
+        /// </summary>
+        public void ForgetElement(IBardLocalPath localPath)
+        {
+            lock (sync)
+            {
+                if (state.Elements.RemoveAll(e => IsSameOrBelow(localPath, IBardLocalPath.Wrap(e.LocalPath))) > 0)
+                {
+                    Changed();
+                }
+            }
+        }
+
+        /// <summary>
         /// Records the element as synchronized to remotePath, with lastTransfer as the local modification date
         /// it was transferred with: an ignored element comes back, a known one is updated, and an element a
         /// root holds but that is not recorded yet (a new file) is added.

@@ -6,10 +6,13 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using IBardCommon.Paths;
+using IBardCore;
+using MiddleLayerSubsystems;
 using IBardCoreStructure;
 using IBardCoreStructure.FunctionalSubsystems;
 using IBardCoreStructure.FunctionalSubsystems.Crypt;
 using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
+using IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement;
 using IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement;
 using IBardCoreStructure.HighLevelLogic.GUI;
 using IBardCoreStructure.RemoteCommunication;
@@ -32,6 +35,9 @@ namespace IBard.Core.Tests
         private readonly RSyncConnector rsync;
         private readonly ActionsAbstractFactory actions = new ActionsAbstractFactory();
         private readonly SynchronizationDatabase database;
+        private readonly SynchronizationDatabaseHandlesManager handles;
+        private readonly TransferTasksManager transfers = new TransferTasksManager(null);
+        private readonly TransferTasksFactory transfersFactory;
         private readonly SynchronizationManager manager;
 
         public SynchronizationManagerTests()
@@ -42,13 +48,15 @@ namespace IBard.Core.Tests
             remote = new RemoteDataProvider(server, Login, "sid-1");
             rsync = new RSyncConnector(server, Login, "sid-1");
             database = new SynchronizationDatabase(Path.Combine(temp, "profile"));
-            manager = new SynchronizationManager(database, new SynchronizationDatabaseHandlesManager(database), new SourceAccessManager(),
-                remote, rsync, actions, TimeSpan.Zero);
+            handles = new SynchronizationDatabaseHandlesManager(database);
+            transfersFactory = new TransferTasksFactory(rsync, remote, actions, new StreamDecoratorProviderFactory(new CryptingProperties(), true), handles, null);
+            manager = NewManager(TimeSpan.Zero);
         }
 
         public void Dispose()
         {
             manager.Dispose();
+            transfers.Dispose();
             database.Dispose();
             Directory.Delete(temp, true);
         }
@@ -120,8 +128,7 @@ namespace IBard.Core.Tests
         {
             IBardLocalPath kept = AddRoot("kept", false);
             IBardLocalPath removed = AddRoot("removed", false);
-            using (var watching = new SynchronizationManager(database, new SynchronizationDatabaseHandlesManager(database), new SourceAccessManager(),
-                remote, rsync, actions, TimeSpan.FromMilliseconds(200)))
+            using (SynchronizationManager watching = NewManager(TimeSpan.FromMilliseconds(200)))
             {
                 watching.AddSynchronizationRoot(kept, false, SynchronizationType.FileSystemBackup);
                 watching.AddSynchronizationRoot(removed, false, SynchronizationType.FileSystemBackup);
@@ -146,6 +153,11 @@ namespace IBard.Core.Tests
                 Assert.Equal(new[] { kept }, watching.WatchedRoots.ToArray());
                 Assert.True(watching.WaitForIdle(Timeout));
             }
+        }
+
+        private SynchronizationManager NewManager(TimeSpan rescanPeriod)
+        {
+            return new SynchronizationManager(database, handles, new SourceAccessManager(), remote, rsync, actions, transfers, transfersFactory, rescanPeriod);
         }
 
         private IBardLocalPath AddRoot(string name, bool twoWay)

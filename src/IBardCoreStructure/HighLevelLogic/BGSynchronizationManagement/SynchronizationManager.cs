@@ -1,6 +1,7 @@
 using IBardCommon.Paths;
 using IBardCoreStructure.FunctionalSubsystems;
 using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
+using IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement;
 using IBardCoreStructure.HighLevelLogic.GUI;
 using IBardCoreStructure.RemoteCommunication;
 using IBardCoreStructure.RemoteCommunication.Actions;
@@ -15,7 +16,8 @@ using ZaldaVia.SynchronizationDatabaseWrapper;
 namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
 {
     /// <summary>
-    /// Background synchronization of the roots of the synchronization database. Requests (SynchronizeNow and the
+    /// Background synchronization of the roots of the synchronization database; files go up and down through
+    /// the transfers (upload and download tasks run at once, one after another). Requests (SynchronizeNow and the
     /// periodic rescan of the watched roots) are queued and run one at a time by a worker thread; a request for a
     /// root already waiting in the queue is not queued twice. SynchronizeNowActively runs a pass on the caller's
     /// thread. Passes never overlap. WaitForIdle waits until the queue is empty and no pass runs.
@@ -28,6 +30,8 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
         private readonly IRemoteDataProvider remoteDataProvider;
         private readonly IRSyncConnector rsyncConnector;
         private readonly IActionsAbstractFactory actionsFactory;
+        private readonly ITransferTasksManager transfersManager;
+        private readonly ITransferTasksFactory transfersFactory;
         private readonly TimeSpan rescanPeriod;
 
         private readonly object queueLock = new object();
@@ -39,11 +43,19 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
         private bool running;
         private bool disposed;
 
+        /// <summary>
+        /// How long one file's transfer may take before the element counts as failed
+        /// </summary>
+        public static readonly TimeSpan TransferTimeout = TimeSpan.FromHours(2);
+
         /// <param name="rescanPeriod">How often the watched roots are synchronized again; zero or negative: never</param>
         public SynchronizationManager(ISynchronizationDatabase database, SynchronizationDatabaseHandlesManager handlesManager,
             ISourceAccessManager sourceAccessManager, IRemoteDataProvider remoteDataProvider, IRSyncConnector rsyncConnector,
-            IActionsAbstractFactory actionsFactory, TimeSpan rescanPeriod)
+            IActionsAbstractFactory actionsFactory, ITransferTasksManager transfersManager, ITransferTasksFactory transfersFactory,
+            TimeSpan rescanPeriod)
         {
+            this.transfersManager = transfersManager;
+            this.transfersFactory = transfersFactory;
             this.database = database;
             this.handlesManager = handlesManager;
             this.sourceAccessManager = sourceAccessManager;
@@ -266,7 +278,7 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
                 }
             }
             var walker = new SynchronizationWalker(database, handlesManager, sourceAccessManager, remoteDataProvider,
-                rsyncConnector, actionsFactory, root, twoWay);
+                rsyncConnector, actionsFactory, transfersManager, transfersFactory, TransferTimeout, root, twoWay);
             lock (passLock)
             {
                 walker.Run(startPath);

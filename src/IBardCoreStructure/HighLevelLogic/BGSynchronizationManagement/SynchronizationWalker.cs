@@ -1,12 +1,13 @@
 using IBardCommon.Paths;
 using IBardCoreStructure.FunctionalSubsystems;
-using IBardCoreStructure.FunctionalSubsystems.Crypt;
 using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
+using IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement;
 using IBardCoreStructure.FunctionalSubsystems.WorkingCopies;
 using IBardCoreStructure.RemoteCommunication;
 using IBardCoreStructure.RemoteCommunication.Actions;
-using IBardCoreStructure.RemoteCommunication.Actions.Upload;
 using IBardCoreStructure.RemoteCommunication.RSync;
+using IBardRemoteActions.Utils;
+using IBardCoreStructure.HighLevelLogic.GUI;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,7 +20,7 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
     /// <summary>
     /// One pass over (a folder of) a synchronization root. Local files that are new or whose last write time
     /// differs from the one recorded in the database go to the matching remote folder (folders are made as
-    /// needed); a two-way root also brings down remote files that are new or newer than an unchanged local copy,
+    /// needed), each as an upload task of the transfers run at once; a two-way root also brings down remote files that are new or newer than an unchanged local copy,
     /// and a file deleted locally since it was synchronized is removed from the remote folder. Every transferred
     /// file and every walked folder is then recorded with its disk modification date; records of elements gone
     /// from the disk are dropped. Each element is written under the synchronization-walker lock of its remote path.
@@ -35,15 +36,23 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
         private readonly IRemoteDataProvider remoteDataProvider;
         private readonly IRSyncConnector rsyncConnector;
         private readonly IActionsAbstractFactory actionsFactory;
+        private readonly ITransferTasksManager transfersManager;
+        private readonly ITransferTasksFactory transfersFactory;
+        private readonly TimeSpan transferTimeout;
         private readonly ISynchronizationRoot root;
         private readonly bool twoWay;
         private ISourceConnection connection;
         private IFilter filter;
+        private RemoteFileDescription description;
 
         public SynchronizationWalker(ISynchronizationDatabase database, SynchronizationDatabaseHandlesManager handlesManager,
             ISourceAccessManager sourceAccessManager, IRemoteDataProvider remoteDataProvider, IRSyncConnector rsyncConnector,
-            IActionsAbstractFactory actionsFactory, ISynchronizationRoot root, bool twoWay)
+            IActionsAbstractFactory actionsFactory, ITransferTasksManager transfersManager, ITransferTasksFactory transfersFactory,
+            TimeSpan transferTimeout, ISynchronizationRoot root, bool twoWay)
         {
+            this.transfersManager = transfersManager;
+            this.transfersFactory = transfersFactory;
+            this.transferTimeout = transferTimeout;
             this.database = database;
             this.handlesManager = handlesManager;
             this.sourceAccessManager = sourceAccessManager;
@@ -73,6 +82,7 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
             using (connection = sourceAccessManager.CreateConnection(root.LocalPath))
             {
                 filter = database.GetDefaultFilter();
+                description = new RemoteFileDescription(remoteRoot.Encryption, false, false);
                 if (connection.GetStatus(root.LocalPath) != LocalElementStatus.Directory)
                 {
                     throw new DirectoryNotFoundException("The synchronization root " + root.LocalPath + " is not a folder on the disk");
@@ -87,7 +97,7 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
                     {
                         break;
                     }
-                    folderId = EnsureRemoteFolder(folderId, part, remoteDataProvider.GetChildren(folderId));
+                    folderId = EnsureRemoteFolder(connection.GetInfo(next), remoteFolder, folderId, remoteDataProvider.GetChildren(folderId));
                     localFolder = next;
                     remoteFolder = remoteFolder.Combine(part);
                 }
@@ -118,7 +128,7 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
                 {
                     continue;
                 }
-                Guard(file.LocalPath, () => SynchronizeFile(file, remoteFolder.Combine(name), folderId, RemoteTreeLocator.FindByName(remoteChildren, name)));
+                Guard(file.LocalPath, () => SynchronizeFile(file, remoteFolder, RemoteTreeLocator.FindByName(remoteChildren, name)));
             }
 
             foreach (IFSDirectoryInfo directory in connection.GetDirectories(localFolder))
@@ -131,7 +141,7 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
                 }
                 Guard(directory.LocalPath, () =>
                 {
-                    long id = EnsureRemoteFolder(folderId, name, remoteChildren);
+                    long id = EnsureRemoteFolder(directory, remoteFolder, folderId, remoteChildren);
                     SynchronizeFolder(directory.LocalPath, remoteFolder.Combine(name), id);
                 });
             }
@@ -159,8 +169,9 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
             RecordFolder(localFolder, remoteFolder);
         }
 
-        private void SynchronizeFile(IFSInfo file, IBardVisualRemotePath remotePath, long folderId, IRemoteFileData remote)
+        private void SynchronizeFile(IFSInfo file, IBardVisualRemotePath remoteFolder, IRemoteFileData remote)
         {
+            IBardVisualRemotePath remotePath = remoteFolder.Combine(file.LocalPath.GetFileName());
             if (remote != null && remote.IsFolder)
             {
                 throw new IOException("A remote folder has the name of the local file " + file.LocalPath);
@@ -175,7 +186,7 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
             }
             else if (unknown || changedLocally || remote == null)
             {
-                Upload(file, remotePath, folderId);
+                Upload(file, remoteFolder);
             }
         }
 
@@ -211,81 +222,65 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
             }
         }
 
-        private void Upload(IFSInfo file, IBardVisualRemotePath remotePath, long folderId)
+        private void Upload(IFSInfo file, IBardVisualRemotePath remoteFolder)
         {
-            using (handlesManager.AcquireSynchronizationWalkerElementLock(remotePath))
+            // the date read before the content: a change during the upload is sent by the next pass
+            DateTime diskDate = file.LastWriteTime;
+            ITransferTask task = RunTransfer(transfersFactory.CreateUploadTask(file.LocalPath, file, remoteFolder, file.LocalPath.GetFileName(),
+                TransferAction.Upload, AddItemEffect.CopyItem, null, description, false, transfersManager.GetUploadToken(), 0, null, DateTime.Now));
+            using (handlesManager.AcquireSynchronizationWalkerElementLock(task.RemotePath))
             {
-                // the date read before the content: a change during the upload is sent by the next pass
-                DateTime diskDate = file.LastWriteTime;
-                using (var content = new FileStream(file.LocalPath.FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                {
-                    rsyncConnector.UploadFileContent(folderId, file.LocalPath.GetFileName(), content, EncryptionType.None, diskDate.ToUniversalTime());
-                }
-                database.TurnOnSynchronizationOnIgnoredElement(file.LocalPath, remotePath, LastTransferStatus.Succeeded, diskDate);
+                database.TurnOnSynchronizationOnIgnoredElement(file.LocalPath, task.RemotePath, LastTransferStatus.Succeeded, diskDate);
             }
             Uploaded++;
         }
 
         private void Download(IRemoteFileData remote, IBardLocalPath localPath, IBardVisualRemotePath remotePath)
         {
+            RunTransfer(transfersFactory.CreateDownloadTask(remotePath, localPath, new DownloadOverwriteDecisionProvider(null, true),
+                TransferAction.Download, 0, GuiProviderContext.InteractiveGui));
             using (handlesManager.AcquireSynchronizationWalkerElementLock(remotePath))
             {
-                string target = localPath.FullPath;
-                string temp = target + ".ibard-part";
-                try
-                {
-                    using (Stream source = rsyncConnector.DownloadFileContent(remote.Id, null))
-                    using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write))
-                    {
-                        source.CopyTo(stream);
-                    }
-                    if (File.Exists(target))
-                    {
-                        File.Delete(target);
-                    }
-                    File.Move(temp, target);
-                }
-                finally
-                {
-                    if (File.Exists(temp))
-                    {
-                        File.Delete(temp);
-                    }
-                }
-                File.SetLastWriteTimeUtc(target, ToUniversal(remote.LastWriteTime));
-                database.TurnOnSynchronizationOnIgnoredElement(localPath, remotePath, LastTransferStatus.Succeeded, File.GetLastWriteTime(target));
+                database.TurnOnSynchronizationOnIgnoredElement(localPath, remotePath, LastTransferStatus.Succeeded, File.GetLastWriteTime(localPath.FullPath));
             }
             Downloaded++;
         }
 
-        private long EnsureRemoteFolder(long parentId, string name, IEnumerable<IRemoteFileData> siblings)
+        private ITransferTask RunTransfer(ITransferTask task)
         {
+            ITransferSession session = transfersManager.ExecuteTaskImmediately(task);
+            if (!session.WaitForCompletion(transferTimeout))
+            {
+                throw new TimeoutException("The transfer of " + task.LocalPath + " did not end in " + transferTimeout);
+            }
+            if (task.Status != TransferStatus.Completed)
+            {
+                var transferTask = task as TransferTask;
+                throw new IOException("The transfer of " + task.LocalPath + " ended " + task.Status, transferTask == null ? null : transferTask.Error);
+            }
+            return task;
+        }
+
+        // The remote folder of a local folder: the existing one of its name, or one made by an upload task.
+        private long EnsureRemoteFolder(IFSInfo directory, IBardVisualRemotePath remoteParent, long parentId, IEnumerable<IRemoteFileData> siblings)
+        {
+            string name = directory.LocalPath.GetFileName();
             IRemoteFileData existing = RemoteTreeLocator.FindByName(siblings, name);
-            if (existing != null)
+            if (existing == null)
             {
-                if (!existing.IsFolder)
+                RunTransfer(transfersFactory.CreateUploadTask(directory.LocalPath, directory, remoteParent, name, TransferAction.Upload,
+                    AddItemEffect.CopyItem, null, description, false, transfersManager.GetUploadToken(), 0, null, DateTime.Now));
+                existing = RemoteTreeLocator.FindByName(remoteDataProvider.GetChildren(parentId), name);
+                if (existing == null)
                 {
-                    throw new IOException("A remote file has the name of the local folder " + name);
+                    throw new IOException("The remote folder " + remoteParent.Combine(name) + " was not made");
                 }
-                return existing.Id;
             }
-            IAddRemoteAction action = actionsFactory.CreateAddNewFolderAction(parentId, name, EncryptionType.None);
-            long? id = null;
-            action.IdAssigned += (sender, e) => id = e.Id;
-            using (IRemoteActionSession session = rsyncConnector.CreateSingleActionSession())
+            if (!existing.IsFolder)
             {
-                session.PerformAction(action);
+                throw new IOException("A remote file has the name of the local folder " + directory.LocalPath);
             }
-            if (!id.HasValue)
-            {
-                IRemoteFileData created = RemoteTreeLocator.FindByName(remoteDataProvider.GetChildren(parentId), name);
-                if (created == null)
-                {
-                    throw new IOException("The remote folder " + name + " was not made");
-                }
-                id = created.Id;
-            }
-            return id.Value;
+            return existing.Id;
         }
 
         private void RecordFolder(IBardLocalPath localFolder, IBardVisualRemotePath remoteFolder)

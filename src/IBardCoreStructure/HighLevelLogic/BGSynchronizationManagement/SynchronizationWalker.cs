@@ -135,8 +135,9 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
             {
                 string name = directory.LocalPath.GetFileName();
                 localNames.Add(name);
-                if (!IsAllowed(directory))
+                if (!IsAllowed(directory) || database.GetRootNode(directory.LocalPath) != null)
                 {
+                    // a root inside this one is synchronized on its own, to its own remote folder
                     continue;
                 }
                 Guard(directory.LocalPath, () =>

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using IBardCommon.Paths;
@@ -8,26 +7,68 @@ using IBardCoreStructure.HighLevelLogic.GUI;
 using IBardCoreStructure.TaskScheduler;
 using Xunit;
 using ZaldaVia;
+using ZaldaVia.RecoveryInfo;
 
 public class StartTests
 {
+    private static IBardLocalPath AddBackupTask(TestAgent test, AgentFacade agent, long scheduleId)
+    {
+        test.WriteFile("Docs/a.txt", "alpha");
+        IBardLocalPath docs = IBardLocalPath.Wrap(Path.Combine(test.Local, "Docs"));
+        agent.TaskManagement.AddFilesBackupTasks(agent.UserQueries.GetUserRootHandle(),
+            new NewFilesBackupParams(EncryptionType.None, false, false, scheduleId, null, false), GuiProviderContext.InteractiveGui, docs);
+        return docs;
+    }
+
     [Fact]
-    public void BackupTaskIsSynchronizedByTheAgentRun()
+    public void AgentRunRecoversWhatWasLeftAndSynchronizesTheRoots()
     {
         using (var test = new TestAgent().Paid())
         {
             var agent = test.Open();
-            test.WriteFile("Docs/a.txt", "alpha");
-            long scheduleId = agent.Schedules.GetDefaultSchedule(ScheduleType.BackupTask).ProfileId;
-            var parameters = new NewFilesBackupParams(EncryptionType.None, false, false, scheduleId, null, false);
-            agent.TaskManagement.AddFilesBackupTasks(agent.UserQueries.GetUserRootHandle(), parameters, GuiProviderContext.InteractiveGui,
-                IBardLocalPath.Wrap(Path.Combine(test.Local, "Docs")));
-            Console.WriteLine(string.Join("\n", agent.Gui.Gui.Calls));
-            Assert.NotNull(agent.SynchronizationDatabase.GetRootNode(IBardLocalPath.Wrap(Path.Combine(test.Local, "Docs"))));
+            AddBackupTask(test, agent, agent.Schedules.GetDefaultSchedule(ScheduleType.BackupTask).ProfileId);
+            var schedule = new Schedule { Name = "Nightly", Type = ScheduleType.AppBackup };
+            schedule.Triggers.Add(new DailyTrigger { BeginTime = new System.TimeSpan(23, 0, 0) });
+            agent.CrashRecoveryManager.Register(new SchedulePersistCrashRecoveryInfo(schedule));
+
             agent = test.Open();
             agent.Start();
+
             Assert.True(agent.WaitForIdle(TestAgent.Wait));
+            Assert.Contains(agent.Schedules.GetSchedulesDescriptors(), d => d.Name == "Nightly");
             Assert.True(agent.UserQueries.IsExists(IBardVisualRemotePath.Wrap("/user@example.com/Docs/a.txt")));
+        }
+    }
+
+    [Fact]
+    public void TaskCommandLineRunsItsTrigger()
+    {
+        using (var test = new TestAgent().Paid())
+        {
+            var agent = test.Open();
+            var schedule = new Schedule { Name = "Hourly", Type = ScheduleType.AppBackup };
+            schedule.Triggers.Add(new DailyTrigger { BeginTime = new System.TimeSpan(1, 0, 0) });
+            agent.Schedules.Persist(schedule);
+            long scheduleId = agent.Schedules.GetSchedulesDescriptors().Single(d => d.Name == "Hourly").ProfileId;
+            AddBackupTask(test, agent, scheduleId);
+            long triggerId = agent.Schedules.GetSchedule(scheduleId).Triggers.Single().Id.Value;
+            test.Agent.Dispose();
+
+            int exitCode = Program.Run(new[] { "-task", "Run_IBard_DB_Backup", "-id", agent.ProfileHash, "-t", triggerId.ToString() },
+                test.Settings, new StringReader(string.Empty));
+
+            Assert.Equal(0, exitCode);
+            Assert.True(test.Open().UserQueries.IsExists(IBardVisualRemotePath.Wrap("/user@example.com/Docs/a.txt")));
+        }
+    }
+
+    [Fact]
+    public void UnknownArgumentsAreRefused()
+    {
+        using (var test = new TestAgent())
+        {
+            Assert.NotEqual(0, Program.Run(new[] { "-x" }, test.Settings, new StringReader(string.Empty)));
+            Assert.NotEqual(0, Program.Run(new[] { "-task", "Run_IBard_DB_Backup", "-id", "other", "-t", "1" }, test.Settings, new StringReader(string.Empty)));
         }
     }
 }

@@ -427,6 +427,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
                     CompressPackages = description != null && description.CompressPackages,
                     UseVss = forceVSS,
                     AncestorId = ancestorId,
+                    DatabaseId = ancestorId,
                     SaveDataPosition = saveDataPosition,
                 });
                 RecordElements(localPath, remotePath, fsInfo, status, lastTransfer);

@@ -42,7 +42,7 @@ namespace IBardService
 
         public IGetFileChunkRSyncSession CreateDefaultGetFileChunkRSyncSession(IFileSystemHandle handle, uint transferId, IStreamDecoratorProviderFactory streamDecoratorProviderFactory)
         {
-            IFileSystemElement element = handle.GetElement();
+            IFileSystemElement element = (IFile)handle.GetElement();
             if (!element.DatabaseId.HasValue)
             {
                 throw new ArgumentException("The element has no id on the server.", "handle");

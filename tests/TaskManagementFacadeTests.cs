@@ -7,6 +7,7 @@ using IBardCoreStructure.DataElements;
 using IBardCoreStructure.FunctionalSubsystems.Crypt;
 using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
 using IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement;
+using IBardCoreStructure.HighLevelLogic.Exceptions;
 using IBardCoreStructure.HighLevelLogic.GUI;
 using IBardCoreStructure.TaskScheduler;
 using Xunit;
@@ -83,6 +84,59 @@ public class TaskManagementFacadeTests
         {
             var agent = test.Open();
             Assert.Throws<NotSupportedException>(() => AddBackup(agent, Folder(test, "Docs")));
+        }
+    }
+
+    [Fact]
+    public void FilesBackupTaskIsRefusedWhereItWouldClashWithRootsSharingOrPrivileges()
+    {
+        using (var test = new TestAgent().Paid())
+        {
+            var agent = test.Open();
+            AddBackup(agent, Folder(test, "Docs"));
+            test.Agent.Server.AddSubuser(test.Settings.Login, "other@example.com");
+
+            Assert.Throws<AddToSynchronizedDirectoryException>(() => AddBackup(agent, Folder(test, "Inner"), parent: UserRoot.Combine("Docs")));
+            Assert.Throws<OverwriteSynchronizedElementsException>(() => AddBackup(agent, Folder(test, "Other/Docs")));
+            AddBackup(agent, IBardLocalPath.Wrap(test.Local)); // contains the Docs root: shown, not added
+            Assert.Contains(agent.Gui.Gui.Calls, c => c.StartsWith("PostBackgroundMessage"));
+            agent.UserActions.CreateFolder(UserRoot, "Team", EncryptionType.None, GuiProviderContext.InteractiveGui);
+            agent.UserActions.ShareFile(UserRoot.Combine("Team"), "other@example.com", true, true, GuiProviderContext.InteractiveGui);
+            Assert.Throws<ConcurrentSharingAndSynchronizationException>(() => AddBackup(agent, Folder(test, "Shared"), parent: UserRoot.Combine("Team")));
+            agent.UserActions.CreateFolder(UserRoot, "Theirs", EncryptionType.None, GuiProviderContext.InteractiveGui);
+            foreach (var path in new[] { UserRoot.Combine("Theirs"), UserRoot })
+            {
+                using (var handle = agent.UserQueries.ObtainFileSystemHandle(path))
+                {
+                    agent.UserActions.ChangeFileOwner(handle, "other@example.com");
+                }
+            }
+            agent = test.Open();
+            Assert.Throws<NoWritePrivilageException>(() => AddBackup(agent, Folder(test, "Mine"), parent: UserRoot.Combine("Theirs")));
+
+            Assert.Single(agent.SynchronizationDatabase.GetRootElements());
+        }
+    }
+
+    [Fact]
+    public void ANameClashAsksTheGuiToOverwriteOrCancel()
+    {
+        using (var test = new TestAgent().Paid())
+        {
+            var agent = test.Open();
+            agent.UserActions.CreateFolder(UserRoot, "Photos", EncryptionType.None, GuiProviderContext.InteractiveGui);
+            agent = test.Open(); // a fresh cached tree with the folder
+            IBardLocalPath photos = Folder(test, "Photos");
+
+            agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.No;
+            AddBackup(agent, photos);
+            Assert.Empty(agent.SynchronizationDatabase.GetRootElements());
+            agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
+            AddBackup(agent, photos);
+
+            Assert.Equal(UserRoot.Combine("Photos"), agent.SynchronizationDatabase.GetRootNode(photos).TargetRemotePath);
+            Assert.Equal(new[] { "Photos" }, Remote(test).GetSynchronizedRoots().Select(r => r.Name));
+            Assert.Equal(3, agent.Gui.Gui.Calls.Count(c => c.StartsWith("ShowYesNoDialog"))); // overwrite? change name? then overwrite?
         }
     }
 }

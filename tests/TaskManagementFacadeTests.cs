@@ -6,12 +6,17 @@ using IBardCommon.Paths;
 using IBardCoreStructure.DataElements;
 using IBardCoreStructure.FunctionalSubsystems.Crypt;
 using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
+using IBardCoreStructure.FunctionalSubsystems.CredentialsStore;
+using IBardCoreStructure.FunctionalSubsystems.DatabaseBackup;
+using IBardCoreStructure.FunctionalSubsystems.DatabaseBackup.Data;
 using IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement;
 using IBardCoreStructure.HighLevelLogic.Exceptions;
 using IBardCoreStructure.HighLevelLogic.GUI;
 using IBardCoreStructure.TaskScheduler;
 using Xunit;
 using ZaldaVia;
+using ZaldaVia.RecoveryInfo;
+using ZaldaVia.SynchronizationDatabaseWrapper;
 
 /// <summary>The TaskManagementFacade jobs through the agent AgentFacade builds.</summary>
 public class TaskManagementFacadeTests
@@ -137,6 +142,194 @@ public class TaskManagementFacadeTests
             Assert.Equal(UserRoot.Combine("Photos"), agent.SynchronizationDatabase.GetRootNode(photos).TargetRemotePath);
             Assert.Equal(new[] { "Photos" }, Remote(test).GetSynchronizedRoots().Select(r => r.Name));
             Assert.Equal(3, agent.Gui.Gui.Calls.Count(c => c.StartsWith("ShowYesNoDialog"))); // overwrite? change name? then overwrite?
+        }
+    }
+
+    private static void AddNetwork(AgentFacade agent, IBardLocalPath local)
+    {
+        long scheduleId = agent.Schedules.GetDefaultSchedule(ScheduleType.BackupTask).ProfileId;
+        using (var handle = agent.UserQueries.ObtainFileSystemHandle(UserRoot))
+        {
+            agent.TaskManagement.AddNetworkLocationBackupTask(handle, local,
+                new NewNetworkLocationBackupParams(EncryptionType.None, false, false, scheduleId, null, false, "netuser", "pw", true), GuiProviderContext.InteractiveGui);
+        }
+    }
+
+    private static void AddDatabases(TestAgent test, params string[] names)
+    {
+        foreach (string name in names)
+        {
+            Directory.CreateDirectory(Path.Combine(test.Settings.SqlServerDirectory, "MSSQL1", name));
+            File.WriteAllText(Path.Combine(test.Settings.SqlServerDirectory, "MSSQL1", name, name + ".mdf"), "rows of " + name);
+        }
+        test.Agent.TaskManagement.AddDatabasesBackupTasks(names.ToList(),
+            new NewDBBackupParams("MSSQL1", AuthenticationType.SqlServerAuthentication, "sa", "pa55", 0, false), GuiProviderContext.InteractiveGui);
+    }
+
+    [Fact]
+    public void TheDefaultTwoWayTaskIsMadeOnceAndATwoWayTaskIsSynchronized()
+    {
+        using (var test = new TestAgent().Paid())
+        {
+            var agent = test.Open();
+            var counts = Counts(agent);
+            agent.TaskManagement.AddDefaultBackupTaskIfNecessary();
+            agent.TaskManagement.AddDefaultBackupTaskIfNecessary();
+            IBardLocalPath twoWay = agent.TaskManagement.DefaultTwoWayLocalPath;
+            Assert.Equal(Path.Combine(agent.ProfileDirectory, IBardService.IBardServer.TwoWaySyncFolderName), twoWay.FullPath);
+            Assert.True(Directory.Exists(twoWay.FullPath));
+            Assert.True(agent.SynchronizationDatabase.GetRootNode(twoWay).TwoWaySync);
+            Assert.Single(agent.SynchronizationDatabase.GetRootElements());
+
+            test.WriteFile("Both/b.txt", "beta");
+            IBardLocalPath both = IBardLocalPath.Wrap(Path.Combine(test.Local, "Both"));
+            using (var handle = agent.UserQueries.ObtainFileSystemHandle(UserRoot))
+            {
+                agent.TaskManagement.AddFilesTwoWaySynchronizationTasks(handle, new NewFilesBackupParams(EncryptionType.None, false, false, null, null, true),
+                    GuiProviderContext.InteractiveGui, false, both);
+            }
+
+            Assert.True(agent.WaitForIdle(TestAgent.Wait));
+            Assert.True(agent.SynchronizationDatabase.GetRootNode(both).TwoWaySync);
+            Assert.True(agent.UserQueries.IsExists(UserRoot.Combine("Both").Combine("b.txt")));
+            Assert.Equal(0, counts.Last());
+        }
+    }
+
+    [Fact]
+    public void NetworkLocationTaskKeepsItsCredentialsAndAMissingLocationIsShown()
+    {
+        using (var test = new TestAgent().Paid())
+        {
+            var agent = test.Open();
+            var counts = Counts(agent);
+            IBardLocalPath net = Folder(test, "Net");
+
+            AddNetwork(agent, net);
+            AddNetwork(agent, IBardLocalPath.Wrap(Path.Combine(test.Local, "Gone")));
+
+            ISynchronizationRoot root = agent.SynchronizationDatabase.GetRootNode(net);
+            Assert.Equal("netuser", ((OrdinaryCredentials)new CredentialsStore(agent.ProfileDirectory).TryFindCredentials(root.CredentialsId.Value)).Login);
+            Assert.Equal(new[] { "Net" }, Remote(test).GetSynchronizedRoots().Select(r => r.Name));
+            Assert.Single(agent.SynchronizationDatabase.GetRootElements());
+            Assert.Contains(agent.Gui.Gui.Calls, c => c.StartsWith("ShowErrorMessage"));
+            Assert.Equal(0, counts.Last());
+        }
+    }
+
+    [Fact]
+    public void RemovingTasksDropsRootsTheirCredentialsAndDatabaseTasks()
+    {
+        using (var test = new TestAgent().Paid())
+        {
+            var agent = test.Open();
+            IBardLocalPath net = Folder(test, "Net");
+            AddNetwork(agent, net);
+            AddDatabases(test, "Sales");
+            Assert.True(agent.WaitForIdle(TestAgent.Wait));
+            ISynchronizationRoot root = agent.SynchronizationDatabase.GetRootNode(net);
+            var counts = Counts(agent);
+
+            agent.TaskManagement.RemoveBackupTasks(new List<IBackupTask> { root, agent.SqlServerBackupFeature.BackupConfiguration.GetTaskFromServer("MSSQL1", "Sales") },
+                GuiProviderContext.InteractiveGui);
+
+            Assert.Empty(agent.SynchronizationDatabase.GetRootElements());
+            Assert.Empty(Remote(test).GetSynchronizedRoots());
+            Assert.Null(new CredentialsStore(agent.ProfileDirectory).TryFindCredentials(root.CredentialsId.Value));
+            Assert.Empty(agent.SqlServerBackupFeature.BackupConfiguration.GetAllTasks());
+            Assert.DoesNotContain(net, ((SynchronizationManager)agent.SynchronizationManager).WatchedRoots);
+            Assert.Equal(0, counts.Last());
+        }
+    }
+
+    [Fact]
+    public void TaskCredentialsAreAddedReplacedAndRemoved()
+    {
+        using (var test = new TestAgent().Paid())
+        {
+            var agent = test.Open();
+            IBardLocalPath docs = Folder(test, "Docs");
+            AddBackup(agent, docs);
+
+            agent.TaskManagement.UpdateTaskCredentials(agent.SynchronizationDatabase.GetRootNode(docs), new OrdinaryCredentials("a", "1"));
+            int id = agent.SynchronizationDatabase.GetRootNode(docs).CredentialsId.Value;
+            agent.TaskManagement.UpdateTaskCredentials(agent.SynchronizationDatabase.GetRootNode(docs), new OrdinaryCredentials("b", "2"));
+            Assert.Equal(id, agent.SynchronizationDatabase.GetRootNode(docs).CredentialsId);
+            Assert.Equal("b", ((OrdinaryCredentials)new CredentialsStore(agent.ProfileDirectory).TryFindCredentials(id)).Login);
+            agent.TaskManagement.UpdateTaskCredentials(agent.SynchronizationDatabase.GetRootNode(docs), null);
+
+            Assert.Null(agent.SynchronizationDatabase.GetRootNode(docs).CredentialsId);
+            Assert.Null(new CredentialsStore(agent.ProfileDirectory).TryFindCredentials(id));
+        }
+    }
+
+    [Fact]
+    public void DatabaseBackupTasksAreAddedThroughTheFeatureAndBackedUp()
+    {
+        using (var test = new TestAgent().Paid())
+        {
+            var agent = test.Open();
+            var counts = Counts(agent);
+
+            AddDatabases(test, "Sales", "Stock");
+            agent.TaskManagement.AddDatabasesBackupTasksWithGUI(new DBBackupData(), GuiProviderContext.InteractiveGui);
+
+            Assert.True(agent.WaitForIdle(TestAgent.Wait));
+            Assert.Equal(new[] { "Sales", "Stock" }, agent.SqlServerBackupFeature.BackupConfiguration.GetAllTasks().Select(t => t.DatabaseName).OrderBy(n => n));
+            Assert.NotEmpty(((IBardService.RemoteDatabaseBackupDetails)Remote(test).GetDatabaseBackupDetails("MSSQL1", "Stock")).Files);
+            Assert.Contains(agent.Gui.Gui.Calls, c => c.StartsWith("ShowDatabaseBackupWizardWindow"));
+            Assert.Equal(0, counts.Last());
+        }
+    }
+
+    [Fact]
+    public void WithoutThePaidPlanDatabaseTasksStopAtTheFirstAndAreShown()
+    {
+        using (var test = new TestAgent())
+        {
+            var agent = test.Open();
+            var counts = Counts(agent);
+
+            AddDatabases(test, "Sales", "Stock");
+
+            Assert.Single(agent.Gui.Gui.Calls, c => c.StartsWith("ShowErrorMessage"));
+            Assert.Empty(agent.SqlServerBackupFeature.BackupConfiguration.GetAllTasks());
+            Assert.Equal(0, counts.Last());
+            Assert.Throws<NotSupportedException>(() => agent.TaskManagement.AddDatabasesBackupTasksWithGUI(new DBBackupData(), GuiProviderContext.InteractiveGui));
+        }
+    }
+
+    [Fact]
+    public void AnInterruptedTaskCreationIsCompletedByTheNextStart()
+    {
+        using (var test = new TestAgent().Paid())
+        {
+            var agent = test.Open();
+            test.WriteFile("Docs/a.txt", "alpha");
+            test.WriteFile("Both/b.txt", "beta");
+            IBardLocalPath docs = IBardLocalPath.Wrap(Path.Combine(test.Local, "Docs"));
+            IBardLocalPath both = IBardLocalPath.Wrap(Path.Combine(test.Local, "Both"));
+            long scheduleId = agent.Schedules.GetDefaultSchedule(ScheduleType.BackupTask).ProfileId;
+            // the creation made the remote folders and stopped before the roots
+            agent.UserActions.CreateFolder(UserRoot, "Docs", EncryptionType.None, GuiProviderContext.InteractiveGui);
+            agent.UserActions.CreateFolder(UserRoot, "Both", EncryptionType.None, GuiProviderContext.InteractiveGui);
+            var handles = new SynchronizationDatabaseHandlesManager(agent.SynchronizationDatabase);
+            using (var docsHandle = handles.AcquireSubtreeOperationLock(UserRoot.Combine("Docs")))
+            using (var bothHandle = handles.AcquireSubtreeOperationLock(UserRoot.Combine("Both")))
+            {
+                agent.CrashRecoveryManager.Register(new BackupToIBardRecoveryInfo(docsHandle, docs, false, false, scheduleId));
+                agent.CrashRecoveryManager.Register(new SynchronizationToIBardRecoveryInfo(bothHandle, both, false, false, false));
+            }
+
+            agent = test.Open();
+            agent.Start();
+
+            Assert.True(agent.WaitForIdle(TestAgent.Wait));
+            Assert.False(agent.SynchronizationDatabase.GetRootNode(docs).TwoWaySync);
+            Assert.True(agent.SynchronizationDatabase.GetRootNode(both).TwoWaySync);
+            Assert.Contains(Remote(test).GetSynchronizedRoots(), r => r.Name == "Docs");
+            Assert.True(agent.UserQueries.IsExists(UserRoot.Combine("Docs").Combine("a.txt")));
+            Assert.True(agent.UserQueries.IsExists(UserRoot.Combine("Both").Combine("b.txt")));
         }
     }
 }

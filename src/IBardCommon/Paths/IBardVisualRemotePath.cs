@@ -96,6 +96,10 @@ namespace IBardCommon.Paths
 
         public IBardVisualRemotePath Combine(string name)
         {
+            if (name == string.Empty)
+            {
+                return this; // a root made on the target folder itself (a custom name)
+            }
             if (!IsRemotePathPartValid(name))
             {
                 throw new ArgumentException("Invalid remote name: " + (name ?? "null"), "name");

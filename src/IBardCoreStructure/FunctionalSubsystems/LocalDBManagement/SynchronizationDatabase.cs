@@ -473,7 +473,6 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
             lock (sync)
             {
                 RequireRoot(root).CredentialsId = credentialsId;
-                root.CredentialsId = credentialsId;
                 Changed();
             }
         }

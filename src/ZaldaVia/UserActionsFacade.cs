@@ -502,7 +502,7 @@ namespace ZaldaVia
 
             using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(pathToDownload))
             {
-                RestoreElement(handle, pathToDownload, targetPath, delegate(IBardVisualRemotePath remotePath, IBardLocalPath localPath, string elementName)
+                RestoreElement(handle, pathToDownload, targetPath, targetName, delegate(IBardVisualRemotePath remotePath, IBardLocalPath localPath, string elementName)
                 {
                     IBardLocalPath effectiveLocalPath;
                     if (remotePath == pathToDownload)
@@ -521,20 +521,19 @@ namespace ZaldaVia
             return ret;
         }
 
-        private void RestoreElement(IFileSystemHandle handle, IBardVisualRemotePath path, IBardLocalPath localPath, DownloadVisitor action)
+        private void RestoreElement(IFileSystemHandle handle, IBardVisualRemotePath path, IBardLocalPath localPath, string targetName, DownloadVisitor action)
         {
             IFileSystemElement element = handle.GetElement();
             action(path, localPath, element.Name);
             if (element is IDirectory)
             {
                 IDirectory dir = handle.GetContents();
-                RestoreContentsRecursively(dir, path, localPath, action);
+                RestoreContentsRecursively(dir, path, localPath.Combine(targetName), action);
             }
         }
 
-        private void RestoreContentsRecursively(IDirectory directoryContents, IBardVisualRemotePath visualPath, IBardLocalPath localPath, DownloadVisitor action)
+        private void RestoreContentsRecursively(IDirectory directoryContents, IBardVisualRemotePath visualPath, IBardLocalPath myLocalPath, DownloadVisitor action)
         {
-            IBardLocalPath myLocalPath = localPath.Combine(directoryContents.Name);
             foreach (IFile file in directoryContents.Files)
             {
                 action(visualPath.Combine(file.Name), myLocalPath, file.Name);
@@ -546,7 +545,7 @@ namespace ZaldaVia
                 {
                     action(remotePath, myLocalPath, subDirectory.Name);
                     IDirectory dir = handle.GetContents();
-                    this.RestoreContentsRecursively(dir, remotePath, myLocalPath, action);
+                    this.RestoreContentsRecursively(dir, remotePath, myLocalPath.Combine(subDirectory.Name), action);
                 }
             }
         }

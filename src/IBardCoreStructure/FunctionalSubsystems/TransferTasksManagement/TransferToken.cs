@@ -3,12 +3,13 @@ using System;
 namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
 {
     /// <summary>
-    /// Valid from its creation until it is disposed or the manager's queue is cancelled.
+    /// Valid from its creation until the manager's queue is cancelled; disposing it (once its tasks are queued) only releases it.
     /// </summary>
     public class TransferToken : ITransferToken
     {
         private readonly Action<TransferToken> released;
         private volatile bool valid = true;
+        private bool disposed;
 
         internal TransferToken(Action<TransferToken> released)
         {
@@ -27,9 +28,9 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
 
         public void Dispose()
         {
-            if (valid)
+            if (!disposed)
             {
-                valid = false;
+                disposed = true;
                 if (released != null)
                 {
                     released(this);

@@ -241,6 +241,7 @@ internal sealed class DeleteWithRevisionCheckAction : RemoteActionBase
       catch (Exception)
       {
         crashCookie.Remove();
+        throw;
       }
       localRootHandle.DeleteIfExists();
     }

@@ -2,7 +2,7 @@ using System;
 
 namespace IBardCoreStructure.RemoteCommunication.Exceptions.RSyncExceptions
 {
-    public class FileAccessDeniedException : Exception
+    public class FileAccessDeniedException : RSyncException
     {
     }
 }

@@ -197,7 +197,7 @@ namespace IBard.Core.Tests
 
         private IRemoteFileData RemoteRoot(string name)
         {
-            return RemoteTreeLocator.Find(remote, IBardVisualRemotePath.Wrap(Login + "/" + name));
+            return new RemoteElementLocator(remote).Find(IBardVisualRemotePath.Wrap(Login + "/" + name));
         }
 
         private void VerifyHierarchyInDatabase(IBardLocalPath root)

@@ -1,3 +1,4 @@
+using IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement;
 using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
 using IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement;
 using IBardCoreStructure.RemoteCommunication;
@@ -38,7 +39,7 @@ namespace ZaldaVia
             foreach (ISynchronizationRoot root in database.GetRootElements())
             {
                 bool userFolderFound;
-                IRemoteFileData remoteFolder = RemoteTreeLocator.Find(remoteDataProvider, root.TargetRemotePath, out userFolderFound);
+                IRemoteFileData remoteFolder = new RemoteElementLocator(remoteDataProvider).Find(root.TargetRemotePath, out userFolderFound);
                 if (!userFolderFound || (remoteFolder != null && remoteFolder.IsFolder))
                 {
                     continue;

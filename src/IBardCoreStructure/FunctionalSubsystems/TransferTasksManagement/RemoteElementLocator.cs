@@ -1,6 +1,7 @@
 using IBardCommon.Paths;
 using IBardCoreStructure.RemoteCommunication;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
@@ -23,7 +24,18 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
         /// </summary>
         public IRemoteFileData Find(IBardVisualRemotePath path)
         {
+            bool userFolderFound;
+            return Find(path, out userFolderFound);
+        }
+
+        /// <summary>
+        /// The element at the path, or null; userFolderFound tells whether the first part (the user folder)
+        /// was found at all: without it nothing can be said about the rest.
+        /// </summary>
+        public IRemoteFileData Find(IBardVisualRemotePath path, out bool userFolderFound)
+        {
             string[] parts = path.FullPath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            userFolderFound = false;
             IRemoteFileData current = null;
             foreach (string part in parts)
             {
@@ -36,6 +48,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
                 {
                     return null;
                 }
+                userFolderFound = true;
             }
             return current;
         }
@@ -45,8 +58,15 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
         /// </summary>
         public IRemoteFileData FindChild(long? folderId, string name)
         {
-            var children = folderId.HasValue ? remoteDataProvider.GetChildren(folderId.Value) : remoteDataProvider.GetRootChildren();
-            return children.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
+            return FindByName(folderId.HasValue ? remoteDataProvider.GetChildren(folderId.Value) : remoteDataProvider.GetRootChildren(), name);
+        }
+
+        /// <summary>
+        /// The element of that name among the given ones; null when there is none.
+        /// </summary>
+        public static IRemoteFileData FindByName(IEnumerable<IRemoteFileData> elements, string name)
+        {
+            return elements.FirstOrDefault(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>

@@ -74,7 +74,7 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
         /// </summary>
         public void Run(IBardLocalPath startPath)
         {
-            IRemoteFileData remoteRoot = RemoteTreeLocator.Find(remoteDataProvider, root.TargetRemotePath);
+            IRemoteFileData remoteRoot = new RemoteElementLocator(remoteDataProvider).Find(root.TargetRemotePath);
             if (remoteRoot == null || !remoteRoot.IsFolder)
             {
                 throw new ElementNotFoundException("The remote folder " + root.TargetRemotePath + " of the root " + root.LocalPath + " is missing");
@@ -128,7 +128,7 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
                 {
                     continue;
                 }
-                Guard(file.LocalPath, () => SynchronizeFile(file, remoteFolder, RemoteTreeLocator.FindByName(remoteChildren, name)));
+                Guard(file.LocalPath, () => SynchronizeFile(file, remoteFolder, RemoteElementLocator.FindByName(remoteChildren, name)));
             }
 
             foreach (IFSDirectoryInfo directory in connection.GetDirectories(localFolder))
@@ -266,12 +266,12 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
         private long EnsureRemoteFolder(IFSInfo directory, IBardVisualRemotePath remoteParent, long parentId, IEnumerable<IRemoteFileData> siblings)
         {
             string name = directory.LocalPath.GetFileName();
-            IRemoteFileData existing = RemoteTreeLocator.FindByName(siblings, name);
+            IRemoteFileData existing = RemoteElementLocator.FindByName(siblings, name);
             if (existing == null)
             {
                 RunTransfer(transfersFactory.CreateUploadTask(directory.LocalPath, directory, remoteParent, name, TransferAction.Upload,
                     AddItemEffect.CopyItem, null, description, false, transfersManager.GetUploadToken(), 0, null, DateTime.Now));
-                existing = RemoteTreeLocator.FindByName(remoteDataProvider.GetChildren(parentId), name);
+                existing = RemoteElementLocator.FindByName(remoteDataProvider.GetChildren(parentId), name);
                 if (existing == null)
                 {
                     throw new IOException("The remote folder " + remoteParent.Combine(name) + " was not made");

@@ -124,13 +124,14 @@ public class TaskManagementFacadeTests
     }
 
     [Fact]
-    public void ANameClashAsksTheGuiToOverwriteOrCancel()
+    public void ANameClashAsksTheGuiToOverwriteChangeNameOrCancel()
     {
         using (var test = new TestAgent().Paid())
         {
             var agent = test.Open();
             agent.UserActions.CreateFolder(UserRoot, "Photos", EncryptionType.None, GuiProviderContext.InteractiveGui);
-            agent = test.Open(); // a fresh cached tree with the folder
+            agent.UserActions.CreateFolder(UserRoot, "Music", EncryptionType.None, GuiProviderContext.InteractiveGui);
+            agent = test.Open(); // a fresh cached tree with the folders
             IBardLocalPath photos = Folder(test, "Photos");
 
             agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.No;
@@ -142,6 +143,12 @@ public class TaskManagementFacadeTests
             Assert.Equal(UserRoot.Combine("Photos"), agent.SynchronizationDatabase.GetRootNode(photos).TargetRemotePath);
             Assert.Equal(new[] { "Photos" }, Remote(test).GetSynchronizedRoots().Select(r => r.Name));
             Assert.Equal(3, agent.Gui.Gui.Calls.Count(c => c.StartsWith("ShowYesNoDialog"))); // overwrite? change name? then overwrite?
+
+            agent.Gui.Gui.NextYesNoAnswers.Enqueue(YesNoDialogResult.No);
+            agent.Gui.Gui.NextYesNoAnswers.Enqueue(YesNoDialogResult.Yes);
+            AddBackup(agent, Folder(test, "Music"));
+            Assert.True(agent.UserQueries.IsExists(UserRoot.Combine("Music (2)")));
+            Assert.Equal(UserRoot.Combine("Music"), agent.SynchronizationDatabase.GetRootNode(Folder(test, "Music")).TargetRemotePath);
         }
     }
 

@@ -22,8 +22,11 @@ namespace IBardGui
             YesNoAnswer = YesNoDialogResult.Yes;
         }
 
-        /// <summary>The answer to every yes/no question (yes until set).</summary>
+        /// <summary>The answer to every yes/no question (yes until set)...</summary>
         public YesNoDialogResult YesNoAnswer { get; set; }
+
+        /// <summary>...but for the answers queued here, given first, in order.</summary>
+        public Queue<YesNoDialogResult> NextYesNoAnswers { get; } = new Queue<YesNoDialogResult>();
 
         /// <summary>The answer to "where to restore to" (none until set).</summary>
         public string PathToRestoreTo { get; set; }
@@ -70,7 +73,10 @@ namespace IBardGui
         public YesNoDialogResult ShowYesNoDialog(string question)
         {
             Write("ShowYesNoDialog", question);
-            return YesNoAnswer;
+            lock (NextYesNoAnswers)
+            {
+                return NextYesNoAnswers.Count > 0 ? NextYesNoAnswers.Dequeue() : YesNoAnswer;
+            }
         }
 
         public void ShowUserMessagesWindow(IUserMessage message)

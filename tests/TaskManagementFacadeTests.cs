@@ -339,4 +339,30 @@ public class TaskManagementFacadeTests
             Assert.True(agent.UserQueries.IsExists(UserRoot.Combine("Both").Combine("b.txt")));
         }
     }
+
+    [Fact]
+    public void AnInterruptedTaskCreationWhoseRemoteTargetIsGoneIsDropped()
+    {
+        using (var test = new TestAgent().Paid())
+        {
+            var agent = test.Open();
+            IBardLocalPath docs = Folder(test, "Docs");
+            AddBackup(agent, docs);
+            using (var handle = new SynchronizationDatabaseHandlesManager(agent.SynchronizationDatabase).AcquireSubtreeOperationLock(UserRoot.Combine("Docs")))
+            {
+                agent.CrashRecoveryManager.Register(new BackupToIBardRecoveryInfo(handle, docs, false, false, Params(agent).ScheduleId.Value));
+            }
+            long docsId = Remote(test).GetChildren(5).Single(c => c.Name == "Docs").Id;
+            using (var session = new IBardService.RSyncConnector(agent.Server, test.Settings.Login, test.Settings.MachineSid).CreateSingleActionSession())
+            {
+                session.PerformAction(new IBardService.ActionsAbstractFactory().CreateRemoveAction(new[] { docsId }));
+            }
+
+            agent = test.Open();
+            agent.CrashRecoveryServant.DoImmediateWork(IBardCoreStructure.CrashRecovery.CrashRecoveryCycleType.CrashRecoveryOnApplicationStart);
+            agent.CrashRecoveryServant.DoImmediateWork(IBardCoreStructure.CrashRecovery.CrashRecoveryCycleType.AfterCrash);
+
+            Assert.Null(agent.SynchronizationDatabase.GetRootNode(docs));
+        }
+    }
 }

@@ -1,11 +1,9 @@
 using System;
-using System.Xml;
-using System.Xml.Serialization;
 
 namespace IBardCoreStructure.TaskScheduler
 {
     [Serializable]
-    public class MonthlyTrigger : Trigger
+    public class MonthlyTrigger : TimeOfDayTrigger
     {
         // DaysOfMonth[0] is the 1st of the month.
         private const int MaxDaysInMonth = 31;
@@ -13,17 +11,6 @@ namespace IBardCoreStructure.TaskScheduler
         public MonthlyTrigger()
         {
             DaysOfMonth = new bool[MaxDaysInMonth];
-        }
-
-        [XmlIgnore]
-        public TimeSpan BeginTime { get; set; }
-
-        /// <summary>XmlSerializer form of BeginTime (it writes TimeSpan as an empty element).</summary>
-        [XmlElement("BeginTime")]
-        public string BeginTimeXml
-        {
-            get { return XmlConvert.ToString(BeginTime); }
-            set { BeginTime = XmlConvert.ToTimeSpan(value); }
         }
 
         public bool[] DaysOfMonth { get; set; }

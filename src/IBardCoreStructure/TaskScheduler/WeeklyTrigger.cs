@@ -1,27 +1,14 @@
 using IBardCoreStructure.TaskScheduler.Enums;
 using System;
-using System.Xml;
-using System.Xml.Serialization;
 
 namespace IBardCoreStructure.TaskScheduler
 {
     [Serializable]
-    public class WeeklyTrigger : Trigger
+    public class WeeklyTrigger : TimeOfDayTrigger
     {
         public WeeklyTrigger()
         {
             WeeksInterval = 1;
-        }
-
-        [XmlIgnore]
-        public TimeSpan BeginTime { get; set; }
-
-        /// <summary>XmlSerializer form of BeginTime (it writes TimeSpan as an empty element).</summary>
-        [XmlElement("BeginTime")]
-        public string BeginTimeXml
-        {
-            get { return XmlConvert.ToString(BeginTime); }
-            set { BeginTime = XmlConvert.ToTimeSpan(value); }
         }
 
         public DaysOfTheWeek WeekDays { get; set; }

@@ -46,11 +46,6 @@ namespace MiddleLayerSubsystems
             }
         }
 
-        public bool HasKey
-        {
-            get { return key != null; }
-        }
-
         /// <summary>
         /// A copy of the key, null when there is none.
         /// </summary>

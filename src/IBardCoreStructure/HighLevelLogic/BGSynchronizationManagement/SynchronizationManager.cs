@@ -71,11 +71,6 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
             }
         }
 
-        /// <summary>
-        /// Raised after each pass, on the thread that ran it
-        /// </summary>
-        public event EventHandler<SynchronizationPassEventArgs> PassFinished;
-
         public ICollection<IBardLocalPath> WatchedRoots
         {
             get
@@ -285,11 +280,6 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
             }
             Logger.WriteText("Synchronized {0}: {1} uploaded, {2} downloaded, {3} removed remotely, {4} failed",
                 new object[] { startPath, walker.Uploaded, walker.Downloaded, walker.RemovedRemotely, walker.Failed });
-            EventHandler<SynchronizationPassEventArgs> handler = PassFinished;
-            if (handler != null)
-            {
-                handler(this, new SynchronizationPassEventArgs(root.LocalPath, walker.Uploaded, walker.Downloaded, walker.RemovedRemotely, walker.Failed));
-            }
             return walker;
         }
     }

@@ -131,6 +131,17 @@ public class UserQueriesFacadeTests
     }
 
     [Fact]
+    public void APathNoTaskHoldsIsNotSynchronized()
+    {
+        using (var test = new TestAgent())
+        {
+            var q = test.Open().UserQueries;
+            Assert.False(q.IsSynchronized(L(test, "")));
+            Assert.Equal(FileSynchronizationStatus.NotSynchronized, q.GetItemRemoteStatus(new InternalPath(5)).SynchronizationStatus);
+        }
+    }
+
+    [Fact]
     public void FileVersionsAndAMissingPath()
     {
         using (var test = new TestAgent().Paid())

@@ -4,6 +4,7 @@ namespace IBardCoreStructure.HighLevelLogic
 {
     public enum FileSynchronizationStatus
     {
+        NotSynchronized,
         Synchronized,
     }
 }

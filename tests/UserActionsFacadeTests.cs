@@ -151,6 +151,17 @@ public class UserActionsFacadeTests
     }
 
     [Fact]
+    public void DecliningTheRestoreTargetRestoresNothing()
+    {
+        using (var test = new TestAgent())
+        {
+            var agent = test.Open();
+            Upload(test, "b.txt", "beta");
+            Assert.Empty(agent.UserActions.Restore(R("b.txt"), G));
+        }
+    }
+
+    [Fact]
     public void CreateFolderInAllFormsAndItsRefusals()
     {
         using (var test = new TestAgent().Paid())

@@ -16,7 +16,7 @@ namespace IBardCommon.Paths.LocalPaths
 
         public static MountedLocalPath Wrap(string path)
         {
-            return new MountedLocalPath(path);
+            return path == null ? null : new MountedLocalPath(path);
         }
     }
 }

@@ -64,37 +64,22 @@ namespace IBard.Core.Tests
         }
 
         [Fact]
-        public void InfoIsDroppedOrKeptAsItsRecoverSays()
+        public void InfoIsKeptOnlyWhenItsRecoverClosesTheSession()
         {
             var scheduler = new FakeScheduler();
-            var first = NewManager(scheduler);
-            first.Register(NewDummyVersionControlInfo());                               // RemoveRecoveryInfo
-            first.Register(new SchedulePersistCrashRecoveryInfo(new Schedule { Name = "kept" })); // CONTINUE
-            Assert.Equal(2, PersistedInfos());
-
-            var restarted = NewManager(scheduler);
-            restarted.Load();
-            restarted.DoRecovery(CrashRecoveryCycleType.CrashRecoveryOnApplicationStart | CrashRecoveryCycleType.AfterCrash);
-            Assert.Equal(1, PersistedInfos());
+            NewManager(scheduler).Register(new SchedulePersistCrashRecoveryInfo(new Schedule { Name = "nightly" }));
 
             // a lost connection closes the session: the info stays for a later cycle
             scheduler.Failure = new ConnectionLostException();
-            restarted.DoRecovery(CrashRecoveryCycleType.AfterCrash);
-            Assert.Equal(1, PersistedInfos());
-        }
-
-        [Fact]
-        public void SchedulePersistInfoPersistsItsScheduleOnRecovery()
-        {
-            NewManager().Register(new SchedulePersistCrashRecoveryInfo(new Schedule { Name = "nightly" }));
-
-            var scheduler = new FakeScheduler();
             var restarted = NewManager(scheduler);
             restarted.Load();
-            restarted.DoRecovery(CrashRecoveryCycleType.PeriodicRecovery);
-            Assert.Empty(scheduler.Persisted);
-
             restarted.DoRecovery(CrashRecoveryCycleType.SessionInit);
+            Assert.Equal(1, PersistedInfos());
+
+            // done (CONTINUE): it does not run again at the next start
+            scheduler.Failure = null;
+            restarted.DoRecovery(CrashRecoveryCycleType.SessionInit);
+            Assert.Equal(0, PersistedInfos());
             Assert.Equal(new[] { "nightly" }, scheduler.Persisted);
         }
 

@@ -182,16 +182,12 @@ namespace IBardCoreStructure.CrashRecovery
                 return true;
             }
 
-            switch (behaviour)
+            if (behaviour == BehaviourAfterRecovery.CLOSE_SESSION)
             {
-                case BehaviourAfterRecovery.RemoveRecoveryInfo:
-                    loaded.Handle.Remove();
-                    return true;
-                case BehaviourAfterRecovery.CLOSE_SESSION:
-                    return false;
-                default:
-                    return true;
+                return false;
             }
+            loaded.Handle.Remove();
+            return true;
         }
 
         private void Configure(ICrashRecoveryInfo info)

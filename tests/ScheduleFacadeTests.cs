@@ -207,6 +207,24 @@ public class ScheduleFacadeTests
     }
 
     [Fact]
+    public void AnInterruptedScheduleChangeOfAFilesTaskIsCompletedByTheNextStart()
+    {
+        using (var test = new TestAgent().Paid())
+        {
+            var agent = test.Open();
+            ISynchronizationRoot root = AddBackupTask(test, agent);
+            var schedule = NewSchedule("Hourly", Daily(6));
+            agent.Schedules.Persist(schedule);
+            agent.CrashRecoveryManager.Register(new ZaldaVia.RecoveryInfo.TaskScheduleUpdateCrashRecoveryInfo(root, schedule.ProfileId));
+
+            agent = test.Open();
+            agent.CrashRecoveryServant.DoImmediateWork(IBardCoreStructure.CrashRecovery.CrashRecoveryCycleType.CrashRecoveryOnApplicationStart);
+            agent.CrashRecoveryServant.DoImmediateWork(IBardCoreStructure.CrashRecovery.CrashRecoveryCycleType.AfterCrash);
+            Assert.Equal(schedule.ProfileId, agent.SynchronizationDatabase.GetRootNode(root.LocalPath).ScheduleID);
+        }
+    }
+
+    [Fact]
     public void DatabaseAndServerTasksGetASchedule()
     {
         using (var test = new TestAgent().Paid())

@@ -7,6 +7,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
     /// <summary>
     /// A task root as the synchronization database returns it (a snapshot; changes go through the database).
     /// </summary>
+    [Serializable]
     public class SynchronizationRoot : ISynchronizationRoot
     {
         public SynchronizationRoot(IBardLocalPath localPath, IBardVisualRemotePath targetRemotePath, bool twoWaySync, long scheduleId, long filterId, long? databaseId, int? credentialsId)

@@ -152,6 +152,23 @@ public class TaskManagementFacadeTests
         }
     }
 
+    [Fact]
+    public void AFolderAnotherMachineMadeSinceTheLastListingIsANameClash()
+    {
+        using (var test = new TestAgent().Paid())
+        using (var otherMachine = new TestAgent(machineSid: "S-1-5-21-2"))
+        {
+            var agent = test.Open();
+            Assert.False(agent.UserQueries.IsExists(UserRoot.Combine("Photos")));
+            otherMachine.Settings.ServerDirectory = test.Settings.ServerDirectory;
+            otherMachine.Open().UserActions.CreateFolder(UserRoot, "Photos", EncryptionType.None, GuiProviderContext.InteractiveGui);
+
+            agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.No;
+            AddBackup(agent, Folder(test, "Photos"));
+            Assert.Empty(agent.SynchronizationDatabase.GetRootElements());
+        }
+    }
+
     private static void AddNetwork(AgentFacade agent, IBardLocalPath local)
     {
         long scheduleId = agent.Schedules.GetDefaultSchedule(ScheduleType.BackupTask).ProfileId;

@@ -186,6 +186,18 @@ namespace CFS.Facades
         }
 
         /// <summary>
+        /// The child of the folder named so (ignoring case), or null; a listing that lacks it is fetched once more.
+        /// </summary>
+        internal IFileSystemElement FindChild(InternalPath folderPath, string name)
+        {
+            return Read(changes =>
+            {
+                IRemoteFileData child = FindChild(folderPath, data => string.Equals(data.Name, name, StringComparison.OrdinalIgnoreCase), changes);
+                return child == null ? null : CreateElement(folderPath.Combine((ulong)child.Id), child);
+            });
+        }
+
+        /// <summary>
         /// Fetches again the listing holding the element at idPath and, for a folder, its own listing.
         /// </summary>
         internal void Refresh(InternalPath idPath)

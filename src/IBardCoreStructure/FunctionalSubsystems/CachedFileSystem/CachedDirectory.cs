@@ -44,7 +44,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem
 
         public IFileSystemElement GetChildIfExists(string name)
         {
-            return manager.GetChildren(idPath).FirstOrDefault(child => string.Equals(child.Name, name, StringComparison.OrdinalIgnoreCase));
+            return manager.FindChild(idPath, name);
         }
 
         /// <summary>

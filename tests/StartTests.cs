@@ -71,4 +71,11 @@ public class StartTests
             Assert.NotEqual(0, Program.Run(new[] { "-task", "Run_IBard_DB_Backup", "-id", "other", "-t", "1" }, test.Settings, new StringReader(string.Empty)));
         }
     }
+
+    [Fact]
+    public void TheShippedSettingsLeaveTheMachineIdToTheMachineName()
+    {
+        var settings = System.Xml.Linq.XDocument.Load(typeof(AgentFacade).Assembly.Location + ".config").Descendants("add");
+        Assert.Equal("", settings.Single(a => (string)a.Attribute("key") == "MachineSid").Attribute("value").Value);
+    }
 }

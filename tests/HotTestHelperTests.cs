@@ -36,6 +36,15 @@ namespace IBard.Core.Tests
         }
 
         [Fact]
+        public void ChangeSpeedCounter_CountsTheFirstIntervalFromTheStart()
+        {
+            var counter = new ChangeSpeedCounter();
+            counter.StartTimer();
+            counter.NotifyChange();
+            Assert.True(counter.ChangesPerSecondLast > 1);
+        }
+
+        [Fact]
         public void DiscreteDistribution_RejectsNegativeProbabilitiesAndSumsOtherThanOne()
         {
             Assert.Throws<ArgumentException>(() => new DiscreteDistribution(new[] { -0.5, 1.5 }));

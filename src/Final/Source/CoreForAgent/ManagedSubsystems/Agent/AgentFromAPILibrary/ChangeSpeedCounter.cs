@@ -38,7 +38,7 @@ namespace ZaldaVia.HotTests
         public void StartTimer()
         {
 
-                startTime = DateTime.Now;
+                startTime = lastTime = DateTime.Now;
         }
 
         /// <summary>

@@ -47,13 +47,18 @@ namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem
             return manager.FindChild(idPath, name);
         }
 
-        /// <summary>
-        /// The proposed name when no child has it, otherwise the first free "name (n).ext" from n = 2.
-        /// </summary>
         public string CreateNewFileName(string proposedName)
         {
             var taken = new HashSet<string>(manager.GetChildren(idPath).Select(child => child.Name), StringComparer.OrdinalIgnoreCase);
-            if (!taken.Contains(proposedName))
+            return CreateNewFileName(proposedName, taken.Contains);
+        }
+
+        /// <summary>
+        /// The proposed name when it is not taken, otherwise the first free "name (n).ext" from n = 2.
+        /// </summary>
+        internal static string CreateNewFileName(string proposedName, Func<string, bool> isTaken)
+        {
+            if (!isTaken(proposedName))
             {
                 return proposedName;
             }
@@ -62,7 +67,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem
             for (int n = 2; ; n++)
             {
                 string candidate = stem + " (" + n + ")" + extension;
-                if (!taken.Contains(candidate))
+                if (!isTaken(candidate))
                 {
                     return candidate;
                 }

@@ -68,27 +68,5 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
         {
             return elements.FirstOrDefault(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
         }
-
-        /// <summary>
-        /// A name not used in the folder: the name itself, or "name (2).ext", "name (3).ext"...
-        /// </summary>
-        public string GetFreeName(long folderId, string name)
-        {
-            var used = remoteDataProvider.GetChildren(folderId).Select(c => c.Name).ToList();
-            if (!used.Any(u => string.Equals(u, name, StringComparison.OrdinalIgnoreCase)))
-            {
-                return name;
-            }
-            string extension = System.IO.Path.GetExtension(name);
-            string stem = name.Substring(0, name.Length - extension.Length);
-            for (int i = 2; ; i++)
-            {
-                string candidate = string.Format("{0} ({1}){2}", stem, i, extension);
-                if (!used.Any(u => string.Equals(u, candidate, StringComparison.OrdinalIgnoreCase)))
-                {
-                    return candidate;
-                }
-            }
-        }
     }
 }

@@ -1,4 +1,5 @@
 using IBardCommon.Paths;
+using IBardCoreStructure.FunctionalSubsystems.CachedFileSystem;
 using IBardCoreStructure.FunctionalSubsystems.Crypt;
 using IBardCoreStructure.FunctionalSubsystems.WorkingCopies;
 using IBardCoreStructure.HighLevelLogic.GUI;
@@ -91,7 +92,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
                 if (isFolder != existing.IsFolder)
                 {
                     // a folder and a file cannot replace each other: the upload keeps both
-                    name = locator.GetFreeName(parent.Id, name);
+                    name = CachedDirectory.CreateNewFileName(name, candidate => locator.FindChild(parent.Id, candidate) != null);
                     RemotePath = remoteParent.Combine(name);
                 }
                 else if (overwriteProvider != null && !overwriteProvider.ShouldOverwrite(GuiContext, RemotePath.FullPath))
@@ -100,7 +101,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
                     {
                         return false;
                     }
-                    name = locator.GetFreeName(parent.Id, name);
+                    name = CachedDirectory.CreateNewFileName(name, candidate => locator.FindChild(parent.Id, candidate) != null);
                     RemotePath = remoteParent.Combine(name);
                 }
             }

@@ -54,7 +54,7 @@ namespace IBard.SQLServerDatabaseBackup.BackupConfiguration
         {
             lock (sync)
             {
-                return state.Tasks.Select(t => (IDatabaseBackupTask)t.Clone()).ToList();
+                return state.Tasks.Select(t => (IDatabaseBackupTask)DatabaseBackupTask.CopyOf(t)).ToList();
             }
         }
 
@@ -63,7 +63,7 @@ namespace IBard.SQLServerDatabaseBackup.BackupConfiguration
             lock (sync)
             {
                 return state.Tasks.Where(t => string.Equals(t.Server, server, StringComparison.OrdinalIgnoreCase))
-                    .Select(t => (IDatabaseBackupTask)t.Clone()).ToList();
+                    .Select(t => (IDatabaseBackupTask)DatabaseBackupTask.CopyOf(t)).ToList();
             }
         }
 
@@ -73,7 +73,7 @@ namespace IBard.SQLServerDatabaseBackup.BackupConfiguration
             lock (sync)
             {
                 DatabaseBackupTask task = Find(server, databaseName);
-                return task == null ? null : task.Clone();
+                return task == null ? null : DatabaseBackupTask.CopyOf(task);
             }
         }
 
@@ -134,7 +134,7 @@ namespace IBard.SQLServerDatabaseBackup.BackupConfiguration
         {
             lock (sync)
             {
-                return state.ServerTasks.Select(t => (IDatabaseServerTask)t.Clone()).ToList();
+                return state.ServerTasks.Select(t => (IDatabaseServerTask)DatabaseServerTask.CopyOf(t)).ToList();
             }
         }
 
@@ -144,7 +144,7 @@ namespace IBard.SQLServerDatabaseBackup.BackupConfiguration
             lock (sync)
             {
                 DatabaseServerTask task = state.ServerTasks.FirstOrDefault(t => t.IsFor(server));
-                return task == null ? null : task.Clone();
+                return task == null ? null : DatabaseServerTask.CopyOf(task);
             }
         }
 

@@ -54,11 +54,6 @@ namespace IBard.SQLServerDatabaseBackup.BackupConfiguration
                 && string.Equals(DatabaseName, databaseName, StringComparison.OrdinalIgnoreCase);
         }
 
-        public DatabaseBackupTask Clone()
-        {
-            return (DatabaseBackupTask)MemberwiseClone();
-        }
-
         public static DatabaseBackupTask CopyOf(IDatabaseBackupTask task)
         {
             return new DatabaseBackupTask(task.Server, task.DatabaseName, task.ScheduleId, task.AuthenticationType, task.BackupInfoIdOnServer)

@@ -37,11 +37,6 @@ namespace IBard.SQLServerDatabaseBackup.BackupConfiguration
             return string.Equals(Server, server, StringComparison.OrdinalIgnoreCase);
         }
 
-        public DatabaseServerTask Clone()
-        {
-            return (DatabaseServerTask)MemberwiseClone();
-        }
-
         public static DatabaseServerTask CopyOf(IDatabaseServerTask task)
         {
             return new DatabaseServerTask(task.Server, task.ScheduleId, task.UpdateScheduleId, task.AutoAddDBs, task.AuthenticationType)

@@ -2,15 +2,14 @@
 // server's name) and each of its databases a subfolder; a backup is one file made from the database's files.
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 
 namespace SqlServer
 {
     /// <summary>
-    /// One SQL Server instance. Instances live in SqlServerInstance.Directory, else the app setting "SqlServerDirectory",
-    /// else ~/.ibard/SqlServer. Server and database names compare ignoring case, as SQL Server's do.
+    /// One SQL Server instance. Instances live in SqlServerInstance.Directory. Server and database names compare
+    /// ignoring case, as SQL Server's do.
     /// </summary>
     public class SqlServerInstance
     {
@@ -23,10 +22,10 @@ namespace SqlServer
                 throw new ArgumentException("Not a server name: \"" + serverName + "\".", "serverName");
             }
             ServerName = serverName;
-            folder = Path.Combine(ResolveDirectory(), serverName);
+            folder = Path.Combine(Directory, serverName);
         }
 
-        /// <summary>The instances folder (tests set it); null means the setting or the default.</summary>
+        /// <summary>The instances folder (the agent sets it from its settings).</summary>
         public static string Directory { get; set; }
 
         public string ServerName { get; private set; }
@@ -35,21 +34,6 @@ namespace SqlServer
         public bool Exists
         {
             get { return System.IO.Directory.Exists(folder); }
-        }
-
-        public static string ResolveDirectory()
-        {
-            if (!string.IsNullOrEmpty(Directory))
-            {
-                return Directory;
-            }
-            string setting = ConfigurationManager.AppSettings["SqlServerDirectory"];
-            if (!string.IsNullOrEmpty(setting))
-            {
-                return setting;
-            }
-            string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            return Path.Combine(Path.Combine(home, ".ibard"), "SqlServer");
         }
 
         public IList<string> GetDatabaseNames()

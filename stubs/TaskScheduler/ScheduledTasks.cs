@@ -1,14 +1,12 @@
 // Stands in for the Windows Task Scheduler 1.0 library (tasks kept as files in a folder; it launches nothing).
 using System;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 
 namespace TaskScheduler
 {
     /// <summary>
-    /// The scheduler: one file "&lt;name&gt;.job" per task in a folder. The folder is ScheduledTasks.Directory,
-    /// else the app setting "ScheduledTasksDirectory", else ~/.ibard/ScheduledTasks.
+    /// The scheduler: one file "&lt;name&gt;.job" per task in the folder ScheduledTasks.Directory.
     /// As with the real library, GetTaskNames gives names with ".job", and the other methods take a name with or without it.
     /// </summary>
     public class ScheduledTasks : IDisposable
@@ -19,26 +17,11 @@ namespace TaskScheduler
 
         public ScheduledTasks()
         {
-            _folder = ResolveFolder();
+            _folder = Directory;
         }
 
-        /// <summary>The tasks folder for new ScheduledTasks (tests set it); null means the setting or the default.</summary>
+        /// <summary>The tasks folder for new ScheduledTasks (the agent sets it from its settings).</summary>
         public static string Directory { get; set; }
-
-        private static string ResolveFolder()
-        {
-            if (!string.IsNullOrEmpty(Directory))
-            {
-                return Directory;
-            }
-            string setting = ConfigurationManager.AppSettings["ScheduledTasksDirectory"];
-            if (!string.IsNullOrEmpty(setting))
-            {
-                return setting;
-            }
-            string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            return Path.Combine(Path.Combine(home, ".ibard"), "ScheduledTasks");
-        }
 
         public Task CreateTask(string name)
         {

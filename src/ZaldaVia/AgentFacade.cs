@@ -52,10 +52,11 @@ namespace ZaldaVia
         private readonly ChronRunner chronRunner = new ChronRunner();
         private readonly TransferTasksManager transferTasksManager;
         private readonly SynchronizationManager synchronizationManager;
+        private readonly RemovedSynchronizationChronServant removedSynchronizationServant;
+        private readonly AgentStartHelper startHelper;
 
         public AgentFacade(AgentSettings settings)
         {
-            Settings = settings;
             ScheduledTasks.Directory = settings.ScheduledTasksDirectory;
             SqlServerInstance.Directory = settings.SqlServerDirectory;
             ProfileHash = GetProfileHash(settings.Login);
@@ -133,12 +134,11 @@ namespace ZaldaVia
 
             CrashRecoveryServant = new CrashRecoveryChronServant(CrashRecoveryManager);
             UserMessagesServant = new UserMessagesChronServant(UserQueries, Gui);
-            RemovedSynchronizationServant = new RemovedSynchronizationChronServant(SynchronizationDatabase, remoteDataProvider, synchronizationManager);
-            StartHelper = new AgentStartHelper(synchronizationManager, transferRecoveryFactory, CrashRecoveryManager,
-                RemovedSynchronizationServant, UserMessagesServant, CrashRecoveryServant);
+            removedSynchronizationServant = new RemovedSynchronizationChronServant(SynchronizationDatabase, remoteDataProvider, synchronizationManager);
+            startHelper = new AgentStartHelper(synchronizationManager, transferRecoveryFactory, CrashRecoveryManager,
+                removedSynchronizationServant, UserMessagesServant, CrashRecoveryServant);
         }
 
-        public AgentSettings Settings { get; private set; }
         public string ProfileHash { get; private set; }
         public string ProfileDirectory { get; private set; }
         public ConsoleGuiDispatcher Gui { get; private set; }
@@ -153,17 +153,10 @@ namespace ZaldaVia
         public EnhencedSchedulesMigrationPerformer SchedulesMigration { get; private set; }
         public CrashRecoveryChronServant CrashRecoveryServant { get; private set; }
         public UserMessagesChronServant UserMessagesServant { get; private set; }
-        public RemovedSynchronizationChronServant RemovedSynchronizationServant { get; private set; }
-        public AgentStartHelper StartHelper { get; private set; }
 
         public ISynchronizationManager SynchronizationManager
         {
             get { return synchronizationManager; }
-        }
-
-        public ITransferTasksManager TransferTasks
-        {
-            get { return transferTasksManager; }
         }
 
         /// <summary>The profile's id in the names of its Windows tasks and on the -task command line.</summary>
@@ -183,7 +176,7 @@ namespace ZaldaVia
         public void Start()
         {
             CrashRecoveryServant.DoImmediateWork(CrashRecoveryCycleType.CrashRecoveryOnApplicationStart);
-            StartHelper.Run();
+            startHelper.Run();
             CrashRecoveryServant.DoImmediateWork(CrashRecoveryCycleType.AfterCrash);
             CrashRecoveryServant.DoImmediateWork(CrashRecoveryCycleType.SessionInit);
             SchedulesMigration.Perform();
@@ -192,7 +185,7 @@ namespace ZaldaVia
             synchronizationManager.AddRootsFromDatabase(true);
             chronRunner.Add(CrashRecoveryServant);
             chronRunner.Add(UserMessagesServant);
-            chronRunner.Add(RemovedSynchronizationServant);
+            chronRunner.Add(removedSynchronizationServant);
             chronRunner.Start();
         }
 

@@ -17,7 +17,7 @@ namespace IBardCoreStructure.FunctionalSubsystems
             {
                 throw new ArgumentNullException("localPath");
             }
-            return new LocalSourceConnection(localPath);
+            return new LocalSourceConnection();
         }
 
         public ISourceConnection CreateConnection(IBardLocalPath localPath, Credentials credentials)

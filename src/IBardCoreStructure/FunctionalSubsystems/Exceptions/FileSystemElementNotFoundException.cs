@@ -4,10 +4,6 @@ namespace IBardCoreStructure.FunctionalSubsystems.Exceptions
 {
     public class FileSystemElementNotFoundException : Exception
     {
-        public FileSystemElementNotFoundException()
-        {
-        }
-
         public FileSystemElementNotFoundException(string path)
             : base("The remote element does not exist: " + path)
         {

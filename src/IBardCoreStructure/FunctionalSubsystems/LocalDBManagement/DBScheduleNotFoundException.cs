@@ -4,10 +4,6 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
 {
     public class DBScheduleNotFoundException : Exception
     {
-        public DBScheduleNotFoundException()
-        {
-        }
-
         public DBScheduleNotFoundException(string message)
             : base(message)
         {

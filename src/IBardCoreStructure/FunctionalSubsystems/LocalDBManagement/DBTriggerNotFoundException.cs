@@ -4,10 +4,6 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
 {
     public class DBTriggerNotFoundException : Exception
     {
-        public DBTriggerNotFoundException()
-        {
-        }
-
         public DBTriggerNotFoundException(string message)
             : base(message)
         {

@@ -4,10 +4,6 @@ namespace IBardCoreStructure.FunctionalSubsystems.LocalDBManagement
 {
     public class ElementNotFoundException : Exception
     {
-        public ElementNotFoundException()
-        {
-        }
-
         public ElementNotFoundException(string message)
             : base(message)
         {

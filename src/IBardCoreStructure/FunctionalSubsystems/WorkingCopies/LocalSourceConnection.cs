@@ -9,18 +9,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.WorkingCopies
     /// </summary>
     public class LocalSourceConnection : ISourceConnection
     {
-        private readonly IBardLocalPath sourcePath;
         private bool disposed;
-
-        public LocalSourceConnection(IBardLocalPath sourcePath)
-        {
-            this.sourcePath = sourcePath;
-        }
-
-        public IBardLocalPath SourcePath
-        {
-            get { return sourcePath; }
-        }
 
         public IFSInfo GetInfo(IBardLocalPath localPath)
         {

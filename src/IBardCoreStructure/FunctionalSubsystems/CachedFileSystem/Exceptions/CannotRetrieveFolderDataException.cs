@@ -4,10 +4,6 @@ namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem.Exceptions
 {
     public class CannotRetrieveFolderDataException : Exception
     {
-        public CannotRetrieveFolderDataException()
-        {
-        }
-
         public CannotRetrieveFolderDataException(string message, Exception innerException)
             : base(message, innerException)
         {

@@ -4,10 +4,6 @@ namespace IBardCoreStructure.RemoteCommunication.Exceptions.CryptoExceptions
 {
     public class EncryptionKeyNotFound : Exception
     {
-        public EncryptionKeyNotFound()
-        {
-        }
-
         public EncryptionKeyNotFound(string message)
             : base(message)
         {

@@ -94,11 +94,7 @@ namespace IBard.SQLServerDatabaseBackup
         {
             get
             {
-                if (logOnInformation == null || features == null || !features.BackupAvailable)
-                {
-                    return 0;
-                }
-                return Math.Max(0, logOnInformation.DatabaseBackupsAllowed);
+                return features.BackupAvailable ? logOnInformation.DatabaseBackupsAllowed : 0;
             }
         }
 

@@ -4,7 +4,6 @@ using IBardCommon.Paths;
 using IBardCoreStructure.CrashRecovery;
 using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
 using IBardCoreStructure.RemoteCommunication.Exceptions;
-using Utils;
 using ZaldaVia.TaskScheduler;
 
 namespace ZaldaVia.RecoveryInfo
@@ -35,15 +34,9 @@ namespace ZaldaVia.RecoveryInfo
             {
                 return BehaviourAfterRecovery.RemoveRecoveryInfo;
             }
-            ScheduleFacade scheduleFacade = Configuration.SchedulesFacade as ScheduleFacade;
-            if (scheduleFacade == null)
-            {
-                Logger.WriteText(_loggedUserContext, "Cannot migrate the task " + _rootLocalPath + ": no schedule facade");
-                return BehaviourAfterRecovery.CONTINUE;
-            }
             try
             {
-                long newRootId = scheduleFacade.SetScheduleForTaskWithMigration(root, _scheduleId, false);
+                long newRootId = ((ScheduleFacade)Configuration.SchedulesFacade).SetScheduleForTaskWithMigration(root, _scheduleId, false);
                 using (IDatabaseLock dbLock = database.GetDatabaseWriteLock(true))
                 {
                     database.UpdateTaskDatabaseID(root, newRootId, dbLock);

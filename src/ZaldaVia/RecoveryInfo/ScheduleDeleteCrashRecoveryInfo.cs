@@ -1,7 +1,6 @@
 using System;
 using IBardCoreStructure.CrashRecovery;
 using IBardCoreStructure.RemoteCommunication.Exceptions;
-using Utils;
 using ZaldaVia.TaskScheduler;
 
 namespace ZaldaVia.RecoveryInfo
@@ -25,15 +24,9 @@ namespace ZaldaVia.RecoveryInfo
 
         public override BehaviourAfterRecovery Recover(ICrashRecoveryInfoHandle crashRecoveryHandle)
         {
-            ScheduleFacade scheduleFacade = Configuration.SchedulesFacade as ScheduleFacade;
-            if (scheduleFacade == null)
-            {
-                Logger.WriteText(_loggedUserContext, "Cannot delete the schedule " + _scheduleName + ": no schedule facade");
-                return BehaviourAfterRecovery.CONTINUE;
-            }
             try
             {
-                scheduleFacade.Delete(_scheduleId, _scheduleName);
+                ((ScheduleFacade)Configuration.SchedulesFacade).Delete(_scheduleId, _scheduleName);
             }
             catch (ConnectionLostException)
             {

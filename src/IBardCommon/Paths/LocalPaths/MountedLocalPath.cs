@@ -14,7 +14,7 @@ namespace IBardCommon.Paths.LocalPaths
         {
         }
 
-        public static MountedLocalPath Wrap(string path)
+        public static new MountedLocalPath Wrap(string path)
         {
             return path == null ? null : new MountedLocalPath(path);
         }

@@ -4,7 +4,6 @@ using IBardCoreStructure.DataElements;
 using IBardCoreStructure.FunctionalSubsystems.DatabaseBackup;
 using IBardCoreStructure.FunctionalSubsystems.WorkingCopies;
 using IBardCoreStructure.RemoteCommunication;
-using IBardCoreStructure.TaskScheduler;
 using System;
 using System.Collections.Generic;
 

@@ -83,6 +83,22 @@ public class UserQueriesFacadeTests
     }
 
     [Fact]
+    public void ASecondLoginOpensItsOwnUserFolder()
+    {
+        using (var test = new TestAgent())
+        using (var bob = new TestAgent("bob@example.com"))
+        {
+            test.Open();
+            bob.Settings.ServerDirectory = test.Settings.ServerDirectory;
+            var agent = bob.Open();
+            using (var home = agent.UserQueries.GetUserRootHandle())
+                Assert.Equal("/bob@example.com", home.GetRemotePath().FullPath);
+            agent.UserActions.CreateFolder(new InternalPath(5), "New", EncryptionType.None);
+            Assert.True(agent.UserQueries.IsExists(IBardVisualRemotePath.Wrap("/bob@example.com/New")));
+        }
+    }
+
+    [Fact]
     public void SynchronizationStatusesOfBackupAndTwoWayRoots()
     {
         using (var test = new TestAgent().Paid())

@@ -112,7 +112,7 @@ namespace IBardService
                 Created = DateTime.UtcNow,
             };
             DateTime now = DateTime.UtcNow;
-            long folderId = s.Elements.Any(e => e.Id == ServerState.UserFolderId) ? s.NewId() : ServerState.UserFolderId;
+            long folderId = s.NewId();
             s.Elements.Add(new ElementRecord
             {
                 Id = folderId,
@@ -141,9 +141,9 @@ namespace IBardService
             }
             return new RemoteFileData
             {
-                Id = e.Id,
+                Id = s.Seen(e.Id),
                 Name = e.Name,
-                ParentId = e.ParentId.GetValueOrDefault(),
+                ParentId = s.Seen(e.ParentId.GetValueOrDefault()),
                 IsParentSpecified = e.ParentId.HasValue,
                 IsSynchronized = ServerStore.IsUnderRoot(s, e),
                 IsFolder = e.IsFolder,
@@ -178,7 +178,7 @@ namespace IBardService
             {
                 return Store.Change(s =>
                 {
-                    ElementRecord parent = ServerStore.GetFolder(s, parentId);
+                    ElementRecord parent = ServerStore.GetFolder(s.SeenBy(login), parentId);
                     if (!ServerStore.HasWritePrivilege(s, parent, login))
                     {
                         throw new FileAccessDeniedException();
@@ -191,7 +191,7 @@ namespace IBardService
                     }
                     if (file == null)
                     {
-                        file = ServerStore.NewElement(s, parentId, name, false, login, encryption);
+                        file = ServerStore.NewElement(s, parent.Id, name, false, login, encryption);
                     }
                     else
                     {

@@ -35,7 +35,7 @@ namespace IBardService
             }
             performed = true;
             var context = new ActionContext(connector.Server.Store, connector.Login, connector.Sid);
-            connector.Server.Store.Change(s => serviceAction.Perform(context, s));
+            connector.Server.Store.Change(s => serviceAction.Perform(context, s.SeenBy(context.Login)));
             serviceAction.RaiseEvents();
         }
 

@@ -29,9 +29,9 @@ namespace IBardService
             accountDetails = new CachedItem<IAccount>(ReadAccount);
         }
 
-        private ServerStore Store
+        private LoginStore Store
         {
-            get { return server.Store; }
+            get { return new LoginStore(server.Store, login); }
         }
 
         public IRemoteFileData GetFile(long fileId)
@@ -89,7 +89,7 @@ namespace IBardService
         public IEnumerable<IRemoteFileData> FindFilesIncluding(long[] folderIds, string query)
         {
             return Store.Read(s => s.Elements
-                .Where(e => e.ParentId.HasValue && folderIds.Contains(e.ParentId.Value)
+                .Where(e => e.ParentId.HasValue && folderIds.Select(s.Stored).Contains(e.ParentId.Value)
                     && (string.IsNullOrEmpty(query) || e.Name.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0))
                 .Select(e => (IRemoteFileData)IBardServer.ToData(s, e, login))
                 .ToList());

@@ -168,7 +168,7 @@ namespace IBardService
 
         public static ElementRecord Find(ServerState s, long id)
         {
-            return s.Elements.FirstOrDefault(e => e.Id == id);
+            return s.Elements.FirstOrDefault(e => e.Id == s.Stored(id));
         }
 
         public static ElementRecord Get(ServerState s, long id)
@@ -193,12 +193,12 @@ namespace IBardService
 
         public static List<ElementRecord> Children(ServerState s, long folderId)
         {
-            return s.Elements.Where(e => e.ParentId == folderId).OrderBy(e => e.Name, StringComparer.OrdinalIgnoreCase).ToList();
+            return s.Elements.Where(e => e.ParentId == s.Stored(folderId)).OrderBy(e => e.Name, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         public static ElementRecord Child(ServerState s, long folderId, string name)
         {
-            return s.Elements.FirstOrDefault(e => e.ParentId == folderId && string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
+            return s.Elements.FirstOrDefault(e => e.ParentId == s.Stored(folderId) && string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         public static IEnumerable<ElementRecord> Ancestors(ServerState s, ElementRecord element, bool includeSelf)
@@ -370,6 +370,39 @@ namespace IBardService
                 throw new RSyncException();
             }
             return folder;
+        }
+    }
+
+    /// <summary>The store as one signed-in login sees it (ServerState.SeenBy).</summary>
+    internal sealed class LoginStore
+    {
+        private readonly ServerStore store;
+        private readonly string login;
+
+        public LoginStore(ServerStore store, string login)
+        {
+            this.store = store;
+            this.login = login;
+        }
+
+        public T Read<T>(Func<ServerState, T> query)
+        {
+            return store.Read(s => query(s.SeenBy(login)));
+        }
+
+        public T Change<T>(Func<ServerState, T> change)
+        {
+            return store.Change(s => change(s.SeenBy(login)));
+        }
+
+        public void Change(Action<ServerState> change)
+        {
+            store.Change(s => change(s.SeenBy(login)));
+        }
+
+        public void ForceReload()
+        {
+            store.ForceReload();
         }
     }
 }

@@ -10,6 +10,7 @@ namespace IBardService
     [Serializable]
     internal class ServerState
     {
+        /// <summary>The id under which every login sees its own user folder; no stored element has it.</summary>
         public const long UserFolderId = 5;
 
         public long NextId = UserFolderId + 1;
@@ -19,9 +20,32 @@ namespace IBardService
         public List<SharingOutsideRecord> SharingsOutside = new List<SharingOutsideRecord>();
         public string UrlsBase = "https://www.ibard.com";
 
+        /// <summary>The stored id of the user folder of the login served now (set by SeenBy); not kept.</summary>
+        [NonSerialized]
+        public long Home;
+
         public long NewId()
         {
             return NextId++;
+        }
+
+        /// <summary>The state as the login sees it: UserFolderId stands for its own user folder.</summary>
+        public ServerState SeenBy(string login)
+        {
+            Home = ServerStore.Account(this, login).UserFolderId;
+            return this;
+        }
+
+        /// <summary>The stored id of an id that the login served now gives.</summary>
+        public long Stored(long id)
+        {
+            return id == UserFolderId ? Home : id;
+        }
+
+        /// <summary>The id under which the login served now sees a stored id.</summary>
+        public long Seen(long id)
+        {
+            return id == Home ? UserFolderId : id;
         }
     }
 

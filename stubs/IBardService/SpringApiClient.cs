@@ -19,9 +19,9 @@ namespace IBardRemoteActions.EventServer
             this.login = login;
         }
 
-        private ServerStore Store
+        private LoginStore Store
         {
-            get { return server.Store; }
+            get { return new LoginStore(server.Store, login); }
         }
 
         public ISharingOutside CreateSharingOutside(long fileId, string name)

@@ -49,7 +49,7 @@ namespace IBardService.Actions
                 AssignedId = existing.Id;
                 return;
             }
-            ElementRecord created = ServerStore.NewElement(s, parentId, name, isFolder, context.Login, encryption);
+            ElementRecord created = ServerStore.NewElement(s, parent.Id, name, isFolder, context.Login, encryption);
             created.IsDamaged = !isFolder;
             AssignedId = created.Id;
         }

@@ -84,6 +84,24 @@ public class UserActionsFacadeServiceTests
     }
 
     [Fact]
+    public void WhatIsSharedWithAnAccountShowsInItsRootListing()
+    {
+        using (var test = new TestAgent())
+        using (var bob = new TestAgent("bob@example.com"))
+        {
+            var actions = test.Open().UserActions;
+            bob.Settings.ServerDirectory = test.Settings.ServerDirectory;
+            bob.Open();
+            foreach (string name in new[] { "Docs", "Drop", "Private" })
+                actions.CreateFolder(R(""), name, EncryptionType.None, Gui);
+            actions.ShareFile(R("/Docs"), "bob@example.com", true, false, Gui);
+            actions.ShareFile(R("/Drop"), "bob@example.com", true, true, Gui);
+            using (var shared = bob.Agent.UserQueries.ObtainFileSystemHandle(R("")))
+                Assert.Equal(new[] { "Docs:False", "Drop:True" }, shared.GetContents().Subdirectories.Select(d => d.Name + ":" + d.HasWritePrivilege));
+        }
+    }
+
+    [Fact]
     public void SharingAMissingElementShowsAnError()
     {
         using (var test = new TestAgent())

@@ -44,7 +44,8 @@ namespace IBardService
             return Store.Read(s =>
             {
                 ServerStore.GetFolder(s, folderId);
-                return ServerStore.Children(s, folderId).Select(e => (IRemoteFileData)IBardServer.ToData(s, e, login)).ToList();
+                AccountRecord account = ServerStore.Account(s, login);
+                return ServerStore.Children(s, folderId).Where(e => ServerStore.IsVisible(s, e, account)).Select(e => (IRemoteFileData)IBardServer.ToData(s, e, login)).ToList();
             });
         }
 

@@ -258,9 +258,18 @@ namespace IBardService
             return current;
         }
 
+        /// <summary>The account's user folder and the user folder of each owner who shared something with the account.</summary>
         public static IEnumerable<ElementRecord> RootChildren(ServerState s, AccountRecord account)
         {
-            return s.Elements.Where(e => !e.ParentId.HasValue && e.Id == account.UserFolderId);
+            return s.Elements.Where(e => !e.ParentId.HasValue && IsVisible(s, e, account));
+        }
+
+        /// <summary>Whether the account sees the element: it is in the account's user folder, in something shared
+        /// with the account, or on the way to it.</summary>
+        public static bool IsVisible(ServerState s, ElementRecord element, AccountRecord account)
+        {
+            Func<ElementRecord, bool> shared = e => e.Shares.Any(sh => string.Equals(sh.UserLogin, account.Login, StringComparison.OrdinalIgnoreCase));
+            return Ancestors(s, element, true).Any(e => e.Id == account.UserFolderId || shared(e)) || Subtree(s, element).Any(shared);
         }
 
         public static AccountRecord Account(ServerState s, string login)

@@ -210,11 +210,26 @@ public class UserQueriesFacadeTests
             q.RefreshAccountInfo();
             q.RefreshAccountGroups();
             q.RefreshAccountSubusers();
-            Assert.Equal(UserType.Corporate, ((Account)q.GetAccountInfo()).UserType);
+            Assert.Equal(UserType.Partner, ((Account)q.GetAccountInfo()).UserType);
             Assert.Equal(new[] { "Team" }, q.GetAccountGroups());
             Assert.Equal(new[] { "sub@example.com" }, q.GetAccountSubusers());
             var lost = Assert.Throws<OperationFailedException>(() => q.InvokeWithExceptionThrow(() => { throw new ConnectionLostException(); }));
             Assert.IsType<ConnectionLostException>(lost.InnerException);
+        }
+    }
+
+    [Fact]
+    public void AnAccountWithSubusersIsAPartnerAndASubuserIsNoAdmin()
+    {
+        using (var test = new TestAgent())
+        using (var sub = new TestAgent("sub@example.com"))
+        {
+            test.Open().Server.AddSubuser("user@example.com", "sub@example.com");
+            Assert.Equal(UserType.Partner, test.Open().UserQueries.LoggedUserType);
+            sub.Settings.ServerDirectory = test.Settings.ServerDirectory;
+            var q = sub.Open().UserQueries;
+            Assert.Equal(UserType.Corporate, q.LoggedUserType);
+            Assert.False(((Account)q.GetAccountInfo()).IsAdmin);
         }
     }
 

@@ -48,7 +48,8 @@ namespace IBardService
                 {
                     account.ComputerNames.Add(new ComputerNameRecord { Sid = sid, Name = Environment.MachineName });
                 }
-                var information = new LogOnReturnInformation(account.Login, account.IsAdmin, false, account.ParentLogin != null,
+                UserType type = TypeOf(s, account);
+                var information = new LogOnReturnInformation(account.Login, account.IsAdmin, type == UserType.Partner, type == UserType.Corporate,
                     account.IsPaid, account.IsPaid, account.IsPaid ? account.DatabaseBackupsAllowed : 0);
                 var features = new Features(account.IsPaid, account.IsPaid, account.IsPaid);
                 return new LogOnResult(account.Login, sid, information, features);
@@ -80,7 +81,6 @@ namespace IBardService
                 ServerStore.Account(s, parentLogin);
                 AccountRecord subuser = FindOrMakeAccount(s, subuserLogin);
                 subuser.ParentLogin = parentLogin;
-                subuser.IsAdmin = false;
             });
         }
 
@@ -131,6 +131,13 @@ namespace IBardService
         }
 
         // ---- shared by the faces ----
+
+        /// <summary>An account with subusers is a partner, a subuser is corporate.</summary>
+        internal static UserType TypeOf(ServerState s, AccountRecord account)
+        {
+            return s.Accounts.Any(a => a.ParentLogin == account.Login) ? UserType.Partner
+                : account.ParentLogin != null ? UserType.Corporate : UserType.Individual;
+        }
 
         internal static RemoteFileData ToData(ServerState s, ElementRecord e, string login)
         {

@@ -324,7 +324,7 @@ namespace IBardService
                 {
                     Login = account.Login,
                     Email = account.Email,
-                    UserType = account.ParentLogin != null || s.Accounts.Any(a => a.ParentLogin == account.Login) ? UserType.Corporate : UserType.Individual,
+                    UserType = IBardServer.TypeOf(s, account),
                     IsAdmin = account.IsAdmin,
                     IsPaid = account.IsPaid,
                     UsedSpace = owned.Sum(e => e.Size + e.Versions.Sum(v => v.Size)),

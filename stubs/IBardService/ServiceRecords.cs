@@ -58,7 +58,6 @@ namespace IBardService
         public DateTime Created;
         public bool IsPaid;
         public int DatabaseBackupsAllowed;
-        public bool IsAdmin = true;
         public string ParentLogin;
         public long UserFolderId;
         public string FirstName;
@@ -78,6 +77,12 @@ namespace IBardService
         public List<TextRecord> Suggestions = new List<TextRecord>();
         public List<TextRecord> Reports = new List<TextRecord>();
         public List<TextRecord> Invitations = new List<TextRecord>();
+
+        /// <summary>A subuser is not an admin.</summary>
+        public bool IsAdmin
+        {
+            get { return ParentLogin == null; }
+        }
     }
 
     [Serializable]

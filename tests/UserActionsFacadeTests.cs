@@ -208,6 +208,23 @@ public class UserActionsFacadeTests
     }
 
     [Fact]
+    public void RenameDisablesAnotherMachinesRootAfterYes()
+    {
+        using (var test = new TestAgent().Paid())
+        {
+            test.WriteFile("Other/c.txt", "gamma");
+            using (var other = new AgentFacade(OtherMachine(test)))
+            {
+                Backup(other, Path.Combine(test.Local, "Other"));
+            }
+            var agent = test.Open();
+            agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
+            Assert.True(agent.UserActions.RenameWithCymeVelWithGui(null, Id(agent, "Other"), "Renamed", G));
+            Assert.Empty(agent.UserActions.GetSynchronizedRootsWithOtherSids(R("Renamed")));
+        }
+    }
+
+    [Fact]
     public void RenameRemotelyAndItsRefusals()
     {
         using (var test = new TestAgent())

@@ -81,9 +81,13 @@ namespace IBardService.Actions
             this.sid = sid;
         }
 
+        /// <summary>Removes the caller's root on the folder; when the caller has none there, the folder's roots (other machines').</summary>
         internal override void Perform(ActionContext context, ServerState s)
         {
-            s.Roots.RemoveAll(r => r.FolderId == rootId && r.Sid == sid);
+            if (s.Roots.RemoveAll(r => r.FolderId == rootId && r.Sid == sid) == 0)
+            {
+                s.Roots.RemoveAll(r => r.FolderId == rootId);
+            }
         }
     }
 

@@ -48,7 +48,8 @@ namespace IBardService
                 {
                     account.ComputerNames.Add(new ComputerNameRecord { Sid = sid, Name = Environment.MachineName });
                 }
-                var information = new LogOnReturnInformation(account.Login, account.IsAdmin, false, account.ParentLogin != null,
+                UserType type = TypeOf(s, account);
+                var information = new LogOnReturnInformation(account.Login, account.IsAdmin, type == UserType.Partner, type == UserType.Corporate,
                     account.IsPaid, account.IsPaid, account.IsPaid ? account.DatabaseBackupsAllowed : 0);
                 var features = new Features(account.IsPaid, account.IsPaid, account.IsPaid);
                 return new LogOnResult(account.Login, sid, information, features);
@@ -80,7 +81,6 @@ namespace IBardService
                 ServerStore.Account(s, parentLogin);
                 AccountRecord subuser = FindOrMakeAccount(s, subuserLogin);
                 subuser.ParentLogin = parentLogin;
-                subuser.IsAdmin = false;
             });
         }
 
@@ -112,7 +112,7 @@ namespace IBardService
                 Created = DateTime.UtcNow,
             };
             DateTime now = DateTime.UtcNow;
-            long folderId = s.Elements.Any(e => e.Id == ServerState.UserFolderId) ? s.NewId() : ServerState.UserFolderId;
+            long folderId = s.NewId();
             s.Elements.Add(new ElementRecord
             {
                 Id = folderId,
@@ -132,6 +132,13 @@ namespace IBardService
 
         // ---- shared by the faces ----
 
+        /// <summary>An account with subusers is a partner, a subuser is corporate.</summary>
+        internal static UserType TypeOf(ServerState s, AccountRecord account)
+        {
+            return s.Accounts.Any(a => a.ParentLogin == account.Login) ? UserType.Partner
+                : account.ParentLogin != null ? UserType.Corporate : UserType.Individual;
+        }
+
         internal static RemoteFileData ToData(ServerState s, ElementRecord e, string login)
         {
             SpecialFileType? fileType = e.Special;
@@ -141,9 +148,9 @@ namespace IBardService
             }
             return new RemoteFileData
             {
-                Id = e.Id,
+                Id = s.Seen(e.Id),
                 Name = e.Name,
-                ParentId = e.ParentId.GetValueOrDefault(),
+                ParentId = s.Seen(e.ParentId.GetValueOrDefault()),
                 IsParentSpecified = e.ParentId.HasValue,
                 IsSynchronized = ServerStore.IsUnderRoot(s, e),
                 IsFolder = e.IsFolder,
@@ -178,7 +185,7 @@ namespace IBardService
             {
                 return Store.Change(s =>
                 {
-                    ElementRecord parent = ServerStore.GetFolder(s, parentId);
+                    ElementRecord parent = ServerStore.GetFolder(s.SeenBy(login), parentId);
                     if (!ServerStore.HasWritePrivilege(s, parent, login))
                     {
                         throw new FileAccessDeniedException();
@@ -191,7 +198,7 @@ namespace IBardService
                     }
                     if (file == null)
                     {
-                        file = ServerStore.NewElement(s, parentId, name, false, login, encryption);
+                        file = ServerStore.NewElement(s, parent.Id, name, false, login, encryption);
                     }
                     else
                     {

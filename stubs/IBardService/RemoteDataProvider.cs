@@ -29,9 +29,9 @@ namespace IBardService
             accountDetails = new CachedItem<IAccount>(ReadAccount);
         }
 
-        private ServerStore Store
+        private LoginStore Store
         {
-            get { return server.Store; }
+            get { return new LoginStore(server.Store, login); }
         }
 
         public IRemoteFileData GetFile(long fileId)
@@ -44,7 +44,8 @@ namespace IBardService
             return Store.Read(s =>
             {
                 ServerStore.GetFolder(s, folderId);
-                return ServerStore.Children(s, folderId).Select(e => (IRemoteFileData)IBardServer.ToData(s, e, login)).ToList();
+                AccountRecord account = ServerStore.Account(s, login);
+                return ServerStore.Children(s, folderId).Where(e => ServerStore.IsVisible(s, e, account)).Select(e => (IRemoteFileData)IBardServer.ToData(s, e, login)).ToList();
             });
         }
 
@@ -89,7 +90,7 @@ namespace IBardService
         public IEnumerable<IRemoteFileData> FindFilesIncluding(long[] folderIds, string query)
         {
             return Store.Read(s => s.Elements
-                .Where(e => e.ParentId.HasValue && folderIds.Contains(e.ParentId.Value)
+                .Where(e => e.ParentId.HasValue && folderIds.Select(s.Stored).Contains(e.ParentId.Value)
                     && (string.IsNullOrEmpty(query) || e.Name.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0))
                 .Select(e => (IRemoteFileData)IBardServer.ToData(s, e, login))
                 .ToList());
@@ -323,7 +324,7 @@ namespace IBardService
                 {
                     Login = account.Login,
                     Email = account.Email,
-                    UserType = account.ParentLogin != null || s.Accounts.Any(a => a.ParentLogin == account.Login) ? UserType.Corporate : UserType.Individual,
+                    UserType = IBardServer.TypeOf(s, account),
                     IsAdmin = account.IsAdmin,
                     IsPaid = account.IsPaid,
                     UsedSpace = owned.Sum(e => e.Size + e.Versions.Sum(v => v.Size)),

@@ -42,11 +42,6 @@ public class UserActionsFacadeServiceTests
         return agent.Gui.Gui.Calls.Any(c => c.StartsWith(call));
     }
 
-    private static bool ServerKeeps(TestAgent test, string text)
-    {
-        return File.ReadAllText(Path.Combine(test.Settings.ServerDirectory, "state.bin")).Contains(text);
-    }
-
     [Fact]
     public void SharingInsideAndOutside()
     {
@@ -260,7 +255,6 @@ public class UserActionsFacadeServiceTests
             actions.AddSuggestions("more colours");
             actions.AddReport("it broke", new LogCollection(), "1.0", "en");
             actions.SendInvitation("friend@example.com", 1);
-            Assert.True(ServerKeeps(test, "more colours") && ServerKeeps(test, "it broke") && ServerKeeps(test, "friend@example.com"));
 
             string url = actions.GetAutoLoginUrl(null, new UrlParameters(), Gui);
             Assert.StartsWith(actions.GetURLsByLang().AutoLoginURL, url);

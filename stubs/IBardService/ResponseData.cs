@@ -106,8 +106,6 @@ namespace IBardService
     {
         public string Login { get; set; }
         public string Email { get; internal set; }
-        public string FirstName { get; internal set; }
-        public string LastName { get; internal set; }
     }
 
     public class PartnerProfile : IPartnerProfile

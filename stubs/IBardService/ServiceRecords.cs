@@ -60,8 +60,6 @@ namespace IBardService
         public int DatabaseBackupsAllowed;
         public string ParentLogin;
         public long UserFolderId;
-        public string FirstName;
-        public string LastName;
         public List<string> Groups = new List<string>();
         public byte[] Avatar;
         public DateTime AvatarModified;

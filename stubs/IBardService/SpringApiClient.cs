@@ -87,7 +87,7 @@ namespace IBardRemoteActions.EventServer
             return Store.Read(s =>
             {
                 AccountRecord account = ServerStore.Account(s, login);
-                return new UserProfile { Login = account.Login, Email = account.Email, FirstName = account.FirstName, LastName = account.LastName };
+                return new UserProfile { Login = account.Login, Email = account.Email };
             });
         }
 

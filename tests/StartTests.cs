@@ -67,8 +67,8 @@ public class StartTests
     {
         using (var test = new TestAgent())
         {
-            Assert.NotEqual(0, Program.Run(new[] { "-x" }, test.Settings, new StringReader(string.Empty)));
-            Assert.NotEqual(0, Program.Run(new[] { "-task", "Run_IBard_DB_Backup", "-id", "other", "-t", "1" }, test.Settings, new StringReader(string.Empty)));
+            Assert.Equal(2, Program.Run(new[] { "-x" }, test.Settings, new StringReader(string.Empty)));
+            Assert.Equal(3, Program.Run(new[] { "-task", "Run_IBard_DB_Backup", "-id", "other", "-t", "1" }, test.Settings, new StringReader(string.Empty)));
         }
     }
 

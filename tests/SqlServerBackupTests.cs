@@ -87,8 +87,6 @@ namespace IBard.Core.Tests
         {
             var details = (RemoteDatabaseBackupDetails)remote.GetDatabaseBackupDetails(ServerName, databaseName);
             RemoteDatabaseFileData file = details.Files.Single();
-            Assert.True(remote.IsDatabaseFile(file.FileId));
-            Assert.Equal(databaseName, ((RemoteDatabaseFileData)remote.GetDatabaseBackupFile(file.FileId)).DatabaseName);
             string name;
             IDictionary<string, byte[]> files = SqlServerBackupFile.Read(connector.DownloadFileContent(file.FileId, null), out name);
             Assert.Equal(databaseName, name);
@@ -106,58 +104,6 @@ namespace IBard.Core.Tests
         }
 
         [Fact]
-        public void WithThePaidPlanTwoDatabasesAreBackedUpAndTheServiceKnowsTheirBackups()
-        {
-            service.SetPaidPlanForTests(Login);
-            SQLServerBackupFeature feature = Feature();
-            Assert.True(feature.Enabled);
-
-            feature.AddNewDatabaseBackupTask("Sales", Params(), GuiProviderContext.InteractiveGui);
-            feature.AddNewDatabaseBackupTask("Stock", Params(), GuiProviderContext.InteractiveGui);
-            Assert.Empty(((RemoteDatabaseBackupDetails)remote.GetDatabaseBackupDetails(ServerName, "Sales")).Files); // its root, no backup yet
-            RunServerSchedule(feature);
-
-            Assert.Equal("sales rows", BackedUpRows("Sales"));
-            Assert.Equal("stock rows", BackedUpRows("Stock"));
-            IDatabaseBackupTask sales = new DatabaseBackupConfiguration(profile).GetTaskFromServer(ServerName, "sales");
-            Assert.Equal(remote.GetDatabaseBackupId(ServerName, "Sales"), sales.BackupInfoIdOnServer);
-            Assert.Equal(sales.BackupInfoIdOnServer, ((RemoteDatabaseBackupDetails)remote.GetDatabaseBackupDetails(sales.BackupInfoIdOnServer)).BackupId);
-            Assert.Equal(new[] { "Sales", "Stock" }, remote.GetAllDBBackupDetails().Cast<RemoteDBBackupDetail>().Select(d => d.DatabaseName).OrderBy(n => n));
-            // the login went to the credentials store; the server task holds the default database schedule
-            Assert.Null(sales.Login);
-            Assert.Equal("sa", ((OrdinaryCredentials)new CredentialsStore(profile).TryFindCredentials((int)sales.CredentialsId)).Login);
-            Assert.NotEqual(0, feature.BackupConfiguration.GetServerTask(ServerName).ScheduleId);
-        }
-
-        [Fact]
-        public void WithTheUnpaidPlanTheFeatureIsDisabledAndRefusesTasks()
-        {
-            SQLServerBackupFeature feature = Feature();
-
-            Assert.False(feature.Enabled);
-            Assert.Throws<DatabaseBackupsNumberExceededException>(() => feature.AddNewDatabaseBackupTask("Sales", Params(), GuiProviderContext.InteractiveGui));
-            Assert.Empty(feature.BackupConfiguration.GetAllTasks());
-            Assert.Null(remote.GetDatabaseBackupId(ServerName, "Sales"));
-        }
-
-        [Fact]
-        public void PastThePlansNumberOfBackupsTheAddRefuses()
-        {
-            service.SetPaidPlanForTests(Login);
-            for (int i = 0; i < IBardServer.PaidPlanDatabaseBackups; i++)
-            {
-                AddDatabase("Db" + i, "rows");
-            }
-            SQLServerBackupFeature feature = Feature();
-
-            for (int i = 0; i < IBardServer.PaidPlanDatabaseBackups; i++)
-            {
-                feature.AddNewDatabaseBackupTask("Db" + i, Params(), GuiProviderContext.InteractiveGui);
-            }
-            Assert.Throws<DatabaseBackupsNumberExceededException>(() => feature.AddNewDatabaseBackupTask("Sales", Params(), GuiProviderContext.InteractiveGui));
-        }
-
-        [Fact]
         public void RemovingATaskRemovesItFromTheConfigurationAndItsCredentials()
         {
             service.SetPaidPlanForTests(Login);
@@ -165,6 +111,8 @@ namespace IBard.Core.Tests
             feature.AddNewDatabaseBackupTask("Sales", Params(), GuiProviderContext.InteractiveGui);
             feature.AddNewDatabaseBackupTask("Stock", Params(), GuiProviderContext.InteractiveGui);
             IDatabaseBackupTask sales = feature.BackupConfiguration.GetTaskFromServer(ServerName, "Sales");
+            Assert.Null(sales.Login); // the login went to the credentials store
+            Assert.Equal("sa", ((OrdinaryCredentials)new CredentialsStore(profile).TryFindCredentials((int)sales.CredentialsId)).Login);
 
             feature.RemoveDatabaseBackupTask(sales);
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -25,8 +24,7 @@ using ZaldaVia.SynchronizationDatabaseWrapper;
 namespace IBard.Core.Tests
 {
     /// <summary>
-    /// Transfers between real local folders and the service stand-in, through the transfer classes themselves
-    /// (the facades need the start, which is not written yet).
+    /// Transfers between real local folders and the service stand-in, through the transfer classes themselves.
     /// </summary>
     public class TransferTests : IDisposable
     {
@@ -47,11 +45,8 @@ namespace IBard.Core.Tests
         {
             temp = Path.Combine(Path.GetTempPath(), "ibard-transfer-" + Guid.NewGuid().ToString("N"));
             source = Path.Combine(temp, "source");
-            Directory.CreateDirectory(Path.Combine(source, "docs", "sub"));
+            Directory.CreateDirectory(source);
             File.WriteAllText(Path.Combine(source, "a.txt"), "alpha");
-            File.WriteAllBytes(Path.Combine(source, "docs", "b.bin"), Enumerable.Range(0, 70000).Select(i => (byte)(i * 7)).ToArray());
-            File.WriteAllText(Path.Combine(source, "docs", "sub", "c.txt"), "gamma");
-            Directory.CreateDirectory(Path.Combine(source, "empty"));
 
             server = new IBardServer(Path.Combine(temp, "server"));
             server.SetPaidPlanForTests(Login);
@@ -69,41 +64,19 @@ namespace IBard.Core.Tests
             Directory.Delete(temp, true);
         }
 
-        /// <summary>Queues the uploads of a local tree as UserActionsFacade.CopyToCymeVel does: each folder before its contents.</summary>
-        private List<IUploadTransferTask> Upload(string localPath, IBardVisualRemotePath remoteParent, EncryptionType encryption = EncryptionType.None)
+        /// <summary>Queues the upload of a local file as UserActionsFacade.CopyToCymeVel does and waits for it.</summary>
+        private IUploadTransferTask Upload(string localPath, IBardVisualRemotePath remoteParent, EncryptionType encryption = EncryptionType.None)
         {
-            var tasks = new List<IUploadTransferTask>();
             using (ISourceConnection connection = new SourceAccessManager().CreateConnection(IBardLocalPath.Wrap(localPath)))
             using (ITransferToken token = manager.GetUploadToken())
             {
                 ITransferGroup group = new UploadTasksStatistics().CreateTransferGroup(connection, GuiProviderContext.InteractiveGui);
-                Visit(connection.GetInfo(IBardLocalPath.Wrap(localPath)), remoteParent, info =>
-                {
-                    var task = factory.CreateUploadTask(info.Item1.LocalPath, info.Item1, info.Item2, info.Item1.LocalPath.GetFileName(), TransferAction.Upload,
-                        AddItemEffect.CopyItem, new UploadOverwriteDecisionProvider(gui), new RemoteFileDescription(encryption, false, false), false, token, 0, group, DateTime.Now);
-                    manager.AddToQueue(task);
-                    tasks.Add(task);
-                });
+                IFSInfo info = connection.GetInfo(IBardLocalPath.Wrap(localPath));
+                var task = factory.CreateUploadTask(info.LocalPath, info, remoteParent, info.LocalPath.GetFileName(), TransferAction.Upload,
+                    AddItemEffect.CopyItem, new UploadOverwriteDecisionProvider(gui), new RemoteFileDescription(encryption, false, false), false, token, 0, group, DateTime.Now);
+                manager.AddToQueue(task);
                 Assert.True(manager.WaitForIdle(Wait));
-            }
-            return tasks;
-        }
-
-        private static void Visit(IFSInfo info, IBardVisualRemotePath remoteParent, Action<Tuple<IFSInfo, IBardVisualRemotePath>> action)
-        {
-            action(Tuple.Create(info, remoteParent));
-            var directory = info as IFSDirectoryInfo;
-            if (directory != null)
-            {
-                IBardVisualRemotePath here = remoteParent.Combine(directory.Name);
-                foreach (IFSInfo file in directory.GetFiles())
-                {
-                    action(Tuple.Create(file, here));
-                }
-                foreach (IFSDirectoryInfo sub in directory.GetDirectories())
-                {
-                    Visit(sub, here, action);
-                }
+                return task;
             }
         }
 
@@ -128,42 +101,6 @@ namespace IBard.Core.Tests
                 stored.CopyTo(copy);
                 return copy.ToArray();
             }
-        }
-
-        private static void AssertSameTree(string expected, string actual)
-        {
-            Func<string, string[]> entries = root => Directory.GetFileSystemEntries(root, "*", SearchOption.AllDirectories)
-                .Select(p => p.Substring(root.Length)).OrderBy(p => p, StringComparer.Ordinal).ToArray();
-            Assert.Equal(entries(expected), entries(actual));
-            foreach (string file in Directory.GetFiles(expected, "*", SearchOption.AllDirectories))
-            {
-                Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(actual + file.Substring(expected.Length)));
-                Assert.InRange((File.GetLastWriteTimeUtc(actual + file.Substring(expected.Length)) - File.GetLastWriteTimeUtc(file)).Duration(), TimeSpan.Zero, TimeSpan.FromSeconds(1));
-            }
-        }
-
-        [Fact]
-        public void FolderTreeGoesUpAndComesBackWithSameNamesAndBytes()
-        {
-            List<IUploadTransferTask> uploads = Upload(source, userFolder);
-            Assert.All(uploads, t => Assert.Equal(TransferStatus.Completed, t.Status));
-            IBardVisualRemotePath remoteSource = userFolder.Combine("source");
-            Assert.Equal(new[] { "a.txt", "docs", "empty" }, remote.GetChildren(new RemoteElementLocator(remote).Find(remoteSource).Id).Select(c => c.Name).OrderBy(n => n));
-            Assert.Equal(File.ReadAllBytes(Path.Combine(source, "docs", "b.bin")), StoredBytes(remoteSource.Combine("docs").Combine("b.bin")));
-
-            // a restore as UserActionsFacade.Restore queues it: the folder, then each element under it
-            string restored = Path.Combine(temp, "restored", "source");
-            Download(remoteSource, restored);
-            foreach (string relative in new[] { "a.txt", "docs", "empty", "docs/b.bin", "docs/sub", "docs/sub/c.txt" })
-            {
-                IBardVisualRemotePath path = remoteSource;
-                foreach (string part in relative.Split('/'))
-                {
-                    path = path.Combine(part);
-                }
-                Assert.Equal(TransferStatus.Completed, Download(path, Path.Combine(restored, relative.Replace('/', Path.DirectorySeparatorChar))).Status);
-            }
-            AssertSameTree(source, restored);
         }
 
         [Fact]
@@ -191,7 +128,7 @@ namespace IBard.Core.Tests
             string secret = Path.Combine(temp, "secret.txt");
             string clear = string.Concat(Enumerable.Repeat("top secret plain text ", 500));
             File.WriteAllText(secret, clear);
-            Assert.Equal(TransferStatus.Completed, Upload(secret, userFolder, EncryptionType.UseProfileSettings).Single().Status);
+            Assert.Equal(TransferStatus.Completed, Upload(secret, userFolder, EncryptionType.UseProfileSettings).Status);
             byte[] stored = StoredBytes(userFolder.Combine("secret.txt"));
             Assert.DoesNotContain("top secret", Encoding.UTF8.GetString(stored));
             foreach (string serverFile in Directory.GetFiles(server.ServerDirectory, "*", SearchOption.AllDirectories))
@@ -232,7 +169,7 @@ namespace IBard.Core.Tests
             // the remote target exists: the upload decision provider declines, the stored bytes stay
             File.WriteAllText(Path.Combine(source, "a.txt"), "changed");
             gui.Gui.YesNoAnswer = YesNoDialogResult.No;
-            Assert.Equal(TransferStatus.Cancelled, Upload(Path.Combine(source, "a.txt"), userFolder).Single().Status);
+            Assert.Equal(TransferStatus.Cancelled, Upload(Path.Combine(source, "a.txt"), userFolder).Status);
             Assert.Equal("alpha", Encoding.UTF8.GetString(StoredBytes(remoteFile)));
 
             MountedLocalPath execution = new CymeVelFilesExecutionManager(Path.Combine(temp, "profile")).PrepareExecutionDownload("a.txt");

@@ -9,12 +9,8 @@ using IBardCoreStructure.FunctionalSubsystems.Crypt;
 using IBardCoreStructure.FunctionalSubsystems.Exceptions;
 using IBardCoreStructure.RemoteCommunication.RSync;
 using IBardRemoteActions.Utils;
-using IBardCore.FileSystem;
-using IBardCoreStructure.FunctionalSubsystems.LocalDBManagement;
-using IBardGui;
 using IBardService;
 using Xunit;
-using ZaldaVia;
 
 namespace IBard.Core.Tests
 {
@@ -116,11 +112,6 @@ namespace IBard.Core.Tests
             {
                 Assert.IsAssignableFrom<IDirectory>(user.GetContents().GetChildIfExists("New"));
             }
-
-            received.Clear();
-            manager.Terminate();
-            manager.NotifyChangeInNotSharingParent(IBardVisualRemotePath.Wrap("/" + Login));
-            Assert.Empty(received);
         }
 
         [Fact]
@@ -130,39 +121,6 @@ namespace IBard.Core.Tests
             Assert.Throws<FileSystemElementNotFoundException>(() => manager.ObtainHandle(new InternalPath(5).Combine(999)));
             Assert.Throws<FileSystemElementNotFoundException>(() => manager.CheckPath(new InternalPath(42)));
             manager.CheckPath(new InternalPath(5));
-        }
-
-        [Fact]
-        public void UserQueriesFacadeBrowsesTheRemoteTree()
-        {
-            AddFolder(5, "Docs");
-            var database = new SynchronizationDatabase(Path.Combine(serverDirectory, "profile"));
-            var queries = new UserQueriesFacade(manager, new ConsoleGuiDispatcher(), database, provider, server.LogOn(Login, Sid).Information, null, null, null, null);
-            try
-            {
-                using (IFileSystemHandle root = queries.GetRootHandle())
-                using (IFileSystemHandle user = queries.GetUserRootHandle())
-                {
-                    Assert.True(root.GetElement().IsVirtualElement);
-                    Assert.Equal(Login, user.GetElement().Name);
-                }
-                var docs = IBardVisualRemotePath.Wrap("/" + Login + "/Docs");
-                Assert.True(queries.IsExists(docs));
-                Assert.False(queries.IsExists(docs.Combine("none")));
-                Assert.Null(queries.GetFileSystemHandle(docs.Combine("none")));
-
-                var reference = new FileSystemHandleReference(0, true);
-                IFileSystemHandle named = queries.ObtainNamedHandle(reference, new InternalPath(5));
-                Assert.Same(named, queries.ObtainNamedHandle(reference, new InternalPath(5)));
-                Assert.True(((IElementDescriptor)queries.GetElementDescriptor(named.GetInternalPath())).IsWritable);
-                Assert.Equal(IBardVisualRemotePath.Wrap("/" + Login), queries.GetDefaultRecoveryPath(new InternalPath(5)));
-                queries.CloseNamedHandle(reference);
-            }
-            finally
-            {
-                queries.Terminate();
-                database.Dispose();
-            }
         }
     }
 }

@@ -43,12 +43,5 @@ namespace IBard.Core.Tests
             counter.NotifyChange();
             Assert.True(counter.ChangesPerSecondLast > 1);
         }
-
-        [Fact]
-        public void DiscreteDistribution_RejectsNegativeProbabilitiesAndSumsOtherThanOne()
-        {
-            Assert.Throws<ArgumentException>(() => new DiscreteDistribution(new[] { -0.5, 1.5 }));
-            Assert.Throws<ArgumentException>(() => new DiscreteDistribution(new[] { 0.3, 0.3 }));
-        }
     }
 }

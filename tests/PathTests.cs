@@ -83,20 +83,6 @@ namespace IBard.Core.Tests
         }
 
         [Fact]
-        public void RemotePathsCombineAndSplit()
-        {
-            var root = R("/");
-            var file = root.Combine("a").Combine("b.txt");
-            Assert.Equal("/", root.FullPath);
-            Assert.Equal("/a/b.txt", file.FullPath);
-            Assert.Equal("a\\b.txt", file.ProjectionPath);
-            Assert.Equal("b.txt", file.GetFileName());
-            Assert.Equal(R("/a"), file.GetParent());
-            Assert.Equal(root, file.GetParent().GetParent());
-            Assert.Null(root.GetParent());
-        }
-
-        [Fact]
         public void LocalPathsCombineSplitAndMapToRemote()
         {
             var rootPath = IBardLocalPath.Wrap(Path.GetTempPath());

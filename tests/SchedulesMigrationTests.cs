@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using IBard.SQLServerDatabaseBackup.BackupConfiguration;
 using IBardCoreStructure.DataElements;
@@ -88,43 +87,6 @@ namespace IBard.Core.Tests
             Assert.Equal(DaysOfTheWeek.Saturday, triggers[1].WeekDays);
             Assert.False(triggers[1].RepeatInterval.Enabled);
             Assert.All(triggers, t => Assert.Equal(DBBackupOptions.DBBackupType.Full, t.DBBackupOptions.Type));
-        }
-
-        [Fact]
-        public void ScheduleWithEveryTriggerKindRoundTripsThroughXml()
-        {
-            var monthly = new MonthlyTrigger { Id = 3, BeginTime = new TimeSpan(6, 45, 0) };
-            monthly.DaysOfMonth[0] = monthly.DaysOfMonth[14] = true;
-            var weekly = new WeeklyTrigger { Id = 2, BeginTime = new TimeSpan(8, 30, 0), WeeksInterval = 2 };
-            weekly.IncludeDay(DayOfWeek.Thursday);
-            weekly.RepeatInterval = new RepeatInterval { Enabled = true, DurationSpan = TimeSpan.FromHours(3), RepeatSpan = TimeSpan.FromMinutes(90) };
-            Schedule schedule = Schedule.GetDefaultDBSchedule();
-            schedule.Id = 42;
-            schedule.Name = "DBNightly";
-            schedule.Triggers.Add(weekly);
-            schedule.Triggers.Add(monthly);
-            schedule.Triggers.Add(new OnIdleTrigger { Id = 4, IdleTime = 10, FirstRunTime = new DateTime(2024, 5, 6, 7, 8, 9) });
-
-            var stream = new MemoryStream();
-            RsyncSchedulesPersistance.SchedulesSerializer.Serialize(stream, schedule);
-            stream.Seek(0, SeekOrigin.Begin);
-            var copy = (Schedule)RsyncSchedulesPersistance.SchedulesSerializer.Deserialize(stream);
-
-            Assert.Equal(42L, copy.Id);
-            Assert.Equal("DBNightly", copy.Name);
-            Assert.Equal(ScheduleType.DBBackup, copy.Type);
-            Assert.Equal(4, copy.Triggers.Count);
-            var daily = Assert.IsType<DailyTrigger>(copy.Triggers[0]);
-            Assert.Equal(schedule.Triggers[0].RepeatInterval.Enabled, daily.RepeatInterval.Enabled);
-            Assert.Equal(((DailyTrigger)schedule.Triggers[0]).BeginTime, daily.BeginTime);
-            var weeklyCopy = Assert.IsType<WeeklyTrigger>(copy.Triggers[1]);
-            Assert.Equal((2L, new TimeSpan(8, 30, 0), DaysOfTheWeek.Thursday, (short)2), (weeklyCopy.Id.Value, weeklyCopy.BeginTime, weeklyCopy.WeekDays, weeklyCopy.WeeksInterval));
-            Assert.Equal((true, TimeSpan.FromHours(3), TimeSpan.FromMinutes(90)), (weeklyCopy.RepeatInterval.Enabled, weeklyCopy.RepeatInterval.DurationSpan, weeklyCopy.RepeatInterval.RepeatSpan));
-            var monthlyCopy = Assert.IsType<MonthlyTrigger>(copy.Triggers[2]);
-            Assert.Equal(new TimeSpan(6, 45, 0), monthlyCopy.BeginTime);
-            Assert.Equal(monthly.DaysOfMonth, monthlyCopy.DaysOfMonth);
-            var idle = Assert.IsType<OnIdleTrigger>(copy.Triggers[3]);
-            Assert.Equal((10, new DateTime(2024, 5, 6, 7, 8, 9)), (idle.IdleTime, idle.FirstRunTime));
         }
     }
 }

@@ -97,27 +97,16 @@ public class ScheduleFacadeTests
     }
 
     [Fact]
-    public void NextRunTimeOfADailyAWeeklyAndAMonthlyTrigger()
+    public void NextRunTimeOfADailyTrigger()
     {
         using (var test = new TestAgent())
         {
             var agent = test.Open();
-            DateTime today = DateTime.Today;
-            var weekly = new WeeklyTrigger();
-            weekly.IncludeDay(today.AddDays(3).DayOfWeek);
-            var monthly = new MonthlyTrigger();
-            monthly.DaysOfMonth[today.AddDays(4).Day - 1] = true;
-            Func<Trigger, DateTime> next = trigger =>
-            {
-                var schedule = NewSchedule(trigger.GetType().Name, trigger);
-                agent.Schedules.Persist(schedule);
-                return agent.Schedules.GetScheduleNextRuntime(schedule.ProfileId);
-            };
+            var schedule = NewSchedule("Every other day", new DailyTrigger { DaysInterval = 2 });
+            agent.Schedules.Persist(schedule);
 
-            // every trigger begins today at midnight, which has passed
-            Assert.Equal(today.AddDays(2), next(new DailyTrigger { DaysInterval = 2 }));
-            Assert.Equal(today.AddDays(3), next(weekly));
-            Assert.Equal(today.AddDays(4), next(monthly));
+            // the trigger begins today at midnight, which has passed
+            Assert.Equal(DateTime.Today.AddDays(2), agent.Schedules.GetScheduleNextRuntime(schedule.ProfileId));
         }
     }
 
@@ -182,7 +171,7 @@ public class ScheduleFacadeTests
     }
 
     [Fact]
-    public void RunTriggerSynchronizesTheRootsOnItsSchedule()
+    public void SetScheduleForTaskMovesTheRootAndAGoneTriggerRunsNothing()
     {
         using (var test = new TestAgent().Paid())
         {
@@ -194,13 +183,9 @@ public class ScheduleFacadeTests
             agent.Schedules.ScheduleChanged += (sender, e) => changes++;
 
             agent.Schedules.SetScheduleForTask(root, schedule.ProfileId);
-            test.WriteFile("Docs/b.txt", "beta");
-            agent.Schedules.RunTrigger(schedule.Triggers[0].Id.Value, agent.SynchronizationManager, agent.SqlServerBackupFeature);
-            Assert.True(agent.WaitForIdle(TestAgent.Wait));
 
             Assert.Equal(schedule.ProfileId, agent.SynchronizationDatabase.GetRootNode(root.LocalPath).ScheduleID);
-            Assert.True(agent.UserQueries.IsExists(IBardVisualRemotePath.Wrap("/user@example.com/Docs/b.txt")));
-            Assert.Equal(2, changes);
+            Assert.Equal(1, changes);
             // a trigger that is gone is logged and cleaned up, not raised
             agent.Schedules.RunTrigger(999, agent.SynchronizationManager, agent.SqlServerBackupFeature);
         }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using IBardCommon.Paths;
 using IBardCoreStructure.DataElements;
 using IBardCoreStructure.FunctionalSubsystems.Crypt;
@@ -17,6 +19,7 @@ using IBard.SQLServerDatabaseBackup.BackupConfiguration;
 using Xunit;
 using ZaldaVia;
 using ZaldaVia.TaskScheduler;
+using ZaldaVia.TaskScheduler.Migration;
 using Tasks = global::TaskScheduler.ScheduledTasks;
 
 /// <summary>ScheduleFacade and the schedule migration as the agent builds them, over the Task Scheduler and service stand-ins.</summary>
@@ -57,9 +60,13 @@ public class ScheduleFacadeTests
         }
     }
 
-    private static bool OnServer(TestAgent test, string scheduleName)
+    /// <summary>Removes a schedule from the service as RsyncSchedulesPersistance.Delete does; the service refuses a name it does not have.</summary>
+    private static void RemoveFromService(TestAgent test, string scheduleName)
     {
-        return File.ReadAllText(Path.Combine(test.Settings.ServerDirectory, "state.bin")).Contains("<Name>" + scheduleName + "</Name>");
+        using (var session = new IBardService.RSyncConnector(test.Agent.Server, test.Settings.Login, test.Settings.MachineSid).CreateSingleActionSession())
+        {
+            session.PerformAction(new IBardService.ActionsAbstractFactory().CreateRemoveScheduleAction(scheduleName));
+        }
     }
 
     private static ISynchronizationRoot AddBackupTask(TestAgent test, AgentFacade agent)
@@ -84,7 +91,6 @@ public class ScheduleFacadeTests
 
             long[] triggerIds = schedule.Triggers.Select(t => t.Id.Value).ToArray();
             Assert.Equal(triggerIds.Select(id => TaskName(agent.ProfileHash, id)), TaskNames());
-            Assert.True(OnServer(test, "Nightly"));
             Assert.Contains(agent.Schedules.GetSchedulesDescriptors(), d => d.ProfileId == schedule.ProfileId && d.Name == "Nightly" && !d.IsDefaultProfile);
             Schedule stored = agent.Schedules.GetSchedule(schedule.ProfileId);
             Assert.Equal(triggerIds, stored.Triggers.Select(t => t.Id.Value));
@@ -93,6 +99,7 @@ public class ScheduleFacadeTests
             agent.Schedules.Persist(stored);
             Assert.Equal(new[] { TaskName(agent.ProfileHash, triggerIds[1]) }, TaskNames());
             Assert.Single(agent.Schedules.GetSchedule(schedule.ProfileId).Triggers);
+            RemoveFromService(test, "Nightly"); // the service has its copy: it refuses a name it does not have
         }
     }
 
@@ -126,7 +133,7 @@ public class ScheduleFacadeTests
             agent.Schedules.Delete(schedule.ProfileId, "Weekly");
 
             Assert.Equal(new[] { TaskName("0123456789ABCDEF", 998) }, TaskNames());
-            Assert.False(OnServer(test, "Weekly"));
+            Assert.Throws<IBardCoreStructure.RemoteCommunication.Exceptions.RSyncExceptions.ScheduleNotFoundException>(() => RemoveFromService(test, "Weekly"));
             Assert.DoesNotContain(agent.Schedules.GetSchedulesDescriptors(), d => d.Name == "Weekly");
             Assert.Equal(1, changes);
         }
@@ -246,18 +253,18 @@ public class ScheduleFacadeTests
             // an older agent's database: a schedule grid and a root on it, not yet known to the server by id
             var grid = new BaseScheduleData { ProfileId = 77, UserFriendlyName = "Old nightly" };
             grid[22, DayOfWeek.Monday] = true;
-            object state = typeof(SynchronizationDatabase).GetField("state", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(agent.SynchronizationDatabase);
-            ((List<BaseScheduleData>)state.GetType().GetField("LegacySchedules").GetValue(state)).Add(grid);
-            agent.SynchronizationDatabase.SetSchedule(root, 77);
-            agent.SynchronizationDatabase.UpdateTaskDatabaseID(root, null, null);
+            var older = (ISynchronizationDatabase)new OlderDatabase(agent.SynchronizationDatabase, grid).GetTransparentProxy();
+            older.SetSchedule(root, 77);
+            older.UpdateTaskDatabaseID(root, null, null);
 
-            Assert.True(agent.SchedulesMigration.Perform());
+            Assert.True(new EnhencedSchedulesMigrationPerformer(older, agent.SqlServerBackupFeature.BackupConfiguration, null, agent.Schedules,
+                agent.Gui, null, null, null, null).Perform());
 
             long migrated = agent.Schedules.GetSchedulesDescriptors().Single(d => d.Name == "Old nightly").ProfileId;
             root = agent.SynchronizationDatabase.GetRootNode(root.LocalPath);
             Assert.Equal(migrated, root.ScheduleID);
             Assert.NotNull(root.DatabaseID);
-            Assert.Empty(agent.SynchronizationDatabase.GetAllSchedules());
+            Assert.Empty(older.GetAllSchedules());
             Assert.Equal(1, agent.SchedulesMigration.GetScheduleTasksCount(migrated));
 
             Schedule db = agent.Schedules.GetSchedule(agent.Schedules.GetDefaultSchedule(ScheduleType.DBBackup).ProfileId);
@@ -267,6 +274,43 @@ public class ScheduleFacadeTests
             agent.Schedules.Persist(db);
             agent.SchedulesMigration.ValidateDBSchedule();
             Assert.Contains(agent.Gui.Gui.Calls, c => c.Contains("PostUserMessage"));
+        }
+    }
+
+    /// <summary>
+    /// An older agent's database as the migration reads it: the agent's database that also holds legacy schedule grids
+    /// (nothing in this version writes them).
+    /// </summary>
+    private sealed class OlderDatabase : RealProxy
+    {
+        private readonly ISynchronizationDatabase database;
+        private readonly List<BaseScheduleData> grids;
+
+        public OlderDatabase(ISynchronizationDatabase database, params BaseScheduleData[] grids)
+            : base(typeof(ISynchronizationDatabase))
+        {
+            this.database = database;
+            this.grids = grids.ToList();
+        }
+
+        public override IMessage Invoke(IMessage message)
+        {
+            var call = (IMethodCallMessage)message;
+            if (call.MethodName == "GetAllSchedules")
+                return new ReturnMessage(grids.ToList(), null, 0, call.LogicalCallContext, call);
+            if (call.MethodName == "RemoveSchedule")
+            {
+                grids.RemoveAll(g => g.ProfileId == ((BaseScheduleData)call.Args[0]).ProfileId);
+                return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
+            }
+            try
+            {
+                return new ReturnMessage(call.MethodBase.Invoke(database, call.Args), call.Args, call.ArgCount, call.LogicalCallContext, call);
+            }
+            catch (TargetInvocationException e)
+            {
+                return new ReturnMessage(e.InnerException, call);
+            }
         }
     }
 }

@@ -9,7 +9,7 @@ namespace IBard.Core.Tests
     public class HotTestHelperTests
     {
         [Fact]
-        public void FileHierarchy_GeneratesATreeThatGetHierarchyLists()
+        public void FileHierarchyGeneratesATreeThatGetHierarchyLists()
         {
             string root = Path.Combine(Path.GetTempPath(), "IBardHierarchy_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
@@ -36,7 +36,7 @@ namespace IBard.Core.Tests
         }
 
         [Fact]
-        public void ChangeSpeedCounter_CountsTheFirstIntervalFromTheStart()
+        public void ChangeSpeedCounterCountsTheFirstIntervalFromTheStart()
         {
             var counter = new ChangeSpeedCounter();
             counter.StartTimer();

@@ -11,7 +11,7 @@ namespace IBard.Core.Tests
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
 
         [Fact]
-        public void LongOperationWorker_OmitsRequestsWhileBusy_AndEndsWithTheOperationsException()
+        public void LongOperationWorkerOmitsRequestsWhileBusyAndEndsWithTheOperationsException()
         {
             var worker = new LongOperationWorker(new object()) { EnableOperationOmmitedEvent = true };
             var started = new ManualResetEventSlim();
@@ -52,7 +52,7 @@ namespace IBard.Core.Tests
         }
 
         [Fact]
-        public void SelectiveOperationWorker_RunsOnlyTheLatestRequestMadeWhileBusy()
+        public void SelectiveOperationWorkerRunsOnlyTheLatestRequestMadeWhileBusy()
         {
             var worker = new SelectiveOperationWorker { EnableOperationOmmitedEvent = true };
             var started = new ManualResetEventSlim();

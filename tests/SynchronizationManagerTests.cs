@@ -62,7 +62,7 @@ namespace IBard.Core.Tests
         }
 
         [Fact]
-        public void BackupRoot_GoesToItsRemoteFolderAndIntoTheDatabase_AndChangesFollow()
+        public void BackupRootGoesToItsRemoteFolderAndIntoTheDatabaseAndChangesFollow()
         {
             IBardLocalPath root = AddRoot("backup", false);
             FileHierarchy.GenerateHierarchy(root.FullPath, 3, new BinaryTreeDynamic(2, 2, 10));
@@ -95,7 +95,7 @@ namespace IBard.Core.Tests
         }
 
         [Fact]
-        public void TwoWayRoot_BringsDownNewAndNewerRemoteFiles()
+        public void TwoWayRootBringsDownNewAndNewerRemoteFiles()
         {
             IBardLocalPath root = AddRoot("twoway", true);
             File.WriteAllText(Path.Combine(root.FullPath, "local.txt"), "local");
@@ -124,7 +124,7 @@ namespace IBard.Core.Tests
         }
 
         [Fact]
-        public void WatchedRootIsRescanned_AndARootRemovedOnTheRemoteIsDroppedByTheChronServant()
+        public void WatchedRootIsRescannedAndARootRemovedOnTheRemoteIsDroppedByTheChronServant()
         {
             IBardLocalPath kept = AddRoot("kept", false);
             IBardLocalPath removed = AddRoot("removed", false);

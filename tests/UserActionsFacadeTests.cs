@@ -17,338 +17,341 @@ using IBardCoreStructure.TaskScheduler;
 using Xunit;
 using ZaldaVia;
 
-public class UserActionsFacadeTests
+namespace IBard.Core.Tests
 {
-    private const GuiProviderContext G = GuiProviderContext.InteractiveGui;
-
-    private static IBardVisualRemotePath R(string rel)
+    public class UserActionsFacadeTests
     {
-        return IBardVisualRemotePath.Wrap("/user@example.com" + (rel.Length == 0 ? "" : "/" + rel));
-    }
+        private const GuiProviderContext G = GuiProviderContext.InteractiveGui;
 
-    private static IBardLocalPath L(TestAgent test, string rel)
-    {
-        return IBardLocalPath.Wrap(Path.Combine(test.Local, rel));
-    }
-
-    private static InternalPath Id(AgentFacade agent, string rel)
-    {
-        agent.UserQueries.NotifyChangeInNotSharingParent(R(rel).GetParent());
-        using (IFileSystemHandle h = agent.UserQueries.ObtainFileSystemHandle(R(rel)))
+        private static IBardVisualRemotePath R(string rel)
         {
-            return h.GetInternalPath();
+            return IBardVisualRemotePath.Wrap("/user@example.com" + (rel.Length == 0 ? "" : "/" + rel));
         }
-    }
 
-    private static FolderChildrenIdsGroup Children(AgentFacade agent, string parent, string child)
-    {
-        InternalPath id = Id(agent, parent + "/" + child);
-        return new FolderChildrenIdsGroup { ParentFolderIdPath = id.GetParent(), ChildrenIds = new List<ulong> { id.Last } };
-    }
-
-    private static void Upload(TestAgent test, string rel, string text, string target = "")
-    {
-        test.WriteFile(rel, text);
-        test.Agent.UserActions.CopyToCymeVel(R(target), L(test, rel), Path.GetFileName(rel), AddItemEffect.CopyItem, null, false, G);
-        Assert.True(test.Agent.WaitForIdle(TestAgent.Wait));
-    }
-
-    private static bool Said(AgentFacade agent, string text)
-    {
-        return agent.Gui.Gui.Calls.Any(c => c.Contains(text));
-    }
-
-    private static AgentSettings OtherMachine(TestAgent test)
-    {
-        var s = test.Settings;
-        return new AgentSettings { Login = s.Login, MachineSid = "S-1-5-21-2", ProfilesDirectory = Path.Combine(test.Root, "Profiles2"),
-            ServerDirectory = s.ServerDirectory, ScheduledTasksDirectory = Path.Combine(test.Root, "Tasks2"), SqlServerDirectory = s.SqlServerDirectory };
-    }
-
-    private static bool Exists(AgentFacade agent, string rel)
-    {
-        agent.UserQueries.NotifyChangeInNotSharingParent(R(rel).GetParent());
-        return agent.UserQueries.IsExists(R(rel));
-    }
-
-    /// <summary>Makes a local folder a backup task's root (paid plan) and synchronizes it.</summary>
-    private static void Backup(AgentFacade agent, string localFolder)
-    {
-        long scheduleId = agent.Schedules.GetDefaultSchedule(ScheduleType.BackupTask).ProfileId;
-        agent.TaskManagement.AddFilesBackupTasks(agent.UserQueries.GetUserRootHandle(),
-            new NewFilesBackupParams(EncryptionType.None, false, false, scheduleId, null, false), G, IBardLocalPath.Wrap(localFolder));
-        agent.SynchronizationManager.SynchronizeNowActively(IBardLocalPath.Wrap(localFolder));
-        Assert.True(agent.WaitForIdle(TestAgent.Wait));
-    }
-
-    [Fact]
-    public void UploadCopiesATreeWithItsBytes()
-    {
-        using (var test = new TestAgent())
+        private static IBardLocalPath L(TestAgent test, string rel)
         {
-            var agent = test.Open();
-            test.WriteFile("Up/a.txt", "alpha");
-            test.WriteFile("Up/Sub/b.txt", "beta");
-            agent.UserActions.CopyToCymeVel(R(""), new[] { L(test, "Up") }, AddItemEffect.CopyItem, null, false, G);
-            Assert.True(agent.WaitForIdle(TestAgent.Wait));
-            agent.UserActions.Restore(R("Up"), MountedLocalPath.Wrap(test.Root), "Back", G, null);
-            Assert.True(agent.WaitForIdle(TestAgent.Wait));
-            Assert.Equal("alpha", File.ReadAllText(Path.Combine(test.Root, "Back/a.txt")));
-            Assert.Equal("beta", File.ReadAllText(Path.Combine(test.Root, "Back/Sub/b.txt")));
+            return IBardLocalPath.Wrap(Path.Combine(test.Local, rel));
         }
-    }
 
-    [Fact]
-    public void UploadRefusalsAndShareItemDeletingLocalCopies()
-    {
-        using (var test = new TestAgent().Paid())
+        private static InternalPath Id(AgentFacade agent, string rel)
         {
-            var agent = test.Open();
-            test.WriteFile("Docs/d.txt", "delta");
-            Backup(agent, Path.Combine(test.Local, "Docs"));
-            Upload(test, "a.txt", "alpha");
-            Upload(test, "b.txt", "beta", "a.txt");
-            Assert.True(Said(agent, Language.Resource.UAF_WrongCopyTarget));
-            Upload(test, "b.txt", "beta", "Docs");
-            Assert.True(Said(agent, Language.Resource.UAF_CopyAttemptToSynchronizedDir));
-            string longName = new string('n', 100);
-            agent.UserActions.CreateFolder(R(""), longName, EncryptionType.None, G);
-            agent.UserActions.CreateFolder(R(longName), longName, EncryptionType.None, G);
-            Upload(test, new string('f', 40) + ".txt", "phi", longName + "/" + longName);
-            Assert.True(Said(agent, Language.Resource.FE_PathTooLong));
-            Assert.False(Exists(agent, "b.txt"));
-            test.WriteFile("Moved/m.txt", "mu");
-            agent.UserActions.CopyToCymeVel(R(""), new[] { L(test, "Moved") }, AddItemEffect.ShareItem, null, false, G);
-            Assert.True(agent.WaitForIdle(TestAgent.Wait));
-            Assert.True(Exists(agent, "Moved/m.txt"));
-            Assert.False(File.Exists(Path.Combine(test.Local, "Moved/m.txt")));
-            agent.Server.LogOn("other@example.com", null);
-            agent.UserActions.ChangeFileOwner(agent.UserQueries.GetUserRootHandle(), "other@example.com");
-            Assert.True(Exists(agent, ""));
-            Upload(test, "n.txt", "nu");
-            Assert.True(Said(agent, Language.Resource.TT_NoWritePrivilage));
-        }
-    }
-
-    [Fact]
-    public void RestoreToTheSynchronizedPlaceOrAnAskedTarget()
-    {
-        using (var test = new TestAgent().Paid())
-        {
-            var agent = test.Open();
-            test.WriteFile("Docs/a.txt", "alpha");
-            Backup(agent, Path.Combine(test.Local, "Docs"));
-            File.Delete(Path.Combine(test.Local, "Docs/a.txt"));
-            agent.UserActions.Restore(R("Docs/a.txt"), G);
-            Upload(test, "b.txt", "beta");
-            agent.Gui.Gui.PathToRestoreTo = test.Root;
-            agent.UserActions.Restore(new[] { R("b.txt") }, G);
-            Assert.True(agent.WaitForIdle(TestAgent.Wait));
-            Assert.Equal("alpha", File.ReadAllText(Path.Combine(test.Local, "Docs/a.txt")));
-            Assert.Equal("beta", File.ReadAllText(Path.Combine(test.Root, "b.txt")));
-            Assert.Throws<ArgumentException>(() => agent.UserActions.Restore(new IBardVisualRemotePath[0], G));
-        }
-    }
-
-    [Fact]
-    public void DecliningTheRestoreTargetRestoresNothing()
-    {
-        using (var test = new TestAgent())
-        {
-            var agent = test.Open();
-            Upload(test, "b.txt", "beta");
-            Assert.Empty(agent.UserActions.Restore(R("b.txt"), G));
-        }
-    }
-
-    [Fact]
-    public void CreateFolderInAllFormsAndItsRefusals()
-    {
-        using (var test = new TestAgent().Paid())
-        {
-            var agent = test.Open();
-            agent.UserActions.CreateFolder(R(""), "A", EncryptionType.None, G);
-            agent.UserActions.CreateFolder(Id(agent, ""), "B", EncryptionType.None);
-            using (IFileSystemHandle a = agent.UserQueries.ObtainFileSystemHandle(R("A")))
+            agent.UserQueries.NotifyChangeInNotSharingParent(R(rel).GetParent());
+            using (IFileSystemHandle h = agent.UserQueries.ObtainFileSystemHandle(R(rel)))
             {
-                agent.UserActions.CreateFolder(a, "C", EncryptionType.None);
-                Assert.True(Exists(agent, "B") && Exists(agent, "A/C"));
-                Assert.Throws<InvalidFolderNameException>(() => agent.UserActions.CreateFolder(a, "x:y", EncryptionType.None));
-                Assert.Throws<RemoteElementAlreadyExistException>(() => agent.UserActions.CreateFolder(a, "C", EncryptionType.None));
+                return h.GetInternalPath();
             }
-            test.WriteFile("Docs/d.txt", "delta");
-            Backup(agent, Path.Combine(test.Local, "Docs"));
-            Assert.Throws<AddToSynchronizedDirectoryException>(() => agent.UserActions.CreateFolder(Id(agent, "Docs"), "E", EncryptionType.None));
         }
-    }
 
-    [Fact]
-    public void DeleteRemovesElementsAndChecksTheRevision()
-    {
-        using (var test = new TestAgent())
+        private static FolderChildrenIdsGroup Children(AgentFacade agent, string parent, string child)
         {
-            var agent = test.Open();
-            Upload(test, "a.txt", "alpha");
-            Upload(test, "b.txt", "beta");
-            agent.UserActions.DeleteFromCymeVel(Children(agent, "", "a.txt"), G);
-            Assert.False(Exists(agent, "a.txt"));
-            Assert.Throws<FileRevisionMismatchException>(() => agent.UserActions.DeleteFromCymeVelWithRevisionCheck(G, R("b.txt"), 12345));
-            Assert.True(Exists(agent, "b.txt"));
+            InternalPath id = Id(agent, parent + "/" + child);
+            return new FolderChildrenIdsGroup { ParentFolderIdPath = id.GetParent(), ChildrenIds = new List<ulong> { id.Last } };
         }
-    }
 
-    [Fact]
-    public void DeleteDisablesAnotherMachinesRootOnlyAfterYes()
-    {
-        using (var test = new TestAgent().Paid())
+        private static void Upload(TestAgent test, string rel, string text, string target = "")
         {
-            test.WriteFile("Other/c.txt", "gamma");
-            using (var other = new AgentFacade(OtherMachine(test)))
-            {
-                Backup(other, Path.Combine(test.Local, "Other"));
-            }
-            var agent = test.Open();
-            Assert.Single(agent.UserActions.GetSynchronizedRootsWithOtherSids(R("Other")));
-            agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.No;
-            agent.UserActions.DeleteFromCymeVel(Children(agent, "", "Other"), G);
-            Assert.True(Exists(agent, "Other"));
-            agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
-            agent.UserActions.DeleteFromCymeVel(Children(agent, "", "Other"), G);
-            Assert.False(Exists(agent, "Other"));
+            test.WriteFile(rel, text);
+            test.Agent.UserActions.CopyToCymeVel(R(target), L(test, rel), Path.GetFileName(rel), AddItemEffect.CopyItem, null, false, G);
+            Assert.True(test.Agent.WaitForIdle(TestAgent.Wait));
         }
-    }
 
-    [Fact]
-    public void RenameDisablesAnotherMachinesRootAfterYes()
-    {
-        using (var test = new TestAgent().Paid())
+        private static bool Said(AgentFacade agent, string text)
         {
-            test.WriteFile("Other/c.txt", "gamma");
-            using (var other = new AgentFacade(OtherMachine(test)))
-            {
-                Backup(other, Path.Combine(test.Local, "Other"));
-            }
-            var agent = test.Open();
-            agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
-            Assert.True(agent.UserActions.RenameWithCymeVelWithGui(null, Id(agent, "Other"), "Renamed", G));
-            Assert.Empty(agent.UserActions.GetSynchronizedRootsWithOtherSids(R("Renamed")));
+            return agent.Gui.Gui.Calls.Any(c => c.Contains(text));
         }
-    }
 
-    [Fact]
-    public void RenameRemotelyAndItsRefusals()
-    {
-        using (var test = new TestAgent())
+        private static AgentSettings OtherMachine(TestAgent test)
         {
-            var agent = test.Open();
-            Upload(test, "a.txt", "alpha");
-            Upload(test, "b.txt", "beta");
-            Assert.True(agent.UserActions.RenameWithCymeVelWithGui(null, Id(agent, "a.txt"), "c.txt", G));
-            Assert.True(Exists(agent, "c.txt") && !Exists(agent, "a.txt"));
-            Assert.Throws<InvalidFolderNameException>(() => agent.UserActions.RenameWithCymeVelWithGui(null, Id(agent, "c.txt"), "x/y", G));
-            Assert.Throws<RemoteElementAlreadyExistException>(() => agent.UserActions.RenameWithCymeVelWithGui(null, Id(agent, "c.txt"), "b.txt", G));
+            var s = test.Settings;
+            return new AgentSettings { Login = s.Login, MachineSid = "S-1-5-21-2", ProfilesDirectory = Path.Combine(test.Root, "Profiles2"),
+                ServerDirectory = s.ServerDirectory, ScheduledTasksDirectory = Path.Combine(test.Root, "Tasks2"), SqlServerDirectory = s.SqlServerDirectory };
         }
-    }
 
-    [Fact]
-    public void RenameOfASynchronizedElementRenamesItOnDiskToo()
-    {
-        using (var test = new TestAgent().Paid())
+        private static bool Exists(AgentFacade agent, string rel)
         {
-            var agent = test.Open();
-            test.WriteFile("Docs/a.txt", "alpha");
-            Backup(agent, Path.Combine(test.Local, "Docs"));
-            agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
-            Assert.True(agent.UserActions.RenameWithCymeVelWithGui(null, Id(agent, "Docs/a.txt"), "b.txt", G));
-            Assert.True(File.Exists(Path.Combine(test.Local, "Docs/b.txt")) && Exists(agent, "Docs/b.txt"));
-            agent.UserActions.RenameWithCymeVelWithGui(L(test, "Docs/b.txt"), "c.txt", G);
-            Assert.True(File.Exists(Path.Combine(test.Local, "Docs/c.txt")) && Exists(agent, "Docs/c.txt"));
-            Assert.False(File.Exists(Path.Combine(test.Local, "Docs/b.txt")) || Exists(agent, "Docs/b.txt"));
+            agent.UserQueries.NotifyChangeInNotSharingParent(R(rel).GetParent());
+            return agent.UserQueries.IsExists(R(rel));
         }
-    }
 
-    [Fact]
-    public void MoveIntoAnotherFolderOverAnExistingOneAndItsRefusals()
-    {
-        using (var test = new TestAgent().Paid())
+        /// <summary>Makes a local folder a backup task's root (paid plan) and synchronizes it.</summary>
+        private static void Backup(AgentFacade agent, string localFolder)
         {
-            var agent = test.Open();
-            agent.UserActions.CreateFolder(R(""), "A", EncryptionType.None, G);
-            agent.UserActions.CreateFolder(R(""), "B", EncryptionType.None, G);
-            agent.UserActions.CreateFolder(R("A"), "Sub", EncryptionType.None, G);
-            Upload(test, "1/a.txt", "one", "A");
-            Upload(test, "2/a.txt", "two", "B");
-            Upload(test, "c.txt", "gamma");
-            agent.UserActions.MoveInCymeVel(Children(agent, "", "c.txt"), Id(agent, "B"), G);
-            Assert.True(Exists(agent, "B/c.txt") && !Exists(agent, "c.txt"));
-            agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
-            agent.UserActions.MoveInCymeVel(Children(agent, "A", "a.txt"), Id(agent, "B"), G);
-            Assert.True(Said(agent, "/user@example.com/B/a.txt") && !Exists(agent, "A/a.txt") && Exists(agent, "B/a.txt"));
-            agent.UserActions.MoveInCymeVel(Children(agent, "", "A"), Id(agent, "A/Sub"), G);
-            Assert.True(Said(agent, Language.Resource.FSM_MovingToSubdirectory));
-            agent.UserActions.MoveInCymeVel(Children(agent, "B", "c.txt"), Id(agent, "B"), G);
-            Assert.True(Exists(agent, "A/Sub") && Exists(agent, "B/c.txt"));
-            test.WriteFile("Docs/d.txt", "delta");
-            Backup(agent, Path.Combine(test.Local, "Docs"));
-            agent.Gui.Gui.FolderToMoveTo = new SelectAddResponse { FilePath = R("A").FullPath };
-            agent.UserActions.MoveInCymeVelWithGui(new[] { Path.Combine(test.Local, "Docs/d.txt") }, G);
-            Assert.True(Exists(agent, "A/d.txt") && !Exists(agent, "Docs/d.txt"));
-        }
-    }
-
-    [Fact]
-    public void VersioningOnThePaidPlan()
-    {
-        using (var test = new TestAgent().Paid())
-        {
-            var agent = test.Open();
-            agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
-            agent.UserActions.CreateFolder(R(""), "V", EncryptionType.None, G);
-            agent.UserActions.TurnOnVersionControl(Id(agent, "V"), G);
-            Upload(test, "1/f.txt", "one", "V");
-            Upload(test, "2/f.txt", "two", "V");
-            Upload(test, "3/f.txt", "three", "V");
-            Upload(test, "4/f.txt", "four", "V");
-            var versions = agent.UserQueries.GetFileVersions(R("V/f.txt"), G).OrderBy(v => v.Id).ToList();
-            Assert.Equal(3, versions.Count);
-            agent.Gui.Gui.PathToRestoreTo = test.Root;
-            agent.UserActions.DownloadPreviousVersion(R("V/f.txt"), versions[0], G);
+            long scheduleId = agent.Schedules.GetDefaultSchedule(ScheduleType.BackupTask).ProfileId;
+            agent.TaskManagement.AddFilesBackupTasks(agent.UserQueries.GetUserRootHandle(),
+                new NewFilesBackupParams(EncryptionType.None, false, false, scheduleId, null, false), G, IBardLocalPath.Wrap(localFolder));
+            agent.SynchronizationManager.SynchronizeNowActively(IBardLocalPath.Wrap(localFolder));
             Assert.True(agent.WaitForIdle(TestAgent.Wait));
-            Assert.Equal("one", File.ReadAllText(Path.Combine(test.Root, "f.txt")));
-            agent.UserActions.DownloadPreviousVersion(R("V/f.txt"), versions[1], L(test, "v2.txt"), G);
-            agent.UserActions.DownloadPreviousVersion(R("V/f.txt"), versions[2].Id, L(test, "v3.txt"), null, G);
-            Assert.True(agent.WaitForIdle(TestAgent.Wait));
-            Assert.Equal("two", File.ReadAllText(Path.Combine(test.Local, "v2.txt")));
-            Assert.Equal("three", File.ReadAllText(Path.Combine(test.Local, "v3.txt")));
-            Assert.Throws<FileVersionNotFoundException>(() => agent.UserActions.DownloadPreviousVersion(R("V/f.txt"), -1, L(test, "x.txt"), null, G));
-            agent.UserActions.ShowPreviousVersions(Id(agent, "V/f.txt"), G);
-            Assert.True(Said(agent, "ShowFilePropertiesForm"));
-            agent.UserActions.DeletePreviousVerion(R("V/f.txt"), versions[0], G);
-            Assert.Equal(2, agent.UserQueries.GetFileVersions(R("V/f.txt"), G).Count);
-            agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.No;
-            Assert.False(agent.UserActions.DeleteAllPreviousVersions(Id(agent, "V/f.txt"), G));
-            Assert.Equal(2, agent.UserQueries.GetFileVersions(R("V/f.txt"), G).Count);
-            agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
-            Assert.True(agent.UserActions.DeleteAllPreviousVersions(Id(agent, "V/f.txt"), G));
-            agent.UserActions.TurnOffVersionControl(Id(agent, "V"), G);
-            Upload(test, "5/f.txt", "five", "V");
-            Assert.Empty(agent.UserQueries.GetFileVersions(R("V/f.txt"), G));
         }
-    }
 
-    [Fact]
-    public void VersioningIsRefusedOnTheUnpaidPlan()
-    {
-        using (var test = new TestAgent())
+        [Fact]
+        public void UploadCopiesATreeWithItsBytes()
         {
-            var agent = test.Open();
-            agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
-            agent.UserActions.CreateFolder(R(""), "V", EncryptionType.None, G);
-            agent.UserActions.TurnOnVersionControl(Id(agent, "V"), G);
-            Assert.True(Said(agent, "PostBackgroundMessage"));
-            Upload(test, "1/f.txt", "one", "V");
-            Upload(test, "2/f.txt", "two", "V");
-            Assert.Empty(agent.UserQueries.GetFileVersions(R("V/f.txt"), G));
+            using (var test = new TestAgent())
+            {
+                var agent = test.Open();
+                test.WriteFile("Up/a.txt", "alpha");
+                test.WriteFile("Up/Sub/b.txt", "beta");
+                agent.UserActions.CopyToCymeVel(R(""), new[] { L(test, "Up") }, AddItemEffect.CopyItem, null, false, G);
+                Assert.True(agent.WaitForIdle(TestAgent.Wait));
+                agent.UserActions.Restore(R("Up"), MountedLocalPath.Wrap(test.Root), "Back", G, null);
+                Assert.True(agent.WaitForIdle(TestAgent.Wait));
+                Assert.Equal("alpha", File.ReadAllText(Path.Combine(test.Root, "Back/a.txt")));
+                Assert.Equal("beta", File.ReadAllText(Path.Combine(test.Root, "Back/Sub/b.txt")));
+            }
+        }
+
+        [Fact]
+        public void UploadRefusalsAndShareItemDeletingLocalCopies()
+        {
+            using (var test = new TestAgent().Paid())
+            {
+                var agent = test.Open();
+                test.WriteFile("Docs/d.txt", "delta");
+                Backup(agent, Path.Combine(test.Local, "Docs"));
+                Upload(test, "a.txt", "alpha");
+                Upload(test, "b.txt", "beta", "a.txt");
+                Assert.True(Said(agent, Language.Resource.UAF_WrongCopyTarget));
+                Upload(test, "b.txt", "beta", "Docs");
+                Assert.True(Said(agent, Language.Resource.UAF_CopyAttemptToSynchronizedDir));
+                string longName = new string('n', 100);
+                agent.UserActions.CreateFolder(R(""), longName, EncryptionType.None, G);
+                agent.UserActions.CreateFolder(R(longName), longName, EncryptionType.None, G);
+                Upload(test, new string('f', 40) + ".txt", "phi", longName + "/" + longName);
+                Assert.True(Said(agent, Language.Resource.FE_PathTooLong));
+                Assert.False(Exists(agent, "b.txt"));
+                test.WriteFile("Moved/m.txt", "mu");
+                agent.UserActions.CopyToCymeVel(R(""), new[] { L(test, "Moved") }, AddItemEffect.ShareItem, null, false, G);
+                Assert.True(agent.WaitForIdle(TestAgent.Wait));
+                Assert.True(Exists(agent, "Moved/m.txt"));
+                Assert.False(File.Exists(Path.Combine(test.Local, "Moved/m.txt")));
+                agent.Server.LogOn("other@example.com", null);
+                agent.UserActions.ChangeFileOwner(agent.UserQueries.GetUserRootHandle(), "other@example.com");
+                Assert.True(Exists(agent, ""));
+                Upload(test, "n.txt", "nu");
+                Assert.True(Said(agent, Language.Resource.TT_NoWritePrivilage));
+            }
+        }
+
+        [Fact]
+        public void RestoreToTheSynchronizedPlaceOrAnAskedTarget()
+        {
+            using (var test = new TestAgent().Paid())
+            {
+                var agent = test.Open();
+                test.WriteFile("Docs/a.txt", "alpha");
+                Backup(agent, Path.Combine(test.Local, "Docs"));
+                File.Delete(Path.Combine(test.Local, "Docs/a.txt"));
+                agent.UserActions.Restore(R("Docs/a.txt"), G);
+                Upload(test, "b.txt", "beta");
+                agent.Gui.Gui.PathToRestoreTo = test.Root;
+                agent.UserActions.Restore(new[] { R("b.txt") }, G);
+                Assert.True(agent.WaitForIdle(TestAgent.Wait));
+                Assert.Equal("alpha", File.ReadAllText(Path.Combine(test.Local, "Docs/a.txt")));
+                Assert.Equal("beta", File.ReadAllText(Path.Combine(test.Root, "b.txt")));
+                Assert.Throws<ArgumentException>(() => agent.UserActions.Restore(new IBardVisualRemotePath[0], G));
+            }
+        }
+
+        [Fact]
+        public void DecliningTheRestoreTargetRestoresNothing()
+        {
+            using (var test = new TestAgent())
+            {
+                var agent = test.Open();
+                Upload(test, "b.txt", "beta");
+                Assert.Empty(agent.UserActions.Restore(R("b.txt"), G));
+            }
+        }
+
+        [Fact]
+        public void CreateFolderInAllFormsAndItsRefusals()
+        {
+            using (var test = new TestAgent().Paid())
+            {
+                var agent = test.Open();
+                agent.UserActions.CreateFolder(R(""), "A", EncryptionType.None, G);
+                agent.UserActions.CreateFolder(Id(agent, ""), "B", EncryptionType.None);
+                using (IFileSystemHandle a = agent.UserQueries.ObtainFileSystemHandle(R("A")))
+                {
+                    agent.UserActions.CreateFolder(a, "C", EncryptionType.None);
+                    Assert.True(Exists(agent, "B") && Exists(agent, "A/C"));
+                    Assert.Throws<InvalidFolderNameException>(() => agent.UserActions.CreateFolder(a, "x:y", EncryptionType.None));
+                    Assert.Throws<RemoteElementAlreadyExistException>(() => agent.UserActions.CreateFolder(a, "C", EncryptionType.None));
+                }
+                test.WriteFile("Docs/d.txt", "delta");
+                Backup(agent, Path.Combine(test.Local, "Docs"));
+                Assert.Throws<AddToSynchronizedDirectoryException>(() => agent.UserActions.CreateFolder(Id(agent, "Docs"), "E", EncryptionType.None));
+            }
+        }
+
+        [Fact]
+        public void DeleteRemovesElementsAndChecksTheRevision()
+        {
+            using (var test = new TestAgent())
+            {
+                var agent = test.Open();
+                Upload(test, "a.txt", "alpha");
+                Upload(test, "b.txt", "beta");
+                agent.UserActions.DeleteFromCymeVel(Children(agent, "", "a.txt"), G);
+                Assert.False(Exists(agent, "a.txt"));
+                Assert.Throws<FileRevisionMismatchException>(() => agent.UserActions.DeleteFromCymeVelWithRevisionCheck(G, R("b.txt"), 12345));
+                Assert.True(Exists(agent, "b.txt"));
+            }
+        }
+
+        [Fact]
+        public void DeleteDisablesAnotherMachinesRootOnlyAfterYes()
+        {
+            using (var test = new TestAgent().Paid())
+            {
+                test.WriteFile("Other/c.txt", "gamma");
+                using (var other = new AgentFacade(OtherMachine(test)))
+                {
+                    Backup(other, Path.Combine(test.Local, "Other"));
+                }
+                var agent = test.Open();
+                Assert.Single(agent.UserActions.GetSynchronizedRootsWithOtherSids(R("Other")));
+                agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.No;
+                agent.UserActions.DeleteFromCymeVel(Children(agent, "", "Other"), G);
+                Assert.True(Exists(agent, "Other"));
+                agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
+                agent.UserActions.DeleteFromCymeVel(Children(agent, "", "Other"), G);
+                Assert.False(Exists(agent, "Other"));
+            }
+        }
+
+        [Fact]
+        public void RenameDisablesAnotherMachinesRootAfterYes()
+        {
+            using (var test = new TestAgent().Paid())
+            {
+                test.WriteFile("Other/c.txt", "gamma");
+                using (var other = new AgentFacade(OtherMachine(test)))
+                {
+                    Backup(other, Path.Combine(test.Local, "Other"));
+                }
+                var agent = test.Open();
+                agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
+                Assert.True(agent.UserActions.RenameWithCymeVelWithGui(null, Id(agent, "Other"), "Renamed", G));
+                Assert.Empty(agent.UserActions.GetSynchronizedRootsWithOtherSids(R("Renamed")));
+            }
+        }
+
+        [Fact]
+        public void RenameRemotelyAndItsRefusals()
+        {
+            using (var test = new TestAgent())
+            {
+                var agent = test.Open();
+                Upload(test, "a.txt", "alpha");
+                Upload(test, "b.txt", "beta");
+                Assert.True(agent.UserActions.RenameWithCymeVelWithGui(null, Id(agent, "a.txt"), "c.txt", G));
+                Assert.True(Exists(agent, "c.txt") && !Exists(agent, "a.txt"));
+                Assert.Throws<InvalidFolderNameException>(() => agent.UserActions.RenameWithCymeVelWithGui(null, Id(agent, "c.txt"), "x/y", G));
+                Assert.Throws<RemoteElementAlreadyExistException>(() => agent.UserActions.RenameWithCymeVelWithGui(null, Id(agent, "c.txt"), "b.txt", G));
+            }
+        }
+
+        [Fact]
+        public void RenameOfASynchronizedElementRenamesItOnDiskToo()
+        {
+            using (var test = new TestAgent().Paid())
+            {
+                var agent = test.Open();
+                test.WriteFile("Docs/a.txt", "alpha");
+                Backup(agent, Path.Combine(test.Local, "Docs"));
+                agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
+                Assert.True(agent.UserActions.RenameWithCymeVelWithGui(null, Id(agent, "Docs/a.txt"), "b.txt", G));
+                Assert.True(File.Exists(Path.Combine(test.Local, "Docs/b.txt")) && Exists(agent, "Docs/b.txt"));
+                agent.UserActions.RenameWithCymeVelWithGui(L(test, "Docs/b.txt"), "c.txt", G);
+                Assert.True(File.Exists(Path.Combine(test.Local, "Docs/c.txt")) && Exists(agent, "Docs/c.txt"));
+                Assert.False(File.Exists(Path.Combine(test.Local, "Docs/b.txt")) || Exists(agent, "Docs/b.txt"));
+            }
+        }
+
+        [Fact]
+        public void MoveIntoAnotherFolderOverAnExistingOneAndItsRefusals()
+        {
+            using (var test = new TestAgent().Paid())
+            {
+                var agent = test.Open();
+                agent.UserActions.CreateFolder(R(""), "A", EncryptionType.None, G);
+                agent.UserActions.CreateFolder(R(""), "B", EncryptionType.None, G);
+                agent.UserActions.CreateFolder(R("A"), "Sub", EncryptionType.None, G);
+                Upload(test, "1/a.txt", "one", "A");
+                Upload(test, "2/a.txt", "two", "B");
+                Upload(test, "c.txt", "gamma");
+                agent.UserActions.MoveInCymeVel(Children(agent, "", "c.txt"), Id(agent, "B"), G);
+                Assert.True(Exists(agent, "B/c.txt") && !Exists(agent, "c.txt"));
+                agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
+                agent.UserActions.MoveInCymeVel(Children(agent, "A", "a.txt"), Id(agent, "B"), G);
+                Assert.True(Said(agent, "/user@example.com/B/a.txt") && !Exists(agent, "A/a.txt") && Exists(agent, "B/a.txt"));
+                agent.UserActions.MoveInCymeVel(Children(agent, "", "A"), Id(agent, "A/Sub"), G);
+                Assert.True(Said(agent, Language.Resource.FSM_MovingToSubdirectory));
+                agent.UserActions.MoveInCymeVel(Children(agent, "B", "c.txt"), Id(agent, "B"), G);
+                Assert.True(Exists(agent, "A/Sub") && Exists(agent, "B/c.txt"));
+                test.WriteFile("Docs/d.txt", "delta");
+                Backup(agent, Path.Combine(test.Local, "Docs"));
+                agent.Gui.Gui.FolderToMoveTo = new SelectAddResponse { FilePath = R("A").FullPath };
+                agent.UserActions.MoveInCymeVelWithGui(new[] { Path.Combine(test.Local, "Docs/d.txt") }, G);
+                Assert.True(Exists(agent, "A/d.txt") && !Exists(agent, "Docs/d.txt"));
+            }
+        }
+
+        [Fact]
+        public void VersioningOnThePaidPlan()
+        {
+            using (var test = new TestAgent().Paid())
+            {
+                var agent = test.Open();
+                agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
+                agent.UserActions.CreateFolder(R(""), "V", EncryptionType.None, G);
+                agent.UserActions.TurnOnVersionControl(Id(agent, "V"), G);
+                Upload(test, "1/f.txt", "one", "V");
+                Upload(test, "2/f.txt", "two", "V");
+                Upload(test, "3/f.txt", "three", "V");
+                Upload(test, "4/f.txt", "four", "V");
+                var versions = agent.UserQueries.GetFileVersions(R("V/f.txt"), G).OrderBy(v => v.Id).ToList();
+                Assert.Equal(3, versions.Count);
+                agent.Gui.Gui.PathToRestoreTo = test.Root;
+                agent.UserActions.DownloadPreviousVersion(R("V/f.txt"), versions[0], G);
+                Assert.True(agent.WaitForIdle(TestAgent.Wait));
+                Assert.Equal("one", File.ReadAllText(Path.Combine(test.Root, "f.txt")));
+                agent.UserActions.DownloadPreviousVersion(R("V/f.txt"), versions[1], L(test, "v2.txt"), G);
+                agent.UserActions.DownloadPreviousVersion(R("V/f.txt"), versions[2].Id, L(test, "v3.txt"), null, G);
+                Assert.True(agent.WaitForIdle(TestAgent.Wait));
+                Assert.Equal("two", File.ReadAllText(Path.Combine(test.Local, "v2.txt")));
+                Assert.Equal("three", File.ReadAllText(Path.Combine(test.Local, "v3.txt")));
+                Assert.Throws<FileVersionNotFoundException>(() => agent.UserActions.DownloadPreviousVersion(R("V/f.txt"), -1, L(test, "x.txt"), null, G));
+                agent.UserActions.ShowPreviousVersions(Id(agent, "V/f.txt"), G);
+                Assert.True(Said(agent, "ShowFilePropertiesForm"));
+                agent.UserActions.DeletePreviousVerion(R("V/f.txt"), versions[0], G);
+                Assert.Equal(2, agent.UserQueries.GetFileVersions(R("V/f.txt"), G).Count);
+                agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.No;
+                Assert.False(agent.UserActions.DeleteAllPreviousVersions(Id(agent, "V/f.txt"), G));
+                Assert.Equal(2, agent.UserQueries.GetFileVersions(R("V/f.txt"), G).Count);
+                agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
+                Assert.True(agent.UserActions.DeleteAllPreviousVersions(Id(agent, "V/f.txt"), G));
+                agent.UserActions.TurnOffVersionControl(Id(agent, "V"), G);
+                Upload(test, "5/f.txt", "five", "V");
+                Assert.Empty(agent.UserQueries.GetFileVersions(R("V/f.txt"), G));
+            }
+        }
+
+        [Fact]
+        public void VersioningIsRefusedOnTheUnpaidPlan()
+        {
+            using (var test = new TestAgent())
+            {
+                var agent = test.Open();
+                agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.Yes;
+                agent.UserActions.CreateFolder(R(""), "V", EncryptionType.None, G);
+                agent.UserActions.TurnOnVersionControl(Id(agent, "V"), G);
+                Assert.True(Said(agent, "PostBackgroundMessage"));
+                Upload(test, "1/f.txt", "one", "V");
+                Upload(test, "2/f.txt", "two", "V");
+                Assert.Empty(agent.UserQueries.GetFileVersions(R("V/f.txt"), G));
+            }
         }
     }
 }

@@ -49,16 +49,16 @@ namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem
 
         public string CreateNewFileName(string proposedName)
         {
-            var taken = new HashSet<string>(manager.GetChildren(idPath).Select(child => child.Name), StringComparer.OrdinalIgnoreCase);
-            return CreateNewFileName(proposedName, taken.Contains);
+            return CreateNewFileName(proposedName, manager.GetChildren(idPath).Select(child => child.Name));
         }
 
         /// <summary>
-        /// The proposed name when it is not taken, otherwise the first free "name (n).ext" from n = 2.
+        /// The proposed name when no taken name is it (ignoring case), otherwise the first free "name (n).ext" from n = 2.
         /// </summary>
-        internal static string CreateNewFileName(string proposedName, Func<string, bool> isTaken)
+        internal static string CreateNewFileName(string proposedName, IEnumerable<string> takenNames)
         {
-            if (!isTaken(proposedName))
+            var taken = new HashSet<string>(takenNames, StringComparer.OrdinalIgnoreCase);
+            if (!taken.Contains(proposedName))
             {
                 return proposedName;
             }
@@ -67,7 +67,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.CachedFileSystem
             for (int n = 2; ; n++)
             {
                 string candidate = stem + " (" + n + ")" + extension;
-                if (!isTaken(candidate))
+                if (!taken.Contains(candidate))
                 {
                     return candidate;
                 }

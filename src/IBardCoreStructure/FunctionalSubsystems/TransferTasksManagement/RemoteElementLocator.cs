@@ -58,7 +58,15 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
         /// </summary>
         public IRemoteFileData FindChild(long? folderId, string name)
         {
-            return FindByName(folderId.HasValue ? remoteDataProvider.GetChildren(folderId.Value) : remoteDataProvider.GetRootChildren(), name);
+            return FindByName(GetChildren(folderId), name);
+        }
+
+        /// <summary>
+        /// The children of a folder (null: of the root).
+        /// </summary>
+        public ICollection<IRemoteFileData> GetChildren(long? folderId)
+        {
+            return folderId.HasValue ? remoteDataProvider.GetChildren(folderId.Value) : remoteDataProvider.GetRootChildren();
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ using IBardCoreStructure.RemoteCommunication.Actions.Upload;
 using IBardCoreStructure.RemoteCommunication.RSync;
 using System;
 using System.IO;
+using System.Linq;
 using Utils;
 
 namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
@@ -92,7 +93,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
                 if (isFolder != existing.IsFolder)
                 {
                     // a folder and a file cannot replace each other: the upload keeps both
-                    name = CachedDirectory.CreateNewFileName(name, candidate => locator.FindChild(parent.Id, candidate) != null);
+                    name = CachedDirectory.CreateNewFileName(name, locator.GetChildren(parent.Id).Select(child => child.Name));
                     RemotePath = remoteParent.Combine(name);
                 }
                 else if (overwriteProvider != null && !overwriteProvider.ShouldOverwrite(GuiContext, RemotePath.FullPath))
@@ -101,7 +102,7 @@ namespace IBardCoreStructure.FunctionalSubsystems.TransferTasksManagement
                     {
                         return false;
                     }
-                    name = CachedDirectory.CreateNewFileName(name, candidate => locator.FindChild(parent.Id, candidate) != null);
+                    name = CachedDirectory.CreateNewFileName(name, locator.GetChildren(parent.Id).Select(child => child.Name));
                     RemotePath = remoteParent.Combine(name);
                 }
             }

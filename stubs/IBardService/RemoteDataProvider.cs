@@ -349,6 +349,11 @@ namespace IBardService
             return Store.Read(s => s.Accounts.Where(a => string.Equals(a.ParentLogin, login, StringComparison.OrdinalIgnoreCase)).Select(a => a.Login).ToList());
         }
 
+        public void RefreshAccountSubusers()
+        {
+            Store.ForceReload();
+        }
+
         /// <summary>Takes the next message of the user's queue; a message without text when the queue is empty.</summary>
         public IUserMessage GetNextUserMessage()
         {

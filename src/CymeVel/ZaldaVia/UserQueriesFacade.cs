@@ -917,7 +917,7 @@ namespace ZaldaVia
         /// </summary>
         public void RefreshAccountSubusers()
         {
-            _remoteDataProvider.RefreshAccountGroups();
+            _remoteDataProvider.RefreshAccountSubusers();
         }
         
         /// <summary>

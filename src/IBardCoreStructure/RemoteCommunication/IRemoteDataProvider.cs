@@ -36,6 +36,7 @@ namespace IBardCoreStructure.RemoteCommunication
         ICollection<string> GetAccountGroups();
         void RefreshAccountGroups();
         ICollection<string> GetAccountSubusers();
+        void RefreshAccountSubusers();
         IUserMessage GetNextUserMessage();
         string GetAutoLoginHash(UserProfileLinkTag? linkTag, string parameters);
         IAvatar GetUserAvatar(int avatarSize);

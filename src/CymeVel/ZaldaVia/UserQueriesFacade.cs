@@ -793,7 +793,10 @@ namespace ZaldaVia
         /// </returns>
         public bool IsExists(IBardVisualRemotePath remotePath)
         {
-            return GetFileSystemHandle(remotePath) != null;
+            using (IFileSystemHandle handle = GetFileSystemHandle(remotePath))
+            {
+                return handle != null;
+            }
         }
 
         /// <summary>

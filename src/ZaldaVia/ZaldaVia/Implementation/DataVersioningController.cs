@@ -49,7 +49,7 @@ internal sealed class SyncPathCoordinator
     public bool IsChildSynchronized( IFileSystemHandle parentObjectHandle, ulong childItemId )
     {
         IFileSystemElement child = parentObjectHandle.GetContents().GetChildIfExists( childItemId );
-        return child.IsSynchronized;
+        return child != null && child.IsSynchronized;
     }
 
     public bool IsHandleSynchronized( IFileSystemHandle objectHandle )

@@ -49,6 +49,18 @@ namespace IBard.Core.Tests
             }
             Assert.False(worker.LongOperationInProgress);
             Assert.Empty(omitted);
+
+            // a failing start subscriber ends that operation with its exception and leaves the worker free
+            var startFailure = new InvalidOperationException("start subscriber failed");
+            EventHandler<EventArgs> failingStart = (s, e) => { throw startFailure; };
+            worker.LongTaskStart += failingStart;
+            worker.DoLongOperation(second);
+            Assert.True(ended.TryTake(out end, Timeout));
+            Assert.Same(startFailure, end.Exception);
+            worker.LongTaskStart -= failingStart;
+            worker.DoLongOperation(second);
+            Assert.True(ended.TryTake(out end, Timeout));
+            Assert.Null(end.Exception);
         }
 
         [Fact]

@@ -56,10 +56,10 @@ namespace ZaldaVia.UserActionsFacadeHelpers
                                                      }
                                                  } else
                                                  {
-                                                     OnLongTaskStart();
-                                                     OperationException = null;
                                                      try
                                                      {
+                                                         OnLongTaskStart();
+                                                         OperationException = null;
                                                          action();
                                                      }
                                                      catch(Exception ex)
@@ -67,8 +67,9 @@ namespace ZaldaVia.UserActionsFacadeHelpers
                                                          Logger.WriteException(ex);
                                                          OperationException = ex;
                                                      }
+                                                     Exception operationException = OperationException;
                                                      SetLongOperationInProgress(false);
-                                                     OnLongTaskEnd(OperationException);
+                                                     OnLongTaskEnd(operationException);
                                                  }
 
                                              });

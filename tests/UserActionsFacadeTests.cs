@@ -249,6 +249,18 @@ namespace IBard.Core.Tests
                 Assert.True(Exists(agent, "c.txt") && !Exists(agent, "a.txt"));
                 Assert.Throws<InvalidFolderNameException>(() => agent.UserActions.RenameWithCymeVelWithGui(null, Id(agent, "c.txt"), "x/y", G));
                 Assert.Throws<RemoteElementAlreadyExistException>(() => agent.UserActions.RenameWithCymeVelWithGui(null, Id(agent, "c.txt"), "b.txt", G));
+
+                // a rename the service refuses (a read-only share) releases its locks: trying again is refused the same way
+                agent.UserActions.CreateFolder(R(""), "Docs", EncryptionType.None, G);
+                Upload(test, "d.txt", "delta", "Docs");
+                using (var bob = new TestAgent("bob@example.com"))
+                {
+                    bob.Settings.ServerDirectory = test.Settings.ServerDirectory;
+                    bob.Open();
+                    agent.UserActions.ShareFile(R("Docs"), "bob@example.com", true, false, G);
+                    for (int i = 0; i < 2; i++)
+                        Assert.Throws<FileAccessDeniedException>(() => bob.Agent.UserActions.RenameWithCymeVelWithGui(null, Id(bob.Agent, "Docs/d.txt"), "e.txt", G));
+                }
             }
         }
 

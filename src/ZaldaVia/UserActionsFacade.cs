@@ -698,17 +698,23 @@ namespace ZaldaVia
                             dstDb = this.synchronizationDatabaseHandlesManager.AcquireSubtreeOperationLock(oldVisualRemotePath.GetParent().Combine(newName));
                         }
 
-                        t = this.crashRecovery.Register(new RecoveryInfo.RenameRecoveryInfo(srcDb, dstDb, guiCtx));
+                        try
+                        {
+                            t = this.crashRecovery.Register(new RecoveryInfo.RenameRecoveryInfo(srcDb, dstDb, guiCtx));
 
-                        synchronizationHelper.PerformRemoteAction(this.actionsFactory.CreateChangeFileNameAction((long)handle.GetElement().DatabaseId, newName));
-                        srcDb.RenameTo(dstDb);
-                        if (sourceSubtreeHandle == null)
+                            synchronizationHelper.PerformRemoteAction(this.actionsFactory.CreateChangeFileNameAction((long)handle.GetElement().DatabaseId, newName));
+                            srcDb.RenameTo(dstDb);
+                        }
+                        finally
                         {
-                            SyncPathCoordinator.ReleaseSubtreeLocks(srcDb, dstDb);
-                        }                       
-                        else if (dstDb != null)
-                        {
-                            dstDb.Dispose();
+                            if (sourceSubtreeHandle == null)
+                            {
+                                SyncPathCoordinator.ReleaseSubtreeLocks(srcDb, dstDb);
+                            }                       
+                            else if (dstDb != null)
+                            {
+                                dstDb.Dispose();
+                            }
                         }
                         t.Remove();
                     }

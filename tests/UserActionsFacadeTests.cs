@@ -149,6 +149,21 @@ namespace IBard.Core.Tests
                 Assert.Equal("alpha", File.ReadAllText(Path.Combine(test.Local, "Docs/a.txt")));
                 Assert.Equal("beta", File.ReadAllText(Path.Combine(test.Root, "b.txt")));
                 Assert.Throws<ArgumentException>(() => agent.UserActions.Restore(new IBardVisualRemotePath[0], G));
+
+                // an encrypted element restores with the profile's own key, which another profile of the same login does not make
+                test.WriteFile("s.txt", "sigma");
+                agent.UserActions.CopyToCymeVel(R(""), L(test, "s.txt"), "s.txt", AddItemEffect.CopyItem,
+                    new IBardCoreStructure.RemoteCommunication.RemoteFileDescription(EncryptionType.UseProfileSettings, false, false), false, G);
+                Assert.True(agent.WaitForIdle(TestAgent.Wait));
+                using (var other = new AgentFacade(OtherMachine(test)))
+                {
+                    other.UserActions.Restore(R("s.txt"), MountedLocalPath.Wrap(test.Root), "other.txt", G, null);
+                    Assert.True(other.WaitForIdle(TestAgent.Wait));
+                }
+                agent.UserActions.Restore(R("s.txt"), MountedLocalPath.Wrap(test.Root), "own.txt", G, null);
+                Assert.True(agent.WaitForIdle(TestAgent.Wait));
+                Assert.Equal("sigma", File.ReadAllText(Path.Combine(test.Root, "own.txt")));
+                Assert.False(File.Exists(Path.Combine(test.Root, "other.txt")) && File.ReadAllText(Path.Combine(test.Root, "other.txt")) == "sigma");
             }
         }
 

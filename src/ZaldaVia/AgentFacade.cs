@@ -83,7 +83,7 @@ namespace ZaldaVia
             CrashRecoveryManager = new CrashRecoveryManager(ProfileDirectory, recoveryConfiguration, loggedUserContext);
 
             var streamDecoratorProviderFactory = new StreamDecoratorProviderFactory(
-                CryptingProperties.FromSecret(ProfileHash, settings.Login), logOn.Information.EncryptionAvailable);
+                CryptingProperties.FromSecret(GetProfileSecret(ProfileDirectory), settings.Login), logOn.Information.EncryptionAvailable);
             transferTasksManager = new TransferTasksManager(loggedUserContext);
             var transferTasksFactory = new TransferTasksFactory(rsyncConnector, remoteDataProvider, actionsFactory,
                 streamDecoratorProviderFactory, handlesManager, loggedUserContext);
@@ -167,6 +167,24 @@ namespace ZaldaVia
                 byte[] hash = sha1.ComputeHash(Encoding.UTF8.GetBytes(login.ToLowerInvariant()));
                 return BitConverter.ToString(hash, 0, 8).Replace("-", string.Empty);
             }
+        }
+
+        /// <summary>
+        /// The profile's own random secret of encrypted elements, made at the profile's first start and kept in its directory.
+        /// </summary>
+        private static string GetProfileSecret(string profileDirectory)
+        {
+            string path = Path.Combine(profileDirectory, "profile.secret");
+            if (!File.Exists(path))
+            {
+                byte[] secret = new byte[CryptingProperties.KeySize];
+                using (RandomNumberGenerator random = RandomNumberGenerator.Create())
+                {
+                    random.GetBytes(secret);
+                }
+                File.WriteAllText(path, Convert.ToBase64String(secret));
+            }
+            return File.ReadAllText(path);
         }
 
         /// <summary>

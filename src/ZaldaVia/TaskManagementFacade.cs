@@ -116,14 +116,14 @@ namespace ZaldaVia
 
         private void IncreaseTasksInProgress(int t)
         {
-            Interlocked.Add(ref tasksInProgress, t);
-            tasksInProgressChangedWrapper.Raise(this, new TasksInProgressChangedEventArgs(tasksInProgress));
+            int count = Interlocked.Add(ref tasksInProgress, t);
+            tasksInProgressChangedWrapper.Raise(this, new TasksInProgressChangedEventArgs(count));
         }
 
         private void DecreaseTasksInProgress(int t)
         {
-            Interlocked.Add(ref tasksInProgress, t * -1);
-            tasksInProgressChangedWrapper.Raise(this, new TasksInProgressChangedEventArgs(tasksInProgress));
+            int count = Interlocked.Add(ref tasksInProgress, t * -1);
+            tasksInProgressChangedWrapper.Raise(this, new TasksInProgressChangedEventArgs(count));
         }
 
         public void AddDefaultBackupTaskIfNecessary()

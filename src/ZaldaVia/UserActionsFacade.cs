@@ -288,10 +288,14 @@ namespace ZaldaVia
                 {
                     if (!this.userQueriesFacade.IsSynchronizedByMe(child))
                     {
-                        result.Add(this.userQueriesFacade.GetFileSystemHandle(child).GetElement().DatabaseId.Value);
+                        using (IFileSystemHandle childHandle = this.userQueriesFacade.GetFileSystemHandle(child))
+                        {
+                            result.Add(childHandle.GetElement().DatabaseId.Value);
+                        }
                     }
                 }
             }
+            testingDataHandle.Dispose();
             return result;
         }
 
@@ -945,6 +949,13 @@ namespace ZaldaVia
                 this.guiProvider.GetGui(guiCtx).ShowErrorMessage(ex);
                 return;
             }
+            finally
+            {
+                if (handle != null)
+                {
+                    handle.Dispose();
+                }
+            }
         }
 
         public void TurnOnVersionControl(InternalPath idPath, GuiProviderContext guiCtx)
@@ -1218,6 +1229,13 @@ namespace ZaldaVia
                 Logger.WriteException(loggedUserContext, ex);
                 this.guiProvider.GetGui(guiCtx).ShowErrorMessage(ex);
             }
+            finally
+            {
+                if (handle != null)
+                {
+                    handle.Dispose();
+                }
+            }
         }
 
         public void ShareFile(InternalPath path, GuiProviderContext guiCtx)
@@ -1277,6 +1295,13 @@ namespace ZaldaVia
                 Logger.WriteException(loggedUserContext, ex);
                 this.guiProvider.GetGui(guiCtx).ShowErrorMessage(ex);
                 return null;
+            }
+            finally
+            {
+                if (handle != null)
+                {
+                    handle.Dispose();
+                }
             }
             return res;
         }
@@ -1425,7 +1450,7 @@ namespace ZaldaVia
 
                         if ((offset < 0) || (offset > session.FileSize))
                         {
-                            throw new ArgumentOutOfRangeException(Resource.UAF_ExtractingChunkFromOutOfRangeOffset);
+                            throw new ArgumentOutOfRangeException("offset", Resource.UAF_ExtractingChunkFromOutOfRangeOffset);
                         }
 
                         if ((offset == session.FileSize) || (session.FileSize == 0))

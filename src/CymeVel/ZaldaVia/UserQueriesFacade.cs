@@ -967,6 +967,10 @@ namespace ZaldaVia
                         folderIds.Add(elementDatabaseId.Value, currHandle);
                         resultFileIds.Add(elementDatabaseId.Value, currPath);
                     }
+                    else
+                    {
+                        currHandle.Dispose();
+                    }
                 }
 
                 var results = _remoteDataProvider.FindFilesIncluding(folderIds.Keys.ToArray(), query);

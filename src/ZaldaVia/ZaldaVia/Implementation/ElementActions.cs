@@ -44,6 +44,7 @@ internal sealed class FileSharingSession : MarshalByRefObject, IShareElementActi
 
         if ( !this.sharingElement.DatabaseId.HasValue )
         {
+            this.fileSystemHandle.Close();
             throw new System.NullReferenceException( "объект сущности synchronizationDatabaseId" );
         }
     }

@@ -74,6 +74,10 @@ internal sealed class TransferTaskTracker
                 if( System.IO.Directory.GetFileSystemEntries( folderPath ).Length == 0 )
                 {
                     System.IO.Directory.Delete( folderPath, false );
+                    lock( blockingObjectTwo )
+                    {
+                        this.listOfTemporaryFoldersLoc.Remove( folderPath );
+                    }
                 }
             }
             catch( Exception e )

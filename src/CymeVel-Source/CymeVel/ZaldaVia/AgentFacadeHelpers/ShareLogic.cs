@@ -54,7 +54,10 @@ namespace ZaldaVia
 			_remoteActionsFactory = remoteActionsFactory;
 
 			if(!_element.DatabaseId.HasValue)
+			{
+				_handle.Close();
 				throw new NullReferenceException("_element.DatabaseId");
+			}
 		}
 
 		#endregion # Constructors

@@ -43,5 +43,15 @@ namespace IBard.Core.Tests
             counter.NotifyChange();
             Assert.True(counter.ChangesPerSecondLast > 1);
         }
+
+        [Fact]
+        public void ChangeDynamicGivesNoEventOnceEveryEventHasReachedItsMaxChanges()
+        {
+            var dynamic = new ChangeDynamic(new[] { 0.5, 0.5, 0 }, new[] { 1, 1, 0 }, new[] { 0, 0, 0 });
+            Assert.Equal(new[] { 0, 1 }, new[] { dynamic.GenerateEvent(), dynamic.GenerateEvent() }.OrderBy(e => e));
+            var third = System.Threading.Tasks.Task.Run(() => dynamic.GenerateEvent());
+            Assert.True(third.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(-1, third.Result);
+        }
     }
 }

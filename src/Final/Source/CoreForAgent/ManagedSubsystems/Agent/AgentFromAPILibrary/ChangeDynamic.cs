@@ -13,6 +13,7 @@ namespace ZaldaVia.HotTests
     {
         #region Fields
 
+        private IList<double> Probabilities;
         private IList<int> ChangesMin;
         private IList<int> ChangesMax;
         private IList<int> ChangeHistory;
@@ -28,6 +29,7 @@ namespace ZaldaVia.HotTests
             : base(probabilities.ToArray())
         {
 
+            Probabilities = probabilities;
             ChangeHistory = new List<int>();
             TimeHistory = new List<DateTime>();
             ChangesMax = maxChanges;
@@ -45,9 +47,19 @@ namespace ZaldaVia.HotTests
 
         #region Public methods
         
+        /// <summary>
+        /// An event that may happen now; -1 when every event of positive probability has reached its max changes or is inside its min interval
+        /// </summary>
         public override int GenerateEvent()
         {
             int resChange = 0;
+
+            if (!Enumerable.Range(0, Probabilities.Count).Any(i => Probabilities[i] > 0
+                && (ChangesMax[i] > ChangeHistory[i] || ChangesMax[i] == 0)
+                && (TimeHistory[i] < DateTime.Now - TimeSpan.FromMinutes(ChangesMin[i]) || ChangesMin[i] == 0)))
+            {
+                return -1;
+            }
 
             do
             {

@@ -120,6 +120,19 @@ namespace IBard.Core.Tests
         }
 
         [Fact]
+        public void PersistFailsWhenItsWindowsTaskCannotBeSaved()
+        {
+            using (var test = new TestAgent())
+            {
+                var agent = test.Open();
+                if (Directory.Exists(test.Settings.ScheduledTasksDirectory))
+                    Directory.Delete(test.Settings.ScheduledTasksDirectory, true);
+                File.WriteAllText(test.Settings.ScheduledTasksDirectory, ""); // the tasks folder cannot be made
+                Assert.Throws<IOException>(() => agent.Schedules.Persist(NewSchedule("Nightly", Daily(1))));
+            }
+        }
+
+        [Fact]
         public void DeleteRemovesTheScheduleItsTasksAndOnlyThisProfilesOrphanedTasks()
         {
             using (var test = new TestAgent())

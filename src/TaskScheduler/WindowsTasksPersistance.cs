@@ -64,6 +64,7 @@ namespace ZaldaVia.TaskScheduler
                     {
                         Logger.WriteText(_sqlServerBackupFeature.LoggedUserContext, "\tError saving task: " + task.Name);
                         Logger.WriteException(_sqlServerBackupFeature.LoggedUserContext, ex);
+                        throw;
                     }
                 }
 

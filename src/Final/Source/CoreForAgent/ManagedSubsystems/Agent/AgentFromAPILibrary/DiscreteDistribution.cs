@@ -9,6 +9,7 @@ namespace ZaldaVia.HotTests
     {
         #region Fields
         private double[] HistogramProbability;
+        private readonly Random RandomGenerator = new Random();
         #endregion
         #region Constructor
 
@@ -53,7 +54,7 @@ namespace ZaldaVia.HotTests
 
         public virtual int GenerateEvent()
         {
-            double val = new Random((int)DateTime.Now.Ticks).NextDouble();
+            double val = RandomGenerator.NextDouble();
             for (int i = 0; i < GetProbabilityHistogram().Length; i++)
             {
                 if (val <= GetProbabilityHistogram()[i])

@@ -116,6 +116,11 @@ namespace IBard.Core.Tests
 
                 // the trigger begins today at midnight, which has passed
                 Assert.Equal(DateTime.Today.AddDays(2), agent.Schedules.GetScheduleNextRuntime(schedule.ProfileId));
+
+                // an idle trigger has no run time of its own
+                var withIdle = NewSchedule("Every other day or idle", new DailyTrigger { DaysInterval = 2 }, new OnIdleTrigger { IdleTime = 10 });
+                agent.Schedules.Persist(withIdle);
+                Assert.Equal(DateTime.Today.AddDays(2), agent.Schedules.GetScheduleNextRuntime(withIdle.ProfileId));
             }
         }
 

@@ -194,7 +194,7 @@ namespace ZaldaVia.TaskScheduler
                 foreach (var triggerId in triggerIds)
                 {
                     currentTask = scheduler.OpenTask(_namingService.GetTaskName(triggerId));
-                    if ((currentTask != null) && (currentTask.NextRunTime < minDate))
+                    if ((currentTask != null) && (currentTask.NextRunTime != DateTime.MinValue) && (currentTask.NextRunTime < minDate))
                         minDate = currentTask.NextRunTime;
                 }
                 return minDate;

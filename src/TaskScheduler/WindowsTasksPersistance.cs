@@ -66,6 +66,10 @@ namespace ZaldaVia.TaskScheduler
                         Logger.WriteException(_sqlServerBackupFeature.LoggedUserContext, ex);
                         throw;
                     }
+                    finally
+                    {
+                        task.Close();
+                    }
                 }
 
                 if (oldTriggersIds.Length > 0)
@@ -193,9 +197,9 @@ namespace ZaldaVia.TaskScheduler
                 minDate = new DateTime(9999, 12, 31);
                 foreach (var triggerId in triggerIds)
                 {
-                    currentTask = scheduler.OpenTask(_namingService.GetTaskName(triggerId));
-                    if ((currentTask != null) && (currentTask.NextRunTime != DateTime.MinValue) && (currentTask.NextRunTime < minDate))
-                        minDate = currentTask.NextRunTime;
+                    using (currentTask = scheduler.OpenTask(_namingService.GetTaskName(triggerId)))
+                        if ((currentTask != null) && (currentTask.NextRunTime != DateTime.MinValue) && (currentTask.NextRunTime < minDate))
+                            minDate = currentTask.NextRunTime;
                 }
                 return minDate;
             }

@@ -98,7 +98,7 @@ namespace ZaldaVia
 
         private bool SecondsPassedSinceRefresh(FileSystemHandleReference t, int seconds)
         {
-            return (DateTime.Now - registrationTimes[t]).Seconds > seconds;
+            return (DateTime.Now - registrationTimes[t]).TotalSeconds > seconds;
         }
 
         private void OnCacheChange(ICollection<ICacheChangeDescription> changes)

@@ -42,7 +42,7 @@ namespace ZaldaVia.HotTests
             {
                 byte[] buffer = new byte[5];
                 _randomGenerator.NextBytes(buffer);
-                name = BitConverter.ToString(buffer);
+                name = BitConverter.ToString(buffer).Replace(@"-",string.Empty);
 
                 filePath = Path.Combine(parentDirectory, name);
                 if (!File.Exists(filePath) && !Directory.Exists(filePath))

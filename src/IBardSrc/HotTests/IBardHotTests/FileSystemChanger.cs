@@ -150,8 +150,9 @@ namespace ZaldaVia.HotTests
                             break;
                         case 2:
                             {
-                                hierarchy.Add(FileSystemChanger.CreateNewFileRandomly(path));
-                                logMessage(string.Format("Utworzony plik/katalog: {0}", path));
+                                string newPath = FileSystemChanger.CreateNewFileRandomly(path);
+                                hierarchy.Add(newPath);
+                                logMessage(string.Format("Utworzony plik/katalog: {0}", newPath));
 
                             }
                             break;

@@ -102,6 +102,11 @@ namespace IBard.Core.Tests
                 Assert.Equal(new[] { TaskName(agent.ProfileHash, triggerIds[1]) }, TaskNames());
                 Assert.Single(agent.Schedules.GetSchedule(schedule.ProfileId).Triggers);
                 RemoveFromService(test, "Nightly"); // the service has its copy: it refuses a name it does not have
+
+                // a Windows task that cannot be saved fails the persist
+                Directory.Delete(test.Settings.ScheduledTasksDirectory, true);
+                File.WriteAllText(test.Settings.ScheduledTasksDirectory, ""); // the tasks folder cannot be made
+                Assert.Throws<IOException>(() => agent.Schedules.Persist(NewSchedule("Weekly", Daily(7))));
             }
         }
 
@@ -121,19 +126,6 @@ namespace IBard.Core.Tests
                 var withIdle = NewSchedule("Every other day or idle", new DailyTrigger { DaysInterval = 2 }, new OnIdleTrigger { IdleTime = 10 });
                 agent.Schedules.Persist(withIdle);
                 Assert.Equal(DateTime.Today.AddDays(2), agent.Schedules.GetScheduleNextRuntime(withIdle.ProfileId));
-            }
-        }
-
-        [Fact]
-        public void PersistFailsWhenItsWindowsTaskCannotBeSaved()
-        {
-            using (var test = new TestAgent())
-            {
-                var agent = test.Open();
-                if (Directory.Exists(test.Settings.ScheduledTasksDirectory))
-                    Directory.Delete(test.Settings.ScheduledTasksDirectory, true);
-                File.WriteAllText(test.Settings.ScheduledTasksDirectory, ""); // the tasks folder cannot be made
-                Assert.Throws<IOException>(() => agent.Schedules.Persist(NewSchedule("Nightly", Daily(1))));
             }
         }
 

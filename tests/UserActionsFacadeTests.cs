@@ -295,6 +295,13 @@ namespace IBard.Core.Tests
                 agent.Gui.Gui.FolderToMoveTo = new SelectAddResponse { FilePath = R("A").FullPath };
                 agent.UserActions.MoveInCymeVelWithGui(new[] { Path.Combine(test.Local, "Docs/d.txt") }, G);
                 Assert.True(Exists(agent, "A/d.txt") && !Exists(agent, "Docs/d.txt"));
+                // an element under transfer stays (the upload waits on its overwrite question meanwhile)
+                lock (agent.Gui.Gui.NextYesNoAnswers)
+                {
+                    agent.UserActions.CopyToCymeVel(R("A"), L(test, "Docs/d.txt"), "d.txt", AddItemEffect.CopyItem, null, false, G);
+                    agent.UserActions.MoveInCymeVel(Children(agent, "A", "d.txt"), Id(agent, "B"), G);
+                }
+                Assert.True(agent.WaitForIdle(TestAgent.Wait) && Said(agent, Language.Resource.MP_CantMoveTransferedElement) && Exists(agent, "A/d.txt"));
             }
         }
 

@@ -151,7 +151,7 @@ internal sealed class FileMoveCoordinator
         {
             using (IFileSystemHandle destinationHandle = userQueriesFacade.ObtainFileSystemHandle(destinationInternalPath))
             {
-                if (EnsureVisibleStateOfMove(sourceParentHandle, destinationHandle))
+                if (EnsureVisibleStateOfMove(sourceParentHandle, destinationHandle) && EnsureSourceIsNotTransferred())
                 {
                     TryPerformMoveOverInternal(sourceParentHandle, destinationHandle);
                 }

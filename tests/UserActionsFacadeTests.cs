@@ -302,6 +302,15 @@ namespace IBard.Core.Tests
                     agent.UserActions.MoveInCymeVel(Children(agent, "A", "d.txt"), Id(agent, "B"), G);
                 }
                 Assert.True(agent.WaitForIdle(TestAgent.Wait) && Said(agent, Language.Resource.MP_CantMoveTransferedElement) && Exists(agent, "A/d.txt"));
+                // a folder over a folder keeps what was not moved into it
+                agent.UserActions.CreateFolder(R("A"), "X", EncryptionType.None, G);
+                agent.UserActions.CreateFolder(R("B"), "X", EncryptionType.None, G);
+                Upload(test, "3/p.txt", "p1", "A/X");
+                Upload(test, "4/p.txt", "p2", "B/X");
+                agent.Gui.Gui.NextYesNoAnswers.Enqueue(YesNoDialogResult.Yes);
+                agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.No;
+                agent.UserActions.MoveInCymeVel(Children(agent, "A", "X"), Id(agent, "B"), G);
+                Assert.True(Exists(agent, "A/X/p.txt") && Exists(agent, "B/X/p.txt"));
             }
         }
 

@@ -97,6 +97,11 @@ internal sealed class FileMoveCoordinator
     private bool isMoveOverToSharedDirectory;
 
     /// <summary>
+    /// Elements left in the source because the user declined or cancelled overwriting.
+    /// </summary>
+    private int skippedElements;
+
+    /// <summary>
     /// Creates the coordinator of a move.
     /// </summary>
     /// <param name="source">Path to the source</param>
@@ -279,6 +284,7 @@ internal sealed class FileMoveCoordinator
     {
         if (decisionProvider.UserCancelled)
         {
+            skippedElements++;
             return;
         }
         string elementName = sourceParentHandle.GetElement().Name;
@@ -326,6 +332,7 @@ internal sealed class FileMoveCoordinator
         #region else overwrite
         if (!decisionProvider.ShouldOverwrite(guiProviderContext, targetHandle.GetRemotePath().Combine(elementName).FullPath))
         {
+            skippedElements++;
             return;
         }
         using (IFileSystemHandle overwrittenElementHandle = userQueriesFacade.ObtainFileSystemHandle(targetHandle.GetInternalPath().Combine(elementToOverwrite.InternalId)))
@@ -342,6 +349,7 @@ internal sealed class FileMoveCoordinator
                 userQueriesFacade.NotifyChangeInNotSharingParent(targetHandle.GetRemotePath());
             }, delegate (IDirectory directory)
             {
+                int skippedBefore = skippedElements;
                 foreach (IFileSystemElement contentElement in new ChildElementEnumerable(directory))
                 {
                     using (IFileSystemHandle contentElementHandle = userQueriesFacade.ObtainFileSystemHandle(sourceParentHandle.GetInternalPath().Combine(contentElement.InternalId)))
@@ -351,7 +359,11 @@ internal sealed class FileMoveCoordinator
                 }
 
                 IBardVisualRemotePath sourceParent = sourceParentHandle.GetRemotePath().GetParent();
-                syncPathCoordinator.PerformRemoteAction(actionsFactory.CreateRemoveAction(new long[1] { directory.DatabaseId.Value }));
+                if (skippedElements == skippedBefore)
+                {
+                    // the source folder goes only when all its elements were moved
+                    syncPathCoordinator.PerformRemoteAction(actionsFactory.CreateRemoveAction(new long[1] { directory.DatabaseId.Value }));
+                }
                 if (depth == 0)
                 {
                     userQueriesFacade.NotifyChangeInNotSharingParent(sourceParent);

@@ -104,6 +104,9 @@ namespace IBard.Core.Tests
 
             Upload(remoteRoot.Id, "remote.txt", "from the remote side", DateTime.UtcNow.AddMinutes(-5));
             Upload(remoteRoot.Id, "local.txt", "newer on the remote side", DateTime.UtcNow.AddHours(1));
+            // a local file never synchronized is uploaded, not replaced by a newer remote one of its name
+            File.WriteAllText(Path.Combine(root.FullPath, "new.txt"), "never synchronized");
+            Upload(remoteRoot.Id, "new.txt", "remote", DateTime.UtcNow.AddHours(1));
             long folderId = AddRemoteFolder(remoteRoot.Id, "remote folder");
             Upload(folderId, "inner.txt", "inner", DateTime.UtcNow.AddMinutes(-5));
 
@@ -113,6 +116,7 @@ namespace IBard.Core.Tests
             Assert.Equal("from the remote side", File.ReadAllText(Path.Combine(root.FullPath, "remote.txt")));
             Assert.Equal("newer on the remote side", File.ReadAllText(Path.Combine(root.FullPath, "local.txt")));
             Assert.Equal("inner", File.ReadAllText(Path.Combine(root.FullPath, "remote folder", "inner.txt")));
+            Assert.Equal("never synchronized", File.ReadAllText(Path.Combine(root.FullPath, "new.txt")));
             VerifyHierarchyInDatabase(root);
             Assert.Equal(LocalFiles(root), RemoteFiles(remoteRoot));
 

@@ -181,7 +181,7 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
             bool unknown = known == null || known.Status != SynchronizationStatus.Synchronized;
             bool changedLocally = !unknown && known.ModificationDate != file.LastWriteTime;
 
-            if (twoWay && remote != null && !changedLocally && IsNewer(remote.LastWriteTime, file.LastWriteTime))
+            if (twoWay && remote != null && !unknown && !changedLocally && IsNewer(remote.LastWriteTime, file.LastWriteTime))
             {
                 Download(remote, file.LocalPath, remotePath);
             }

@@ -279,9 +279,11 @@ namespace IBard.Core.Tests
 
                 agent.TaskManagement.UpdateTaskCredentials(agent.SynchronizationDatabase.GetRootNode(docs), new OrdinaryCredentials("a", "1"));
                 int id = agent.SynchronizationDatabase.GetRootNode(docs).CredentialsId.Value;
-                agent.TaskManagement.UpdateTaskCredentials(agent.SynchronizationDatabase.GetRootNode(docs), new OrdinaryCredentials("b", "2"));
+                agent.TaskManagement.UpdateTaskCredentials(agent.SynchronizationDatabase.GetRootNode(docs), new OrdinaryCredentials("b", "password-b"));
                 Assert.Equal(id, agent.SynchronizationDatabase.GetRootNode(docs).CredentialsId);
-                Assert.Equal("b", ((OrdinaryCredentials)new CredentialsStore(agent.ProfileDirectory).TryFindCredentials(id)).Login);
+                var stored = (OrdinaryCredentials)new CredentialsStore(agent.ProfileDirectory).TryFindCredentials(id);
+                Assert.True(stored.Login == "b" && stored.Password == "password-b");
+                Assert.DoesNotContain("password-b", File.ReadAllText(Path.Combine(agent.ProfileDirectory, CredentialsStore.FileName)));
                 agent.TaskManagement.UpdateTaskCredentials(agent.SynchronizationDatabase.GetRootNode(docs), null);
 
                 Assert.Null(agent.SynchronizationDatabase.GetRootNode(docs).CredentialsId);

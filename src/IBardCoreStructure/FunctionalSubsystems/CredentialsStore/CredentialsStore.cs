@@ -2,12 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace IBardCoreStructure.FunctionalSubsystems.CredentialsStore
 {
     /// <summary>
-    /// Credentials of tasks (network locations, database servers) kept by id in one file in the profile directory.
+    /// Credentials of tasks (network locations, database servers) kept by id in one file in the profile directory;
+    /// passwords are kept protected for the current user (ProtectedData).
     /// </summary>
     public class CredentialsStore : ICredentialsStore
     {
@@ -60,7 +64,8 @@ namespace IBardCoreStructure.FunctionalSubsystems.CredentialsStore
             lock (sync)
             {
                 CredentialsRecord record = records.FirstOrDefault(r => r.Id == credentialsId);
-                return record == null ? null : new OrdinaryCredentials(record.Login, record.Password);
+                return record == null ? null : new OrdinaryCredentials(record.Login, record.ProtectedPassword == null ? record.Password
+                    : Encoding.UTF8.GetString(ProtectedData.Unprotect(record.ProtectedPassword, null, DataProtectionScope.CurrentUser)));
             }
         }
 
@@ -82,7 +87,8 @@ namespace IBardCoreStructure.FunctionalSubsystems.CredentialsStore
             {
                 throw new NotSupportedException("Unknown credentials kind: " + (credentials == null ? "null" : credentials.GetType().Name));
             }
-            return new CredentialsRecord { Id = id, Login = ordinary.Login, Password = ordinary.Password };
+            return new CredentialsRecord { Id = id, Login = ordinary.Login, ProtectedPassword = ordinary.Password == null ? null
+                : ProtectedData.Protect(Encoding.UTF8.GetBytes(ordinary.Password), null, DataProtectionScope.CurrentUser) };
         }
 
         private void Save()
@@ -104,7 +110,10 @@ namespace IBardCoreStructure.FunctionalSubsystems.CredentialsStore
         {
             public int Id;
             public string Login;
+            // only in files written before passwords were protected
             public string Password;
+            [OptionalField]
+            public byte[] ProtectedPassword;
         }
     }
 }

@@ -119,6 +119,11 @@ namespace IBardCommon.Paths
             path = path.Replace(Path.AltDirectorySeparatorChar, Separator);
             string root = Path.GetPathRoot(path) ?? string.Empty;
             string[] rest = path.Substring(root.Length).Split(new[] { Separator }, StringSplitOptions.RemoveEmptyEntries);
+            if (rest.Length > 0 && !EndsWithSeparator(root) && path[root.Length] == Separator)
+            {
+                // a share's root ("\\server\share") ends without the separator that follows it
+                root += Separator;
+            }
             return root + string.Join(Separator.ToString(), rest);
         }
     }

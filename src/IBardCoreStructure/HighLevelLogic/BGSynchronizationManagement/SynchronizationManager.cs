@@ -192,9 +192,16 @@ namespace IBardCoreStructure.HighLevelLogic.BGSynchronizationManagement
 
         private void RescanWatchedRoots()
         {
-            foreach (IBardLocalPath root in WatchedRoots)
+            try
             {
-                Enqueue(root);
+                foreach (IBardLocalPath root in WatchedRoots)
+                {
+                    Enqueue(root);
+                }
+            }
+            catch (ObjectDisposedException)
+            {
+                // the timer fired while the manager was being disposed: nothing more to rescan
             }
         }
 

@@ -44,7 +44,7 @@ namespace ZaldaVia.SynchronizationDatabaseWrapper
 
         public override bool CheckBlockedBy(SynchronizationWalkerLockDescriptor synchronizationWalkerLockDescriptor)
         {
-            if (IsPathRelatedTo(synchronizationWalkerLockDescriptor, Ancestry.SamePath | Ancestry.Prefix))
+            if (base.IsPathRelatedTo(synchronizationWalkerLockDescriptor, Ancestry.SamePath | Ancestry.Prefix))
             {
                 MonitorBlocker(synchronizationWalkerLockDescriptor);
             }

@@ -172,7 +172,7 @@ internal abstract class ReferenceCountedNode : RemoteNodeBase
     {
       lock (m_countLock)
       {
-        if (m_pendingCount > 0)
+        while (m_pendingCount > 0)
           Monitor.Wait(m_countLock);
       }
     }

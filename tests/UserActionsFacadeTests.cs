@@ -322,6 +322,22 @@ namespace IBard.Core.Tests
                 agent.Gui.Gui.FolderToMoveTo = new SelectAddResponse { FilePath = R("A").FullPath };
                 agent.UserActions.MoveInCymeVelWithGui(new[] { Path.Combine(test.Local, "Docs/d.txt") }, G);
                 Assert.True(Exists(agent, "A/d.txt") && !Exists(agent, "Docs/d.txt"));
+                // an element under transfer stays (the upload waits on its overwrite question meanwhile)
+                lock (agent.Gui.Gui.NextYesNoAnswers)
+                {
+                    agent.UserActions.CopyToCymeVel(R("A"), L(test, "Docs/d.txt"), "d.txt", AddItemEffect.CopyItem, null, false, G);
+                    agent.UserActions.MoveInCymeVel(Children(agent, "A", "d.txt"), Id(agent, "B"), G);
+                }
+                Assert.True(agent.WaitForIdle(TestAgent.Wait) && Said(agent, Language.Resource.MP_CantMoveTransferedElement) && Exists(agent, "A/d.txt"));
+                // a folder over a folder keeps what was not moved into it
+                agent.UserActions.CreateFolder(R("A"), "X", EncryptionType.None, G);
+                agent.UserActions.CreateFolder(R("B"), "X", EncryptionType.None, G);
+                Upload(test, "3/p.txt", "p1", "A/X");
+                Upload(test, "4/p.txt", "p2", "B/X");
+                agent.Gui.Gui.NextYesNoAnswers.Enqueue(YesNoDialogResult.Yes);
+                agent.Gui.Gui.YesNoAnswer = YesNoDialogResult.No;
+                agent.UserActions.MoveInCymeVel(Children(agent, "A", "X"), Id(agent, "B"), G);
+                Assert.True(Exists(agent, "A/X/p.txt") && Exists(agent, "B/X/p.txt"));
             }
         }
 

@@ -54,9 +54,7 @@ namespace ZaldaVia.HotTests
         {
             int resChange = 0;
 
-            if (!Enumerable.Range(0, Probabilities.Count).Any(i => Probabilities[i] > 0
-                && (ChangesMax[i] > ChangeHistory[i] || ChangesMax[i] == 0)
-                && (TimeHistory[i] < DateTime.Now - TimeSpan.FromMinutes(ChangesMin[i]) || ChangesMin[i] == 0)))
+            if (!Enumerable.Range(0, Probabilities.Count).Any(i => Probabilities[i] > 0 && MayHappenNow(i)))
             {
                 return -1;
             }
@@ -65,9 +63,7 @@ namespace ZaldaVia.HotTests
             {
                 resChange = base.GenerateEvent();
             }
-            while (
-                (ChangesMax[resChange] <= ChangeHistory[resChange] && ChangesMax[resChange] != 0) 
-                || (TimeHistory[resChange] >= DateTime.Now - TimeSpan.FromMinutes(ChangesMin[resChange]) && ChangesMin[resChange] != 0));
+            while (!MayHappenNow(resChange));
 
             ChangeHistory[resChange]++;
             TimeHistory[resChange] = DateTime.Now;
@@ -75,5 +71,14 @@ namespace ZaldaVia.HotTests
             return resChange;
         }
         #endregion
+
+        /// <summary>
+        /// The event is below its max changes and outside its min interval (a zero means no limit)
+        /// </summary>
+        private bool MayHappenNow(int change)
+        {
+            return (ChangesMax[change] > ChangeHistory[change] || ChangesMax[change] == 0)
+                && (TimeHistory[change] < DateTime.Now - TimeSpan.FromMinutes(ChangesMin[change]) || ChangesMin[change] == 0);
+        }
     }
 }

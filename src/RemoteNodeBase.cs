@@ -1,20 +1,55 @@
 using System;
-using System.Threading;
-using IBardCommon.Paths;
 
-internal abstract partial class RemoteNodeBase
+internal abstract partial class RemoteNodeBase : IVisualRemoteSession, IDisposable
 {
-    private static int s_lastRevision;
+    private IBardCommon.Paths.IBardVisualRemotePath m_remotePath;
+    private int m_revision;
+    private DateTime m_lastModifiedTimeUtc;
 
-    protected RemoteNodeBase(IBardVisualRemotePath remotePath)
+    public abstract bool IsEquivalentTo(IVisualRemoteSession other);
+    public abstract bool Accepts(SynchronizedNode node);
+    public abstract bool AcceptsSubtree(SubtreeLock subtreeLock);
+    public abstract bool AcceptsFolder(FolderNode folder);
+    public abstract bool AcceptsSnapshot(RootNode root);
+
+    public IBardCommon.Paths.IBardVisualRemotePath GetRemotePath()
     {
-      SetRemotePath(remotePath);
-      SetRevision(Interlocked.Increment(ref s_lastRevision));
-      SetLastModifiedTimeUtc(DateTime.UtcNow);
+      return m_remotePath;
     }
 
-    public DateTime GetTimestamp()
+    private void SetRemotePath(IBardCommon.Paths.IBardVisualRemotePath value)
     {
-      return GetLastModifiedTimeUtc();
+      m_remotePath = value;
+    }
+
+    public int Revision()
+    {
+      return m_revision;
+    }
+
+    private void SetRevision(int value)
+    {
+      m_revision = value;
+    }
+
+    public DateTime GetLastModifiedTimeUtc()
+    {
+      return m_lastModifiedTimeUtc;
+    }
+
+    private void SetLastModifiedTimeUtc(DateTime value)
+    {
+      m_lastModifiedTimeUtc = value;
+    }
+
+    protected bool IsRelatedTo(RemoteNodeBase other, IBardCommon.Paths.Ancestry ancestry)
+    {
+      var path = GetRemotePath();
+      var otherPath = other.GetRemotePath();
+      return path.IsInRelationTo(otherPath, ancestry);
+    }
+
+    public virtual void Dispose()
+    {
     }
 }

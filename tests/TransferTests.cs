@@ -172,7 +172,7 @@ namespace IBard.Core.Tests
             Assert.Equal(TransferStatus.Cancelled, Upload(Path.Combine(source, "a.txt"), userFolder).Status);
             Assert.Equal("alpha", Encoding.UTF8.GetString(StoredBytes(remoteFile)));
 
-            MountedLocalPath execution = new CymeVelFilesExecutionManager(Path.Combine(temp, "profile")).PrepareExecutionDownload("a.txt");
+            MountedLocalPath execution = new IBardFilesExecutionManager(Path.Combine(temp, "profile")).PrepareExecutionDownload("a.txt");
             ITransferTask immediate = factory.CreateDownloadTask(remoteFile, execution, new DownloadOverwriteDecisionProvider(gui, false),
                 TransferAction.DownloadForImmediateUse, 0, GuiProviderContext.InteractiveGui);
             Assert.True(manager.ExecuteTaskImmediately(immediate).WaitForCompletion(Wait));

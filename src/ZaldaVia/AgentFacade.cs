@@ -100,7 +100,7 @@ namespace ZaldaVia
                 logOn.Information, sourceAccessManager, loggedUserContext, springApiClient, new Consumer());
             UserActions = new UserActionsFacade(Gui, CrashRecoveryManager, handlesManager, SynchronizationDatabase, rsyncConnector,
                 transferTasksManager, new UploadTasksStatistics(), UserQueries, transferTasksFactory, actionsFactory, remoteDataProvider,
-                staticDataProvider, springApiClient, synchronizationManager, new CymeVelFilesExecutionManager(ProfileDirectory),
+                staticDataProvider, springApiClient, synchronizationManager, new IBardFilesExecutionManager(ProfileDirectory),
                 streamDecoratorProviderFactory, logOn.Information, sourceAccessManager, loggedUserContext);
 
             var namingService = new TriggerNamingService(ProfileHash);

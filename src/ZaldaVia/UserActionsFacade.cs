@@ -56,13 +56,13 @@ namespace ZaldaVia
         private readonly ISynchronizationDatabase synchronizationDatabase;
         private readonly ISynchronizationManager backgroundSynchManager;
         private readonly IStreamDecoratorProviderFactory streamDecoratorProviderFactory;
-        private readonly CymeVelFilesExecutionManager executionManager;
+        private readonly IBardFilesExecutionManager executionManager;
         private readonly LogOnReturnInformation logOnInfo;
         private readonly ISourceAccessManager accessManager;
         private readonly ILoggedUserContext loggedUserContext;
         private readonly Dictionary<uint, IGetFileChunkRSyncSession> transferSessions = new Dictionary<uint, IGetFileChunkRSyncSession>();
 
-        public UserActionsFacade(IGuiDispatcher guiProvider, ICrashRecoveryManager crashRecovery, ISynchronizationDatabaseHandlesManager synchronizationDatabaseHandlesManager, ISynchronizationDatabase synchronizationDatabase, IRSyncConnector rsyncConnector, ITransferTasksManager transferTasks, IUploadTasksStatistics statistics, IUserQueriesFacade userQueriesFacade, ITransferTasksFactory tasksFactory, IActionsAbstractFactory actionsFactory, IRemoteDataProvider webServices, IStaticDataProvider staticDataProvider, SpringApiClient springApiClient, ISynchronizationManager backgroundSynchManager, CymeVelFilesExecutionManager executionManager, IStreamDecoratorProviderFactory streamDecoratorProviderFactory, LogOnReturnInformation logOnInfo, ISourceAccessManager accessManager, ILoggedUserContext loggedUserContext)
+        public UserActionsFacade(IGuiDispatcher guiProvider, ICrashRecoveryManager crashRecovery, ISynchronizationDatabaseHandlesManager synchronizationDatabaseHandlesManager, ISynchronizationDatabase synchronizationDatabase, IRSyncConnector rsyncConnector, ITransferTasksManager transferTasks, IUploadTasksStatistics statistics, IUserQueriesFacade userQueriesFacade, ITransferTasksFactory tasksFactory, IActionsAbstractFactory actionsFactory, IRemoteDataProvider webServices, IStaticDataProvider staticDataProvider, SpringApiClient springApiClient, ISynchronizationManager backgroundSynchManager, IBardFilesExecutionManager executionManager, IStreamDecoratorProviderFactory streamDecoratorProviderFactory, LogOnReturnInformation logOnInfo, ISourceAccessManager accessManager, ILoggedUserContext loggedUserContext)
         {
             this.guiProvider = guiProvider;
             this.crashRecovery = crashRecovery;

@@ -11,7 +11,7 @@ using IBardCoreStructure.RemoteCommunication.RSync;
 namespace ZaldaVia.RecoveryInfo
 {
     /// <summary>
-    /// Guards the removal of a remote element (RemoveSubtreeHandler, DeleteFromCymeVelSimpleAction):
+    /// Guards the removal of a remote element (RemoveSubtreeHandler, DeleteFromIBardSimpleAction):
     /// the recovery finishes it, removing the element if it is still there and its subtree from the synchronization database.
     /// </summary>
     [Serializable]

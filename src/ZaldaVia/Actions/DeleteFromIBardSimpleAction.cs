@@ -15,9 +15,9 @@ using System.Diagnostics;
 
 namespace ZaldaVia.Actions
 {
-	internal class DeleteFromCymeVelSimpleAction : SimpleRSyncAction
+	internal class DeleteFromIBardSimpleAction : SimpleRSyncAction
 	{
-		public DeleteFromCymeVelSimpleAction(IRSyncConnector rsyncConnector, IActionsAbstractFactory actionsFactory)
+		public DeleteFromIBardSimpleAction(IRSyncConnector rsyncConnector, IActionsAbstractFactory actionsFactory)
 			: base(rsyncConnector, actionsFactory)
 		{
 		}
@@ -52,7 +52,7 @@ namespace ZaldaVia.Actions
 			}
 
 			sw.Stop();
-			Console.WriteLine("DeleteFromCymeVelSimpleAction.DoAction Test elapsed time: " + sw.ElapsedMilliseconds);
+			Console.WriteLine("DeleteFromIBardSimpleAction.DoAction Test elapsed time: " + sw.ElapsedMilliseconds);
 			
 			synchronizationSubtree.DeleteIfExists();
 		}

@@ -8,11 +8,11 @@ namespace IBardCore
     /// Gives the local paths that files executed locally are downloaded to: each in a folder of its own under the
     /// profile's execution folder, so that files of the same name never meet.
     /// </summary>
-    public class CymeVelFilesExecutionManager
+    public class IBardFilesExecutionManager
     {
         public const string ExecutionFolderName = "Execution";
 
-        public CymeVelFilesExecutionManager(string profileDirectory)
+        public IBardFilesExecutionManager(string profileDirectory)
         {
             ExecutionDirectory = Path.Combine(profileDirectory, ExecutionFolderName);
         }

@@ -66,9 +66,9 @@ namespace ZaldaVia
                                                                  removeList.AddLast(reference);
                                                              }
                                                          }
-                                                         foreach (FileSystemHandleReference w in removeList)
+                                                         foreach (FileSystemHandleReference reference in removeList)
                                                          {
-                                                             FinallyCleanUpReference(w);
+                                                             FinallyCleanUpReference(reference);
                                                          }
                                                      }
                                                  }
@@ -86,9 +86,9 @@ namespace ZaldaVia
 
 
         private static readonly UInt32 desktopWindowHandle = (UInt32)(int) NativeMethods.GetDesktopWindow();
-        private static bool IsImportantProbe(FileSystemHandleReference t)
+        private static bool IsImportantProbe(FileSystemHandleReference reference)
         {
-            return (t.WindowComponent == desktopWindowHandle || t.WindowComponent == 0 || t.AgentTemporaryReference);
+            return (reference.WindowComponent == desktopWindowHandle || reference.WindowComponent == 0 || reference.AgentTemporaryReference);
         }
 
         private void RefreshIBardWindow(IntPtr ibardWindowHandle)
@@ -96,9 +96,9 @@ namespace ZaldaVia
             iBardGUIProvider.GetGui(GuiProviderContext.InteractiveGui).ForceRefreshIBardWindow(ibardWindowHandle);
         }
 
-        private bool SecondsPassedSinceRefresh(FileSystemHandleReference t, int seconds)
+        private bool SecondsPassedSinceRefresh(FileSystemHandleReference reference, int seconds)
         {
-            return (DateTime.Now - registrationTimes[t]).TotalSeconds > seconds;
+            return (DateTime.Now - registrationTimes[reference]).TotalSeconds > seconds;
         }
 
         private void OnCacheChange(ICollection<ICacheChangeDescription> changes)
@@ -108,16 +108,16 @@ namespace ZaldaVia
                 Dictionary<IntPtr, bool> windowsToRefresh = new Dictionary<IntPtr, bool>();
                 foreach (ICacheChangeDescription change in changes)
                 {
-                    foreach (FileSystemHandleReference t in listingReferences.Keys)
+                    foreach (FileSystemHandleReference reference in listingReferences.Keys)
                     {
-                        List<IFileSystemHandle> refList = listingReferences[t];
+                        List<IFileSystemHandle> refList = listingReferences[reference];
                         foreach (IFileSystemHandle folderRef in refList)
                         {
                             if (change.WholeSubtreeAffected == false && folderRef.GetInternalPath().Equals(change.ParentAffected) || change.WholeSubtreeAffected && change.ParentAffected.IsAncestorPathOf(folderRef.GetInternalPath()))
                             {
-                                if (!windowsToRefresh.ContainsKey(new IntPtr(t.WindowComponent)))
+                                if (!windowsToRefresh.ContainsKey(new IntPtr(reference.WindowComponent)))
                                 {
-                                    windowsToRefresh.Add(new IntPtr(t.WindowComponent), true);
+                                    windowsToRefresh.Add(new IntPtr(reference.WindowComponent), true);
                                 }
                             }
                         }
@@ -132,9 +132,9 @@ namespace ZaldaVia
             }
         }
 
-        private EventWaitHandle CreateMarkerWithTemplate(IFileSystemHandleReference t, string templateName)
+        private EventWaitHandle CreateMarkerWithTemplate(IFileSystemHandleReference reference, string templateName)
         {
-            string name = String.Format(templateName, t.WindowComponent);
+            string name = String.Format(templateName, reference.WindowComponent);
             EventWaitHandleSecurity sec = new EventWaitHandleSecurity();
             sec.AddAccessRule(new EventWaitHandleAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), EventWaitHandleRights.FullControl, AccessControlType.Allow));
             bool createdNew;
@@ -168,11 +168,11 @@ namespace ZaldaVia
                 }
                 else if (listingReferences[reference].Count > 0)
                 {
-                    foreach (IFileSystemHandle t in listingReferences[reference])
+                    foreach (IFileSystemHandle existingHandle in listingReferences[reference])
                     {
-                        if (t.GetInternalPath().Equals(idPath))
+                        if (existingHandle.GetInternalPath().Equals(idPath))
                         {
-                            return t;
+                            return existingHandle;
                         }
                     }
                 }
@@ -201,9 +201,9 @@ namespace ZaldaVia
 
                 if(listingReferences.ContainsKey(r))
                 {
-                    foreach (IFileSystemHandle t in listingReferences[r])
+                    foreach (IFileSystemHandle handle in listingReferences[r])
                     {
-                        t.Dispose();
+                        handle.Dispose();
                     }
                     listingReferences.Remove(r);
                     registrationTimes.Remove(r);

@@ -197,16 +197,14 @@ namespace ZaldaVia
         {
             lock (dictionaryLock)
             {
-                IFileSystemHandleReference r = reference;
-
-                if(listingReferences.ContainsKey(r))
+                if(listingReferences.ContainsKey(reference))
                 {
-                    foreach (IFileSystemHandle handle in listingReferences[r])
+                    foreach (IFileSystemHandle handle in listingReferences[reference])
                     {
                         handle.Dispose();
                     }
-                    listingReferences.Remove(r);
-                    registrationTimes.Remove(r);
+                    listingReferences.Remove(reference);
+                    registrationTimes.Remove(reference);
                 }
                 else
                 {
@@ -218,7 +216,7 @@ namespace ZaldaVia
 
         public void Terminate()
         {
-             bool ok = stopListeningThreadSignal.Set();
+             stopListeningThreadSignal.Set();
              listeningThread.Join();
              cacheHandlesManager.Terminate();
         }

@@ -322,8 +322,7 @@ namespace ZaldaVia
             IFileSystemHandle elementHandle = null;
             try {
                 elementHandle = ObtainFileSystemHandle(remotePath);
-                var fileVersions = GetFileVersions(elementHandle.GetInternalPath());
-                return fileVersions;
+                return GetFileVersions(elementHandle.GetInternalPath());
             } catch (FileSystemElementNotFoundException e)
             {
                 Logger.WriteException(_loggedUserContext, e);
@@ -396,8 +395,7 @@ namespace ZaldaVia
         {
             try
             {
-                IUserMessage message = _remoteDataProvider.GetNextUserMessage();
-                return message;
+                return _remoteDataProvider.GetNextUserMessage();
             }
             catch (Exception ex)
             {
@@ -622,8 +620,7 @@ namespace ZaldaVia
             IBardVisualRemotePath result = null;
             using (var handle=ObtainFileSystemHandle(rootToRestore))
             {
-                var destinationRootPath = handle.GetRemotePath();
-                result = destinationRootPath;                
+                result = handle.GetRemotePath();                
             }
             return result;
         }
@@ -638,8 +635,7 @@ namespace ZaldaVia
             IExtendedElementDescriptor result = null;
             using (IFileSystemHandle handle = ObtainFileSystemHandle(idPath))
             {
-                var idDescriptor = GetElementDescriptor(handle);
-                result = idDescriptor;
+                result = GetElementDescriptor(handle);
             }
 
             return result;
@@ -715,8 +711,7 @@ namespace ZaldaVia
         public T InvokeWithExceptionThrow<T>(Func<T> function) where T : class
         {
             try {
-                T result = function();
-                return result;
+                return function();
             } catch (CriticalException ex) {
                 throw new CriticalOperationFailedException(Resource.OperationFailedCriticalExceptionMessage, ex);
             } catch (EJBException ex) {
@@ -930,13 +925,11 @@ namespace ZaldaVia
         /// <returns>Permissions of requested file.</returns>
         public IFilePermissions GetFilePermissions(IFileSystemHandle handle)
         {
-            long? elementDatabaseId = null;
             var element = handle.GetElement();
 
             if (element.DatabaseId != null)
             {
-                elementDatabaseId = element.DatabaseId.Value;
-                return _remoteDataProvider.GetFilePermissions(elementDatabaseId.Value);
+                return _remoteDataProvider.GetFilePermissions(element.DatabaseId.Value);
             }
             throw new ArgumentException(Resource.GivenIdPathDoesNotResolveToAShellObject);
         }
@@ -1006,10 +999,7 @@ namespace ZaldaVia
                 parts.Add(specialFile.Name);
             }
             parts.Reverse();
-            var rootPath= new IBardVisualRemotePath(parts.ToArray());
-
-            
-            return rootPath;
+            return new IBardVisualRemotePath(parts.ToArray());
         }
 
 

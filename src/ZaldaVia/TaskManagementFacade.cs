@@ -114,15 +114,15 @@ namespace ZaldaVia
             }
         }
 
-        private void IncreaseTasksInProgress(int t)
+        private void IncreaseTasksInProgress(int amount)
         {
-            int count = Interlocked.Add(ref tasksInProgress, t);
+            int count = Interlocked.Add(ref tasksInProgress, amount);
             tasksInProgressChangedWrapper.Raise(this, new TasksInProgressChangedEventArgs(count));
         }
 
-        private void DecreaseTasksInProgress(int t)
+        private void DecreaseTasksInProgress(int amount)
         {
-            int count = Interlocked.Add(ref tasksInProgress, t * -1);
+            int count = Interlocked.Add(ref tasksInProgress, amount * -1);
             tasksInProgressChangedWrapper.Raise(this, new TasksInProgressChangedEventArgs(count));
         }
 
@@ -789,9 +789,9 @@ namespace ZaldaVia
         {
             protected readonly TaskManagementFacade facade;
             protected readonly NewFilesBackupParams backupParameters;
-            protected UploadStrategy(TaskManagementFacade t, NewFilesBackupParams nfbp)
+            protected UploadStrategy(TaskManagementFacade tf, NewFilesBackupParams nfbp)
             {
-                facade = t;
+                facade = tf;
                 backupParameters = nfbp;
             }
             public virtual void AttachTwoWayRoot(long folderId)

@@ -63,15 +63,15 @@ namespace ZaldaVia.AgentFacadeHelpers
 			}
 		}
 
-		void AdvanceDownloadTaskRecoveryPhase(FirstDownloadTaskRecoveryPhase currentPhase, Action phaseAction)
+		void AdvanceDownloadTaskRecoveryPhase(FirstDownloadTaskRecoveryPhase targetPhase, Action phaseAction)
 		{
 			lock (_stateLock)
 			{
-				if (_downloadTaskRecoveryPhase >= currentPhase)
+				if (_downloadTaskRecoveryPhase >= targetPhase)
 					return;
 
 				phaseAction.Invoke();
-				_downloadTaskRecoveryPhase = currentPhase;
+				_downloadTaskRecoveryPhase = targetPhase;
 			}
 		}
 

@@ -41,9 +41,9 @@ namespace ZaldaVia.AgentFacadeHelpers
 
         public void Run()
         {
-			var startProc = new TransferRecoveryCoordinator(tasksRecoveryFactory, crashRecovery);
+			var recoveryCoordinator = new TransferRecoveryCoordinator(tasksRecoveryFactory, crashRecovery);
 
-            startProc.SubscribeToEvents();
+            recoveryCoordinator.SubscribeToEvents();
         }
 
 

@@ -25,11 +25,11 @@ namespace ZaldaVia.Actions
 		/// <param name="synchronizationSubtree"></param>
 		public override void DoAction(long elementId, ISynchronizationDatabaseSubtreeHandle synchronizationSubtree)
 		{
-			IRemoteAction moveAction = CreateAction(elementId);
+			IRemoteAction action = CreateAction(elementId);
 
 			using (IRemoteActionSession actionSession = RsyncConnector.CreateSingleActionSession())
 			{
-				actionSession.PerformAction(moveAction);
+				actionSession.PerformAction(action);
 			}
 		}
 

@@ -23,7 +23,7 @@ namespace ZaldaVia.Actions
         #region ICrashRecoveryInfo Members
 
 
-        public BehaviourAfterRecovery Recover( ICrashRecoveryInfoHandle recoveryInfoActive )
+        public BehaviourAfterRecovery Recover( ICrashRecoveryInfoHandle crashRecoveryHandle )
         {
             return BehaviourAfterRecovery.RemoveRecoveryInfo;
         }

@@ -132,9 +132,9 @@ namespace ZaldaVia.SynchronizationDatabaseWrapper
                 }
             }
 
-            public void Create(IBardLocalPath localPath, IFSInfo fsInfo, RemoteFileDescription description, bool two_way_sync, long? ActualFilesize, long? ActualDateModified, int? SaveDataPosition, Boolean _useVSS = false)
+            public void Create(IBardLocalPath localPath, IFSInfo fsInfo, RemoteFileDescription description, bool twoWaySync, long? actualFilesize, long? actualDateModified, int? saveDataPosition, Boolean useVSS = false)
             {
-                database.AddToSynchronizationAsRoot(localPath, RemotePath, fsInfo, description, two_way_sync, LastTransferStatus.Cancelled, DateTime.MinValue, ActualFilesize, ActualDateModified, SaveDataPosition, _useVSS);
+                database.AddToSynchronizationAsRoot(localPath, RemotePath, fsInfo, description, twoWaySync, LastTransferStatus.Cancelled, DateTime.MinValue, actualFilesize, actualDateModified, saveDataPosition, useVSS);
             }
 
             public IBardVisualRemotePath RemotePath

@@ -101,7 +101,7 @@ namespace ZaldaVia.SynchronizationDatabaseWrapper
             }
             public void DeleteIfExists()
             {
-                using (IDatabaseLock w = database.GetDatabaseWriteLock(true))
+                using (IDatabaseLock writeLock = database.GetDatabaseWriteLock(true))
                 {
                     if (database.FileExistsInDatabase(RemotePath) || database.FolderExistsInDatabase(RemotePath))
                     {
@@ -113,12 +113,12 @@ namespace ZaldaVia.SynchronizationDatabaseWrapper
                         //When deleting a root -> remove it from synchronization
                         if (info.TargetRemotePath == RemotePath)
                         {
-                            database.RemoveFromSynchronization(info.LocalPath, w);
+                            database.RemoveFromSynchronization(info.LocalPath, writeLock);
                         }
                         else
                         {
                             //Unsynchronize local files to ensure their removal from the database
-                            database.SetMinimalModificationDateForSubtree(RemotePath, w);
+                            database.SetMinimalModificationDateForSubtree(RemotePath, writeLock);
                         }
                     }
                     else
@@ -126,7 +126,7 @@ namespace ZaldaVia.SynchronizationDatabaseWrapper
 
                         foreach(ISynchronizationRoot root in database.GetSynchronizationRootChildren(RemotePath))
                         {
-                            database.RemoveFromSynchronization(root.LocalPath , w);
+                            database.RemoveFromSynchronization(root.LocalPath , writeLock);
                         }
                     }
                 }

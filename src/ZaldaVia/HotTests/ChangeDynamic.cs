@@ -14,7 +14,7 @@ namespace ZaldaVia.HotTests
         #region Fields
 
         private IList<double> Probabilities;
-        private IList<int> ChangesMin;
+        private IList<int> MinIntervals;
         private IList<int> ChangesMax;
         private IList<int> ChangeHistory;
         private IList<DateTime> TimeHistory;
@@ -33,7 +33,7 @@ namespace ZaldaVia.HotTests
             ChangeHistory = new List<int>();
             TimeHistory = new List<DateTime>();
             ChangesMax = maxChanges;
-            ChangesMin = minIntervals;
+            MinIntervals = minIntervals;
 
             foreach (double p in probabilities)
             {
@@ -78,7 +78,7 @@ namespace ZaldaVia.HotTests
         private bool MayHappenNow(int change)
         {
             return (ChangesMax[change] > ChangeHistory[change] || ChangesMax[change] == 0)
-                && (TimeHistory[change] < DateTime.Now - TimeSpan.FromMinutes(ChangesMin[change]) || ChangesMin[change] == 0);
+                && (TimeHistory[change] < DateTime.Now - TimeSpan.FromMinutes(MinIntervals[change]) || MinIntervals[change] == 0);
         }
     }
 }

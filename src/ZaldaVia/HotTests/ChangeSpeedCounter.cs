@@ -60,11 +60,11 @@ namespace ZaldaVia.HotTests
         public double ChangesPerSecondTotal
         {
             get {
-                    double h; 
+                    double changesPerSecond; 
                     lock (lockObj){
-                     h= numChanges / (DateTime.Now - startTime).TotalSeconds;
+                     changesPerSecond= numChanges / (DateTime.Now - startTime).TotalSeconds;
                     }
-                    return h;
+                    return changesPerSecond;
                 }
         }
         /// <summary>
@@ -75,15 +75,15 @@ namespace ZaldaVia.HotTests
         {
             get
             {
-                double h;
+                double changesPerSecond;
                 lock (lockObj)
                 {
-                    h = diffChanges / (DateTime.Now - lastTime).TotalSeconds;
+                    changesPerSecond = diffChanges / (DateTime.Now - lastTime).TotalSeconds;
                     lastTime = DateTime.Now;
                     diffChanges = 0;
 
                 }
-                return h;
+                return changesPerSecond;
             }
         }
 

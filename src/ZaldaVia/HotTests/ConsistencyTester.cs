@@ -14,20 +14,20 @@ namespace ZaldaVia.HotTests
 
 			foreach (var path in paths)
 			{
-				var pathw = IBardLocalPath.Wrap(path);
+				var wrappedPath = IBardLocalPath.Wrap(path);
 				try
 				{
 					filescounted++;
-					if (!database.FileExistsInDatabase(pathw))
+					if (!database.FileExistsInDatabase(wrappedPath))
 					{
 						throw new Exception(String.Format("Missing-in-database {0}", path));
 					}
 					var writetimesys = File.GetLastWriteTime(path);
-					var writetimedb = database.GetFileData(pathw).ModificationDate;
-					var trstat = database.GetFileData(pathw).LastTransferStatus;
+					var writetimedb = database.GetFileData(wrappedPath).ModificationDate;
+					var transferStatus = database.GetFileData(wrappedPath).LastTransferStatus;
 					if (writetimesys != writetimedb	)
 					{
-						throw new Exception(String.Format("Not-up-to-date {0}, LastWriteTimeLocally = {1}, LastWriteTimeRemotely = {2}, LastTrasferStatus = {3}", path,writetimesys,writetimedb,trstat));
+						throw new Exception(String.Format("Not-up-to-date {0}, LastWriteTimeLocally = {1}, LastWriteTimeRemotely = {2}, LastTrasferStatus = {3}", path,writetimesys,writetimedb,transferStatus));
 					}
 				}
 				catch (Exception)

@@ -24,8 +24,8 @@ namespace ZaldaVia.HotTests
             string currentFilename = Path.GetFileName(path);
             string currentDirectory = Directory.GetParent(path).FullName;
 
-            int identifierToChange = randomGenerator.Next(currentFilename.Length);            
-            char oldChar = currentFilename[identifierToChange];
+            int charIndexToChange = randomGenerator.Next(currentFilename.Length);            
+            char oldChar = currentFilename[charIndexToChange];
             char newChar;
 
             if (Char.IsUpper(oldChar))
@@ -41,8 +41,8 @@ namespace ZaldaVia.HotTests
                 newChar = 'A';
             }
 
-            string newFilename = currentFilename.Substring(0, identifierToChange) +
-                newChar + currentFilename.Substring(identifierToChange + 1, currentFilename.Length - identifierToChange - 1);                
+            string newFilename = currentFilename.Substring(0, charIndexToChange) +
+                newChar + currentFilename.Substring(charIndexToChange + 1, currentFilename.Length - charIndexToChange - 1);                
             string newpath = Path.Combine(currentDirectory, newFilename);
 
             File.Move(path, newpath);

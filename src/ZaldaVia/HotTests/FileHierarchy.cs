@@ -152,8 +152,8 @@ namespace ZaldaVia.HotTests
 
                 if (current.GetLevel() < numberOfLevels - 1)
                 {
-                    int subFolder = levelSizes[current.GetLevel()];
-                    for (int i = 0; i < subFolder; ++i)
+                    int subFolderCount = levelSizes[current.GetLevel()];
+                    for (int i = 0; i < subFolderCount; ++i)
                     {
                         HierarchyNode toAdd = new HierarchyNode();
                         toAdd.SetLevel(current.GetLevel() + 1);

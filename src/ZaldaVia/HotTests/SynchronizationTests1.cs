@@ -29,7 +29,7 @@ namespace ZaldaVia.HotTests
 
             var path = (IBardLocalPath)ctx.AssertPrecondition("User's root test directory");
             var hierarchy = FileHierarchy.GetHierarchy(path.FullPath, true, false);
-            List<double> probabilitySum = new List<double>()
+            List<double> probabilities = new List<double>()
             {
                 0.5,
                 0,
@@ -38,13 +38,13 @@ namespace ZaldaVia.HotTests
                 0
             };
 
-            List<int> numberOfParams = new List<int>()
+            List<int> maxChanges = new List<int>()
             { 0,
               0,
               0,
               0,
               0};            
-            ChangeDynamic dynamic = new ChangeDynamic(probabilitySum, numberOfParams, new List<int>() { 0, 0, 0, 0, 0 });
+            ChangeDynamic dynamic = new ChangeDynamic(probabilities, maxChanges, new List<int>() { 0, 0, 0, 0, 0 });
 
             ChangeSpeedCounter counter = new ChangeSpeedCounter();
             string iBardApplication = null;

@@ -47,12 +47,12 @@ namespace ZaldaVia.TaskScheduler
 			private TimeSpan duration = TimeSpan.Zero;
 			public BackupWindowBuilder(int beginHour, DayOfWeek dayOfWeek)
 			{
-				begin = TimeSpan.FromHours((double)beginHour);
+				begin = TimeSpan.FromHours(beginHour);
 				this.dayOfWeek = dayOfWeek;
 			}
 			public void AddHours(int hours)
 			{
-				duration += TimeSpan.FromHours((double)hours);
+				duration += TimeSpan.FromHours(hours);
 			}
 			public BackupWindow Build()
 			{

@@ -100,7 +100,7 @@ namespace ZaldaVia.TaskScheduler
 
         public void SetScheduleForTask(IDatabaseBackupTask syncRoot, string scheduleName)
         {
-            long rootId = (long)syncRoot.BackupInfoIdOnServer;
+            long rootId = syncRoot.BackupInfoIdOnServer;
             IRemoteAction updateRootAction = m_factory.CreateUpdateDatabaseRootAction(rootId, scheduleName);
 
             using (var session = m_connector.CreateSingleActionSession())

@@ -61,8 +61,8 @@ namespace ZaldaVia.TaskScheduler
         {
             lock (m_scheduleChangeLock)
             {
-                ((ISchedulesStore)m_localSchedulesPersistance).Persist(schedule);
-                ((ISchedulesStore)m_remoteSchedulesPersistance).Persist(schedule);
+                m_localSchedulesPersistance.Persist(schedule);
+                m_remoteSchedulesPersistance.Persist(schedule);
             }
         }
 

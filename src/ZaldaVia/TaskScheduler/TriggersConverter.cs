@@ -96,13 +96,11 @@ namespace ZaldaVia.TaskScheduler
 							task = scheduledTasks.OpenTask(namingService.GetTaskName(trigger.Id.Value));
 							task.Triggers.Clear();
 						}
-						string path = AssemblyHelper.GetAbsolutePath(@"Application\ITaskRun\IBard.Core.exe");
-						task.ApplicationName = path;
+						task.ApplicationName = AssemblyHelper.GetAbsolutePath(@"Application\ITaskRun\IBard.Core.exe");
 						task.Flags |= global::TaskScheduler.TaskFlags.RunOnlyIfLoggedOn;
 						ConfigureTask(task, trigger);
 						ConfigureCondition(trigger, task);
-						var tSchedulerTrigger = ConvertTrigger(trigger);
-						task.Triggers.Add(tSchedulerTrigger);
+						task.Triggers.Add(ConvertTrigger(trigger));
 						
 						task.SetAccountInformation(user, null);
 						trigger.FirstRunTime = task.NextRunTime;

@@ -139,8 +139,7 @@ namespace ZaldaVia.TaskScheduler
         {
             try
             {
-                var cached = _synchronizationDatabase.GetTriggerById(triggerId);
-                return cached;
+                return _synchronizationDatabase.GetTriggerById(triggerId);
             }
             catch (DBTriggerNotFoundException ex)
             {
@@ -178,8 +177,7 @@ namespace ZaldaVia.TaskScheduler
         {
             try
             {
-                Schedule cached = _synchronizationDatabase.GetSchedule(scheduleId);
-                return cached;
+                return _synchronizationDatabase.GetSchedule(scheduleId);
             }
             catch (DBScheduleNotFoundException ex)
             {

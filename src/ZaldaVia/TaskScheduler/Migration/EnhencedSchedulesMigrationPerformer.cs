@@ -130,33 +130,33 @@ namespace ZaldaVia.TaskScheduler.Migration
 			try
 			{
 				bool isWindowed = _ProfileConfiguration.CheckDBScheduleFrequency;
-				IScheduleDescriptor dd = sc.GetSchedulesDescriptors().Where(t => t.Type == IBardCoreStructure.TaskScheduler.ScheduleType.Database).First();
+				IScheduleDescriptor dbScheduleDescriptor = sc.GetSchedulesDescriptors().Where(t => t.Type == IBardCoreStructure.TaskScheduler.ScheduleType.Database).First();
 				if (_ProfileConfiguration.CheckDBScheduleFrequency)
 				{
-					IBardCoreStructure.TaskScheduler.Schedule select = sc.GetSchedule(dd.ProfileId);
-					bool flag = false;
-					foreach (Trigger tr in select.Triggers)
+					IBardCoreStructure.TaskScheduler.Schedule dbSchedule = sc.GetSchedule(dbScheduleDescriptor.ProfileId);
+					bool hasTriggerWithFreqLessThan2Hours = false;
+					foreach (Trigger tr in dbSchedule.Triggers)
 					{
 						if (tr.RepeatInterval.Enabled)
 						{
 							if (tr.RepeatInterval.RepeatSpan.TotalHours < 2)
 							{
-								flag = true;
+								hasTriggerWithFreqLessThan2Hours = true;
 								break;
 							}
 						}
 					}
-					if (flag && this.GetScheduleTasksCount(dd.ProfileId) == 0)
+					if (hasTriggerWithFreqLessThan2Hours && this.GetScheduleTasksCount(dbScheduleDescriptor.ProfileId) == 0)
 					{
-						select = IBardCoreStructure.TaskScheduler.Schedule.GetDefaultDBSchedule();
-						select.ProfileId = dd.ProfileId;
-						select.Name = dd.Name;
-						this.sc.Persist(select);					
+						dbSchedule = IBardCoreStructure.TaskScheduler.Schedule.GetDefaultDBSchedule();
+						dbSchedule.ProfileId = dbScheduleDescriptor.ProfileId;
+						dbSchedule.Name = dbScheduleDescriptor.Name;
+						this.sc.Persist(dbSchedule);					
 					}
 					_ProfileConfiguration.CheckDBScheduleFrequency = false;
 				}
 
-				if (isConfiguredScheduleInefficient(dd.ProfileId))
+				if (isConfiguredScheduleInefficient(dbScheduleDescriptor.ProfileId))
 				{
 					string url = _Webservices.GetUrlsByLang().DBScheduleNotEfficientURL;
 					url = (url == null) ? Resource.URL_DBScheduleNotEfficient : url;

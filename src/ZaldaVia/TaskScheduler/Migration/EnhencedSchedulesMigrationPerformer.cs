@@ -172,7 +172,7 @@ namespace ZaldaVia.TaskScheduler.Migration
 			}
 		}
 
-		private bool scheduleContainsTriggerWithFreqLessThen2Hours(long profileId)
+		private bool scheduleHasNoTriggerWithFreqLessThan2Hours(long profileId)
 		{
 			IBardCoreStructure.TaskScheduler.Schedule selectedSchedule;
 			try
@@ -224,7 +224,7 @@ namespace ZaldaVia.TaskScheduler.Migration
 
 			foreach (Int64 scheduleId in schedules)
 			{
-				if (!scheduleContainsTriggerWithFreqLessThen2Hours(scheduleId))
+				if (!scheduleHasNoTriggerWithFreqLessThan2Hours(scheduleId))
 					return true;
 			}
 

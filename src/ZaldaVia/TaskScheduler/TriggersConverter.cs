@@ -7,7 +7,7 @@ using Utils;
 using Utils.Helpers;
 using Trigger = IBardCoreStructure.TaskScheduler.Trigger;
 using StandartTask = TaskScheduler.Task;
-using IBardTrigger = TaskScheduler.Trigger;
+using WindowsTrigger = TaskScheduler.Trigger;
 
 namespace ZaldaVia.TaskScheduler
 {
@@ -128,7 +128,7 @@ namespace ZaldaVia.TaskScheduler
 				task.Parameters = string.Format("-task Run_IBard_DB_Backup -id {0} -t {1}", login, trigger.Id);
 			}
 
-			private IBardTrigger ConvertTrigger(Trigger trigger)
+			private WindowsTrigger ConvertTrigger(Trigger trigger)
 			{
 				var converter = new WindowsTriggerVisitor();
 				trigger.Accept(converter);
@@ -141,17 +141,17 @@ namespace ZaldaVia.TaskScheduler
 			#region Nested  objects
 			private sealed partial class WindowsTriggerVisitor : ITriggerVisitor
 			{
-				private IBardTrigger ibardTrigger;
+				private WindowsTrigger windowsTrigger;
 
-				public IBardTrigger GetResult()
+				public WindowsTrigger GetResult()
 				{
-					return ibardTrigger;
+					return windowsTrigger;
 				}
 
 				public void Visit(DailyTrigger trigger)
 				{
 					var beginTime = trigger.BeginTime;
-					ibardTrigger = new global::TaskScheduler.DailyTrigger(
+					windowsTrigger = new global::TaskScheduler.DailyTrigger(
 						(short)beginTime.Hours,
 						(short)beginTime.Minutes,
 						trigger.DaysInterval);
@@ -161,7 +161,7 @@ namespace ZaldaVia.TaskScheduler
 				public void Visit(WeeklyTrigger trigger)
 				{
 					var beginTime = trigger.BeginTime;
-					ibardTrigger = new global::TaskScheduler.WeeklyTrigger(
+					windowsTrigger = new global::TaskScheduler.WeeklyTrigger(
 						(short)beginTime.Hours,
 						(short)beginTime.Minutes,
 						(global::TaskScheduler.DaysOfTheWeek)(short)trigger.WeekDays,
@@ -171,7 +171,7 @@ namespace ZaldaVia.TaskScheduler
 
 				public void Visit(OnIdleTrigger trigger)
 				{
-					ibardTrigger = new global::TaskScheduler.OnIdleTrigger();
+					windowsTrigger = new global::TaskScheduler.OnIdleTrigger();
 					ConfigureRepeat(trigger);
 				}
 
@@ -185,7 +185,7 @@ namespace ZaldaVia.TaskScheduler
 						global::TaskScheduler.MonthsOfTheYear.September | global::TaskScheduler.MonthsOfTheYear.October |
 						global::TaskScheduler.MonthsOfTheYear.November | global::TaskScheduler.MonthsOfTheYear.December;
 					var beginTime = trigger.BeginTime;
-					ibardTrigger = new global::TaskScheduler.MonthlyTrigger(
+					windowsTrigger = new global::TaskScheduler.MonthlyTrigger(
 						(short)beginTime.Hours,
 						(short)beginTime.Minutes,
 						ToDayNumbers(trigger.DaysOfMonth),
@@ -214,9 +214,9 @@ namespace ZaldaVia.TaskScheduler
 					if (repeat.Enabled)
 					{
 						TimeSpan duration = repeat.DurationSpan;
-						ibardTrigger.DurationMinutes = (int)duration.TotalMinutes;
+						windowsTrigger.DurationMinutes = (int)duration.TotalMinutes;
 						TimeSpan interval = repeat.RepeatSpan;
-						ibardTrigger.IntervalMinutes = Math.Max(Math.Min((int)interval.TotalMinutes, ibardTrigger.DurationMinutes), 0);
+						windowsTrigger.IntervalMinutes = Math.Max(Math.Min((int)interval.TotalMinutes, windowsTrigger.DurationMinutes), 0);
 					}
 				}
 			}

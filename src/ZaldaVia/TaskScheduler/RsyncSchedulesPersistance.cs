@@ -98,9 +98,9 @@ namespace ZaldaVia.TaskScheduler
             }
         }
 
-        public void SetScheduleForTask(IDatabaseBackupTask syncRoot, string scheduleName)
+        public void SetScheduleForTask(IDatabaseBackupTask task, string scheduleName)
         {
-            long rootId = syncRoot.BackupInfoIdOnServer;
+            long rootId = task.BackupInfoIdOnServer;
             IRemoteAction updateRootAction = m_factory.CreateUpdateDatabaseRootAction(rootId, scheduleName);
 
             using (var session = m_connector.CreateSingleActionSession())

@@ -156,16 +156,16 @@ namespace ZaldaVia.TaskScheduler
             _synchronizationDatabase.SetSchedule(syncRoot, scheduleId);
         }
 
-        public void SetScheduleForTask(IDatabaseBackupTask syncRoot, long scheduleId)
+        public void SetScheduleForTask(IDatabaseBackupTask task, long scheduleId)
         {
             if (_sqlServerBackupFeature.Enabled)
-                _sqlServerBackupFeature.BackupConfiguration.UpdateTaskData(syncRoot);
+                _sqlServerBackupFeature.BackupConfiguration.UpdateTaskData(task);
         }
 
-        public void SetScheduleForTask(IDatabaseServerTask syncRoot, long scheduleId)
+        public void SetScheduleForTask(IDatabaseServerTask task, long scheduleId)
         {
             if (_sqlServerBackupFeature.Enabled)
-                _sqlServerBackupFeature.BackupConfiguration.UpdateServerBackupTask(syncRoot);
+                _sqlServerBackupFeature.BackupConfiguration.UpdateServerBackupTask(task);
         }
 
         public IScheduleDescriptor[] GetSchedulesDescriptors()

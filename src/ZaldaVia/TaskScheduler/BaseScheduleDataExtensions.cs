@@ -10,18 +10,18 @@ namespace ZaldaVia.TaskScheduler
 		public static IEnumerable<BackupWindow> GetBackupWindowsEnumerator(this BaseScheduleData scheduleData, DayOfWeek dayOfWeek)
 		{
 			bool[] hourFlags = new bool[scheduleData.Hours];
-			BaseScheduleDataExtensions.LoadHourFlags(hourFlags, scheduleData, dayOfWeek);
+			LoadHourFlags(hourFlags, scheduleData, dayOfWeek);
 			while (true)
 			{
-				BaseScheduleDataExtensions.LeadingRunCounter counter = new BaseScheduleDataExtensions.LeadingRunCounter();
+				LeadingRunCounter counter = new LeadingRunCounter();
 				counter.count = hourFlags.TakeWhile(flag => !flag).Count<bool>();
 				if (counter.count == scheduleData.Hours)
 				{
 					yield break;
 				}
-				BaseScheduleDataExtensions.BackupWindowBuilder builder = new BaseScheduleDataExtensions.BackupWindowBuilder(counter.count, dayOfWeek);
+				BackupWindowBuilder builder = new BackupWindowBuilder(counter.count, dayOfWeek);
 				int runEnd = hourFlags.TakeWhile(new Func<bool, int, bool>(counter.IsInLeadingRun)).Count<bool>();
-				BaseScheduleDataExtensions.SetFlags(hourFlags, runEnd, false);
+				SetFlags(hourFlags, runEnd, false);
 				builder.AddHours(runEnd - counter.count);
 				yield return builder.Build();
 			}

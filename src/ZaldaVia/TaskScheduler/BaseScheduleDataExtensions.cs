@@ -14,13 +14,13 @@ namespace ZaldaVia.TaskScheduler
 			while (true)
 			{
 				LeadingRunCounter counter = new LeadingRunCounter();
-				counter.count = hourFlags.TakeWhile(flag => !flag).Count<bool>();
+				counter.count = hourFlags.TakeWhile(flag => !flag).Count();
 				if (counter.count == scheduleData.Hours)
 				{
 					yield break;
 				}
 				BackupWindowBuilder builder = new BackupWindowBuilder(counter.count, dayOfWeek);
-				int runEnd = hourFlags.TakeWhile(new Func<bool, int, bool>(counter.IsInLeadingRun)).Count<bool>();
+				int runEnd = hourFlags.TakeWhile(counter.IsInLeadingRun).Count();
 				SetFlags(hourFlags, runEnd, false);
 				builder.AddHours(runEnd - counter.count);
 				yield return builder.Build();

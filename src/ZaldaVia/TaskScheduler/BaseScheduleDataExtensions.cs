@@ -10,18 +10,18 @@ namespace ZaldaVia.TaskScheduler
 		public static IEnumerable<BackupWindow> GetBackupWindowsEnumerator(this BaseScheduleData scheduleData, DayOfWeek dayOfWeek)
 		{
 			bool[] hourFlags = new bool[scheduleData.Hours];
-			BaseScheduleDataExtensions.LoadHourFlags(hourFlags, scheduleData, dayOfWeek);
+			LoadHourFlags(hourFlags, scheduleData, dayOfWeek);
 			while (true)
 			{
-				BaseScheduleDataExtensions.LeadingRunCounter counter = new BaseScheduleDataExtensions.LeadingRunCounter();
-				counter.count = hourFlags.TakeWhile(flag => !flag).Count<bool>();
+				LeadingRunCounter counter = new LeadingRunCounter();
+				counter.count = hourFlags.TakeWhile(flag => !flag).Count();
 				if (counter.count == scheduleData.Hours)
 				{
 					yield break;
 				}
-				BaseScheduleDataExtensions.BackupWindowBuilder builder = new BaseScheduleDataExtensions.BackupWindowBuilder(counter.count, dayOfWeek);
-				int runEnd = hourFlags.TakeWhile(new Func<bool, int, bool>(counter.IsInLeadingRun)).Count<bool>();
-				BaseScheduleDataExtensions.SetFlags(hourFlags, runEnd, false);
+				BackupWindowBuilder builder = new BackupWindowBuilder(counter.count, dayOfWeek);
+				int runEnd = hourFlags.TakeWhile(counter.IsInLeadingRun).Count();
+				SetFlags(hourFlags, runEnd, false);
 				builder.AddHours(runEnd - counter.count);
 				yield return builder.Build();
 			}
@@ -47,12 +47,12 @@ namespace ZaldaVia.TaskScheduler
 			private TimeSpan duration = TimeSpan.Zero;
 			public BackupWindowBuilder(int beginHour, DayOfWeek dayOfWeek)
 			{
-				begin = TimeSpan.FromHours((double)beginHour);
+				begin = TimeSpan.FromHours(beginHour);
 				this.dayOfWeek = dayOfWeek;
 			}
 			public void AddHours(int hours)
 			{
-				duration += TimeSpan.FromHours((double)hours);
+				duration += TimeSpan.FromHours(hours);
 			}
 			public BackupWindow Build()
 			{

@@ -139,8 +139,7 @@ namespace ZaldaVia.TaskScheduler
         {
             try
             {
-                var cached = _synchronizationDatabase.GetTriggerById(triggerId);
-                return cached;
+                return _synchronizationDatabase.GetTriggerById(triggerId);
             }
             catch (DBTriggerNotFoundException ex)
             {
@@ -157,16 +156,16 @@ namespace ZaldaVia.TaskScheduler
             _synchronizationDatabase.SetSchedule(syncRoot, scheduleId);
         }
 
-        public void SetScheduleForTask(IDatabaseBackupTask syncRoot, long scheduleId)
+        public void SetScheduleForTask(IDatabaseBackupTask task, long scheduleId)
         {
             if (_sqlServerBackupFeature.Enabled)
-                _sqlServerBackupFeature.BackupConfiguration.UpdateTaskData(syncRoot);
+                _sqlServerBackupFeature.BackupConfiguration.UpdateTaskData(task);
         }
 
-        public void SetScheduleForTask(IDatabaseServerTask syncRoot, long scheduleId)
+        public void SetScheduleForTask(IDatabaseServerTask task, long scheduleId)
         {
             if (_sqlServerBackupFeature.Enabled)
-                _sqlServerBackupFeature.BackupConfiguration.UpdateServerBackupTask(syncRoot);
+                _sqlServerBackupFeature.BackupConfiguration.UpdateServerBackupTask(task);
         }
 
         public IScheduleDescriptor[] GetSchedulesDescriptors()
@@ -178,8 +177,7 @@ namespace ZaldaVia.TaskScheduler
         {
             try
             {
-                Schedule cached = _synchronizationDatabase.GetSchedule(scheduleId);
-                return cached;
+                return _synchronizationDatabase.GetSchedule(scheduleId);
             }
             catch (DBScheduleNotFoundException ex)
             {

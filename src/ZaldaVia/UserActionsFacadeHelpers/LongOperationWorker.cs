@@ -77,33 +77,17 @@ namespace ZaldaVia.UserActionsFacadeHelpers
 
         private bool GetLongOperationInProgress()
         {
-            bool temp;
-            bool lockTaken = false;
-            try
+            lock (_pauseOperationLock)
             {
-                Monitor.Enter(_pauseOperationLock, ref lockTaken);
-                temp = _longOperationInProgress;
+                return _longOperationInProgress;
             }
-            finally
-            {
-                if (lockTaken)
-                    Monitor.Exit(_pauseOperationLock);
-            }
-            return temp;
         }
 
         private void SetLongOperationInProgress(bool value)
         {
-            bool lockTaken = false;
-            try
+            lock (_pauseOperationLock)
             {
-                Monitor.Enter(_pauseOperationLock, ref lockTaken);
                 _longOperationInProgress = value;
-            }
-            finally
-            {
-                if (lockTaken)
-                    Monitor.Exit(_pauseOperationLock);
             }
         }
 

@@ -86,33 +86,17 @@ namespace ZaldaVia.UserActionsFacadeHelpers
         {
             get
             {
-                SelectiveOperationWorkerState temp;
-                bool lockTaken = false;
-                try
+                lock(_lockObject)
                 {
-                    Monitor.Enter(_lockObject, ref lockTaken);
-                    temp = _state;
+                    return _state;
                 }
-                finally
-                {
-                    if (lockTaken)
-                        Monitor.Exit(_lockObject);
-                }
-                return temp;
             }
 
             set
             {
-                bool lockTaken = false;
-                try
+                lock(_lockObject)
                 {
-                    Monitor.Enter(_lockObject, ref lockTaken);
                     _state = value;
-                }
-                finally
-                {
-                    if (lockTaken)
-                        Monitor.Exit(_lockObject);
                 }
             }
         }

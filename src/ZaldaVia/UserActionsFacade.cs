@@ -414,7 +414,7 @@ namespace ZaldaVia
                 {
                     continue;
                 }
-                ((IDisposable)path.handle).Dispose();
+                path.handle.Dispose();
             }
         }
 

@@ -268,8 +268,7 @@ namespace ZaldaVia
 
         public ICollection<long> GetSynchronizedRootsWithOtherSids(IBardVisualRemotePath testingElementVisualPath)
         {
-            IBardVisualRemotePath adaptorPath = testingElementVisualPath;
-            IFileSystemHandle testingDataHandle = this.userQueriesFacade.ObtainFileSystemHandle(adaptorPath);
+            IFileSystemHandle testingDataHandle = this.userQueriesFacade.ObtainFileSystemHandle(testingElementVisualPath);
 
             List<long> result = new List<long>();
             if (testingDataHandle.GetElement().IsSynchronized && !this.userQueriesFacade.IsSynchronizedByMe(testingElementVisualPath))
@@ -644,18 +643,15 @@ namespace ZaldaVia
                     // check that the name is not null or empty and is valid
                     if (string.IsNullOrEmpty(newName) || !IBardVisualRemotePath.IsRemotePathPartValid(newName))
                     {
-                        InvalidFolderNameException ex = new InvalidFolderNameException(newName ?? "null");
-                        throw ex;                        
+                        throw new InvalidFolderNameException(newName ?? "null");
                     }
 
-                    string sToEnd = newName;
-                    for (int i = 0; i < sToEnd.Length; ++i)
+                    for (int i = 0; i < newName.Length; ++i)
                     {
-                        char c = sToEnd[i];
+                        char c = newName[i];
                         if (IBardVisualRemotePath.InvalidChars.Contains(c) || c == '/')
                         {
-                            InvalidFolderNameException ex = new InvalidFolderNameException(newName ?? "null");
-                            throw ex;
+                            throw new InvalidFolderNameException(newName ?? "null");
                         }
                     }
 

@@ -105,8 +105,7 @@ namespace ZaldaVia.UserActionsFacadeHelpers
                 }
             }
             
-            var isSynchronized = this._fileSystemHelper.IsInSynchronizationTree(sourceParentDirectoryHandle, this._sourceElementIdPath.Last);
-            var sourcePartOfLocalStructure = isSynchronized;
+            var sourcePartOfLocalStructure = this._fileSystemHelper.IsInSynchronizationTree(sourceParentDirectoryHandle, this._sourceElementIdPath.Last);
 
             var overwritenPartOfLocalStructure = this._overwriting && this._fileSystemHelper.IsInSynchronizationTree(targetDirectoryHandle, overwrittenTargetChild.InternalId);
             bool overwritenHasSynchronizedDescendant = this._overwriting && (overwritenPartOfLocalStructure || this._fileSystemHelper.HasSynchronizedDescendant(targetElementPath));
@@ -237,8 +236,7 @@ namespace ZaldaVia.UserActionsFacadeHelpers
         private static IFileSystemElement GetOverwrittenTargetChildIfExists(String sourceElementName, IFileSystemHandle targetDirectoryHandle)
         {
             var targetContent = targetDirectoryHandle.GetContents();
-            IFileSystemElement overwrittenTargetChild = targetContent.GetChildIfExists(sourceElementName);
-            return overwrittenTargetChild;
+            return targetContent.GetChildIfExists(sourceElementName);
         }
 
         private bool CheckNoBlockingTransfers()

@@ -196,10 +196,10 @@ namespace ZaldaVia
                     }
                     
                     // Client-side pathlength checking
-                    IBardVisualRemotePath targetParent;
+                    IBardVisualRemotePath targetElementPath;
                     try
                     {
-                        targetParent = targetRemotePath.Combine(sourceLocalPath.GetFileName());
+                        targetElementPath = targetRemotePath.Combine(sourceLocalPath.GetFileName());
                     }
                     catch (System.ArgumentException)
                     {
@@ -207,7 +207,7 @@ namespace ZaldaVia
                         return new List<IUploadTransferTask>();
                     }
 
-                    if (targetParent.FullPath.Length > 256)
+                    if (targetElementPath.FullPath.Length > 256)
                     {
                         guiProvider.GetGui(gr.GuiContext).ShowMessage(Resource.FE_PathTooLong);
                         return new List<IUploadTransferTask>();
@@ -576,7 +576,7 @@ namespace ZaldaVia
                         sourceRemotePath, sourceRemotePath.GetParent().Combine(newName),
                         out srcDb, out dstDb, loggedUserContext);
                     
-                    ICrashRecoveryInfoHandle t = this.crashRecovery.Register(new RecoveryInfo.RenameRecoveryInfo(srcDb, dstDb, localPath, guiCtx));
+                    ICrashRecoveryInfoHandle crHndl = this.crashRecovery.Register(new RecoveryInfo.RenameRecoveryInfo(srcDb, dstDb, localPath, guiCtx));
                     try
                     {
                         IFileSystemElement element = sourceHandle.GetElement();
@@ -587,7 +587,7 @@ namespace ZaldaVia
                         catch (System.IO.IOException ex)
                         {
                             Logger.WriteException(loggedUserContext, ex);
-                            t.Remove(); 
+                            crHndl.Remove(); 
                             throw;
 
                         }
@@ -602,13 +602,13 @@ namespace ZaldaVia
                         catch (Exception)
                         {
                             db.Move(localPath.GetParent().Combine(newName), localPath);
-                            t.Remove();
+                            crHndl.Remove();
                             throw;
                         }
                     
                         srcDb.RenameTo(dstDb, sourcePath.Combine(newName));
 
-                        t.Remove();
+                        crHndl.Remove();
                     }
                     finally
                     {
@@ -620,18 +620,18 @@ namespace ZaldaVia
 
         private void AssureNoSuchRemoteElement(IBardVisualRemotePath otherRemotePath)
         {
-            using (IFileSystemHandle existingPath = this.userQueriesFacade.ObtainFileSystemHandle(otherRemotePath.GetParent()))
+            using (IFileSystemHandle parentHandle = this.userQueriesFacade.ObtainFileSystemHandle(otherRemotePath.GetParent()))
             {
-                if (null != existingPath.GetContents().GetChildIfExists(otherRemotePath.GetFileName()))
+                if (null != parentHandle.GetContents().GetChildIfExists(otherRemotePath.GetFileName()))
                 {
-                    throw new RemoteElementAlreadyExistException(existingPath.GetRemotePath().Combine(otherRemotePath.GetFileName()).ProjectionPath);                    
+                    throw new RemoteElementAlreadyExistException(parentHandle.GetRemotePath().Combine(otherRemotePath.GetFileName()).ProjectionPath);                    
                 }
             }
         }
 
         public bool RenameWithCymeVelWithGui(ISynchronizationDatabaseSubtreeHandle sourceSubtreeHandle, InternalPath internalPath, string newName, GuiProviderContext guiCtx)
         {
-            ICrashRecoveryInfoHandle t = null;
+            ICrashRecoveryInfoHandle crHndl = null;
             using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(internalPath))
             using (IFileSystemHandle parentHandle = this.userQueriesFacade.ObtainFileSystemHandle(internalPath.GetParent()))
             {
@@ -700,7 +700,7 @@ namespace ZaldaVia
 
                         try
                         {
-                            t = this.crashRecovery.Register(new RecoveryInfo.RenameRecoveryInfo(srcDb, dstDb, guiCtx));
+                            crHndl = this.crashRecovery.Register(new RecoveryInfo.RenameRecoveryInfo(srcDb, dstDb, guiCtx));
 
                             synchronizationHelper.PerformRemoteAction(this.actionsFactory.CreateChangeFileNameAction((long)handle.GetElement().DatabaseId, newName));
                             srcDb.RenameTo(dstDb);
@@ -716,7 +716,7 @@ namespace ZaldaVia
                                 dstDb.Dispose();
                             }
                         }
-                        t.Remove();
+                        crHndl.Remove();
                     }
                     this.userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());
                     parentHandle.Refresh(RefreshPriority.ElementsOnly);
@@ -726,9 +726,9 @@ namespace ZaldaVia
                 {
                     Logger.WriteException(loggedUserContext, ex);
                     this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex, CollectedError.Subsystem.Client);
-                    if (t != null)
+                    if (crHndl != null)
                     {
-                        t.Remove();
+                        crHndl.Remove();
                     }
                     this.userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());
                     throw;
@@ -737,9 +737,9 @@ namespace ZaldaVia
                 {
                     Logger.WriteException(loggedUserContext, ex);
                     this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex, CollectedError.Subsystem.Client);
-                    if (t != null)
+                    if (crHndl != null)
                     {
-                        t.Remove();
+                        crHndl.Remove();
                     }
                     this.userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());
                     throw;
@@ -747,18 +747,18 @@ namespace ZaldaVia
                 catch (IBardCoreStructure.RemoteCommunication.Exceptions.ConnectionLostException ex)
                 {
                     Logger.WriteException(loggedUserContext, ex);
-                    if (t != null)
+                    if (crHndl != null)
                     {
-                        t.Remove();
+                        crHndl.Remove();
                     }
                     throw;
 
                 }
                 catch (System.IO.IOException ex)
                 {                    
-                    System.IO.IOException my = new System.IO.IOException(Resource.UAF_FileAcessedByOtherProcess, ex);
-                    Logger.WriteException(loggedUserContext, my);
-                    guiProvider.GetGui(guiCtx).PostBackgroundMessage(my, CollectedError.Subsystem.Client);
+                    System.IO.IOException accessException = new System.IO.IOException(Resource.UAF_FileAcessedByOtherProcess, ex);
+                    Logger.WriteException(loggedUserContext, accessException);
+                    guiProvider.GetGui(guiCtx).PostBackgroundMessage(accessException, CollectedError.Subsystem.Client);
                     userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());                    
                     throw;
                 }
@@ -766,9 +766,9 @@ namespace ZaldaVia
                 {
                     Logger.WriteException(loggedUserContext, ex);
                     this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex, CollectedError.Subsystem.Client);
-                    if (t != null)
+                    if (crHndl != null)
                     {
-                        t.Remove();
+                        crHndl.Remove();
                     }
                     this.userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());
                     throw;
@@ -777,9 +777,9 @@ namespace ZaldaVia
                 {
                     Logger.WriteException(loggedUserContext, ex);
                     this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex, CollectedError.Subsystem.Client);
-                    if (t != null)
+                    if (crHndl != null)
                     {
-                        t.Remove();
+                        crHndl.Remove();
                     }
                     throw;
                 }
@@ -795,14 +795,14 @@ namespace ZaldaVia
             }
             foreach (string path in pathArray)
             {
-                string st = path;
+                string trimmedPath = path;
                 if (path[path.Length - 1] == '\0')
                 {
-                    st = path.Substring(0, path.Length - 1);
+                    trimmedPath = path.Substring(0, path.Length - 1);
                 }
 
-                IBardLocalPath st2 = IBardLocalPath.Wrap(st);
-                IBardVisualRemotePath sourceRemotePath = this.synchronizationDatabase.GetElementData(st2).RemotePath;
+                IBardLocalPath localPath = IBardLocalPath.Wrap(trimmedPath);
+                IBardVisualRemotePath sourceRemotePath = this.synchronizationDatabase.GetElementData(localPath).RemotePath;
                 using (IFileSystemHandle sourceHandle = this.userQueriesFacade.ObtainFileSystemHandle(sourceRemotePath))
                 using (IFileSystemHandle dirHandle = this.userQueriesFacade.ObtainFileSystemHandle(IBardVisualRemotePath.Wrap(idSelection.FilePath)))
                 {
@@ -930,12 +930,12 @@ namespace ZaldaVia
             }
         }
 
-        public void CreateFolder(IBardVisualRemotePath parentHandle, string folderName, EncryptionType encryptionType, GuiProviderContext guiCtx)
+        public void CreateFolder(IBardVisualRemotePath parentPath, string folderName, EncryptionType encryptionType, GuiProviderContext guiCtx)
         {
             IFileSystemHandle handle = null;
             try
             {
-                handle = this.userQueriesFacade.ObtainFileSystemHandle(parentHandle);
+                handle = this.userQueriesFacade.ObtainFileSystemHandle(parentPath);
                 this.CreateFolder(handle.GetInternalPath(), folderName, encryptionType);
                 return;
             }
@@ -1120,14 +1120,14 @@ namespace ZaldaVia
             }
         }
 
-        internal void RunRemoteOperation(IFileSystemHandle caller, ICrashRecoveryAccess deleter, GuiProviderContext guiCtx)
+        internal void RunRemoteOperation(IFileSystemHandle handle, ICrashRecoveryAccess operation, GuiProviderContext guiCtx)
         {
-            IBardVisualRemotePath sourceRemotePath = caller.GetRemotePath();
+            IBardVisualRemotePath sourceRemotePath = handle.GetRemotePath();
             using (ISynchronizationDatabaseSubtreeHandle subtreeHandle = this.synchronizationDatabaseHandlesManager.AcquireSubtreeOperationLock(sourceRemotePath))
             {
-                ICrashRecoveryInfoHandle crHndl = this.crashRecovery.Register(deleter.GetCrashRecoveryInfo(subtreeHandle, guiCtx));
+                ICrashRecoveryInfoHandle crHndl = this.crashRecovery.Register(operation.GetCrashRecoveryInfo(subtreeHandle, guiCtx));
 
-                deleter.SaveCrashRecoveryInfo(caller.GetElement().DatabaseId.Value, subtreeHandle, crHndl);
+                operation.SaveCrashRecoveryInfo(handle.GetElement().DatabaseId.Value, subtreeHandle, crHndl);
                 
                 crHndl.Remove();
             }
@@ -1312,9 +1312,9 @@ namespace ZaldaVia
             this.backgroundSynchManager.SynchronizeNowActively(localPath);
         }
 
-        private string GetHash(UserProfileLinkTag? t, string parameters)
+        private string GetHash(UserProfileLinkTag? linkTag, string parameters)
         {
-            return this.webServices.GetAutoLoginHash(t, parameters);
+            return this.webServices.GetAutoLoginHash(linkTag, parameters);
         }
 
         public IURLs GetURLsByLang()
@@ -1532,9 +1532,9 @@ namespace ZaldaVia
         {
            
             ISynchronizationRoot srvRootItem = this.synchronizationDatabase.FindParentRootNode(localPath);
-            using (ISynchronizationDatabaseSubtreeHandle ddDbHndl = synchronizationDatabaseHandlesManager.AcquireSubtreeOperationLock(srvRootItem.TargetRemotePath))
+            using (ISynchronizationDatabaseSubtreeHandle subtreeHandle = synchronizationDatabaseHandlesManager.AcquireSubtreeOperationLock(srvRootItem.TargetRemotePath))
             {
-                    ddDbHndl.RestoreSynchronizationTo(localPath, srvRootItem);
+                    subtreeHandle.RestoreSynchronizationTo(localPath, srvRootItem);
             }   
 
         }

@@ -811,15 +811,15 @@ namespace ZaldaVia
             }
         }
 
-        private bool ValidateIfOtherPath(IFileSystemHandle partialHandle, IFileSystemHandle toBeIncludedHandle)
+        private bool IsAlreadyInDirectory(IFileSystemHandle elementHandle, IFileSystemHandle directoryHandle)
         {
-            ArrayList smallPath = new ArrayList(toBeIncludedHandle.GetInternalPath().IdPath);
-            ArrayList bigPath = new ArrayList(partialHandle.GetInternalPath().IdPath);
-            if (smallPath.Count == bigPath.Count - 1)
+            ArrayList directoryIds = new ArrayList(directoryHandle.GetInternalPath().IdPath);
+            ArrayList elementIds = new ArrayList(elementHandle.GetInternalPath().IdPath);
+            if (directoryIds.Count == elementIds.Count - 1)
             {
-                for (int i = 0; i < smallPath.Count; ++i)
+                for (int i = 0; i < directoryIds.Count; ++i)
                 {
-                    if (!smallPath[i].Equals(bigPath[i]))
+                    if (!directoryIds[i].Equals(elementIds[i]))
                     {
                         return false;
                     }
@@ -829,15 +829,15 @@ namespace ZaldaVia
             return false;
         }
 
-        private bool ValidateIsRootPath(IFileSystemHandle partialHandle, IFileSystemHandle toBeIncludedHandle)
+        private bool IsDirectoryInsideElement(IFileSystemHandle elementHandle, IFileSystemHandle directoryHandle)
         {
-            ArrayList smallPath = new ArrayList(toBeIncludedHandle.GetInternalPath().IdPath);
-            ArrayList bigPath = new ArrayList(partialHandle.GetInternalPath().IdPath);
-            if (smallPath.Count > bigPath.Count)
+            ArrayList directoryIds = new ArrayList(directoryHandle.GetInternalPath().IdPath);
+            ArrayList elementIds = new ArrayList(elementHandle.GetInternalPath().IdPath);
+            if (directoryIds.Count > elementIds.Count)
             {
-                for (int i = 0; i < bigPath.Count; ++i)
+                for (int i = 0; i < elementIds.Count; ++i)
                 {
-                    if (!smallPath[i].Equals(bigPath[i]))
+                    if (!directoryIds[i].Equals(elementIds[i]))
                     {
                         return false;
                     }
@@ -858,11 +858,11 @@ namespace ZaldaVia
                 {
                     using (IFileSystemHandle elementHandle = this.userQueriesFacade.ObtainFileSystemHandle(parentHandle.GetInternalPath().Combine(elementInternalId)))
                     {
-                        if (ValidateIfOtherPath(elementHandle, dirHandle))
+                        if (IsAlreadyInDirectory(elementHandle, dirHandle))
                         {
                             continue;
                         }
-                        else if (ValidateIsRootPath(elementHandle, dirHandle))
+                        else if (IsDirectoryInsideElement(elementHandle, dirHandle))
                         {
                             this.guiProvider.GetGui(guiCtx).ShowMessage(Resource.FSM_MovingToSubdirectory);
                             return;

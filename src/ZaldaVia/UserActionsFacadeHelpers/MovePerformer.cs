@@ -165,9 +165,9 @@ namespace ZaldaVia.UserActionsFacadeHelpers
             }
         }
 
-        private void DoMoveRecursively(IFileSystemHandle sourceElementHandle, IFileSystemHandle targetDirectoryHandle, ulong recursionLevel, IUploadOverwriteDecisionProvider uploadOverwriteDecisionProviderProvider)
+        private void DoMoveRecursively(IFileSystemHandle sourceElementHandle, IFileSystemHandle targetDirectoryHandle, ulong recursionLevel, IUploadOverwriteDecisionProvider uploadOverwriteDecisionProvider)
         {
-            if (uploadOverwriteDecisionProviderProvider.UserCancelled)
+            if (uploadOverwriteDecisionProvider.UserCancelled)
                 return;
 
             var sourceElementName = sourceElementHandle.GetElement().Name;
@@ -204,7 +204,7 @@ namespace ZaldaVia.UserActionsFacadeHelpers
                     this._userQueriesFacade.NotifyChangeInNotSharingParent(sourceElementHandle.GetRemotePath().GetParent());
                 this._userQueriesFacade.NotifyChangeInNotSharingParent(targetDirectoryHandle.GetRemotePath());
             }
-            else if (uploadOverwriteDecisionProviderProvider.ShouldOverwrite(_guiCtx, targetDirectoryHandle.GetRemotePath().Combine(sourceElementName).FullPath))
+            else if (uploadOverwriteDecisionProvider.ShouldOverwrite(_guiCtx, targetDirectoryHandle.GetRemotePath().Combine(sourceElementName).FullPath))
             {
                 using (var overwrittenElementHandle = this._userQueriesFacade.ObtainFileSystemHandle(targetDirectoryHandle.GetInternalPath().Combine(overwrittenTargetChild.InternalId))) {
                     sourceElementHandle.Accept(new FSEVisitor((IFile movedFile) =>
@@ -220,7 +220,7 @@ namespace ZaldaVia.UserActionsFacadeHelpers
                         {
                             using (var childHandle = this._userQueriesFacade.ObtainFileSystemHandle(sourceElementHandle.GetInternalPath().Combine(child.InternalId)))
                             {
-                                DoMoveRecursively(childHandle, overwrittenElementHandle, recursionLevel + 1, uploadOverwriteDecisionProviderProvider);
+                                DoMoveRecursively(childHandle, overwrittenElementHandle, recursionLevel + 1, uploadOverwriteDecisionProvider);
                             }
                         }
                         var parentForNotify = sourceElementHandle.GetRemotePath().GetParent();

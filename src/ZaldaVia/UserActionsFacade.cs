@@ -196,10 +196,10 @@ namespace ZaldaVia
                     }
                     
                     // Client-side pathlength checking
-                    IBardVisualRemotePath targetParent;
+                    IBardVisualRemotePath targetElementPath;
                     try
                     {
-                        targetParent = targetRemotePath.Combine(sourceLocalPath.GetFileName());
+                        targetElementPath = targetRemotePath.Combine(sourceLocalPath.GetFileName());
                     }
                     catch (System.ArgumentException)
                     {
@@ -207,7 +207,7 @@ namespace ZaldaVia
                         return new List<IUploadTransferTask>();
                     }
 
-                    if (targetParent.FullPath.Length > 256)
+                    if (targetElementPath.FullPath.Length > 256)
                     {
                         guiProvider.GetGui(gr.GuiContext).ShowMessage(Resource.FE_PathTooLong);
                         return new List<IUploadTransferTask>();
@@ -268,8 +268,7 @@ namespace ZaldaVia
 
         public ICollection<long> GetSynchronizedRootsWithOtherSids(IBardVisualRemotePath testingElementVisualPath)
         {
-            IBardVisualRemotePath adaptorPath = testingElementVisualPath;
-            IFileSystemHandle testingDataHandle = this.userQueriesFacade.ObtainFileSystemHandle(adaptorPath);
+            IFileSystemHandle testingDataHandle = this.userQueriesFacade.ObtainFileSystemHandle(testingElementVisualPath);
 
             List<long> result = new List<long>();
             if (testingDataHandle.GetElement().IsSynchronized && !this.userQueriesFacade.IsSynchronizedByMe(testingElementVisualPath))
@@ -414,7 +413,7 @@ namespace ZaldaVia
                 {
                     continue;
                 }
-                ((IDisposable)path.handle).Dispose();
+                path.handle.Dispose();
             }
         }
 
@@ -577,7 +576,7 @@ namespace ZaldaVia
                         sourceRemotePath, sourceRemotePath.GetParent().Combine(newName),
                         out srcDb, out dstDb, loggedUserContext);
                     
-                    ICrashRecoveryInfoHandle t = this.crashRecovery.Register(new RecoveryInfo.RenameRecoveryInfo(srcDb, dstDb, localPath, guiCtx));
+                    ICrashRecoveryInfoHandle crHndl = this.crashRecovery.Register(new RecoveryInfo.RenameRecoveryInfo(srcDb, dstDb, localPath, guiCtx));
                     try
                     {
                         IFileSystemElement element = sourceHandle.GetElement();
@@ -588,7 +587,7 @@ namespace ZaldaVia
                         catch (System.IO.IOException ex)
                         {
                             Logger.WriteException(loggedUserContext, ex);
-                            t.Remove(); 
+                            crHndl.Remove(); 
                             throw;
 
                         }
@@ -603,13 +602,13 @@ namespace ZaldaVia
                         catch (Exception)
                         {
                             db.Move(localPath.GetParent().Combine(newName), localPath);
-                            t.Remove();
+                            crHndl.Remove();
                             throw;
                         }
                     
                         srcDb.RenameTo(dstDb, sourcePath.Combine(newName));
 
-                        t.Remove();
+                        crHndl.Remove();
                     }
                     finally
                     {
@@ -621,18 +620,18 @@ namespace ZaldaVia
 
         private void AssureNoSuchRemoteElement(IBardVisualRemotePath otherRemotePath)
         {
-            using (IFileSystemHandle existingPath = this.userQueriesFacade.ObtainFileSystemHandle(otherRemotePath.GetParent()))
+            using (IFileSystemHandle parentHandle = this.userQueriesFacade.ObtainFileSystemHandle(otherRemotePath.GetParent()))
             {
-                if (null != existingPath.GetContents().GetChildIfExists(otherRemotePath.GetFileName()))
+                if (null != parentHandle.GetContents().GetChildIfExists(otherRemotePath.GetFileName()))
                 {
-                    throw new RemoteElementAlreadyExistException(existingPath.GetRemotePath().Combine(otherRemotePath.GetFileName()).ProjectionPath);                    
+                    throw new RemoteElementAlreadyExistException(parentHandle.GetRemotePath().Combine(otherRemotePath.GetFileName()).ProjectionPath);                    
                 }
             }
         }
 
         public bool RenameWithCymeVelWithGui(ISynchronizationDatabaseSubtreeHandle sourceSubtreeHandle, InternalPath internalPath, string newName, GuiProviderContext guiCtx)
         {
-            ICrashRecoveryInfoHandle t = null;
+            ICrashRecoveryInfoHandle crHndl = null;
             using (IFileSystemHandle handle = this.userQueriesFacade.ObtainFileSystemHandle(internalPath))
             using (IFileSystemHandle parentHandle = this.userQueriesFacade.ObtainFileSystemHandle(internalPath.GetParent()))
             {
@@ -644,18 +643,15 @@ namespace ZaldaVia
                     // check that the name is not null or empty and is valid
                     if (string.IsNullOrEmpty(newName) || !IBardVisualRemotePath.IsRemotePathPartValid(newName))
                     {
-                        InvalidFolderNameException ex = new InvalidFolderNameException(newName ?? "null");
-                        throw ex;                        
+                        throw new InvalidFolderNameException(newName ?? "null");
                     }
 
-                    string sToEnd = newName;
-                    for (int i = 0; i < sToEnd.Length; ++i)
+                    for (int i = 0; i < newName.Length; ++i)
                     {
-                        char c = sToEnd[i];
+                        char c = newName[i];
                         if (IBardVisualRemotePath.InvalidChars.Contains(c) || c == '/')
                         {
-                            InvalidFolderNameException ex = new InvalidFolderNameException(newName ?? "null");
-                            throw ex;
+                            throw new InvalidFolderNameException(newName ?? "null");
                         }
                     }
 
@@ -704,7 +700,7 @@ namespace ZaldaVia
 
                         try
                         {
-                            t = this.crashRecovery.Register(new RecoveryInfo.RenameRecoveryInfo(srcDb, dstDb, guiCtx));
+                            crHndl = this.crashRecovery.Register(new RecoveryInfo.RenameRecoveryInfo(srcDb, dstDb, guiCtx));
 
                             synchronizationHelper.PerformRemoteAction(this.actionsFactory.CreateChangeFileNameAction((long)handle.GetElement().DatabaseId, newName));
                             srcDb.RenameTo(dstDb);
@@ -720,7 +716,7 @@ namespace ZaldaVia
                                 dstDb.Dispose();
                             }
                         }
-                        t.Remove();
+                        crHndl.Remove();
                     }
                     this.userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());
                     parentHandle.Refresh(RefreshPriority.ElementsOnly);
@@ -730,9 +726,9 @@ namespace ZaldaVia
                 {
                     Logger.WriteException(loggedUserContext, ex);
                     this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex, CollectedError.Subsystem.Client);
-                    if (t != null)
+                    if (crHndl != null)
                     {
-                        t.Remove();
+                        crHndl.Remove();
                     }
                     this.userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());
                     throw;
@@ -741,9 +737,9 @@ namespace ZaldaVia
                 {
                     Logger.WriteException(loggedUserContext, ex);
                     this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex, CollectedError.Subsystem.Client);
-                    if (t != null)
+                    if (crHndl != null)
                     {
-                        t.Remove();
+                        crHndl.Remove();
                     }
                     this.userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());
                     throw;
@@ -751,18 +747,18 @@ namespace ZaldaVia
                 catch (IBardCoreStructure.RemoteCommunication.Exceptions.ConnectionLostException ex)
                 {
                     Logger.WriteException(loggedUserContext, ex);
-                    if (t != null)
+                    if (crHndl != null)
                     {
-                        t.Remove();
+                        crHndl.Remove();
                     }
                     throw;
 
                 }
                 catch (System.IO.IOException ex)
                 {                    
-                    System.IO.IOException my = new System.IO.IOException(Resource.UAF_FileAcessedByOtherProcess, ex);
-                    Logger.WriteException(loggedUserContext, my);
-                    guiProvider.GetGui(guiCtx).PostBackgroundMessage(my, CollectedError.Subsystem.Client);
+                    System.IO.IOException accessException = new System.IO.IOException(Resource.UAF_FileAcessedByOtherProcess, ex);
+                    Logger.WriteException(loggedUserContext, accessException);
+                    guiProvider.GetGui(guiCtx).PostBackgroundMessage(accessException, CollectedError.Subsystem.Client);
                     userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());                    
                     throw;
                 }
@@ -770,9 +766,9 @@ namespace ZaldaVia
                 {
                     Logger.WriteException(loggedUserContext, ex);
                     this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex, CollectedError.Subsystem.Client);
-                    if (t != null)
+                    if (crHndl != null)
                     {
-                        t.Remove();
+                        crHndl.Remove();
                     }
                     this.userQueriesFacade.NotifyChangeInNotSharingParent(parentHandle.GetRemotePath());
                     throw;
@@ -781,9 +777,9 @@ namespace ZaldaVia
                 {
                     Logger.WriteException(loggedUserContext, ex);
                     this.guiProvider.GetGui(guiCtx).PostBackgroundMessage(ex, CollectedError.Subsystem.Client);
-                    if (t != null)
+                    if (crHndl != null)
                     {
-                        t.Remove();
+                        crHndl.Remove();
                     }
                     throw;
                 }
@@ -799,14 +795,14 @@ namespace ZaldaVia
             }
             foreach (string path in pathArray)
             {
-                string st = path;
+                string trimmedPath = path;
                 if (path[path.Length - 1] == '\0')
                 {
-                    st = path.Substring(0, path.Length - 1);
+                    trimmedPath = path.Substring(0, path.Length - 1);
                 }
 
-                IBardLocalPath st2 = IBardLocalPath.Wrap(st);
-                IBardVisualRemotePath sourceRemotePath = this.synchronizationDatabase.GetElementData(st2).RemotePath;
+                IBardLocalPath localPath = IBardLocalPath.Wrap(trimmedPath);
+                IBardVisualRemotePath sourceRemotePath = this.synchronizationDatabase.GetElementData(localPath).RemotePath;
                 using (IFileSystemHandle sourceHandle = this.userQueriesFacade.ObtainFileSystemHandle(sourceRemotePath))
                 using (IFileSystemHandle dirHandle = this.userQueriesFacade.ObtainFileSystemHandle(IBardVisualRemotePath.Wrap(idSelection.FilePath)))
                 {
@@ -815,15 +811,15 @@ namespace ZaldaVia
             }
         }
 
-        private bool ValidateIfOtherPath(IFileSystemHandle partialHandle, IFileSystemHandle toBeIncludedHandle)
+        private bool IsAlreadyInDirectory(IFileSystemHandle elementHandle, IFileSystemHandle directoryHandle)
         {
-            ArrayList smallPath = new ArrayList(toBeIncludedHandle.GetInternalPath().IdPath);
-            ArrayList bigPath = new ArrayList(partialHandle.GetInternalPath().IdPath);
-            if (smallPath.Count == bigPath.Count - 1)
+            ArrayList directoryIds = new ArrayList(directoryHandle.GetInternalPath().IdPath);
+            ArrayList elementIds = new ArrayList(elementHandle.GetInternalPath().IdPath);
+            if (directoryIds.Count == elementIds.Count - 1)
             {
-                for (int i = 0; i < smallPath.Count; ++i)
+                for (int i = 0; i < directoryIds.Count; ++i)
                 {
-                    if (!smallPath[i].Equals(bigPath[i]))
+                    if (!directoryIds[i].Equals(elementIds[i]))
                     {
                         return false;
                     }
@@ -833,15 +829,15 @@ namespace ZaldaVia
             return false;
         }
 
-        private bool ValidateIsRootPath(IFileSystemHandle partialHandle, IFileSystemHandle toBeIncludedHandle)
+        private bool IsDirectoryInsideElement(IFileSystemHandle elementHandle, IFileSystemHandle directoryHandle)
         {
-            ArrayList smallPath = new ArrayList(toBeIncludedHandle.GetInternalPath().IdPath);
-            ArrayList bigPath = new ArrayList(partialHandle.GetInternalPath().IdPath);
-            if (smallPath.Count > bigPath.Count)
+            ArrayList directoryIds = new ArrayList(directoryHandle.GetInternalPath().IdPath);
+            ArrayList elementIds = new ArrayList(elementHandle.GetInternalPath().IdPath);
+            if (directoryIds.Count > elementIds.Count)
             {
-                for (int i = 0; i < bigPath.Count; ++i)
+                for (int i = 0; i < elementIds.Count; ++i)
                 {
-                    if (!smallPath[i].Equals(bigPath[i]))
+                    if (!directoryIds[i].Equals(elementIds[i]))
                     {
                         return false;
                     }
@@ -862,11 +858,11 @@ namespace ZaldaVia
                 {
                     using (IFileSystemHandle elementHandle = this.userQueriesFacade.ObtainFileSystemHandle(parentHandle.GetInternalPath().Combine(elementInternalId)))
                     {
-                        if (ValidateIfOtherPath(elementHandle, dirHandle))
+                        if (IsAlreadyInDirectory(elementHandle, dirHandle))
                         {
                             continue;
                         }
-                        else if (ValidateIsRootPath(elementHandle, dirHandle))
+                        else if (IsDirectoryInsideElement(elementHandle, dirHandle))
                         {
                             this.guiProvider.GetGui(guiCtx).ShowMessage(Resource.FSM_MovingToSubdirectory);
                             return;
@@ -934,12 +930,12 @@ namespace ZaldaVia
             }
         }
 
-        public void CreateFolder(IBardVisualRemotePath parentHandle, string folderName, EncryptionType encryptionType, GuiProviderContext guiCtx)
+        public void CreateFolder(IBardVisualRemotePath parentPath, string folderName, EncryptionType encryptionType, GuiProviderContext guiCtx)
         {
             IFileSystemHandle handle = null;
             try
             {
-                handle = this.userQueriesFacade.ObtainFileSystemHandle(parentHandle);
+                handle = this.userQueriesFacade.ObtainFileSystemHandle(parentPath);
                 this.CreateFolder(handle.GetInternalPath(), folderName, encryptionType);
                 return;
             }
@@ -1124,14 +1120,14 @@ namespace ZaldaVia
             }
         }
 
-        internal void RunRemoteOperation(IFileSystemHandle caller, ICrashRecoveryAccess deleter, GuiProviderContext guiCtx)
+        internal void RunRemoteOperation(IFileSystemHandle handle, ICrashRecoveryAccess operation, GuiProviderContext guiCtx)
         {
-            IBardVisualRemotePath sourceRemotePath = caller.GetRemotePath();
+            IBardVisualRemotePath sourceRemotePath = handle.GetRemotePath();
             using (ISynchronizationDatabaseSubtreeHandle subtreeHandle = this.synchronizationDatabaseHandlesManager.AcquireSubtreeOperationLock(sourceRemotePath))
             {
-                ICrashRecoveryInfoHandle crHndl = this.crashRecovery.Register(deleter.GetCrashRecoveryInfo(subtreeHandle, guiCtx));
+                ICrashRecoveryInfoHandle crHndl = this.crashRecovery.Register(operation.GetCrashRecoveryInfo(subtreeHandle, guiCtx));
 
-                deleter.SaveCrashRecoveryInfo(caller.GetElement().DatabaseId.Value, subtreeHandle, crHndl);
+                operation.SaveCrashRecoveryInfo(handle.GetElement().DatabaseId.Value, subtreeHandle, crHndl);
                 
                 crHndl.Remove();
             }
@@ -1316,9 +1312,9 @@ namespace ZaldaVia
             this.backgroundSynchManager.SynchronizeNowActively(localPath);
         }
 
-        private string GetHash(UserProfileLinkTag? t, string parameters)
+        private string GetHash(UserProfileLinkTag? linkTag, string parameters)
         {
-            return this.webServices.GetAutoLoginHash(t, parameters);
+            return this.webServices.GetAutoLoginHash(linkTag, parameters);
         }
 
         public IURLs GetURLsByLang()
@@ -1536,9 +1532,9 @@ namespace ZaldaVia
         {
            
             ISynchronizationRoot srvRootItem = this.synchronizationDatabase.FindParentRootNode(localPath);
-            using (ISynchronizationDatabaseSubtreeHandle ddDbHndl = synchronizationDatabaseHandlesManager.AcquireSubtreeOperationLock(srvRootItem.TargetRemotePath))
+            using (ISynchronizationDatabaseSubtreeHandle subtreeHandle = synchronizationDatabaseHandlesManager.AcquireSubtreeOperationLock(srvRootItem.TargetRemotePath))
             {
-                    ddDbHndl.RestoreSynchronizationTo(localPath, srvRootItem);
+                    subtreeHandle.RestoreSynchronizationTo(localPath, srvRootItem);
             }   
 
         }

@@ -15,10 +15,10 @@ internal sealed class TransferTaskTracker
 {
     private readonly Utils.ILoggedUserContext loggedUserContext;
 
-    private readonly object blockingObjectOne = new object();
-    private readonly object blockingObjectTwo = new object();
-    private readonly IList<ITransferTask> loggerProvider = new List<ITransferTask>();
-    private readonly List<string> listOfTemporaryFoldersLoc = new List<string>();
+    private readonly object tasksLock = new object();
+    private readonly object temporaryFoldersLock = new object();
+    private readonly IList<ITransferTask> transferTasks = new List<ITransferTask>();
+    private readonly List<string> temporaryFolders = new List<string>();
 
     public TransferTaskTracker( Utils.ILoggedUserContext loggedUser )
     {
@@ -32,9 +32,9 @@ internal sealed class TransferTaskTracker
     /// <param name="transferTask">задача перемещения</param>
     internal void EnqueueTask( ITransferTask transferTask )
     {
-        lock( blockingObjectOne )
+        lock( tasksLock )
         {
-            loggerProvider.Add( transferTask );
+            transferTasks.Add( transferTask );
         }
     }
 
@@ -45,11 +45,11 @@ internal sealed class TransferTaskTracker
     /// <param name="transferTask">информация о задаче</param>
     internal void RemoveTask( ITransferTask transferTask )
     {
-        lock( blockingObjectOne )
+        lock( tasksLock )
         {
-            if( loggerProvider.Remove( transferTask ) )
+            if( transferTasks.Remove( transferTask ) )
             {
-                if( loggerProvider.Count == 0 )
+                if( transferTasks.Count == 0 )
                 {
                     this.RemoveCreatedTempFolders();
                 }
@@ -60,9 +60,9 @@ internal sealed class TransferTaskTracker
     private void RemoveCreatedTempFolders()
     {
         List<string> tempFolders;
-        lock( blockingObjectTwo )
+        lock( temporaryFoldersLock )
         {
-            tempFolders = new List<string>( this.listOfTemporaryFoldersLoc );
+            tempFolders = new List<string>( this.temporaryFolders );
         }
 
         tempFolders.Sort( delegate( string x, string y ) { return y.Length - x.Length; } );
@@ -74,9 +74,9 @@ internal sealed class TransferTaskTracker
                 if( System.IO.Directory.GetFileSystemEntries( folderPath ).Length == 0 )
                 {
                     System.IO.Directory.Delete( folderPath, false );
-                    lock( blockingObjectTwo )
+                    lock( temporaryFoldersLock )
                     {
-                        this.listOfTemporaryFoldersLoc.Remove( folderPath );
+                        this.temporaryFolders.Remove( folderPath );
                     }
                 }
             }
@@ -94,9 +94,9 @@ internal sealed class TransferTaskTracker
     /// <param name="folderPath">путь к папке</param>
     internal void RegisterDirectory( string folderPath )
     {
-        lock( blockingObjectTwo )
+        lock( temporaryFoldersLock )
         {
-            this.listOfTemporaryFoldersLoc.Add( folderPath );
+            this.temporaryFolders.Add( folderPath );
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 
 internal sealed class ResourceRegistry
 {
@@ -15,10 +14,8 @@ internal sealed class ResourceRegistry
     {
       try
       {
-        bool lockTaken = false;
-        try
+        lock (m_managementLock)
         {
-          Monitor.Enter(m_managementLock, ref lockTaken);
           if (m_nodes.Any(item => item.IsEquivalentTo(node))) 
           {
               node.Dispose();
@@ -26,24 +23,12 @@ internal sealed class ResourceRegistry
           }
           return new IBardCore.Utils.ResourceKeeper(() => m_nodes.Add(node), () =>
           {
-            bool lockTaken2 = false;
-            try
+            lock (m_managementLock)
             {
-              Monitor.Enter(m_managementLock, ref lockTaken2);
               m_nodes.Remove(node);
               node.Dispose();
             }
-            finally
-            {
-              if (lockTaken2)
-                Monitor.Exit(m_managementLock);
-            }
           });
-        }
-        finally
-        {
-          if (lockTaken)
-            Monitor.Exit(m_managementLock);
         }
       }
       catch

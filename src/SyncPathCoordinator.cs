@@ -18,7 +18,7 @@ internal sealed class SyncPathCoordinator
 {
     private readonly IRemoteDataProvider remoteDataProvider;
     private readonly ISynchronizationDatabaseHandlesManager localHandlesManager;
-    private readonly IUserQueriesFacade userQueriesFacadeValue;
+    private readonly IUserQueriesFacade userQueriesFacade;
     private readonly IRSyncConnector connector;
 
     public SyncPathCoordinator( IRemoteDataProvider remoteDataProvider, ISynchronizationDatabaseHandlesManager localHandlesManager, IUserQueriesFacade userQueriesFacade, IRSyncConnector connector )
@@ -29,7 +29,7 @@ internal sealed class SyncPathCoordinator
         if( connector == null ) throw new ArgumentNullException( "соединения rsync" );
         this.remoteDataProvider = remoteDataProvider;
         this.localHandlesManager = localHandlesManager;
-        userQueriesFacadeValue = userQueriesFacade;
+        this.userQueriesFacade = userQueriesFacade;
         this.connector = connector;
     }
 
@@ -59,12 +59,12 @@ internal sealed class SyncPathCoordinator
 
     public IFileSystemHandle GetParentHandle( InternalPath value )
     {
-        return this.userQueriesFacadeValue.ObtainFileSystemHandle( value.GetParent() );
+        return this.userQueriesFacade.ObtainFileSystemHandle( value.GetParent() );
     }
 
     public IFileSystemHandle GetChildHandle( IFileSystemHandle objectHandle, ulong currentObjectId )
     {
-        return this.userQueriesFacadeValue.ObtainFileSystemHandle( objectHandle.GetInternalPath().Combine( currentObjectId ) );
+        return this.userQueriesFacade.ObtainFileSystemHandle( objectHandle.GetInternalPath().Combine( currentObjectId ) );
     }
 
     public void AcquireSubtreeLocks( IBardVisualRemotePath oldRelativePath, IBardVisualRemotePath newRelativePath, out ISynchronizationDatabaseSubtreeHandle synchronizationDatabaseSubtreeHandleForOldSubtree,

@@ -39,11 +39,11 @@ internal sealed class SyncPathCoordinator
         return this.remoteDataProvider.HasSynchronizedDescendant( path );
     }
 
-    public bool IsParentOf( IBardVisualRemotePath conveyedPath, IBardVisualRemotePath correctPath )
+    public bool IsParentOf( IBardVisualRemotePath parentPath, IBardVisualRemotePath childPath )
     {
-        IBardLocalPath conveyedValue = this.localHandlesManager.GetLocalPath( conveyedPath );
-        IBardLocalPath correctLocalPath = this.localHandlesManager.GetLocalPath( correctPath );
-        return correctLocalPath.GetParent() == conveyedValue;
+        IBardLocalPath parentLocalPath = this.localHandlesManager.GetLocalPath( parentPath );
+        IBardLocalPath childLocalPath = this.localHandlesManager.GetLocalPath( childPath );
+        return childLocalPath.GetParent() == parentLocalPath;
     }
 
     public bool IsChildSynchronized( IFileSystemHandle parentObjectHandle, ulong childItemId )
@@ -57,14 +57,14 @@ internal sealed class SyncPathCoordinator
         return objectHandle.GetContents().IsSynchronized;
     }
 
-    public IFileSystemHandle GetParentHandle( InternalPath value )
+    public IFileSystemHandle GetParentHandle( InternalPath path )
     {
-        return this.userQueriesFacade.ObtainFileSystemHandle( value.GetParent() );
+        return this.userQueriesFacade.ObtainFileSystemHandle( path.GetParent() );
     }
 
-    public IFileSystemHandle GetChildHandle( IFileSystemHandle objectHandle, ulong currentObjectId )
+    public IFileSystemHandle GetChildHandle( IFileSystemHandle parentHandle, ulong childId )
     {
-        return this.userQueriesFacade.ObtainFileSystemHandle( objectHandle.GetInternalPath().Combine( currentObjectId ) );
+        return this.userQueriesFacade.ObtainFileSystemHandle( parentHandle.GetInternalPath().Combine( childId ) );
     }
 
     public void AcquireSubtreeLocks( IBardVisualRemotePath oldRelativePath, IBardVisualRemotePath newRelativePath, out ISynchronizationDatabaseSubtreeHandle synchronizationDatabaseSubtreeHandleForOldSubtree,

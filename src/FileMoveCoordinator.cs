@@ -295,7 +295,7 @@ internal sealed class FileMoveCoordinator
         if (!elementToOverWriteExists)
         {
             #region if not overwrite
-            IBardVisualRemotePath beginPath2 = sourceParentHandle.GetRemotePath();
+            IBardVisualRemotePath oldRemotePath = sourceParentHandle.GetRemotePath();
 
             syncPathCoordinator.PerformRemoteAction(actionsFactory.CreateMoveFileAction(sourceParentHandle.GetElement().DatabaseId.Value, targetHandle.GetElement().DatabaseId.Value, false));
 
@@ -318,8 +318,8 @@ internal sealed class FileMoveCoordinator
             }
             else
             {
-                IBardVisualRemotePath endPath2 = targetHandle.GetRemotePath().Combine(sourceParentHandle.GetElement().Name);
-                synchronizationDatabase.UpdateSubtreeRemotePaths(beginPath2, endPath2);
+                IBardVisualRemotePath newRemotePath = targetHandle.GetRemotePath().Combine(sourceParentHandle.GetElement().Name);
+                synchronizationDatabase.UpdateSubtreeRemotePaths(oldRemotePath, newRemotePath);
             }
             if (depth == 0)
             {

@@ -278,30 +278,30 @@ internal sealed class FileMoveCoordinator
     /// <summary>
     /// Blocks, which are to be moved and overwritten together.
     /// </summary>
-    /// <param name="sourceParentHandle">Handle of element to be moved.</param>
+    /// <param name="sourceHandle">Handle of element to be moved.</param>
     /// <param name="targetHandle">Handle of destination target to be overwritten.</param>
-    private void DoMoveOverInternal(IFileSystemHandle sourceParentHandle, IFileSystemHandle targetHandle, ulong depth, IUploadOverwriteDecisionProvider decisionProvider)
+    private void DoMoveOverInternal(IFileSystemHandle sourceHandle, IFileSystemHandle targetHandle, ulong depth, IUploadOverwriteDecisionProvider decisionProvider)
     {
         if (decisionProvider.UserCancelled)
         {
             skippedElements++;
             return;
         }
-        string elementName = sourceParentHandle.GetElement().Name;
+        string elementName = sourceHandle.GetElement().Name;
         IFileSystemElement elementToOverwrite = GetOverwritableElement(elementName, targetHandle);
         bool elementToOverWriteExists = elementToOverwrite != null;
-        remoteDataProvider.GetFile(sourceParentHandle.GetElement().DatabaseId.Value);
+        remoteDataProvider.GetFile(sourceHandle.GetElement().DatabaseId.Value);
         remoteDataProvider.GetFile(targetHandle.GetContents().DatabaseId.Value);
         if (!elementToOverWriteExists)
         {
             #region if not overwrite
-            IBardVisualRemotePath oldRemotePath = sourceParentHandle.GetRemotePath();
+            IBardVisualRemotePath oldRemotePath = sourceHandle.GetRemotePath();
 
-            syncPathCoordinator.PerformRemoteAction(actionsFactory.CreateMoveFileAction(sourceParentHandle.GetElement().DatabaseId.Value, targetHandle.GetElement().DatabaseId.Value, false));
+            syncPathCoordinator.PerformRemoteAction(actionsFactory.CreateMoveFileAction(sourceHandle.GetElement().DatabaseId.Value, targetHandle.GetElement().DatabaseId.Value, false));
 
             if (deferDatabaseUpdate)
             {
-                using (ISynchronizationDatabaseSubtreeHandle sourceSubtreeHandle = syncDbHandlesManager.AcquireSubtreeOperationLock(sourceParentHandle.GetRemotePath()))
+                using (ISynchronizationDatabaseSubtreeHandle sourceSubtreeHandle = syncDbHandlesManager.AcquireSubtreeOperationLock(sourceHandle.GetRemotePath()))
                 {
                     if (targetHandle.GetInternalPath().IdPath.Count > 1)
                     {
@@ -318,12 +318,12 @@ internal sealed class FileMoveCoordinator
             }
             else
             {
-                IBardVisualRemotePath newRemotePath = targetHandle.GetRemotePath().Combine(sourceParentHandle.GetElement().Name);
+                IBardVisualRemotePath newRemotePath = targetHandle.GetRemotePath().Combine(sourceHandle.GetElement().Name);
                 synchronizationDatabase.UpdateSubtreeRemotePaths(oldRemotePath, newRemotePath);
             }
             if (depth == 0)
             {
-                userQueriesFacade.NotifyChangeInNotSharingParent(sourceParentHandle.GetRemotePath().GetParent());
+                userQueriesFacade.NotifyChangeInNotSharingParent(sourceHandle.GetRemotePath().GetParent());
             }
             userQueriesFacade.NotifyChangeInNotSharingParent(targetHandle.GetRemotePath());
             #endregion
@@ -337,14 +337,14 @@ internal sealed class FileMoveCoordinator
         }
         using (IFileSystemHandle overwrittenElementHandle = userQueriesFacade.ObtainFileSystemHandle(targetHandle.GetInternalPath().Combine(elementToOverwrite.InternalId)))
         {
-            sourceParentHandle.Accept(new FSEVisitor(delegate (IFile file)
+            sourceHandle.Accept(new FSEVisitor(delegate (IFile file)
             {
                 long fileId = file.DatabaseId.Value;
                 long targetId = targetHandle.GetElement().DatabaseId.Value;
                 syncPathCoordinator.PerformRemoteAction(actionsFactory.CreateMoveFileAction(fileId, targetId, true));
                 if (depth == 0)
                 {
-                    userQueriesFacade.NotifyChangeInNotSharingParent(sourceParentHandle.GetRemotePath().GetParent());
+                    userQueriesFacade.NotifyChangeInNotSharingParent(sourceHandle.GetRemotePath().GetParent());
                 }
                 userQueriesFacade.NotifyChangeInNotSharingParent(targetHandle.GetRemotePath());
             }, delegate (IDirectory directory)
@@ -352,13 +352,13 @@ internal sealed class FileMoveCoordinator
                 int skippedBefore = skippedElements;
                 foreach (IFileSystemElement contentElement in new ChildElementEnumerable(directory))
                 {
-                    using (IFileSystemHandle contentElementHandle = userQueriesFacade.ObtainFileSystemHandle(sourceParentHandle.GetInternalPath().Combine(contentElement.InternalId)))
+                    using (IFileSystemHandle contentElementHandle = userQueriesFacade.ObtainFileSystemHandle(sourceHandle.GetInternalPath().Combine(contentElement.InternalId)))
                     {
                         DoMoveOverInternal(contentElementHandle, overwrittenElementHandle, depth + 1uL, decisionProvider);
                     }
                 }
 
-                IBardVisualRemotePath sourceParent = sourceParentHandle.GetRemotePath().GetParent();
+                IBardVisualRemotePath sourceParent = sourceHandle.GetRemotePath().GetParent();
                 if (skippedElements == skippedBefore)
                 {
                     // the source folder goes only when all its elements were moved

@@ -382,8 +382,7 @@ internal sealed class FileMoveCoordinator
     /// <returns>Got element or null, if element with given name doesn't exist.</returns>
     private static IFileSystemElement GetOverwritableElement(string elementName, IFileSystemHandle checkedHandle)
     {
-        IFileSystemElement child = checkedHandle.GetContents().GetChildIfExists(elementName);
-        return child;
+        return checkedHandle.GetContents().GetChildIfExists(elementName);
     }
 
     /// <summary>

@@ -10,7 +10,6 @@ internal sealed class VersionControlTurnOffFactory : SingleActionBase
 
     protected override IRemoteAction CreateRemoteAction( long actionId )
     {
-        IActionsAbstractFactory factory = GetActionsFactory();
-        return factory.CreateTurnOffVersionCtrlAction( actionId );
+        return GetActionsFactory().CreateTurnOffVersionCtrlAction( actionId );
     }
 }

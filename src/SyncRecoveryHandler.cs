@@ -33,15 +33,15 @@ sealed class SyncRecoveryHandler: RemoteActionBase
     }
 
 
-    public override void SaveCrashRecoveryInfo(long number, ISynchronizationDatabaseSubtreeHandle handle, IBardCoreStructure.CrashRecovery.ICrashRecoveryInfoHandle crash_handle)
+    public override void SaveCrashRecoveryInfo(long root_id, ISynchronizationDatabaseSubtreeHandle handle, IBardCoreStructure.CrashRecovery.ICrashRecoveryInfoHandle crash_handle)
     {
         IBardVisualRemotePath remote_path = handle.RemotePath;
         bool is_root;
         try
         {
             ISynchronizationRoot parent_root = m_synchronization_database.FindParentRootNode(remote_path);
-            IBardVisualRemotePath local_root = parent_root.TargetRemotePath;
-            is_root = local_root == remote_path;
+            IBardVisualRemotePath root_path = parent_root.TargetRemotePath;
+            is_root = root_path == remote_path;
         }
         catch (ElementNotFoundException)
         {
@@ -52,7 +52,7 @@ sealed class SyncRecoveryHandler: RemoteActionBase
 
         if (is_root)
         {
-            IRemoveSynchronizationRootAction action=m_action_factory.CreateRemoveSynchronizationRootAction(number,m_connector.Sid);
+            IRemoveSynchronizationRootAction action=m_action_factory.CreateRemoveSynchronizationRootAction(root_id,m_connector.Sid);
             using (var session=m_connector.CreateSingleActionSession())
             {
                 session.PerformAction(action);

@@ -8,8 +8,8 @@ internal sealed class VersionControlTurnOffFactory : SingleActionBase
     {
     }
 
-    protected override IRemoteAction CreateRemoteAction( long actionId )
+    protected override IRemoteAction CreateRemoteAction( long rootId )
     {
-        return GetActionsFactory().CreateTurnOffVersionCtrlAction( actionId );
+        return GetActionsFactory().CreateTurnOffVersionCtrlAction( rootId );
     }
 }

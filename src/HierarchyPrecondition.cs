@@ -26,7 +26,7 @@ sealed class HierarchyPrecondition:HotTestPrecondition
     {
         IBardVisualRemotePath visual_path = (IBardVisualRemotePath)manager.AssertPrecondition("ViewPath");
         string path=System.IO.Path.Combine(manager.RelativePath,Name);
-        IBardLocalPath p = IBardLocalPath.Wrap(path);
+        IBardLocalPath local_path = IBardLocalPath.Wrap(path);
         if (!Directory.Exists(path))
         {
             Directory.CreateDirectory(path);
@@ -36,8 +36,8 @@ sealed class HierarchyPrecondition:HotTestPrecondition
 
         }
 
-        if (m_queries.IsSynchronized(p))
-            return p;
+        if (m_queries.IsSynchronized(local_path))
+            return local_path;
 
 
         using (m_queries.ObtainFileSystemHandle(visual_path))
@@ -45,6 +45,6 @@ sealed class HierarchyPrecondition:HotTestPrecondition
         }
 
 
-        return p;
+        return local_path;
     }
 }

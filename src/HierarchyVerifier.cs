@@ -9,7 +9,7 @@ internal sealed class HierarchyVerifier
 {
     public static void VerifyHierarchyInDatabase( IBardLocalPath root, ISynchronizationDatabase database )
     {
-        IList<string> files = FileHierarchy.GetHierarchy( ( (IBardPath)root ).FullPath, true, false );
+        IList<string> files = FileHierarchy.GetHierarchy( root.FullPath, true, false );
 
         foreach( string file in files )
         {
@@ -21,8 +21,8 @@ internal sealed class HierarchyVerifier
             }
 
             DateTime diskModificationDate = File.GetLastWriteTime( file );
-            DateTime databaseModificationDate = ( (IRemoteElement)database.GetFileData( localPath ) ).ModificationDate;
-            LastTransferStatus transferStatus = ( (IRemoteElement)database.GetFileData( localPath ) ).LastTransferStatus;
+            DateTime databaseModificationDate = database.GetFileData( localPath ).ModificationDate;
+            LastTransferStatus transferStatus = database.GetFileData( localPath ).LastTransferStatus;
 
             if( diskModificationDate != databaseModificationDate )
             {

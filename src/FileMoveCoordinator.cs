@@ -219,8 +219,8 @@ internal sealed class FileMoveCoordinator
         }
 
         bool movingBackupedRoot = syncPathCoordinator.IsChildSynchronized(sourceParentHandle, sourceInternalPath.Last);
-        bool isMovingRootWithChildren = elementToOverWriteExists && syncPathCoordinator.IsChildSynchronized(destinationHandle, elementToOverwrite.InternalId);
-        isMoveOverToSharedDirectory = elementToOverWriteExists && (isMovingRootWithChildren || syncPathCoordinator.IsSubtreeSynchronized(remoteTargetPath));
+        bool isOverwritingBackupedRoot = elementToOverWriteExists && syncPathCoordinator.IsChildSynchronized(destinationHandle, elementToOverwrite.InternalId);
+        isMoveOverToSharedDirectory = elementToOverWriteExists && (isOverwritingBackupedRoot || syncPathCoordinator.IsSubtreeSynchronized(remoteTargetPath));
         bool nestingBackupedElement = syncPathCoordinator.IsHandleSynchronized(destinationHandle);
 
         if (!elementToOverWriteExists)
@@ -247,7 +247,7 @@ internal sealed class FileMoveCoordinator
             }
             if (isMoveOverToSharedDirectory)
             {
-                IEnumerable<IBardVisualRemotePath> collidingRoots = isMovingRootWithChildren ? new IBardVisualRemotePath[1] { remoteTargetPath } : remoteDataProvider.GetDescendantSynchronizationRoots(remoteTargetPath);
+                IEnumerable<IBardVisualRemotePath> collidingRoots = isOverwritingBackupedRoot ? new IBardVisualRemotePath[1] { remoteTargetPath } : remoteDataProvider.GetDescendantSynchronizationRoots(remoteTargetPath);
                 guiDispatcher.GetGui(context: guiProviderContext).ShowOverwriteBlockingElements(collidingRoots);
                 return false;
             }

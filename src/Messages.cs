@@ -8,12 +8,12 @@ internal sealed class Messages
         Captions = new [] { "Time, UTC", "Tool" };
     }
 
-    public static string FormatCountMessage(int code)
+    public static string FormatTimeConversionFailedMessage(int code)
     {
       return String.Format("{0}: #{1}", "File version time conversion from local to UTC has failed", code);
     }
 
-    public static string FormatTotalMessage(int code)
+    public static string FormatInstanceLockFailedMessage(int code)
     {
       return String.Format("{0}: #{1}", "Application instance lock has failed", code);
     }

@@ -8,9 +8,8 @@ internal sealed class VersionControlTurnOffFactory : SingleActionBase
     {
     }
 
-    protected override IRemoteAction CreateRemoteAction( long actionId )
+    protected override IRemoteAction CreateRemoteAction( long rootId )
     {
-        IActionsAbstractFactory factory = GetActionsFactory();
-        return factory.CreateTurnOffVersionCtrlAction( actionId );
+        return GetActionsFactory().CreateTurnOffVersionCtrlAction( rootId );
     }
 }
